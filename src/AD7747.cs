@@ -67,7 +67,7 @@ namespace Keysight.UXM.Platform.CIU
                     // make sure the device has a temperature to give back, but do not wait forever
                     while (!isTemperatureValid && (DateTime.Now - before < maxTimeout))
                     {
-                        ReadI2CRegister((UInt32)AD7747Register.Status, out readBuffer, 1, 1000);
+                        ReadI2CRegister((byte)AD7747Register.Status, out readBuffer, 1, 1000);
                         // Bit 0 of the status register clear means a conversion result is ready;
                         // only then are the three data bytes read.
                         if (!Helpers.IsBitSet(readBuffer[0], (byte)0x01))
@@ -75,7 +75,7 @@ namespace Keysight.UXM.Platform.CIU
                             isTemperatureValid = true;
 
                             // read the results form the device registers
-                            ReadI2CRegister((UInt32)AD7747Register.VTDataH, out tempData, 3, 1000);
+                            ReadI2CRegister((byte)AD7747Register.VTDataH, out tempData, 3, 1000);
                         }
                     }
 

@@ -1441,7 +1441,7 @@ namespace Keysight.UXM.Platform.CIU
 
             CIUVisaClient.ScpiErrorCodes scpiError;
 
-            if ((scpiError = ChannelCardInstance.OpenInterface(BoardId)) == CIUVisaClient.ScpiErrorCodes.None)
+            if ((scpiError = ChannelCardInstance.OpenInterface(BoardId)) == CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 _registerChannelCardStatus = new RegisterChannelCardStatus(ChannelCardInstance.BaseAddress, ChannelCardInstance);
                 _registerVersion = new RegisterVersion(ChannelCardInstance.BaseAddress, ChannelCardInstance);
@@ -1484,7 +1484,7 @@ namespace Keysight.UXM.Platform.CIU
 
                 string model, id, serial, firmware;
 
-                if ((scpiError = ChannelCardInstance.QueryIDN(MinimumChannelVersion, out model, out id, out serial, out firmware)) == CIUVisaClient.ScpiErrorCodes.None)
+                if ((scpiError = ChannelCardInstance.QueryIDN(MinimumChannelVersion, out model, out id, out serial, out firmware)) == CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     Log(LogStatus.Info, "Created initial connection to Channel Card {0}, {1}, {2}", model, serial, firmware);
 
@@ -1854,7 +1854,7 @@ namespace Keysight.UXM.Platform.CIU
             CIUVisaClient.ScpiErrorCodes scpiError;
             string resp;
 
-            if ((scpiError = ChannelCardInstance.Query($":AD7888:RD? {(short)channel}", out resp)) == CIUVisaClient.ScpiErrorCodes.None)
+            if ((scpiError = ChannelCardInstance.Query($":AD7888:RD? {(short)channel}", out resp)) == CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 // Int16.Parse throws FormatException or OverflowException on a malformed response;
                 // these are not turned into CIUException.
@@ -2597,7 +2597,7 @@ namespace Keysight.UXM.Platform.CIU
 
             // The firmware keeps a running retry count. A warning is logged only when the count is
             // non-zero and differs from the last value seen.
-            if ((scpiError = ChannelCardInstance.Query(":RETRIES?", out value)) == CIUVisaClient.ScpiErrorCodes.None)
+            if ((scpiError = ChannelCardInstance.Query(":RETRIES?", out value)) == CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 // Log cases where retries are occurring (start debug...!)
 

@@ -6,7 +6,6 @@ using System.Reflection;
 using System.IO;
 using System.Text;
 using System.Threading;
-using Keysight.UXM.Platform.CIU.ENG;
 
 namespace Keysight.UXM.Platform.CIU
 {
@@ -123,7 +122,7 @@ namespace Keysight.UXM.Platform.CIU
 
             CIUVisaClient.ScpiErrorCodes err;
             string result;
-            if ((err = LOCardInstance.Query(":CALSTATe?", out result)) != CIUVisaClient.ScpiErrorCodes.Success)
+            if ((err = LOCardInstance.Query(":CALSTATe?", out result)) != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 this.Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                 throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
@@ -189,7 +188,7 @@ namespace Keysight.UXM.Platform.CIU
         private void PowerOnReset()
         {
             CIUVisaClient.ScpiErrorCodes err;
-            if ((err = LOCardInstance.Query(":PUPRESET?")) != CIUVisaClient.ScpiErrorCodes.Success)
+            if ((err = LOCardInstance.Query(":PUPRESET?")) != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 Log(LogStatus.Exception, "Failed to power up reset {0}", err);
                 throw new CIUException(string.Format("Failed to power up reset{0}", err));
@@ -219,12 +218,12 @@ namespace Keysight.UXM.Platform.CIU
                 CIUVisaClient.ScpiErrorCodes scpiStatus;
                 // If the interface does not open, the card is treated as absent rather than
                 // failing. DetectedDDS then stays false, and no service thread is started later.
-                if ((scpiStatus = LOCardInstance.OpenInterface((uint)Data.Id)) == CIUVisaClient.ScpiErrorCodes.Success)
+                if ((scpiStatus = LOCardInstance.OpenInterface((uint)Data.Id)) == CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     // Create a local to allow connection for the purpose of EEPROM reading/writing
                     string partNumber, serialNumber, hardwareVersion, moduleId;
 
-                    if ((scpiStatus = LOCardInstance.QueryIDN(this.MinimumLOVersion, out partNumber, out moduleId, out serialNumber, out hardwareVersion)) == CIUVisaClient.ScpiErrorCodes.Success)
+                    if ((scpiStatus = LOCardInstance.QueryIDN(this.MinimumLOVersion, out partNumber, out moduleId, out serialNumber, out hardwareVersion)) == CIUVisaClient.ScpiErrorCodes.NoError)
                     {
                         Log(LogStatus.Info, "Created initial connection to LO card {0}, {1}, {2}", partNumber, serialNumber, hardwareVersion);
 
@@ -249,7 +248,7 @@ namespace Keysight.UXM.Platform.CIU
                         // Get Hardware revision from flash on the PLL module
                         // read register
                         uint hardwareValue;
-                        if ((scpiStatus = LOCardInstance.Query(":HWVER?", out hardwareValue)) != CIUVisaClient.ScpiErrorCodes.Success)
+                        if ((scpiStatus = LOCardInstance.Query(":HWVER?", out hardwareValue)) != CIUVisaClient.ScpiErrorCodes.NoError)
                         {
                             Log(LogStatus.Exception, "Failed to query Hardware Version {0}", scpiStatus);
                             throw new CIUException(string.Format("Failed to query Hardware Version {0}", scpiStatus));
@@ -304,7 +303,7 @@ namespace Keysight.UXM.Platform.CIU
                             this.ReferenceConnectorMode = DDSReferenceConnectorMode.Reference19200MHz;
                             FrequencyReferenceDetected = QueryLockState();
 
-                            if ((scpiStatus = LOCardInstance.Query(":FPGAVER?", out hardwareValue)) != CIUVisaClient.ScpiErrorCodes.Success)
+                            if ((scpiStatus = LOCardInstance.Query(":FPGAVER?", out hardwareValue)) != CIUVisaClient.ScpiErrorCodes.NoError)
                             {
                                 Log(LogStatus.Exception, "Failed to query FPGA version {0}", scpiStatus);
                                 throw new CIUException(string.Format("Failed to query FPGA Version {0}", scpiStatus));
@@ -466,7 +465,7 @@ namespace Keysight.UXM.Platform.CIU
                 uint requestedLength = (length - bytesRead) >= 16 ? (uint)16 : length - bytesRead;
                 if (
                     (err = client.Query(string.Format(":EEPROM:RD? {0}, {1}", addr + bytesRead, requestedLength), out result)) !=
-                    CIUVisaClient.ScpiErrorCodes.Success)
+                    CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     logger.Log(LogStatus.Exception, "Failed to query EEPROM {0}, {1}", addr, err);
                     throw new CIUException(string.Format("Failed to query EEPROM {0}, {1}", addr, err));
@@ -529,7 +528,7 @@ namespace Keysight.UXM.Platform.CIU
         internal static bool WriteDeviceEEPROM(CIUManagement parent, ushort slot, ushort offset, byte[] data)
         {
             bool ret = false;
-            parent.LogInstance.Log(LogStatus.ApiEnter, "ICIUDDSLOCard.WriteDeviceEEPROM({0},{1:X2},{2})", slot, offset, Helpers.ByteArrayToHexString(data));
+            parent.LogInstance.Log(LogStatus.ApiEnter, "ICIUDDSLOCard.WriteDeviceEEPROM({0},{1:X2},{2})", slot, offset, Helpers.ByteArrayToHexString(data, 0, data.Length));
             // Ensure that the CIU has not currently enumerated
             // No matter what, it should be controlled from the SLOTx pointers, which are part of the instantiated system...
             // easy side is the 'bootstrapLocations' local struct is a plan from which comms can be created...
@@ -545,7 +544,7 @@ namespace Keysight.UXM.Platform.CIU
             // Create basic SCPI client
             CIUVisaClient.ScpiErrorCodes scpiStatus;
             CIUVisaClient temp = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
-            if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.Success)
+            if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
                 UpdateEEPROM(temp, parent.LogInstance, offset, data);
@@ -591,7 +590,7 @@ namespace Keysight.UXM.Platform.CIU
             // Create basic SCPI client
             CIUVisaClient.ScpiErrorCodes scpiStatus;
             CIUVisaClient temp = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
-            if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.Success)
+            if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
                 // With no pad stripping, the raw bytes including any 0xFF are returned. Null means
@@ -604,7 +603,7 @@ namespace Keysight.UXM.Platform.CIU
 
             parent.VisaClientManagement.RemoveClient(temp);
 
-            parent.LogInstance.Log(LogStatus.ApiExit, "ICIUDDSLOCard.ReadDeviceEEPROM() : {0}", Helpers.ByteArrayToHexString(data));
+            parent.LogInstance.Log(LogStatus.ApiExit, "ICIUDDSLOCard.ReadDeviceEEPROM() : {0}", Helpers.ByteArrayToHexString(data, 0, data.Length));
             return data;
         }
 
@@ -651,7 +650,7 @@ namespace Keysight.UXM.Platform.CIU
                 if (
                     (err = client.Query(string.Format(":EEPROM:WR? {0}, ", addr),
                         Helpers.EncodeAsIEEE4882(ref data, (uint)(data.Length - writeIndx >= 16 ? 16 : data.Length - writeIndx), (uint)writeIndx))) !=
-                            CIUVisaClient.ScpiErrorCodes.Success)
+                            CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     logger.Log(LogStatus.Exception, "Failed to update EEPROM {0}, {1}", addr, err);
                     throw new CIUException(string.Format("Failed to update EEPROM {0}, {1}", addr, err));
@@ -849,7 +848,7 @@ namespace Keysight.UXM.Platform.CIU
             CIUVisaClient.ScpiErrorCodes err;
             // Applying with oscillator NONE marks the lock status false even on success. A failed
             // apply always clears the lock status before throwing.
-            if ((err = LOCardInstance.Query(string.Format(":ACTION? {0}, {1}", channelId, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.Success)
+            if ((err = LOCardInstance.Query(string.Format(":ACTION? {0}, {1}", channelId, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 SetLockStatus(oscillator, false);
                 Log(LogStatus.Exception, "Failed to set the LO source changes! {0}", err);
@@ -888,7 +887,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 CIUVisaClient.ScpiErrorCodes err;
 
-                if ((err = LOCardInstance.Query(string.Format(":POWer:WR? {0}, {1}, {2}", channelId, (uint)pwr, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.Success)
+                if ((err = LOCardInstance.Query(string.Format(":POWer:WR? {0}, {1}, {2}", channelId, (uint)pwr, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     this.Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                     throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
@@ -933,7 +932,7 @@ namespace Keysight.UXM.Platform.CIU
                         compressedResults.InsertBits((uint)attenuator2, 1, 15);
                         compressedResults.ApplyBitValue(0, 0.5 == Helpers.GetFractional(attenuator2));
 
-                        if ((err = LOCardInstance.Query(string.Format(":ATT:WR? {0}, {1}, {2}", channelId, compressedResults, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.Success)
+                        if ((err = LOCardInstance.Query(string.Format(":ATT:WR? {0}, {1}, {2}", channelId, compressedResults, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.NoError)
                         {
                             this.Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                             throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
@@ -970,7 +969,7 @@ namespace Keysight.UXM.Platform.CIU
         private void SetupDDSChannel(ushort channel)
         {
             CIUVisaClient.ScpiErrorCodes err;
-            if ((err = LOCardInstance.Query(string.Format(":SETUP? {0}", channel))) != CIUVisaClient.ScpiErrorCodes.Success)
+            if ((err = LOCardInstance.Query(string.Format(":SETUP? {0}", channel))) != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 this.Log(LogStatus.Exception, "Failed to set-up card {0}, {1}", channel, err);
                 throw new CIUException(string.Format("Failed to set-up card {0}, {1}", channel, err));
@@ -1000,7 +999,7 @@ namespace Keysight.UXM.Platform.CIU
                 // command.
                 var top = (uint)((ulong)loFrequencyHz & 0xFFFFFFFF);
 
-                if ((err = LOCardInstance.Query(string.Format(":FREQuency:WR? {0}, {1}, {2}, {3}", channelId, bottom, top, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.Success)
+                if ((err = LOCardInstance.Query(string.Format(":FREQuency:WR? {0}, {1}, {2}, {3}", channelId, bottom, top, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                     throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
@@ -1934,7 +1933,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 CIUVisaClient.ScpiErrorCodes err;
 
-                if ((err = LOCardInstance.Query(":RUNCAL?")) != CIUVisaClient.ScpiErrorCodes.Success)
+                if ((err = LOCardInstance.Query(":RUNCAL?")) != CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     this.Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                     throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
@@ -1970,7 +1969,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 CIUVisaClient.ScpiErrorCodes err;
                 string temp;
-                if ((err = LOCardInstance.Query(string.Format(":TEMP:RD? {0}", sensor), out temp)) != CIUVisaClient.ScpiErrorCodes.Success)
+                if ((err = LOCardInstance.Query(string.Format(":TEMP:RD? {0}", sensor), out temp)) != CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     this.Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                     throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
@@ -2104,7 +2103,7 @@ namespace Keysight.UXM.Platform.CIU
             CIUVisaClient.ScpiErrorCodes err;
             bool ret = false;
             uint result;
-            if ((err = LOCardInstance.Query(":LOCKREAD?", out result)) != CIUVisaClient.ScpiErrorCodes.Success)
+            if ((err = LOCardInstance.Query(":LOCKREAD?", out result)) != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 this.Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                 throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
@@ -2157,7 +2156,7 @@ namespace Keysight.UXM.Platform.CIU
                     throw new ArgumentException("Unknown reference mode");
             }
 
-            if ((err = LOCardInstance.Query(string.Format(":CLOCKOUT:WR? {0}", or))) != CIUVisaClient.ScpiErrorCodes.Success)
+            if ((err = LOCardInstance.Query(string.Format(":CLOCKOUT:WR? {0}", or))) != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 this.Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                 throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
@@ -2180,7 +2179,7 @@ namespace Keysight.UXM.Platform.CIU
             CIUVisaClient.ScpiErrorCodes err;
 
             uint result;
-            if ((err = LOCardInstance.Query(string.Format(":READ? {0}", address), out result)) != CIUVisaClient.ScpiErrorCodes.Success)
+            if ((err = LOCardInstance.Query(string.Format(":READ? {0}", address), out result)) != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 Log(LogStatus.Exception, "Failed to query DDS memory, location {1:X}! {0}", err, address);
                 throw new CIUException(string.Format("Failed to query DDS memory, location {1:X}! {0}", err, address));
@@ -2197,7 +2196,7 @@ namespace Keysight.UXM.Platform.CIU
         private void UpdateDDSMemory(uint address, uint value)
         {
             CIUVisaClient.ScpiErrorCodes err;
-            if ((err = LOCardInstance.Query(string.Format(":WRITE? {0}, {1}", address, value))) != CIUVisaClient.ScpiErrorCodes.Success)
+            if ((err = LOCardInstance.Query(string.Format(":WRITE? {0}, {1}", address, value))) != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 Log(LogStatus.Exception, "Failed to update DDS memory, location {1:X}! {0}", err, address);
                 throw new CIUException(string.Format("Failed to update DDS memory, location {1:X}! {0}", err, address));

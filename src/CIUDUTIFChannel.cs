@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Keysight.InstrumentServices.Common.Domain;
-using Keysight.UXM.Platform.CIU.Exceptions;
 using static Keysight.UXM.Platform.CIU.CIUChannelCard;
 
 #endregion
@@ -1095,10 +1094,6 @@ namespace Keysight.UXM.Platform.CIU
                                 throw new ArgumentException("Quantity type not supported", "quantity");
                             }
                             break;
-                        case UpDownPowerGainControl.UCLO:
-                        case UpDownPowerGainControl.DCLO:
-                            Log(LogStatus.Exception, "Invalid gain control selected!");
-                            throw new ArgumentOutOfRangeException("conv", "Invalid gain control selected!");
                         default:
                             Log(LogStatus.Exception, "Invalid gain control selected!");
                             throw new ArgumentOutOfRangeException("conv", "Invalid gain control selected!");
@@ -1171,10 +1166,6 @@ namespace Keysight.UXM.Platform.CIU
                                 throw new ArgumentException("Quantity type not supported", "quantity");
                             }
                             break;
-                        case UpDownPowerGainControl.UCLO:
-                        case UpDownPowerGainControl.DCLO:
-                            Log(LogStatus.Exception, "Invalid gain control selected!");
-                            throw new ArgumentOutOfRangeException("conv", "Invalid gain control selected!");
                         default:
                             Log(LogStatus.Exception, "Invalid gain control selected!");
                             throw new ArgumentOutOfRangeException("conv", "Invalid gain control selected!");
@@ -1234,7 +1225,7 @@ namespace Keysight.UXM.Platform.CIU
             Helpers.InsertBits(ref query, data, RegisterChannelCardDUTSPI.BitsDataB7B0, 24);
 
             CIUVisaClient.ScpiErrorCodes ret = this.Visa.Query(string.Format(":DUTIF:SPI:WR? {0},{1}", (id == Channel.A ? 0 : 1), query));
-            if (ret != CIUVisaClient.ScpiErrorCodes.OK)
+            if (ret != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 Log(LogStatus.Exception, "Failed to write SPI data {0}", ret);
                 throw new CIUException(string.Format("Failed to write SPI data {0}", ret));
@@ -1251,7 +1242,7 @@ namespace Keysight.UXM.Platform.CIU
             Helpers.InsertBits(ref query, data, RegisterChannelCardDUTSPI.BitsDataB7B0, 24);
 
             CIUVisaClient.ScpiErrorCodes ret = this.Visa.Query(string.Format(":DUTIF:SPI:RD? {0},{1}", (id == Channel.A ? 0 : 1), query), out response);
-            if (ret != CIUVisaClient.ScpiErrorCodes.OK)
+            if (ret != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 Log(LogStatus.Exception, "Failed to read SPI data {0}", ret);
                 throw new CIUException(string.Format("Failed to read SPI data {0}", ret));
@@ -1938,7 +1929,7 @@ namespace Keysight.UXM.Platform.CIU
         public void ConfigureIFInOutDuplexTrigger(ChannelCardTrigger triggerLine)
         {
             Log(LogStatus.ApiEnter, "ICIUDUTIFChannel.ConfigureIFInOutDuplexTrigger({0})", triggerLine);
-            if (triggerLine <= ChannelCardTrigger.Three)
+            if (triggerLine <= ChannelCardTrigger.D)
             {
                 Parent.ChannelCardControl.InsertValue((byte)triggerLine, RegisterChannelCardControl.BitRouteSelectCtrlCardTrig0, 2);
             }
@@ -2138,8 +2129,6 @@ namespace Keysight.UXM.Platform.CIU
                         case UpDownPowerGainControl.IFVATT4DC:
                             Log(LogStatus.Exception, "Invalid gain control selected!");
                             throw new ArgumentOutOfRangeException("conv", "Invalid gain control selected!");
-                        case UpDownPowerGainControl.UCLO:
-                        case UpDownPowerGainControl.DCLO:
                         default:
                             Log(LogStatus.Exception, "Invalid gain control selected!");
                             throw new ArgumentOutOfRangeException("conv", "Invalid gain control selected!");

@@ -9,7 +9,6 @@ namespace Keysight.UXM.Platform.CIU
     using System.Reflection;
     using System.Threading;
 
-    using LogGeneration;
 
     using Microsoft.Win32;
 
@@ -126,6 +125,7 @@ namespace Keysight.UXM.Platform.CIU
             _driverInstance = new Mutex(true, "CIUDriver_43D0C13D53A042D8977AA85EFCE4CECA", out initiallyOwned);
             if (!initiallyOwned)
             {
+                _driverInstance.Close();
                 throw new CIUException("There should only be one active CIUDriver instance!");
             }
 
@@ -442,6 +442,7 @@ namespace Keysight.UXM.Platform.CIU
 
             if (_driverInstance != null)
             {
+                _driverInstance.ReleaseMutex();
                 _driverInstance.Close();
                 _driverInstance.Dispose();
                 _driverInstance = null;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using KeysightInstrumentServices.Domain;
 using Keysight.InstrumentServices.Common.Domain;
 using LoCard = Keysight.InstrumentServices.Common.Domain.LoCard;
 using VisaStatus = Keysight.UXM.Platform.CIU.CIUVisaClient.VISAStatus;

@@ -1023,7 +1023,7 @@ namespace Keysight.UXM.Platform.CIU
             //check control card type is E7770, and device type is 'ChannelCard' i.e. have v.bad unit - kick back!
             //also gather the revision and serial number of the device
             CIUVisaClient.ScpiErrorCodes rc;
-            if ((rc = ControlCardInstance.OpenInterface(UInt32.MaxValue)) == CIUVisaClient.ScpiErrorCodes.Success)
+            if ((rc = ControlCardInstance.OpenInterface(UInt32.MaxValue)) == CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 //define our registers
                 _registerControllerStatus = new RegisterControllerStatus(ControlCardInstance);
@@ -1070,7 +1070,7 @@ namespace Keysight.UXM.Platform.CIU
                 //our master IDN can also firmware of everything - though the comp/ch/lo/hk/psu parameters are optional.
                 //note, we are checking for 'minimum' validity of the 'Control' Card - defined by the 'Controller' label
                 //at the end of the slotUsage parameter
-                if ((rc = ControlCardInstance.QueryIDN(MinimumControllerVersion, out model, out control_resource, out serial, out control_rev)) == CIUVisaClient.ScpiErrorCodes.Success)
+                if ((rc = ControlCardInstance.QueryIDN(MinimumControllerVersion, out model, out control_resource, out serial, out control_rev)) == CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     Log(LogStatus.Info, "Created initial connection to Control Card {0}, {1}, {2}", model, serial, control_rev);
 
@@ -1685,7 +1685,7 @@ namespace Keysight.UXM.Platform.CIU
                         CheckNetworkConnections();
 
                         //if we re-established a connection to the device, any connection are here on in good
-                        if (CIUVisaClient.ScpiErrorCodes.Success == VisaClientManagement.ReestablishConnections())
+                        if (CIUVisaClient.ScpiErrorCodes.NoError == VisaClientManagement.ReestablishConnections())
                         {
                             // Success needs both a ping reply and reestablished VISA connections.
                             // CIU and VISA exceptions just start another try.
@@ -1747,10 +1747,10 @@ namespace Keysight.UXM.Platform.CIU
 
             switch (bncPort)
             {
-                case BncTrigger.BNC_T_IN1:
-                case BncTrigger.BNC_T_IN2:
-                case BncTrigger.BNC_T_IN3:
-                case BncTrigger.BNC_T_IN4:
+                case BncTrigger.Trigger1:
+                case BncTrigger.Trigger2:
+                case BncTrigger.Trigger3:
+                case BncTrigger.Trigger4:
 
                     // The direction bit is BitsDirection (8) plus the numeric BncTrigger value; a
                     // set bit means output.
@@ -1783,10 +1783,10 @@ namespace Keysight.UXM.Platform.CIU
 
             switch (bncPort)
             {
-                case BncTrigger.BNC_T_IN1:
-                case BncTrigger.BNC_T_IN2:
-                case BncTrigger.BNC_T_IN3:
-                case BncTrigger.BNC_T_IN4:
+                case BncTrigger.Trigger1:
+                case BncTrigger.Trigger2:
+                case BncTrigger.Trigger3:
+                case BncTrigger.Trigger4:
 
                     //have to check that they are specified as an output - trigger line, and that the trigger system is enabled for this
                     if (Helpers.IsBitSet(val, RegisterBNCTriggerConfig.BitBNCTrigEnable))
@@ -1839,10 +1839,10 @@ namespace Keysight.UXM.Platform.CIU
 
             switch (bncPort)
             {
-                case BncTrigger.BNC_T_IN1:
-                case BncTrigger.BNC_T_IN2:
-                case BncTrigger.BNC_T_IN3:
-                case BncTrigger.BNC_T_IN4:
+                case BncTrigger.Trigger1:
+                case BncTrigger.Trigger2:
+                case BncTrigger.Trigger3:
+                case BncTrigger.Trigger4:
 
                     //have to check that they are specified as an input - trigger line, and that the trigger system is enabled for this
                     if (Helpers.IsBitSet(val, RegisterBNCTriggerConfig.BitBNCTrigEnable))
@@ -1931,14 +1931,14 @@ namespace Keysight.UXM.Platform.CIU
 
             switch (line)
             {
-                case HdmiTrigger.HDMI_T_0:
-                case HdmiTrigger.HDMI_T_1:
-                case HdmiTrigger.HDMI_T_2:
-                case HdmiTrigger.HDMI_T_3:
-                case HdmiTrigger.HDMI_T_4:
-                case HdmiTrigger.HDMI_T_5:
-                case HdmiTrigger.HDMI_T_6:
-                case HdmiTrigger.HDMI_T_7:
+                case HdmiTrigger.Trigger1:
+                case HdmiTrigger.Trigger2:
+                case HdmiTrigger.Trigger3:
+                case HdmiTrigger.Trigger4:
+                case HdmiTrigger.Trigger5:
+                case HdmiTrigger.Trigger6:
+                case HdmiTrigger.Trigger7:
+                case HdmiTrigger.Trigger8:
                     r.UpdateBit((byte)(RegisterChannelHdmiTriggerConfig.BitsTriggerDirection + (byte)line),
                                                               direction == TriggerDirection.Output);
 
@@ -1979,14 +1979,14 @@ namespace Keysight.UXM.Platform.CIU
 
             switch (line)
             {
-                case HdmiTrigger.HDMI_T_0:
-                case HdmiTrigger.HDMI_T_1:
-                case HdmiTrigger.HDMI_T_2:
-                case HdmiTrigger.HDMI_T_3:
-                case HdmiTrigger.HDMI_T_4:
-                case HdmiTrigger.HDMI_T_5:
-                case HdmiTrigger.HDMI_T_6:
-                case HdmiTrigger.HDMI_T_7:
+                case HdmiTrigger.Trigger1:
+                case HdmiTrigger.Trigger2:
+                case HdmiTrigger.Trigger3:
+                case HdmiTrigger.Trigger4:
+                case HdmiTrigger.Trigger5:
+                case HdmiTrigger.Trigger6:
+                case HdmiTrigger.Trigger7:
+                case HdmiTrigger.Trigger8:
 
                     //have to check that they are specified as an output - trigger line, and that the trigger system is enabled for this
                     if (Helpers.IsBitSet(val, RegisterChannelHdmiTriggerConfig.BitTriggerEnable))
@@ -2055,14 +2055,14 @@ namespace Keysight.UXM.Platform.CIU
 
             switch (line)
             {
-                case HdmiTrigger.HDMI_T_0:
-                case HdmiTrigger.HDMI_T_1:
-                case HdmiTrigger.HDMI_T_2:
-                case HdmiTrigger.HDMI_T_3:
-                case HdmiTrigger.HDMI_T_4:
-                case HdmiTrigger.HDMI_T_5:
-                case HdmiTrigger.HDMI_T_6:
-                case HdmiTrigger.HDMI_T_7:
+                case HdmiTrigger.Trigger1:
+                case HdmiTrigger.Trigger2:
+                case HdmiTrigger.Trigger3:
+                case HdmiTrigger.Trigger4:
+                case HdmiTrigger.Trigger5:
+                case HdmiTrigger.Trigger6:
+                case HdmiTrigger.Trigger7:
+                case HdmiTrigger.Trigger8:
 
                     //have to check that they are specified as an input - trigger line, and that the trigger system is enabled for this
                     if (Helpers.IsBitSet(val, RegisterChannelHdmiTriggerConfig.BitTriggerEnable))

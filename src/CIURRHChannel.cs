@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.Sockets;
 using Keysight.HiSlip.Client;
-using Keysight.InstrumentServices.Common;
 using Keysight.InstrumentServices.Common.Domain;
 
 namespace Keysight.UXM.Platform.CIU
@@ -220,7 +219,7 @@ namespace Keysight.UXM.Platform.CIU
             // means timeout. A 4 while waiting for TX, or a 2 while waiting for RX, falls through
             // to the error branch. The timeout value is passed through to the instrument
             // unchanged.
-            if (CIUVisaClient.ScpiErrorCodes.OK == (scpiStatus = this.Visa.Query(string.Format(":MODEM:WAIT? {0},{1},{2}", this.ModemChannelId, rx ? 1 : 0, timeout), out result)))
+            if (CIUVisaClient.ScpiErrorCodes.NoError == (scpiStatus = this.Visa.Query(string.Format(":MODEM:WAIT? {0},{1},{2}", this.ModemChannelId, rx ? 1 : 0, timeout), out result)))
             {
                 // Hooray, the query worked
                 if (rx && 4 == result)
@@ -293,7 +292,7 @@ namespace Keysight.UXM.Platform.CIU
                 // Send the request to the UXM
                 string response;
                 CIUVisaClient.ScpiErrorCodes scpiStatus;
-                if (CIUVisaClient.ScpiErrorCodes.OK == (scpiStatus = this.Visa.Query(string.Format(":MODEM:RD? {0},{1},{2}",
+                if (CIUVisaClient.ScpiErrorCodes.NoError == (scpiStatus = this.Visa.Query(string.Format(":MODEM:RD? {0},{1},{2}",
                                                                                                 this.ModemChannelId,
                                                                                                 register, dataLength), out response)))
                 {
@@ -376,7 +375,7 @@ namespace Keysight.UXM.Platform.CIU
 
                     // The command ends with a comma, so the IEEE 488.2 block built from newData is
                     // appended as the last parameter.
-                    if (CIUVisaClient.ScpiErrorCodes.OK == (scpiStatus = this.Visa.Query(string.Format(":MODEM:WR? {0},{1},{2},",
+                    if (CIUVisaClient.ScpiErrorCodes.NoError == (scpiStatus = this.Visa.Query(string.Format(":MODEM:WR? {0},{1},{2},",
                                                                                                     this.ModemChannelId,
                                                                                                     register, length),
                                                                                 Helpers.EncodeAsIEEE4882(ref newData, (uint)length, 0))))
@@ -393,7 +392,7 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     // With no data, the length is still placed in the command. Here the failure
                     // branch neither logs nor throws.
-                    if (CIUVisaClient.ScpiErrorCodes.OK == (scpiStatus = this.Visa.Query(string.Format(":MODEM:WR? {0},{1},{2}",
+                    if (CIUVisaClient.ScpiErrorCodes.NoError == (scpiStatus = this.Visa.Query(string.Format(":MODEM:WR? {0},{1},{2}",
                                                                                                     this.ModemChannelId,
                                                                                                     register, length), null)))
                     {
@@ -600,7 +599,7 @@ namespace Keysight.UXM.Platform.CIU
                     command = string.Format("{0}, \"{1}\"", command, checksum.Replace("\"", "\"\""));
                 }
                 // Issue the command to copy the calibration file.
-                if (CIUVisaClient.ScpiErrorCodes.OK == (scpiStatus = this.Visa.Query(command, null)))
+                if (CIUVisaClient.ScpiErrorCodes.NoError == (scpiStatus = this.Visa.Query(command, null)))
                 {
                     this.Log(LogStatus.Info, "Calibration file read started from RRH{0}", headID);
                 }
@@ -635,7 +634,7 @@ namespace Keysight.UXM.Platform.CIU
                 headID++;
                 string response;
                 CIUVisaClient.ScpiErrorCodes scpiStatus;
-                if (CIUVisaClient.ScpiErrorCodes.OK == (scpiStatus = this.Visa.Query(string.Format("RRH{0}:CALFile:READ?", headID), out response)))
+                if (CIUVisaClient.ScpiErrorCodes.NoError == (scpiStatus = this.Visa.Query(string.Format("RRH{0}:CALFile:READ?", headID), out response)))
                 {
                     this.Log(LogStatus.ApiExit, "ICIURRHChannel.HeadCalibrationFileReadStatus()");
                     return response;

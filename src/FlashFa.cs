@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Diagnostics;
-using Keysight.InstrumentServices.Common.Extension;
-using Keysight.InstrumentServices.Common.Infrastructure;
 
 namespace Keysight.UXM.Platform.CIU
 {
@@ -333,6 +331,29 @@ namespace Keysight.UXM.Platform.CIU
                     Progress(100, string.Format("Written block {0} of {1}", numChunkWrite + remChunk, numChunkWrite + remChunk));
                 }
             }
+        }
+
+        /// <summary>
+        /// Writes 16 bits at any address: the page that holds them is read, patched and written back.
+        /// </summary>
+        public void UnalignedDataWrite(uint address, ushort data)
+        {
+            uint pageStart = address - address % PageSize;
+            byte[] page = new byte[(address % PageSize + 2 > PageSize) ? 2 * PageSize : PageSize];
+            BlockRead(pageStart, page, 0, (uint)page.Length);
+            Array.Copy(BitConverter.GetBytes(data), 0, page, address - pageStart, 2);
+            BlockWrite(pageStart, page, 0, (uint)page.Length);
+        }
+
+        /// <summary>
+        /// Reads 16 bits at any address through the word-aligned words that hold them.
+        /// </summary>
+        public ushort DataRead(uint address)
+        {
+            uint wordStart = address - address % WordAlignment;
+            byte[] words = new byte[2 * WordAlignment];
+            BlockRead(wordStart, words, 0, (uint)words.Length);
+            return BitConverter.ToUInt16(words, (int)(address - wordStart));
         }
 
         /// <summary>

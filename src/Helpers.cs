@@ -151,7 +151,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <param name="register">Source register</param>
         /// <param name="position">Bit position</param>
         /// <returns>True if the bit is set, false otherwise</returns>
-        public static bool IsBitSet(uint register, byte position)
+        public static bool IsBitSet(this uint register, byte position)
         {
             if (position < 0 || position >= 32)
             {
@@ -170,7 +170,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <param name="position">Position of first bit</param>
         /// <param name="width">Width of bits to extract</param>
         /// <returns>Extracted bits</returns>
-        public static uint ExtractBits(uint register, byte position, byte width)
+        public static uint ExtractBits(this uint register, byte position, byte width)
         {
             uint containerCopy = register;
             int mask;
@@ -207,7 +207,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <param name="value">Value of bits to insert</param>
         /// <param name="position">Position of first bit</param>
         /// <param name="width">Width of bits to insert</param>
-        public static void InsertBits(ref uint register, uint value, byte position, byte width)
+        public static void InsertBits(this ref uint register, uint value, byte position, byte width)
         {
             uint containerCopy = register;
             uint valueCopy = value;
@@ -246,7 +246,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <param name="register">Register to change</param>
         /// <param name="position">Bit position</param>
         /// <param name="set">Set or clear</param>
-        public static void ApplyBitValue(ref uint register, byte position, bool set)
+        public static void ApplyBitValue(this ref uint register, byte position, bool set)
         {
             if (position < 0 || position >= 32)
             {
@@ -379,7 +379,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <param name="length">Length of data</param>
         /// <param name="offset">Offset within array</param>
         /// <returns>Encoded data</returns>
-        public static byte[] EncodeAsIEEE4882(ref byte[] data, uint length, uint offset)
+        public static byte[] EncodeAsIEEE4882(ref byte[] data, uint length, uint offset = 0)
         {
             byte[] rv;
 

@@ -1,4 +1,3 @@
-using Keysight.InstrumentServices.Common.Extension;
 using System;
 using System.Linq;
 using System.Text;

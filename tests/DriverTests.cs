@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using System.IO;
+using Keysight.UXM.Platform.CIU;
+using Xunit;
+
+namespace CIU.Tests
+{
+    public class DriverTests
+    {
+        // D1
+        [Fact]
+        public void D1_LogsToFileAndEventAndAllowsOneDriver()
+        {
+            var messages = new List<string>();
+            string logFile;
+            using (var driver = Rig.NewDriver(LoggingOptions.LogToTextFile, LoggingOptions.LogEvent))
+            {
+                driver.Log += (sender, args) => messages.Add(args.Message);
+                driver.ApplicationLogEntry(LogStatus.Info, "entry {0}", 42);
+                logFile = Path.Combine(CIUDriver.LogDirectory, "CIU_tests.log");
+                Assert.Throws<CIUException>(() => new CIUDriver("second"));
+                Assert.True(Rig.WaitFor(() => messages.Contains("entry 42"), 5000));
+            }
+            Assert.Contains("entry 42", File.ReadAllText(logFile));
+            using (Rig.NewDriver())
+            {
+            }
+        }
+    }
+}
