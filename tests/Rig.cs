@@ -16,11 +16,13 @@ namespace CIU.Tests
     /// </summary>
     internal static class Rig
     {
-        private static int _next = 10;
+        // a loopback subnet of its own for each test process, so that test runs can overlap
+        private static readonly string _subnet = string.Format("127.{0}.{1}.", new Random().Next(1, 255), new Random().Next(0, 255));
+        private static int _next = 1;
 
         public static IPAddress NextAddress()
         {
-            return IPAddress.Parse("127.0.0." + Interlocked.Increment(ref _next));
+            return IPAddress.Parse(_subnet + Interlocked.Increment(ref _next));
         }
 
         public static Unit StartUnit(Action<Unit> configure = null)
