@@ -47,7 +47,7 @@ namespace Keysight.UXM.Platform.CIU
                 if (CalibrationStore.IsValid)
                 {
                     string[] calFiles;
-                    CalibrationStore.GetFiles(out calFiles);
+                    CalibrationStore.GetFiles(CalibrationStore.ChannelPath(AssociateChannelId), out calFiles);
                     // More than one file is required; a single file, taken to be the index, does
                     // not count as calibration.
                     if (calFiles != null && calFiles.Length > 1)

@@ -1338,7 +1338,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 // The settings file is read through the flash file system, using the calibration
                 // storage's path layout.
-                return _calibrationStorage.CalRootPath + Path.DirectorySeparatorChar + UnitSettingsFileName;
+                return _calibrationStorage.CalRootPath + '\\' + UnitSettingsFileName;
             }
         }
 
@@ -1346,7 +1346,7 @@ namespace Keysight.UXM.Platform.CIU
         {
             get
             {
-                return _calibrationStorage.ChannelPath(Domain.Channel.RRH_1) + Path.DirectorySeparatorChar + UnitSettingsFileName;
+                return _calibrationStorage.ChannelPath(Domain.Channel.RRH_1) + '\\' + UnitSettingsFileName;
             }
         }
 
@@ -1354,7 +1354,7 @@ namespace Keysight.UXM.Platform.CIU
         {
             get
             {
-                return _calibrationStorage.ChannelPath(Domain.Channel.RRH_2) + Path.DirectorySeparatorChar + UnitSettingsFileName;
+                return _calibrationStorage.ChannelPath(Domain.Channel.RRH_2) + '\\' + UnitSettingsFileName;
             }
         }
 

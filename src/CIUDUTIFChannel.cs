@@ -124,11 +124,11 @@ namespace Keysight.UXM.Platform.CIU
             {
                 if (this.Id == Channel.A)
                 {
-                    Parent.DUTIFControlMostlyChannelBRegister.ClearBit(RegisterDUTIFControl.BitCustomerIFPowerEnable); // SW0Ctrl
+                    Parent.DUTIFControlMostlyChannelARegister.ClearBit(RegisterDUTIFControl.BitCustomerIFPowerEnable); // SW0Ctrl
                 }
                 else
                 {
-                    Parent.DUTIFControlMostlyChannelARegister.ClearBit(RegisterDUTIFControl.BitCustomerIFPowerEnable); // SW0Ctrl
+                    Parent.DUTIFControlMostlyChannelBRegister.ClearBit(RegisterDUTIFControl.BitCustomerIFPowerEnable); // SW0Ctrl
                 }
             }
         }
@@ -499,14 +499,9 @@ namespace Keysight.UXM.Platform.CIU
 
                         if (singlePath)
                         {
-                            if (this._txPath.configured == false)
-                            {
-                                if (this._txPath.options != null && this._txPath.options.Contains(ConnectionOption.IFInOutTDD))
-                                {
-                                    this._txPath.configured = true;
-                                    this._txPath.notUsed = true;
-                                }
-                            }
+                            this._txPath.configured = true;
+                            this._txPath.notUsed = true;
+                            this._txPath.options = new ConnectionOption[0];
                         }
                         else
                         {
@@ -1080,7 +1075,7 @@ namespace Keysight.UXM.Platform.CIU
                                 if (adj >= 0 && adj <= 255)
                                 {
                                     _cachedAttenuatorValues[conv] = adj / 4.0;
-                                    WriteSpiData(this.Id, false, 0, conv == UpDownPowerGainControl.IFVATT1UC ? (byte)0 : (byte)1, (uint)adj);
+                                    WriteSpiData(this.Id, false, 0, conv == UpDownPowerGainControl.IFVATT1UC ? (byte)0 : (byte)1, (uint)Helpers.ReverseBits((int)adj, 8));
                                 }
                                 else
                                 {
@@ -1399,8 +1394,7 @@ namespace Keysight.UXM.Platform.CIU
             }
             else
             {
-                Log(LogStatus.Exception, "Measurement conversion not implemented!");
-                throw new NotImplementedException("Measurement conversion not implemented!");
+                adc = Helpers.ConvertADCReading(val, 16, 5); // 5V adc
             }
 
             Log(LogStatus.ApiExit, "ICIUDUTIFChannel.QueryABUSADC() : {0}", adc);
@@ -1608,8 +1602,8 @@ namespace Keysight.UXM.Platform.CIU
                                     Parent.ChannelCardControl.SetBit(RegisterChannelCardControl.BitSW3CtrlFPGA);
                                     break;
                                 default:
-                                    Log(LogStatus.Exception, "Invalid connection output option {0}", _txPath.input);
-                                    throw new InvalidOperationException(string.Format("Invalid connection output option {0}", _txPath.input));
+                                    Log(LogStatus.Exception, "Invalid connection output option {0}", _txPath.output);
+                                    throw new InvalidOperationException(string.Format("Invalid connection output option {0}", _txPath.output));
                             }
                         }
                     }
@@ -1634,8 +1628,8 @@ namespace Keysight.UXM.Platform.CIU
                             }
                             else
                             {
-                                Log(LogStatus.Exception, "Invalid connection output option {0}", _txPath.input);
-                                throw new InvalidOperationException(string.Format("Invalid connection output option {0}", _txPath.input));
+                                Log(LogStatus.Exception, "Invalid connection output option {0}", _rxPath.output);
+                                throw new InvalidOperationException(string.Format("Invalid connection output option {0}", _rxPath.output));
                             }
                             break;
                         case Connector.Rear_IFIn:
@@ -1652,14 +1646,14 @@ namespace Keysight.UXM.Platform.CIU
                                 }
                                 else
                                 {
-                                    Log(LogStatus.Exception, "Invalid connection output option {0}", _txPath.input);
-                                    throw new InvalidOperationException(string.Format("Invalid connection output option {0}", _txPath.input));
+                                    Log(LogStatus.Exception, "Invalid connection output option {0}", _rxPath.output);
+                                    throw new InvalidOperationException(string.Format("Invalid connection output option {0}", _rxPath.output));
                                 }
                             }
                             break;
                         default:
-                            Log(LogStatus.Exception, "Invalid connection option {0}", _txPath.input);
-                            throw new InvalidOperationException(string.Format("Invalid connection option {0}", _txPath.input));
+                            Log(LogStatus.Exception, "Invalid connection option {0}", _rxPath.input);
+                            throw new InvalidOperationException(string.Format("Invalid connection option {0}", _rxPath.input));
                     }
                 }
 

@@ -482,15 +482,15 @@ namespace Keysight.UXM.Platform.CIU
 				// Set the trigger selector
 				if (ChannelCardTrigger.A == triggerLine || ChannelCardTrigger.C == triggerLine)
                 {
-                    this.HeadControlRegister.SetBit(CIUChannelCard.RegisterHeadControl.BitTriggerAmplitudeRouteSelectControlCardTrigger);
+                    this.HeadControlRegister.SetBit(CIUChannelCard.RegisterHeadControl.BitTriggerAmplitureEnableRouteSeleteControlCardTrigger);
                 }
                 else
                 {
-                    this.HeadControlRegister.ClearBit(CIUChannelCard.RegisterHeadControl.BitTriggerAmplitudeRouteSelectControlCardTrigger);
+                    this.HeadControlRegister.ClearBit(CIUChannelCard.RegisterHeadControl.BitTriggerAmplitureEnableRouteSeleteControlCardTrigger);
                 }
 
 				// Now set the route
-	            this.HeadControlRegister.SetBit(CIUChannelCard.RegisterHeadControl.BitTriggerAmplitudeRouteControlCardTriggerToHead);
+	            this.HeadControlRegister.SetBit(CIUChannelCard.RegisterHeadControl.BitTriggerAmplitureEnableRouteControlCardToHead);
 
                 // testMode drives the fixed-enable bit while the trigger is on. Disabling clears
                 // that bit unconditionally.
@@ -498,7 +498,7 @@ namespace Keysight.UXM.Platform.CIU
             }
             else
             {
-	            this.HeadControlRegister.ClearBit(CIUChannelCard.RegisterHeadControl.BitTriggerAmplitudeRouteControlCardTriggerToHead);
+	            this.HeadControlRegister.ClearBit(CIUChannelCard.RegisterHeadControl.BitTriggerAmplitureEnableRouteControlCardToHead);
                 this.HeadControlRegister.ClearBit(CIUChannelCard.RegisterHeadControl.BitTriggerAmplitudeEnableFixed);
             }
             this.Log(LogStatus.ApiExit, "ICIURRHChannel.EnableAmplitudeTrigger()");

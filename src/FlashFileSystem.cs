@@ -19,6 +19,11 @@ namespace Keysight.UXM.Platform.CIU
     /// </remarks>
     internal class FlashFileSystem
     {
+        /// <summary>
+        /// Separator of the on-flash paths (A:\dir\file), whatever the host uses.
+        /// </summary>
+        private const char DirectorySeparator = '\\';
+
         private IBlockFlash _flashDevice;
         private FileSystemHeader _flashHeader;
         private FileSystemClusters _fileSystemClusters;
@@ -385,9 +390,7 @@ namespace Keysight.UXM.Platform.CIU
                         erased = true;
                     }
 
-                    // Checks offsets 0 to eraseSizeClusters-2 from pos, so the last cluster of
-                    // each group is never looked at here.
-                    for (uint endPos = 0; endPos < eraseSizeClusters-1 && available; endPos++)
+                    for (uint endPos = 0; endPos < eraseSizeClusters && available; endPos++)
                     {
                         if (_fileSystemClusters.IsErased(pos + endPos))
                         {
@@ -783,7 +786,7 @@ namespace Keysight.UXM.Platform.CIU
 
             if (currentNode!=null)
             {
-                if (Items.FindPath(directory + Path.DirectorySeparatorChar + newDirectory, false) == null)
+                if (Items.FindPath(directory + DirectorySeparator + newDirectory, false) == null)
                 {
                     if (currentNode.Type == FileSystemNode.ItemType.Root || currentNode.Type == FileSystemNode.ItemType.Directory)
                     {
@@ -858,7 +861,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 if (currentNode.Type == FileSystemNode.ItemType.Root || currentNode.Type == FileSystemNode.ItemType.Directory)
                 {
-                    if (Items.FindPath(targetDirectory + Path.DirectorySeparatorChar + targetFile, true) == null)
+                    if (Items.FindPath(targetDirectory + DirectorySeparator + targetFile, true) == null)
                     {
                         FileSystemItemHeader directoryEntry = new FileSystemItemHeader(FileSystemNode.ItemType.File);
 
@@ -1214,7 +1217,7 @@ namespace Keysight.UXM.Platform.CIU
                     }
                     else
                     {
-                        returnPath = Parent.FullPath + Path.DirectorySeparatorChar + Name;
+                        returnPath = Parent.FullPath + DirectorySeparator + Name;
                     }
 
                     return returnPath;
@@ -1233,21 +1236,21 @@ namespace Keysight.UXM.Platform.CIU
 
                 if (!isFile)
                 {
-                    if (path[path.Length - 1] != Path.DirectorySeparatorChar)
+                    if (path[path.Length - 1] != DirectorySeparator)
                     {
-                        path += Path.DirectorySeparatorChar;
+                        path += DirectorySeparator;
                     }
 
-                    if (Path.GetPathRoot(path).Equals(path))
+                    if (path.Substring(0, path.IndexOf(DirectorySeparator) + 1).Equals(path))
                     {
-                        path = Path.GetPathRoot(path);
+                        path = path.Substring(0, path.IndexOf(DirectorySeparator) + 1);
                     }
                     else
                     {
-                        path = Path.GetDirectoryName(path);
+                        path = path.Substring(0, path.LastIndexOf(DirectorySeparator));
                     }
 
-                    if (path[path.Length - 1] == Path.DirectorySeparatorChar)
+                    if (path[path.Length - 1] == DirectorySeparator)
                     {
                         path = path.Substring(0, path.Length - 1);
                     }

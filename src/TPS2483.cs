@@ -354,7 +354,7 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     stabilised = true;
                 }
-                else if (currentDraw > maximumCurrent)
+                if (currentDraw > maximumCurrent)
                 {
                     maximumCurrent = currentDraw;
                 }
@@ -364,8 +364,6 @@ namespace Keysight.UXM.Platform.CIU
 
             if (stabilised)
             {
-                // The value logged is the highest reading below the threshold, not the reading
-                // that passed it.
                 Log(LogStatus.Info, string.Format("Threshold reached ({0}A)", maximumCurrent));
             }
             else
@@ -485,9 +483,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 try
                 {
-                    // The current register is treated as unsigned, so a negative current reads as
-                    // a large positive value.
-                    current = this.ReadRegister(TPS2483Registers.Current);
+                    current = (short)this.ReadRegister(TPS2483Registers.Current);
 
                     current = current * this.CurrentLSBWeight;
                 }
