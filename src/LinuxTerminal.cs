@@ -384,20 +384,19 @@ namespace Keysight.UXM.Platform.CIU
             {
                 string payload;
 
-                RunLinuxCommand("uptime", out payload);
+                RunLinuxCommand("cat /proc/uptime", out payload);
 
                 /// response looks something like
-                /// root@debian:~# uptime
-                /// 20:05:54 up 1 day,  1:39,  1 user,  load average: 0.08, 0.06, 0.01
+                /// root@debian:~# cat /proc/uptime
+                /// 92340.57 90311.42
                 payload = payload.Trim();
 
-                // Only the first token is kept, which is the time of day shown at the start of the
-                // uptime output, for example "20:05:54".
+                // The first token is the number of seconds since boot.
                 if (payload.IndexOf(' ') != -1)
                 {
                     payload = payload.Substring(0, payload.IndexOf(' '));
 
-                    up = TimeSpan.Parse(payload);
+                    up = TimeSpan.FromSeconds(double.Parse(payload, System.Globalization.CultureInfo.InvariantCulture));
                 }
                 else
                 {

@@ -41,6 +41,21 @@ namespace CIUStandIn
         public string Revision { get; set; } = "1.2.3";
 
         /// <summary>
+        /// When the unit booted (telnet `uptime` and `/proc/uptime` count from it).
+        /// </summary>
+        public DateTime BootTime { get; set; } = DateTime.Now;
+
+        /// <summary>
+        /// Whether the firmware process (/mnt/System.elf) runs; clear it to have the driver start it.
+        /// </summary>
+        public bool FirmwareRunning { get; set; } = true;
+
+        /// <summary>
+        /// Process id of the firmware process while it runs.
+        /// </summary>
+        public int FirmwarePid { get; set; } = 612;
+
+        /// <summary>
         /// Every request the unit answered, in order (HiSLIP text and telnet command lines).
         /// </summary>
         public List<string> Log { get; } = new List<string>();
