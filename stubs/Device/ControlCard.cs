@@ -23,6 +23,12 @@ namespace CIUStandIn
         /// </summary>
         public uint BncInputs { get; set; }
 
+        /// <summary>
+        /// BNC connectors 1 and 2 joined by a cable: each one's input sees the level the other
+        /// drives as an output.
+        /// </summary>
+        public bool BncLoopback { get; set; }
+
         public bool FanAlert { get; set; }
 
         public bool TemperatureAlert { get; set; }
@@ -40,7 +46,7 @@ namespace CIUStandIn
             switch (offset)
             {
                 case Status:
-                    return (BncInputs & 0xF) | (FanAlert ? 1u << 24 : 0) | (TemperatureAlert ? 1u << 25 : 0)
+                    return BncLevels() | (FanAlert ? 1u << 24 : 0) | (TemperatureAlert ? 1u << 25 : 0)
                         | _unit.LoStatusBits() | _unit.ChannelCardStatusBits();
                 case Hdmi1In:
                     return HdmiInputs[0];
@@ -49,6 +55,16 @@ namespace CIUStandIn
                 default:
                     return _registers.TryGetValue(offset, out uint value) ? value : 0;
             }
+        }
+
+        /// <summary>
+        /// Status bits 0-3: the input lines, with the cabled partner's output level when looped back.
+        /// </summary>
+        private uint BncLevels()
+        {
+            uint config = Read(BncConfig);
+            uint driven = (config & 1) != 0 ? (config >> 16) & (config >> 8) & 0xF : 0;
+            return (BncInputs & 0xF) | (BncLoopback ? (driven & 1) << 1 | (driven >> 1) & 1 : 0);
         }
 
         public void Write(uint offset, uint value)

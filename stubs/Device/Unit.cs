@@ -69,8 +69,9 @@ namespace CIUStandIn
             }
             using (var unit = new Unit(IPAddress.Parse(args[0]), args.Length > 1 ? args[1] : null))
             {
+                unit.Control.BncLoopback = true;
                 unit.Start();
-                Console.WriteLine("Unit stand-in listening on {0} (HiSLIP 4880, telnet 23); Ctrl+C ends it", unit.Address);
+                Console.WriteLine("Unit stand-in listening on {0} (HiSLIP 4880, telnet 23), a cable joins BNC 1 and 2; Ctrl+C ends it", unit.Address);
                 Thread.Sleep(Timeout.Infinite);
             }
         }
