@@ -19,11 +19,6 @@ namespace CIUStandIn
         private int _nextPid = 700;
 
         /// <summary>
-        /// Number of `reboot -f` commands received.
-        /// </summary>
-        public int RebootsRequested { get; private set; }
-
-        /// <summary>
         /// `reboot -f` was received (the unit power-cycles).
         /// </summary>
         partial void RebootForced();
@@ -45,6 +40,7 @@ namespace CIUStandIn
             write("\r\n" + HostName + " login: ");
             string user = null;
             bool loggedIn = false;
+            int job = 0;
             var line = new StringBuilder();
             while (true)
             {
@@ -90,7 +86,7 @@ namespace CIUStandIn
                     lock (Sync)
                     {
                         Record(text);
-                        output = Shell(text.Trim(), client, shellPid);
+                        output = Shell(text.Trim(), shellPid, ref job);
                     }
                     write(text + "\r\n" + output + Prompt(user));
                 }
@@ -103,9 +99,10 @@ namespace CIUStandIn
         }
 
         /// <summary>
-        /// Output of a shell command line (each line ending in CRLF).
+        /// Output of a shell command line (each line ending in CRLF); job is the process the shell
+        /// started in the background (0: none).
         /// </summary>
-        private string Shell(string command, TcpClient client, int shellPid)
+        private string Shell(string command, int shellPid, ref int job)
         {
             TimeSpan up = DateTime.Now - BootTime;
             switch (command)
@@ -128,19 +125,14 @@ namespace CIUStandIn
                     rows.Add(ProcessRow(shellPid.ToString(), "root", "1772", "S", "-sh"));
                     return string.Concat(rows.Select(r => r + "\r\n"));
                 case "/mnt/System.elf > /dev/null &":
-                    if (FirmwareRunning)
-                    {
-                        return "";
-                    }
                     FirmwareRunning = true;
-                    FirmwarePid = _nextPid++;
-                    return string.Format("[1] {0}\r\n", FirmwarePid);
+                    FirmwarePid = job = _nextPid++;
+                    return string.Format("[1] {0}\r\n", job);
                 case "jobs":
-                    return FirmwareRunning ? "[1]+  Running                    /mnt/System.elf > /dev/null\r\n" : "";
+                    return FirmwareRunning && FirmwarePid == job ? "[1]+  Running                    /mnt/System.elf > /dev/null\r\n" : "";
                 case "netstat -a":
                     return Netstat();
                 case "reboot -f":
-                    RebootsRequested++;
                     RebootForced();
                     return "";
                 default:
