@@ -2520,8 +2520,8 @@ namespace Keysight.UXM.Platform.CIU
                             TimeSpan bufferTime = new TimeSpan(0, 0, 5);
                             bool cleared = false;
 
-                            // Power off is confirmed by both lock-detect bits going low, polled
-                            // every 100 ms for up to 10 s.
+                            // Power off is confirmed by both lock-detect bits of this board going
+                            // low, polled every 100 ms for up to 10 s.
                             while (!cleared && (DateTime.Now - powerOffTimeMark) < powerOffTimeout)
                             {
                                 switch (oscillator)
@@ -2530,8 +2530,8 @@ namespace Keysight.UXM.Platform.CIU
                                     case LoOscillator.SYNTH_PLDRO_SUBSTITUTE:
                                     case LoOscillator.PLDRO:
 
-                                        if (_registerControllerStatus.QueryBit(RegisterControllerStatus.BitLO1LockDetectNEL) ||
-                                           _registerControllerStatus.QueryBit(RegisterControllerStatus.BitLO1LockDetectPLDRO))
+                                        if (_registerControllerStatus.QueryBit(1 == boardId ? RegisterControllerStatus.BitLO1LockDetectNEL : RegisterControllerStatus.BitLO2LockDetectNEL) ||
+                                           _registerControllerStatus.QueryBit(1 == boardId ? RegisterControllerStatus.BitLO1LockDetectPLDRO : RegisterControllerStatus.BitLO2LockDetectPLDRO))
                                         {
                                             cleared = false;
                                             Thread.Sleep(100);
