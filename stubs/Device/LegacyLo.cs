@@ -12,7 +12,7 @@ namespace CIUStandIn
     {
         public const uint SynthPowerBit = 1u << 0, PldroPowerBit = 1u << 1, SwitchABit = 1u << 2;
 
-        private DateTime? _synthPoweredAt, _pldroPoweredAt;
+        private DateTime? _pldroPoweredAt;
 
         /// <summary>
         /// How long an oscillator's 12 V rail must be on before its lock bit shows.
@@ -32,6 +32,11 @@ namespace CIUStandIn
         public List<uint> SynthWrites { get; } = new List<uint>();
 
         /// <summary>
+        /// When the synth 12 V rail last came on (null while it is off).
+        /// </summary>
+        public DateTime? SynthPoweredAt { get; private set; }
+
+        /// <summary>
         /// LOCARDn as last written.
         /// </summary>
         public uint Register
@@ -41,7 +46,7 @@ namespace CIUStandIn
 
         public bool SynthLocked
         {
-            get { return Kind == LoSlotKind.Legacy && Locked(SynthPowerBit, _synthPoweredAt); }
+            get { return Kind == LoSlotKind.Legacy && Locked(SynthPowerBit, SynthPoweredAt); }
         }
 
         public bool PldroLocked
@@ -71,7 +76,7 @@ namespace CIUStandIn
         /// </summary>
         internal void Written(uint value)
         {
-            _synthPoweredAt = (value & SynthPowerBit) == 0 ? null : _synthPoweredAt ?? DateTime.Now;
+            SynthPoweredAt = (value & SynthPowerBit) == 0 ? null : SynthPoweredAt ?? DateTime.Now;
             _pldroPoweredAt = (value & PldroPowerBit) == 0 ? null : _pldroPoweredAt ?? DateTime.Now;
         }
 
