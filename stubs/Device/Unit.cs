@@ -84,6 +84,7 @@ namespace CIUStandIn
 
         public void Stop()
         {
+            WaitForPowerCycle();
             lock (_listeners)
             {
                 _listeners.ForEach(l => l.Stop());
