@@ -489,7 +489,7 @@ namespace Keysight.UXM.Platform.CIU
                         }
                         else
                         {
-                            stop = false;
+                            stop = true;
                         }
                     }
                 }

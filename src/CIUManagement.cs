@@ -2763,7 +2763,7 @@ namespace Keysight.UXM.Platform.CIU
                     }
                     else
                     {
-                        nullRunFinished = false;
+                        nullRunFinished = true;
                     }
                 }
                 catch (Exception)
@@ -3093,7 +3093,7 @@ namespace Keysight.UXM.Platform.CIU
                         // up to 112, which covers 128 bytes.
                         for (UInt32 loop = 0; loop < 8 && chunkWriteResult; loop++)
                         {
-                            CIUDDSLoSource.WriteDeviceEEPROM(this, slot, (UInt16)(loop * 16), writeData);
+                            chunkWriteResult = CIUDDSLoSource.WriteDeviceEEPROM(this, slot, (UInt16)(loop * 16), writeData);
                         }
 
                         data = chunkWriteResult;

@@ -80,7 +80,7 @@ namespace CIUStandIn
         protected override bool Open(int board)
         {
             Slot = board >= 1 && board <= 2 ? Unit.LoSlots[board - 1] : null;
-            return Slot != null && Slot.Kind != LoSlotKind.Legacy;
+            return Slot != null && (Slot.Kind == LoSlotKind.Dds || Slot.Kind == LoSlotKind.Distribution);
         }
 
         protected override string Identity()
