@@ -236,9 +236,9 @@ namespace Keysight.UXM.Platform.CIU
                         // read too much to fit the input structure, there is no need to verify the 
                         // extra data)
                         isVerified = true;
-                        for (uint verifyIndex = startAddress; verifyIndex < (startAddress + m_RwChunkSize) && isVerified; verifyIndex++)
+                        for (uint verifyIndex = startData; verifyIndex < (startData + m_RwChunkSize) && isVerified; verifyIndex++)
                         {
-                            if ((startAddress + verifyIndex) < verificationLength)
+                            if (verifyIndex < verificationLength)
                             {
                                 if (data[verifyIndex] != verifyData[verifyIndex])
                                 {
@@ -273,9 +273,9 @@ namespace Keysight.UXM.Platform.CIU
                         // read too much to fit the input structure, there is no need to verify the 
                         // extra data)
                         isVerified = true;
-                        for (uint verifyIndex = startAddress; verifyIndex < (startAddress + remChunk) && isVerified; verifyIndex++)
+                        for (uint verifyIndex = startData; verifyIndex < (startData + remChunk) && isVerified; verifyIndex++)
                         {
-                            if ((startAddress + verifyIndex) < verificationLength)
+                            if (verifyIndex < verificationLength)
                             {
                                 if (data[verifyIndex] != verifyData[verifyIndex])
                                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using CIUStandIn;
@@ -39,6 +40,33 @@ namespace CIU.Tests
         private static object Diagnostics(ICIUManagement ciu, string command)
         {
             ciu.Diagnostics(Encoding.ASCII.GetBytes(command), out object data);
+            return data;
+        }
+
+        /// <summary>
+        /// Writes a small Xilinx .bit file (header fields a-d, then e with random data).
+        /// </summary>
+        private static string BitFile(string details, int length)
+        {
+            var file = new MemoryStream();
+            file.Write(new byte[] { 0, 9, 0x0F, 0xF0, 0x0F, 0xF0, 0x0F, 0xF0, 0x0F, 0xF0, 0, 0, 1 }, 0, 13);
+            foreach (string field in new[] { "a" + details, "b7k160t", "c2024/05/06", "d07:08:09" })
+            {
+                byte[] text = Encoding.ASCII.GetBytes(field.Substring(1) + "\0");
+                file.Write(new byte[] { (byte)field[0], 0, (byte)text.Length }, 0, 3);
+                file.Write(text, 0, text.Length);
+            }
+            file.Write(new byte[] { (byte)'e', 0, 0, (byte)(length >> 8), (byte)length }, 0, 5);
+            file.Write(RandomBytes(length), 0, length);
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, file.ToArray());
+            return path;
+        }
+
+        private static byte[] RandomBytes(int length)
+        {
+            var data = new byte[length];
+            new Random(length).NextBytes(data);
             return data;
         }
 
@@ -227,6 +255,78 @@ namespace CIU.Tests
 
                 ciu.EnumerateHardware();
                 Assert.Throws<CIUException>(() => Diagnostics(ciu, "DDSEEPROM_QUERY_SERIAL 1"));
+            }
+        }
+
+        // L8
+        [Fact]
+        public void L8_FirmwareGoesToTheLoFlashAndValidates()
+        {
+            string slug = BitFile("top_DualWyvern;UserID=0X1", 5000), carrier = BitFile("Lo_Carrier;UserID=0X2", 3000);
+            try
+            {
+                using (var unit = DdsUnit())
+                using (var driver = Rig.NewDriver())
+                {
+                    ICIUDDSLOSource dds = Source(driver, unit, 600000);
+                    LoSlot slot = unit.LoSlots[0];
+                    dds.UpdateFirmware(slug, DDSFirmwareUpdate.Slug);
+                    dds.UpdateFirmware(carrier, DDSFirmwareUpdate.Carrier);
+                    byte[] slugImage = File.ReadAllBytes(slug), carrierImage = File.ReadAllBytes(carrier);
+                    lock (unit.Sync)
+                    {
+                        Assert.Equal(slugImage, slot.SlugFlash.Read(0, slugImage.Length));
+                        Assert.Equal(carrierImage, slot.PrimaryFlash.Read(0x400000, carrierImage.Length));
+                    }
+                    dds.ValidateFirmware(slug, DDSFirmwareUpdate.Slug);
+                    dds.ValidateFirmware(carrier, DDSFirmwareUpdate.Carrier);
+
+                    lock (unit.Sync)
+                    {
+                        slot.SlugFlash[4000] ^= 0x10;  // in the image's second read chunk
+                        slot.PrimaryFlash[0x400000 + 100] ^= 0x01;
+                    }
+                    Assert.Throws<FlashException>(() => dds.ValidateFirmware(slug, DDSFirmwareUpdate.Slug));
+                    Assert.Throws<FlashException>(() => dds.ValidateFirmware(carrier, DDSFirmwareUpdate.Carrier));
+                    Assert.Throws<ArgumentException>(() => dds.UpdateFirmware(slug, DDSFirmwareUpdate.Carrier));
+                }
+            }
+            finally
+            {
+                File.Delete(slug);
+                File.Delete(carrier);
+            }
+        }
+
+        // L9
+        [Fact]
+        public void L9_CalibrationDataGoesToTheSlugFlashAndValidates()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, RandomBytes(1000));
+            try
+            {
+                using (var unit = DdsUnit())
+                using (var driver = Rig.NewDriver())
+                {
+                    ICIUDDSLOSource dds = Source(driver, unit, 600000);
+                    LoSlot slot = unit.LoSlots[0];
+                    dds.UpdateCalibrationData(file);
+                    lock (unit.Sync)
+                    {
+                        Assert.Equal(RandomBytes(1000), slot.SlugFlash.Read(0x700000, 1000));
+                    }
+                    dds.ValidateCalibrationData(file);
+                    lock (unit.Sync)
+                    {
+                        slot.SlugFlash[0x700000 + 999] ^= 0x80;
+                    }
+                    Assert.Throws<FlashException>(() => dds.ValidateCalibrationData(file));
+                }
+            }
+            finally
+            {
+                File.Delete(file);
             }
         }
     }

@@ -194,14 +194,6 @@ namespace CIUStandIn
             }
         }
 
-        /// <summary>
-        /// Runs a mailbox command on the LO flash; gives 0 or the error code.
-        /// </summary>
-        private uint FlashCommand(uint channelBase, uint command)
-        {
-            return 0x800;
-        }
-
         private static string Value(long value)
         {
             return "0," + value.ToString(CultureInfo.InvariantCulture);
