@@ -317,6 +317,7 @@ namespace Keysight.UXM.Platform.CIU
                             _logFile.Close();
                             _logFile.Dispose();
                         }
+                        _logMutex.ReleaseMutex();
                     }
                     else
                     {

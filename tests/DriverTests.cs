@@ -13,6 +13,10 @@ namespace CIU.Tests
         {
             var messages = new List<string>();
             string logFile;
+            // a driver that came and went on this thread leaves the next one free to start and log
+            using (Rig.NewDriver())
+            {
+            }
             using (var driver = Rig.NewDriver(LoggingOptions.LogToTextFile, LoggingOptions.LogEvent))
             {
                 driver.Log += (sender, args) => messages.Add(args.Message);
@@ -22,9 +26,6 @@ namespace CIU.Tests
                 Assert.True(Rig.WaitFor(() => messages.Contains("entry 42"), 5000));
             }
             Assert.Contains("entry 42", File.ReadAllText(logFile));
-            using (Rig.NewDriver())
-            {
-            }
         }
     }
 }

@@ -70,8 +70,15 @@ namespace CIUStandIn
             using (var unit = new Unit(IPAddress.Parse(args[0]), args.Length > 1 ? args[1] : null))
             {
                 unit.Control.BncLoopback = true;
+                unit.FitChannelCard(1);
+                unit.FitChannelCard(2);
+                unit.LoSlots[0].Kind = LoSlotKind.Legacy;
+                unit.LoSlots[1].Kind = LoSlotKind.Dds;
+                unit.LoSlots[1].SetEepromField(0, "E7770-66806");
+                unit.LoSlots[1].SetEepromField(16, "MY00054321");
+                unit.LoSlots[1].SetEepromField(32, "A");
                 unit.Start();
-                Console.WriteLine("Unit stand-in listening on {0} (HiSLIP 4880, telnet 23), a cable joins BNC 1 and 2; Ctrl+C ends it", unit.Address);
+                Console.WriteLine("Unit stand-in listening on {0} (HiSLIP 4880, telnet 23) with two channel cards, a legacy LO and a DDS LO; a cable joins BNC 1 and 2; Ctrl+C ends it", unit.Address);
                 Thread.Sleep(Timeout.Infinite);
             }
         }
