@@ -96,6 +96,10 @@ namespace CIUStandIn
                 lock (Sync)
                 {
                     Control.Reset();
+                    foreach (var card in ChannelCards)
+                    {
+                        card?.Reset();
+                    }
                     BootTime = DateTime.Now;
                     PowerCycles++;
                 }
