@@ -1,0 +1,267 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using CIUStandIn;
+using Keysight.UXM.Platform.CIU;
+using Xunit;
+
+namespace CIU.Tests
+{
+    /// <summary>
+    /// Channel-card flash jobs against the stand-in's N25Q256A: FPGA image update and check (C7),
+    /// calibration storage (C8), the serial from settings.xml (C1).
+    /// </summary>
+    public class FlashTests
+    {
+        // the file system's header at 8 MiB, its cluster table after 256 bytes, 1 KiB clusters
+        // in groups of four (one 4 KiB erase block) from the next erase block
+        private const int FieldImage = 0x400000, FileSystem = 0x800000, Table = FileSystem + 256;
+
+        private static ICIUChannelCard Enumerate(ICIUManagement management)
+        {
+            management.ChannelCardPollFrequencyMilliseconds = 0;
+            management.EnumerateHardware();
+            return management.ChannelCards.Single();
+        }
+
+        private static ICIUCalibrationStorageEx Storage(ICIUChannelCard card)
+        {
+            card.GetCalibrationStorage(out ICIUCalibrationStorageEx storage);
+            return storage;
+        }
+
+        private static string TempFile(byte[] content)
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, content);
+            return path;
+        }
+
+        /// <summary>
+        /// A Xilinx .bit file: two counted sections, fields a-d (null-terminated text with a
+        /// 16-bit big-endian length), then field e (32-bit big-endian length) with the data.
+        /// </summary>
+        private static byte[] BitFile(byte[] data)
+        {
+            var file = new MemoryStream();
+            Action<int, int> number = (value, bytes) =>
+            {
+                for (int i = bytes - 1; i >= 0; i--)
+                {
+                    file.WriteByte((byte)(value >> (8 * i)));
+                }
+            };
+            number(9, 2);
+            file.Write(new byte[] { 0x0F, 0xF0, 0x0F, 0xF0, 0x0F, 0xF0, 0x0F, 0xF0, 0x00 }, 0, 9);
+            number(1, 2);
+            foreach (var field in new[] { "a top;UserID=0XFFFFFFFF", "b 7k70tfbg676", "c 2024/03/05", "d 11:22:33" })
+            {
+                file.WriteByte((byte)field[0]);
+                number(field.Length - 1, 2);
+                file.Write(Encoding.ASCII.GetBytes(field.Substring(2) + "\0"), 0, field.Length - 1);
+            }
+            file.WriteByte((byte)'e');
+            number(data.Length, 4);
+            file.Write(data, 0, data.Length);
+            return file.ToArray();
+        }
+
+        private static byte[] Pattern(int length, int seed)
+        {
+            return Enumerable.Range(0, length).Select(i => (byte)(i * 7 + seed)).ToArray();
+        }
+
+        // C7
+        [Fact]
+        public void C7_UpdateFPGAWritesTheBitFileAndValidateFPGAImageChecksIt()
+        {
+            using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
+            using (var driver = Rig.NewDriver())
+            {
+                var card = Enumerate(driver.CreateInstance(unit.Address));
+                var flash = unit.ChannelCards[0].Flash;
+                byte[] field = BitFile(Pattern(3000, 1)), golden = BitFile(Pattern(5000, 2));
+                string fieldPath = TempFile(field), goldenPath = TempFile(golden), textPath = TempFile(Encoding.ASCII.GetBytes("not a bit file\n"));
+                flash.Write(FieldImage + 4096, new byte[] { 0x12 });   // past the field image's erase block
+
+                card.UpdateFPGA(fieldPath);
+                card.UpdateFPGA(goldenPath, false);
+
+                // the whole file, padded with zeros to the 4 KiB erase block
+                Assert.Equal(field.Concat(new byte[4096 - field.Length]), flash.Read(FieldImage, 4096));
+                Assert.Equal(golden.Concat(new byte[8192 - golden.Length]), flash.Read(0, 8192));
+                Assert.Equal(0x12, flash[FieldImage + 4096]);
+                card.ValidateFPGAImage(fieldPath);
+                card.ValidateFPGAImage(goldenPath, false);
+                Assert.ThrowsAny<Exception>(() => card.ValidateFPGAImage(fieldPath, false));
+
+                flash[FieldImage + 100] ^= 0x10;
+                Assert.Throws<FlashException>(() => card.ValidateFPGAImage(fieldPath));
+                card.ValidateFPGAImage(goldenPath, false);
+
+                Assert.ThrowsAny<Exception>(() => card.UpdateFPGA(textPath));
+                Assert.Equal(field[100] ^ 0x10, flash[FieldImage + 100]);
+            }
+        }
+
+        // C8
+        [Fact]
+        public void C8_CalibrationFilesOnTheFlashAreWrittenListedReadAndDeleted()
+        {
+            using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
+            using (var driver = Rig.NewDriver())
+            {
+                var management = driver.CreateInstance(unit.Address);
+                var storage = Storage(Enumerate(management));
+                byte[] first = Pattern(1500, 3), second = Pattern(200, 4), third = Pattern(700, 5);
+                string secondPath = TempFile(second), readPath = Path.GetTempFileName();
+                Assert.False(storage.IsValid);
+
+                storage.CreateFileSystem();
+                Assert.True(storage.IsValid);
+                storage.WriteFile("first.cal", first);
+                storage.WriteFile("second.cal", secondPath);
+
+                storage.GetFiles(out string[] files);
+                Assert.Equal(new[] { "first.cal", "second.cal" }, files.OrderBy(f => f));
+                storage.ReadFile("first.cal", out byte[] content);
+                Assert.Equal(first, content);
+                storage.ReadFile("second.cal", readPath);
+                Assert.Equal(second, File.ReadAllBytes(readPath));
+                Assert.Throws<CIUException>(() => storage.WriteFile("first.cal", third));
+                storage.WriteFile("first.cal", third, true);
+                storage.DeleteFile("second.cal");
+                Assert.Throws<CIUException>(() => storage.DeleteFile("second.cal"));
+
+                // a fresh look at the stand-in's flash: the folders and the files stayed there
+                storage = Storage(Enumerate(management));
+                Assert.True(storage.IsValid);
+                storage.GetFiles(out files);
+                Assert.Equal(new[] { "first.cal" }, files);
+                storage.ReadFile("first.cal", out content);
+                Assert.Equal(third, content);
+            }
+        }
+
+        // C8: the rules of CreateFileSystem on a flash that holds one, and the range it erases
+        [Fact]
+        public void C8_CreateFileSystemOverExistingDataNeedsReinstallOrWipe()
+        {
+            using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
+            using (var driver = Rig.NewDriver())
+            {
+                var storage = Storage(Enumerate(driver.CreateInstance(unit.Address)));
+                var flash = unit.ChannelCards[0].Flash;
+                storage.CreateFileSystem();
+                storage.WriteFile("kept.cal", Pattern(10, 6));
+                flash.Write(FileSystem - 1, new byte[] { 0x34 });
+                flash.Write(FlashN25Q256A.Size - 1, new byte[] { 0x56 });   // last byte of the upper 16 MiB
+
+                Assert.Throws<CIUException>(() => storage.CreateFileSystem());
+                storage.GetFiles(out string[] files);
+                Assert.Equal(new[] { "kept.cal" }, files);
+
+                storage.CreateFileSystem(FileSystemOptions.Reinstall);
+                Assert.True(storage.IsValid);
+                storage.GetFiles(out files);
+                Assert.Null(files);
+
+                storage.CreateFileSystem(FileSystemOptions.WipeFlash);
+                Assert.False(storage.IsValid);
+                Assert.Equal(0x34, flash[FileSystem - 1]);
+                Assert.Equal(Enumerable.Repeat((byte)0xFF, 4096), flash.Read(FileSystem, 4096));
+                Assert.Equal(0xFF, flash[FlashN25Q256A.Size - 1]);
+            }
+        }
+
+        // C8: freeing clusters reclaims whole erase groups of free clusters and leaves a group
+        // whose last cluster holds a live file
+        [Fact]
+        public void C8_ReclaimingFreedClustersKeepsAFileInTheLastClusterOfAGroup()
+        {
+            using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
+            using (var driver = Rig.NewDriver())
+            {
+                var management = driver.CreateInstance(unit.Address);
+                var storage = Storage(Enumerate(management));
+                var flash = unit.ChannelCards[0].Flash;
+                storage.CreateFileSystem();   // clusters 0-3: root, Calibration, ChannelA, ChannelB
+                foreach (var name in new[] { "4", "5", "6", "7" })
+                {
+                    storage.WriteFile(name, Encoding.ASCII.GetBytes(name));
+                }
+                storage.DeleteFile("4");
+                storage.DeleteFile("5");
+                // 192 groups of freed clusters (8-775) reach the cleanup threshold
+                flash.Write(Table + 2 * 8, new byte[2 * 4 * 192]);
+                storage = Storage(Enumerate(management));
+
+                storage.DeleteFile("6");
+
+                Assert.Equal(Enumerable.Repeat((byte)0xFF, 2 * 4 * 192), flash.Read(Table + 2 * 8, 2 * 4 * 192));
+                storage.ReadFile("7", out byte[] content);
+                Assert.Equal("7", Encoding.ASCII.GetString(content));
+                storage = Storage(Enumerate(management));
+                storage.ReadFile("7", out content);
+                Assert.Equal("7", Encoding.ASCII.GetString(content));
+            }
+        }
+
+        // C8
+        [Fact]
+        public void C8_PCLocationStoresFilesInTheFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ciu-cal-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
+                using (var driver = Rig.NewDriver())
+                {
+                    var storage = Storage(Enumerate(driver.CreateInstance(unit.Address)));
+                    byte[] content = Pattern(300, 7);
+                    storage.PCPath = folder;
+
+                    storage.SetLocation(FileSystemLocation.PC);
+                    storage.CreateFileSystem();
+                    storage.WriteFile("pc.cal", content);
+
+                    Assert.True(storage.IsValid);
+                    Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "Calibration", "pc.cal")));
+                    Assert.True(Directory.Exists(Path.Combine(folder, "Calibration", "ChannelA")));
+                    Assert.True(Directory.Exists(Path.Combine(folder, "Calibration", "ChannelB")));
+                    storage.ReadFile("pc.cal", out byte[] back);
+                    Assert.Equal(content, back);
+                }
+            }
+            finally
+            {
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+        }
+
+        // C1
+        [Fact]
+        public void C1_SerialComesFromSettingsXmlAtTheNextEnumeration()
+        {
+            using (var unit = Rig.StartUnit(u => u.FitChannelCard(1).Serial = "IDN000001"))
+            using (var driver = Rig.NewDriver())
+            {
+                var management = driver.CreateInstance(unit.Address);
+                var storage = Storage(Enumerate(management));
+                storage.CreateFileSystem();
+                storage.WriteFile("settings.xml", Encoding.ASCII.GetBytes("<settings><ciu><channelcard serial=\"MY12345678\"/></ciu></settings>"));
+                Assert.Equal("IDN000001", management.ChannelCards.Single().Serial);
+
+                Assert.Equal("MY12345678", Enumerate(management).Serial);
+
+                // no serial attribute: the card's own serial
+                Storage(management.ChannelCards.Single()).WriteFile("settings.xml", Encoding.ASCII.GetBytes("<settings><ciu><channelcard/></ciu></settings>"), true);
+                Assert.Equal("IDN000001", Enumerate(management).Serial);
+            }
+        }
+    }
+}
