@@ -18,11 +18,20 @@ namespace CIU.Tests
         // in groups of four (one 4 KiB erase block) from the next erase block
         private const int FieldImage = 0x400000, FileSystem = 0x800000, Table = FileSystem + 256;
 
-        private static ICIUChannelCard Enumerate(ICIUManagement management)
+        /// <summary>
+        /// A driver of its own over the unit, with the card as a caller finds it after
+        /// enumeration. The card's monitor thread runs with a long period: the flash jobs suspend
+        /// it, which takes a timeout's wait when it does not run.
+        /// </summary>
+        private static void WithCard(Unit unit, Action<ICIUChannelCard> use)
         {
-            management.ChannelCardPollFrequencyMilliseconds = 0;
-            management.EnumerateHardware();
-            return management.ChannelCards.Single();
+            using (var driver = Rig.NewDriver())
+            {
+                var management = driver.CreateInstance(unit.Address);
+                management.ChannelCardPollFrequencyMilliseconds = 600000;
+                management.EnumerateHardware();
+                use(management.ChannelCards.Single());
+            }
         }
 
         private static ICIUCalibrationStorageEx Storage(ICIUChannelCard card)
@@ -77,31 +86,32 @@ namespace CIU.Tests
         public void C7_UpdateFPGAWritesTheBitFileAndValidateFPGAImageChecksIt()
         {
             using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
-            using (var driver = Rig.NewDriver())
             {
-                var card = Enumerate(driver.CreateInstance(unit.Address));
                 var flash = unit.ChannelCards[0].Flash;
                 byte[] field = BitFile(Pattern(3000, 1)), golden = BitFile(Pattern(5000, 2));
                 string fieldPath = TempFile(field), goldenPath = TempFile(golden), textPath = TempFile(Encoding.ASCII.GetBytes("not a bit file\n"));
                 flash.Write(FieldImage + 4096, new byte[] { 0x12 });   // past the field image's erase block
 
-                card.UpdateFPGA(fieldPath);
-                card.UpdateFPGA(goldenPath, false);
+                WithCard(unit, card =>
+                {
+                    card.UpdateFPGA(fieldPath);
+                    card.UpdateFPGA(goldenPath, false);
 
-                // the whole file, padded with zeros to the 4 KiB erase block
-                Assert.Equal(field.Concat(new byte[4096 - field.Length]), flash.Read(FieldImage, 4096));
-                Assert.Equal(golden.Concat(new byte[8192 - golden.Length]), flash.Read(0, 8192));
-                Assert.Equal(0x12, flash[FieldImage + 4096]);
-                card.ValidateFPGAImage(fieldPath);
-                card.ValidateFPGAImage(goldenPath, false);
-                Assert.ThrowsAny<Exception>(() => card.ValidateFPGAImage(fieldPath, false));
+                    // the whole file, padded with zeros to the 4 KiB erase block
+                    Assert.Equal(field.Concat(new byte[4096 - field.Length]), flash.Read(FieldImage, 4096));
+                    Assert.Equal(golden.Concat(new byte[8192 - golden.Length]), flash.Read(0, 8192));
+                    Assert.Equal(0x12, flash[FieldImage + 4096]);
+                    card.ValidateFPGAImage(fieldPath);
+                    card.ValidateFPGAImage(goldenPath, false);
+                    Assert.Throws<FlashException>(() => card.ValidateFPGAImage(fieldPath, false));
 
-                flash[FieldImage + 100] ^= 0x10;
-                Assert.Throws<FlashException>(() => card.ValidateFPGAImage(fieldPath));
-                card.ValidateFPGAImage(goldenPath, false);
+                    flash[FieldImage + 100] ^= 0x10;
+                    Assert.Throws<FlashException>(() => card.ValidateFPGAImage(fieldPath));
+                    card.ValidateFPGAImage(goldenPath, false);
 
-                Assert.ThrowsAny<Exception>(() => card.UpdateFPGA(textPath));
-                Assert.Equal(field[100] ^ 0x10, flash[FieldImage + 100]);
+                    Assert.ThrowsAny<Exception>(() => card.UpdateFPGA(textPath));
+                    Assert.Equal(field[100] ^ 0x10, flash[FieldImage + 100]);
+                });
             }
         }
 
@@ -110,37 +120,42 @@ namespace CIU.Tests
         public void C8_CalibrationFilesOnTheFlashAreWrittenListedReadAndDeleted()
         {
             using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
-            using (var driver = Rig.NewDriver())
             {
-                var management = driver.CreateInstance(unit.Address);
-                var storage = Storage(Enumerate(management));
                 byte[] first = Pattern(1500, 3), second = Pattern(200, 4), third = Pattern(700, 5);
                 string secondPath = TempFile(second), readPath = Path.GetTempFileName();
-                Assert.False(storage.IsValid);
 
-                storage.CreateFileSystem();
-                Assert.True(storage.IsValid);
-                storage.WriteFile("first.cal", first);
-                storage.WriteFile("second.cal", secondPath);
+                WithCard(unit, card =>
+                {
+                    var storage = Storage(card);
+                    Assert.False(storage.IsValid);
 
-                storage.GetFiles(out string[] files);
-                Assert.Equal(new[] { "first.cal", "second.cal" }, files.OrderBy(f => f));
-                storage.ReadFile("first.cal", out byte[] content);
-                Assert.Equal(first, content);
-                storage.ReadFile("second.cal", readPath);
-                Assert.Equal(second, File.ReadAllBytes(readPath));
-                Assert.Throws<CIUException>(() => storage.WriteFile("first.cal", third));
-                storage.WriteFile("first.cal", third, true);
-                storage.DeleteFile("second.cal");
-                Assert.Throws<CIUException>(() => storage.DeleteFile("second.cal"));
+                    storage.CreateFileSystem();
+                    Assert.True(storage.IsValid);
+                    storage.WriteFile("first.cal", first);
+                    storage.WriteFile("second.cal", secondPath);
 
-                // a fresh look at the stand-in's flash: the folders and the files stayed there
-                storage = Storage(Enumerate(management));
-                Assert.True(storage.IsValid);
-                storage.GetFiles(out files);
-                Assert.Equal(new[] { "first.cal" }, files);
-                storage.ReadFile("first.cal", out content);
-                Assert.Equal(third, content);
+                    storage.GetFiles(out string[] files);
+                    Assert.Equal(new[] { "first.cal", "second.cal" }, files.OrderBy(f => f));
+                    storage.ReadFile("first.cal", out byte[] content);
+                    Assert.Equal(first, content);
+                    storage.ReadFile("second.cal", readPath);
+                    Assert.Equal(second, File.ReadAllBytes(readPath));
+                    Assert.Throws<CIUException>(() => storage.WriteFile("first.cal", third));
+                    storage.WriteFile("first.cal", third, true);
+                    storage.DeleteFile("second.cal");
+                    Assert.Throws<CIUException>(() => storage.DeleteFile("second.cal"));
+                });
+
+                // a driver that reads the stand-in's flash afresh finds the folders and the files
+                WithCard(unit, card =>
+                {
+                    var storage = Storage(card);
+                    Assert.True(storage.IsValid);
+                    storage.GetFiles(out string[] files);
+                    Assert.Equal(new[] { "first.cal" }, files);
+                    storage.ReadFile("first.cal", out byte[] content);
+                    Assert.Equal(third, content);
+                });
             }
         }
 
@@ -149,62 +164,70 @@ namespace CIU.Tests
         public void C8_CreateFileSystemOverExistingDataNeedsReinstallOrWipe()
         {
             using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
-            using (var driver = Rig.NewDriver())
             {
-                var storage = Storage(Enumerate(driver.CreateInstance(unit.Address)));
                 var flash = unit.ChannelCards[0].Flash;
-                storage.CreateFileSystem();
-                storage.WriteFile("kept.cal", Pattern(10, 6));
-                flash.Write(FileSystem - 1, new byte[] { 0x34 });
-                flash.Write(FlashN25Q256A.Size - 1, new byte[] { 0x56 });   // last byte of the upper 16 MiB
+                WithCard(unit, card =>
+                {
+                    var storage = Storage(card);
+                    storage.CreateFileSystem();
+                    storage.WriteFile("kept.cal", Pattern(10, 6));
+                    flash.Write(FileSystem - 1, new byte[] { 0x34 });
+                    flash.Write(FlashN25Q256A.Size - 1, new byte[] { 0x56 });   // last byte of the upper 16 MiB
 
-                Assert.Throws<CIUException>(() => storage.CreateFileSystem());
-                storage.GetFiles(out string[] files);
-                Assert.Equal(new[] { "kept.cal" }, files);
+                    Assert.Throws<CIUException>(() => storage.CreateFileSystem());
+                    storage.GetFiles(out string[] files);
+                    Assert.Equal(new[] { "kept.cal" }, files);
 
-                storage.CreateFileSystem(FileSystemOptions.Reinstall);
-                Assert.True(storage.IsValid);
-                storage.GetFiles(out files);
-                Assert.Null(files);
+                    storage.CreateFileSystem(FileSystemOptions.Reinstall);
+                    Assert.True(storage.IsValid);
+                    storage.GetFiles(out files);
+                    Assert.Null(files);
 
-                storage.CreateFileSystem(FileSystemOptions.WipeFlash);
-                Assert.False(storage.IsValid);
-                Assert.Equal(0x34, flash[FileSystem - 1]);
-                Assert.Equal(Enumerable.Repeat((byte)0xFF, 4096), flash.Read(FileSystem, 4096));
-                Assert.Equal(0xFF, flash[FlashN25Q256A.Size - 1]);
+                    storage.CreateFileSystem(FileSystemOptions.WipeFlash);
+                    Assert.False(storage.IsValid);
+                    Assert.Equal(0x34, flash[FileSystem - 1]);
+                    Assert.Equal(Enumerable.Repeat((byte)0xFF, 4096), flash.Read(FileSystem, 4096));
+                    Assert.Equal(0xFF, flash[FlashN25Q256A.Size - 1]);
+                });
             }
         }
 
-        // C8: freeing clusters reclaims whole erase groups of free clusters and leaves a group
-        // whose last cluster holds a live file
+        // C8: deleting a file reclaims whole erase groups of freed clusters once enough of them
+        // gather, and keeps a group whose last cluster holds a live file
         [Fact]
         public void C8_ReclaimingFreedClustersKeepsAFileInTheLastClusterOfAGroup()
         {
             using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
-            using (var driver = Rig.NewDriver())
             {
-                var management = driver.CreateInstance(unit.Address);
-                var storage = Storage(Enumerate(management));
                 var flash = unit.ChannelCards[0].Flash;
-                storage.CreateFileSystem();   // clusters 0-3: root, Calibration, ChannelA, ChannelB
-                foreach (var name in new[] { "4", "5", "6", "7" })
+                WithCard(unit, card =>
                 {
-                    storage.WriteFile(name, Encoding.ASCII.GetBytes(name));
-                }
-                storage.DeleteFile("4");
-                storage.DeleteFile("5");
+                    var storage = Storage(card);
+                    storage.CreateFileSystem();   // clusters 0-3: root, Calibration, ChannelA, ChannelB
+                    foreach (var name in new[] { "4", "5", "6", "7" })
+                    {
+                        storage.WriteFile(name, Encoding.ASCII.GetBytes(name));
+                    }
+                    storage.DeleteFile("4");
+                    storage.DeleteFile("5");
+                });
                 // 192 groups of freed clusters (8-775) reach the cleanup threshold
                 flash.Write(Table + 2 * 8, new byte[2 * 4 * 192]);
-                storage = Storage(Enumerate(management));
 
-                storage.DeleteFile("6");
+                WithCard(unit, card =>
+                {
+                    var storage = Storage(card);
+                    storage.DeleteFile("6");
 
-                Assert.Equal(Enumerable.Repeat((byte)0xFF, 2 * 4 * 192), flash.Read(Table + 2 * 8, 2 * 4 * 192));
-                storage.ReadFile("7", out byte[] content);
-                Assert.Equal("7", Encoding.ASCII.GetString(content));
-                storage = Storage(Enumerate(management));
-                storage.ReadFile("7", out content);
-                Assert.Equal("7", Encoding.ASCII.GetString(content));
+                    Assert.Equal(Enumerable.Repeat((byte)0xFF, 2 * 4 * 192), flash.Read(Table + 2 * 8, 2 * 4 * 192));
+                    storage.ReadFile("7", out byte[] content);
+                    Assert.Equal("7", Encoding.ASCII.GetString(content));
+                });
+                WithCard(unit, card =>
+                {
+                    Storage(card).ReadFile("7", out byte[] content);
+                    Assert.Equal("7", Encoding.ASCII.GetString(content));
+                });
             }
         }
 
@@ -213,25 +236,27 @@ namespace CIU.Tests
         public void C8_PCLocationStoresFilesInTheFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "ciu-cal-" + Guid.NewGuid().ToString("N"));
+            byte[] content = Pattern(300, 7);
             try
             {
                 using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
-                using (var driver = Rig.NewDriver())
                 {
-                    var storage = Storage(Enumerate(driver.CreateInstance(unit.Address)));
-                    byte[] content = Pattern(300, 7);
-                    storage.PCPath = folder;
+                    WithCard(unit, card =>
+                    {
+                        var storage = Storage(card);
+                        storage.PCPath = folder;
 
-                    storage.SetLocation(FileSystemLocation.PC);
-                    storage.CreateFileSystem();
-                    storage.WriteFile("pc.cal", content);
+                        storage.SetLocation(FileSystemLocation.PC);
+                        storage.CreateFileSystem();
+                        storage.WriteFile("pc.cal", content);
 
-                    Assert.True(storage.IsValid);
-                    Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "Calibration", "pc.cal")));
-                    Assert.True(Directory.Exists(Path.Combine(folder, "Calibration", "ChannelA")));
-                    Assert.True(Directory.Exists(Path.Combine(folder, "Calibration", "ChannelB")));
-                    storage.ReadFile("pc.cal", out byte[] back);
-                    Assert.Equal(content, back);
+                        Assert.True(storage.IsValid);
+                        Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "Calibration", "pc.cal")));
+                        Assert.True(Directory.Exists(Path.Combine(folder, "Calibration", "ChannelA")));
+                        Assert.True(Directory.Exists(Path.Combine(folder, "Calibration", "ChannelB")));
+                        storage.ReadFile("pc.cal", out byte[] back);
+                        Assert.Equal(content, back);
+                    });
                 }
             }
             finally
@@ -248,19 +273,23 @@ namespace CIU.Tests
         public void C1_SerialComesFromSettingsXmlAtTheNextEnumeration()
         {
             using (var unit = Rig.StartUnit(u => u.FitChannelCard(1).Serial = "IDN000001"))
-            using (var driver = Rig.NewDriver())
             {
-                var management = driver.CreateInstance(unit.Address);
-                var storage = Storage(Enumerate(management));
-                storage.CreateFileSystem();
-                storage.WriteFile("settings.xml", Encoding.ASCII.GetBytes("<settings><ciu><channelcard serial=\"MY12345678\"/></ciu></settings>"));
-                Assert.Equal("IDN000001", management.ChannelCards.Single().Serial);
+                WithCard(unit, card =>
+                {
+                    var storage = Storage(card);
+                    storage.CreateFileSystem();
+                    storage.WriteFile("settings.xml", Encoding.ASCII.GetBytes("<settings><ciu><channelcard serial=\"MY12345678\"/></ciu></settings>"));
+                    Assert.Equal("IDN000001", card.Serial);
+                });
 
-                Assert.Equal("MY12345678", Enumerate(management).Serial);
+                WithCard(unit, card =>
+                {
+                    Assert.Equal("MY12345678", card.Serial);
+                    // no serial attribute: the card's own serial
+                    Storage(card).WriteFile("settings.xml", Encoding.ASCII.GetBytes("<settings><ciu><channelcard/></ciu></settings>"), true);
+                });
 
-                // no serial attribute: the card's own serial
-                Storage(management.ChannelCards.Single()).WriteFile("settings.xml", Encoding.ASCII.GetBytes("<settings><ciu><channelcard/></ciu></settings>"), true);
-                Assert.Equal("IDN000001", Enumerate(management).Serial);
+                WithCard(unit, card => Assert.Equal("IDN000001", card.Serial));
             }
         }
     }
