@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -12,7 +13,7 @@ namespace CIU.Tests
     /// Channel-card flash jobs against the stand-in's N25Q256A: FPGA image update and check (C7),
     /// calibration storage (C8), the serial from settings.xml (C1).
     /// </summary>
-    public class FlashTests
+    public class FlashTests : IDisposable
     {
         // the file system's header at 8 MiB, its cluster table after 256 bytes, 1 KiB clusters
         // in groups of four (one 4 KiB erase block) from the next erase block
@@ -40,9 +41,24 @@ namespace CIU.Tests
             return storage;
         }
 
-        private static string TempFile(byte[] content)
+        private readonly List<string> _temporary = new List<string>();
+
+        public void Dispose()
+        {
+            foreach (var path in _temporary)
+            {
+                if (Directory.Exists(path))
+                {
+                    Directory.Delete(path, true);
+                }
+                File.Delete(path);
+            }
+        }
+
+        private string TempFile(byte[] content)
         {
             string path = Path.GetTempFileName();
+            _temporary.Add(path);
             File.WriteAllBytes(path, content);
             return path;
         }
@@ -122,7 +138,7 @@ namespace CIU.Tests
             using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
             {
                 byte[] first = Pattern(1500, 3), second = Pattern(200, 4), third = Pattern(700, 5);
-                string secondPath = TempFile(second), readPath = Path.GetTempFileName();
+                string secondPath = TempFile(second), readPath = TempFile(new byte[0]);
 
                 WithCard(unit, card =>
                 {
@@ -237,34 +253,25 @@ namespace CIU.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "ciu-cal-" + Guid.NewGuid().ToString("N"));
             byte[] content = Pattern(300, 7);
-            try
+            _temporary.Add(folder);
+            using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
             {
-                using (var unit = Rig.StartUnit(u => u.FitChannelCard(1)))
+                WithCard(unit, card =>
                 {
-                    WithCard(unit, card =>
-                    {
-                        var storage = Storage(card);
-                        storage.PCPath = folder;
+                    var storage = Storage(card);
+                    storage.PCPath = folder;
 
-                        storage.SetLocation(FileSystemLocation.PC);
-                        storage.CreateFileSystem();
-                        storage.WriteFile("pc.cal", content);
+                    storage.SetLocation(FileSystemLocation.PC);
+                    storage.CreateFileSystem();
+                    storage.WriteFile("pc.cal", content);
 
-                        Assert.True(storage.IsValid);
-                        Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "Calibration", "pc.cal")));
-                        Assert.True(Directory.Exists(Path.Combine(folder, "Calibration", "ChannelA")));
-                        Assert.True(Directory.Exists(Path.Combine(folder, "Calibration", "ChannelB")));
-                        storage.ReadFile("pc.cal", out byte[] back);
-                        Assert.Equal(content, back);
-                    });
-                }
-            }
-            finally
-            {
-                if (Directory.Exists(folder))
-                {
-                    Directory.Delete(folder, true);
-                }
+                    Assert.True(storage.IsValid);
+                    Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "Calibration", "pc.cal")));
+                    Assert.True(Directory.Exists(Path.Combine(folder, "Calibration", "ChannelA")));
+                    Assert.True(Directory.Exists(Path.Combine(folder, "Calibration", "ChannelB")));
+                    storage.ReadFile("pc.cal", out byte[] back);
+                    Assert.Equal(content, back);
+                });
             }
         }
 

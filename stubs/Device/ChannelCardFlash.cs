@@ -61,7 +61,12 @@ namespace CIUStandIn
         {
             for (int i = 0; i < count; i++)
             {
-                if (_sectors.TryGetValue((address + i) / SectorSize, out byte[] sector))
+                if ((address + i) % SectorSize == 0 && count - i >= SectorSize)
+                {
+                    _sectors.Remove((address + i) / SectorSize);   // a whole sector reads as erased
+                    i += SectorSize - 1;
+                }
+                else if (_sectors.TryGetValue((address + i) / SectorSize, out byte[] sector))
                 {
                     sector[(address + i) % SectorSize] = 0xFF;
                 }
