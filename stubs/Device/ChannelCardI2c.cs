@@ -125,11 +125,12 @@ namespace CIUStandIn
 
     /// <summary>
     /// TPS2483 (address 0x40): 16-bit registers, MSB first. Shunt (2.5 uV/bit), bus (1.25 mV/bit)
-    /// and current (shunt x calibration / 2048) follow BusVolts and ShuntVolts; the alert (active
+    /// and current (shunt x calibration / 2048) follow BusVolts and ShuntVolts while its head is
+    /// powered (ChannelCardRrh.cs) and read 0 while it is not; the alert (active
     /// low in the card's hot-swap register) is on when mask/enable bit 14 is set and the shunt
     /// falls below the alert limit.
     /// </summary>
-    public class Tps2483 : I2cDevice
+    public partial class Tps2483 : I2cDevice
     {
         public const ushort DefaultConfiguration = 0x41A7;
         private readonly Dictionary<byte, ushort> _registers = new Dictionary<byte, ushort>();
@@ -144,12 +145,12 @@ namespace CIUStandIn
         public override byte Address => 0x40;
 
         /// <summary>
-        /// Bus voltage (0 while head power is off).
+        /// Bus voltage while the head is powered.
         /// </summary>
         public double BusVolts { get; set; }
 
         /// <summary>
-        /// Voltage across the shunt (0 while head power is off).
+        /// Voltage across the shunt while the head is powered (set it below the alert limit to pull the head).
         /// </summary>
         public double ShuntVolts { get; set; }
 
@@ -166,9 +167,9 @@ namespace CIUStandIn
             switch (pointer)
             {
                 case 1:
-                    return (ushort)(short)Math.Round(ShuntVolts / 0.0000025);
+                    return (ushort)(short)Math.Round(HeadShuntVolts / 0.0000025);
                 case 2:
-                    return (ushort)Math.Round(BusVolts / 0.00125);
+                    return (ushort)Math.Round(HeadBusVolts / 0.00125);
                 case 4:
                     return (ushort)((short)Register(1) * Register(5) / 2048);
                 case 6:

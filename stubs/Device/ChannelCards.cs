@@ -60,8 +60,8 @@ namespace CIUStandIn
             Unit = unit;
             Number = number;
             Temperature = new Ad7747();
-            HotSwapA = new Tps2483();
-            HotSwapB = new Tps2483();
+            HotSwapA = new Tps2483(() => HeadPowered(HeadA));
+            HotSwapB = new Tps2483(() => HeadPowered(HeadB));
             I2cControllers = new[]
             {
                 new AxiI2cController(TemperatureI2c, Temperature),
