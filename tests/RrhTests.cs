@@ -265,11 +265,12 @@ namespace CIU.Tests
 
                 lock (unit.Sync)
                 {
-                    hotSwap.ShuntVolts = 0.001;     // head pulled: 25 mA, below the 0.1 A alert limit
+                    hotSwap.ShuntVolts = -0.0005;   // head pulled: a small reverse current, below the 0.1 A alert limit
                 }
                 Assert.True(Rig.WaitFor(() => { lock (swaps) { return swaps.Count == 1; } }, 5000));
                 Assert.True(swaps[0].Swapped);
-                Assert.Equal(0.001, swaps[0].ShuntVoltage, 5);
+                Assert.Equal(-0.0005, swaps[0].ShuntVoltage, 5);
+                Assert.Equal(-0.0125, swaps[0].Current, 3);
 
                 lock (unit.Sync)
                 {
