@@ -126,7 +126,7 @@ namespace CIUStandIn
     /// <summary>
     /// TPS2483 (address 0x40): 16-bit registers, MSB first. Shunt (2.5 uV/bit), bus (1.25 mV/bit)
     /// and current (shunt x calibration / 2048) follow BusVolts and ShuntVolts while its head is
-    /// powered (ChannelCardRrh.cs) and read 0 while it is not; the alert (active
+    /// powered (ChannelCardRrhHeads.cs) and read 0 while it is not; the alert (active
     /// low in the card's hot-swap register) is on when mask/enable bit 14 is set and the shunt
     /// falls below the alert limit.
     /// </summary>
