@@ -158,6 +158,62 @@ namespace CIU.Tests
             }
         }
 
+        // F1: without the DUT-IF module only bypass paths are accepted and nothing on the module is powered
+        [Fact]
+        public void F1_WithoutTheModuleOnlyBypassPathsAreAccepted()
+        {
+            using (var unit = Rig.StartUnit(u =>
+            {
+                u.LoSlots[0].Kind = LoSlotKind.Legacy;
+                u.FitChannelCard(1).DutIfModuleFitted = false;
+            }))
+            using (var driver = Rig.NewDriver())
+            {
+                var a = DutIf(Card(driver, unit), Channel.A);
+                Assert.False(a.IFDaughterBoardFitted);
+
+                a.PowerUp();
+                Assert.False(Bit(State(unit, c => c.Stored(ChannelCard.DutIfA)), CustomerIFPower));
+                Assert.All(Bits(State(unit, c => c.Stored(ChannelCard.Power)), P6V0, P5V0, N4V0, P3V3), Assert.False);
+                Assert.Throws<InvalidOperationException>(() => a.ApplyUpDownConverterPowerGainAdjustment(UpDownPowerGainControl.IFVATT1UC, 1.0));
+                Assert.Throws<ArgumentException>(() => a.SetRFPath(Connector.Front_IFIn, Connector.Rear_IFOut));
+                Assert.Throws<ArgumentException>(() => a.SetRFPath(Connector.Front_IFIn, Connector.Front_IFOut, ConnectionOption.Loopback));
+
+                a.SetRFPath(Connector.Front_IFIn, Connector.Rear_IFOut, ConnectionOption.BypassConverter);
+                a.SetRFPath(Connector.Rear_IFIn, Connector.Front_IFOut, ConnectionOption.BypassConverter);
+                a.ConfigureRFPaths(true);
+                Assert.Equal(new[] { false, true }, Bits(State(unit, c => c.Stored(ChannelCard.Control)), SW2And7, SW1And5));
+            }
+        }
+
+        // F1: the second channel's paths must match those the first one has enabled
+        [Fact]
+        public void F1_SecondChannelMustMatchTheEnabledPaths()
+        {
+            using (var unit = StartUnit())
+            using (var driver = Rig.NewDriver())
+            {
+                var card = Card(driver, unit);
+                var a = DutIf(card, Channel.A);
+                var b = DutIf(card, Channel.B);
+                a.PowerUp();
+                b.PowerUp();
+                a.SetRFPath(Connector.Front_IFIn, Connector.Front_IFOut, ConnectionOption.Loopback);
+                a.ConfigureRFPaths(true);
+
+                b.SetRFPath(Connector.Front_IFIn, Connector.Rear_IFOut);
+                b.SetRFPath(Connector.Rear_IFIn, Connector.Front_IFOut);
+                Assert.Throws<CIUException>(() => b.ConfigureRFPaths(true));
+                Assert.False(b.RFPathsEnabled);
+
+                b.SetRFPath(Connector.Front_IFIn, Connector.Front_IFOut, ConnectionOption.Loopback);
+                b.ConfigureRFPaths(true);
+                Assert.True(b.RFPathsEnabled);
+                // channel B's loopback bit is active low
+                Assert.False(Bit(State(unit, c => c.Stored(ChannelCard.DutIfB)), Loopback));
+            }
+        }
+
         // F2
         [Fact]
         public void F2_GainSettingsReachTheirPartsAndModeBitsFlip()
