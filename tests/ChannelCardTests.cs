@@ -269,45 +269,5 @@ namespace CIU.Tests
                 Assert.Equal(3ul, boards[1]["AD7747"][5]);
             }
         }
-
-        /// <summary>
-        /// An LO a caller defines itself (AddUserDefinedLO).
-        /// </summary>
-        private class UserLo : ICIULoCard
-        {
-            public bool Configured { get; private set; }
-            public LoOscillator SelectedLO => LoOscillator.NONE;
-            public uint FrequencyMHz => 0;
-            public ulong FrequencyHz => 0;
-            public Domain.LoCard Data { get; } = new Domain.LoCard(9, 0);
-            public string Serial => "USER1";
-            public string PartNumber => "USER";
-            public string FWRevision => "1.0";
-            public bool ClockLocked => true;
-            public string Address => "user";
-            public LoOscillator[] SupportedLO { get; } = { LoOscillator.NONE };
-#pragma warning disable 67
-            public event CIULOClockStatusEventHandler ClockStatusChanged;
-#pragma warning restore 67
-
-            public void Configure(LoOscillator oscillator, uint loFrequencyMHz)
-            {
-                Configured = oscillator != LoOscillator.NONE;
-            }
-
-            public uint GetLOMinimumFrequencyMHz(LoOscillator oscillator) => 0;
-            public uint GetLOMaximumFrequencyMHz(LoOscillator oscillator) => 0;
-            public ulong GetLOMinimumFrequencyHz(LoOscillator oscillator) => 0;
-            public ulong GetLOMaximumFrequencyHz(LoOscillator oscillator) => 0;
-
-            public void GetFrequencyPlanInformation(uint requiredRfMHz, out IFrequencyPlan plan)
-            {
-                plan = null;
-            }
-
-            public void Dispose()
-            {
-            }
-        }
     }
 }

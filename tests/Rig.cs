@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Threading;
 using CIUStandIn;
+using Keysight.InstrumentServices.Common.Domain;
 using Keysight.UXM.Platform.CIU;
 using Xunit;
 
@@ -54,6 +55,47 @@ namespace CIU.Tests
                 Thread.Sleep(50);
             }
             return true;
+        }
+    }
+
+    /// <summary>
+    /// An LO the caller brings (AddUserDefinedLO).
+    /// </summary>
+    internal class UserLo : ICIULoCard
+    {
+        public event CIULOClockStatusEventHandler ClockStatusChanged { add { } remove { } }
+
+        public bool Configured { get; private set; }
+        public LoOscillator SelectedLO { get; private set; }
+        public uint FrequencyMHz { get; private set; }
+        public ulong FrequencyHz { get { return FrequencyMHz * 1000000UL; } }
+        public LoCard Data { get; } = new LoCard(3, 1);
+        public string Serial { get { return "USER0001"; } }
+        public string PartNumber { get { return "USER"; } }
+        public string FWRevision { get { return "1.0"; } }
+        public bool ClockLocked { get { return Configured; } }
+        public string Address { get { return "user"; } }
+        public LoOscillator[] SupportedLO { get; } = { LoOscillator.SYNTH };
+
+        public void Configure(LoOscillator oscillator, uint loFrequencyMHz)
+        {
+            SelectedLO = oscillator;
+            FrequencyMHz = loFrequencyMHz;
+            Configured = oscillator != LoOscillator.NONE;
+        }
+
+        public uint GetLOMinimumFrequencyMHz(LoOscillator oscillator) { return 1000; }
+        public uint GetLOMaximumFrequencyMHz(LoOscillator oscillator) { return 6000; }
+        public ulong GetLOMinimumFrequencyHz(LoOscillator oscillator) { return 1000000000UL; }
+        public ulong GetLOMaximumFrequencyHz(LoOscillator oscillator) { return 6000000000UL; }
+
+        public void GetFrequencyPlanInformation(uint requiredRfMHz, out IFrequencyPlan plan)
+        {
+            plan = null;
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

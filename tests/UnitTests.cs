@@ -213,46 +213,5 @@ namespace CIU.Tests
                 return unit.Log.Count(r => r.StartsWith("HWCTRLSTAT:OPEN?"));
             }
         }
-
-        /// <summary>
-        /// An LO the caller brings (AddUserDefinedLO).
-        /// </summary>
-        private class UserLo : ICIULoCard
-        {
-            public event CIULOClockStatusEventHandler ClockStatusChanged { add { } remove { } }
-
-            public bool Configured { get; private set; }
-            public LoOscillator SelectedLO { get; private set; }
-            public uint FrequencyMHz { get; private set; }
-            public ulong FrequencyHz { get { return FrequencyMHz * 1000000UL; } }
-            public LoCard Data { get; } = new LoCard(3, 1);
-            public string Serial { get { return "USER0001"; } }
-            public string PartNumber { get { return "USER"; } }
-            public string FWRevision { get { return "1.0"; } }
-            public bool ClockLocked { get { return Configured; } }
-            public string Address { get { return "user"; } }
-            public LoOscillator[] SupportedLO { get; } = { LoOscillator.SYNTH };
-
-            public void Configure(LoOscillator oscillator, uint loFrequencyMHz)
-            {
-                SelectedLO = oscillator;
-                FrequencyMHz = loFrequencyMHz;
-                Configured = oscillator != LoOscillator.NONE;
-            }
-
-            public uint GetLOMinimumFrequencyMHz(LoOscillator oscillator) { return 1000; }
-            public uint GetLOMaximumFrequencyMHz(LoOscillator oscillator) { return 6000; }
-            public ulong GetLOMinimumFrequencyHz(LoOscillator oscillator) { return 1000000000UL; }
-            public ulong GetLOMaximumFrequencyHz(LoOscillator oscillator) { return 6000000000UL; }
-
-            public void GetFrequencyPlanInformation(uint requiredRfMHz, out IFrequencyPlan plan)
-            {
-                plan = null;
-            }
-
-            public void Dispose()
-            {
-            }
-        }
     }
 }

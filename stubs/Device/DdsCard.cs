@@ -142,17 +142,17 @@ namespace CIUStandIn
         internal string DdsCommand(string verb, string[] args)
         {
             // the first argument is a channel, a sensor, a value or an address
-            uint channel = args.Length > 0 ? ParseNumber(args[0]) : 0;
+            uint channel = args.Length > 0 ? Session.Number(args[0]) : 0;
             uint channelBase = ChannelBase(channel);
-            uint offset = args.Length > 0 ? ParseNumber(args[args.Length - 1]) : 0;
+            uint offset = args.Length > 0 ? Session.Number(args[args.Length - 1]) : 0;
             switch (verb.ToUpperInvariant())
             {
                 case ":FPGAVER?":
-                    return Value(FpgaVersion);
+                    return Session.Value(FpgaVersion);
                 case ":CALSTATE?":
-                    return Value(CalibrationState);
+                    return Session.Value(CalibrationState);
                 case ":LOCKREAD?":
-                    return Value(ReferenceLocked ? 1 : 0);
+                    return Session.Value(ReferenceLocked ? 1 : 0);
                 case ":TEMP:RD?":
                     return channel < Temperatures.Length ? "0," + Temperatures[channel].ToString(CultureInfo.InvariantCulture) : "1";
                 case ":RUNCAL?":
@@ -169,14 +169,14 @@ namespace CIUStandIn
                     Finish(channelBase, 0);
                     return "0";
                 case ":FREQUENCY:WR?":
-                    _memory[channelBase + offset] = ParseNumber(args[2]);
-                    _memory[channelBase + offset + 4] = ParseNumber(args[1]);
+                    _memory[channelBase + offset] = Session.Number(args[2]);
+                    _memory[channelBase + offset + 4] = Session.Number(args[1]);
                     return "0";
                 case ":POWER:WR?":
-                    _memory[channelBase + offset + 8] = ParseNumber(args[1]);
+                    _memory[channelBase + offset + 8] = Session.Number(args[1]);
                     return "0";
                 case ":ATT:WR?":
-                    _memory[channelBase + offset + 12] = ParseNumber(args[1]);
+                    _memory[channelBase + offset + 12] = Session.Number(args[1]);
                     return "0";
                 case ":ACTION?":
                     for (uint i = 0; i < 16; i += 4)
@@ -185,23 +185,13 @@ namespace CIUStandIn
                     }
                     return "0";
                 case ":READ?":
-                    return Value(ReadMemory(channel));
+                    return Session.Value(ReadMemory(channel));
                 case ":WRITE?":
-                    WriteMemory(channel, ParseNumber(args[1]));
+                    WriteMemory(channel, Session.Number(args[1]));
                     return "0";
                 default:
                     return null;
             }
-        }
-
-        private static string Value(long value)
-        {
-            return "0," + value.ToString(CultureInfo.InvariantCulture);
-        }
-
-        private static uint ParseNumber(string text)
-        {
-            return (uint)long.Parse(text.Trim(), CultureInfo.InvariantCulture);
         }
     }
 

@@ -67,7 +67,7 @@ namespace CIUStandIn
             }
         }
 
-        protected static string Value(long value)
+        internal static string Value(long value)
         {
             return "0," + value.ToString(CultureInfo.InvariantCulture);
         }
@@ -77,7 +77,7 @@ namespace CIUStandIn
             return "0," + string.Concat(data.Select(b => b.ToString("X2")));
         }
 
-        protected static uint Number(string text)
+        internal static uint Number(string text)
         {
             text = text.Trim().Trim('"');
             return text.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
