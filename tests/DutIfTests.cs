@@ -21,27 +21,6 @@ namespace CIU.Tests
         // DUT-IF control register
         private const int UCIFFilter = 0, UCRFFilter = 1, UCRFGain = 2, DCIFFilter = 3, VATT1DCMode = 14, Loopback = 15, CustomerIFPower = 16;
 
-        private static Unit StartUnit()
-        {
-            return Rig.StartUnit(u =>
-            {
-                u.LoSlots[0].Kind = LoSlotKind.Legacy;
-                u.FitChannelCard(1);
-            });
-        }
-
-        private static ICIUChannelCard Card(CIUDriver driver, Unit unit)
-        {
-            var ciu = driver.CreateInstance(unit.Address);
-            ciu.ChannelCardPollFrequencyMilliseconds = 0;
-            ciu.EnumerateHardware();
-            var lo = ciu.LoCards.Single();
-            lo.Configure(LoOscillator.PLDRO, 13500);
-            var card = ciu.ChannelCards.Single();
-            card.SetLoOptions(ref lo);
-            return card;
-        }
-
         private static ICIUDUTIFChannel DutIf(ICIUChannelCard card, Channel id)
         {
             return card.Channels.OfType<ICIUDUTIFChannel>().Single(c => c.Id == id);
@@ -87,10 +66,10 @@ namespace CIU.Tests
         [Fact]
         public void F1_PowerAndPathsSetTheModuleAndSwitchBits()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var card = Card(driver, unit);
+                var card = Rig.CardWithPldroLo(driver, unit);
                 var a = DutIf(card, Channel.A);
                 var b = DutIf(card, Channel.B);
                 Func<uint> control = () => State(unit, c => c.Stored(ChannelCard.Control));
@@ -169,7 +148,7 @@ namespace CIU.Tests
             }))
             using (var driver = Rig.NewDriver())
             {
-                var a = DutIf(Card(driver, unit), Channel.A);
+                var a = DutIf(Rig.CardWithPldroLo(driver, unit), Channel.A);
                 Assert.False(a.IFDaughterBoardFitted);
 
                 a.PowerUp();
@@ -190,10 +169,10 @@ namespace CIU.Tests
         [Fact]
         public void F1_SecondChannelMustMatchTheEnabledPaths()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var card = Card(driver, unit);
+                var card = Rig.CardWithPldroLo(driver, unit);
                 var a = DutIf(card, Channel.A);
                 var b = DutIf(card, Channel.B);
                 a.PowerUp();
@@ -218,10 +197,10 @@ namespace CIU.Tests
         [Fact]
         public void F2_GainSettingsReachTheirPartsAndModeBitsFlip()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var a = DutIf(Card(driver, unit), Channel.A);
+                var a = DutIf(Rig.CardWithPldroLo(driver, unit), Channel.A);
                 a.PowerUp();
 
                 // VATT3UC: DAC A of the first AD5734; -2.5 V is code -4096 in 14-bit two's complement
@@ -271,10 +250,10 @@ namespace CIU.Tests
         [Fact]
         public void F3_LoopbackCompensationReachesTheAD8400()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var a = DutIf(Card(driver, unit), Channel.A);
+                var a = DutIf(Rig.CardWithPldroLo(driver, unit), Channel.A);
                 a.PowerUp();
                 a.SetRFPath(Connector.Front_IFIn, Connector.Front_IFOut, ConnectionOption.Loopback);
                 a.ConfigureRFPaths(true);
@@ -298,10 +277,10 @@ namespace CIU.Tests
         [Fact]
         public void F4_ABUSADCGivesTheSelectedMeasurement()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var a = DutIf(Card(driver, unit), Channel.A);
+                var a = DutIf(Rig.CardWithPldroLo(driver, unit), Channel.A);
                 Hold(unit, ABUSMeasurements.TEMP_SENSE, 0x1234);
                 Hold(unit, ABUSMeasurements.ABUS_VD_AMP3UC, 50000);
                 Hold(unit, ABUSMeasurements.ABUS_P5V6_LO, 20000);
@@ -327,10 +306,10 @@ namespace CIU.Tests
         [Fact]
         public void F5_DuplexTriggerSelectsTheCardTriggerForTheIFInOutSwitch()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var a = DutIf(Card(driver, unit), Channel.A);
+                var a = DutIf(Rig.CardWithPldroLo(driver, unit), Channel.A);
                 Func<uint> control = () => State(unit, c => c.Stored(ChannelCard.Control));
 
                 a.ConfigureIFInOutDuplexTrigger(ChannelCardTrigger.C);
@@ -351,10 +330,10 @@ namespace CIU.Tests
         [Fact]
         public void F6_ChannelGivesTheLOCardsFrequencyPlan()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var a = DutIf(Card(driver, unit), Channel.A);
+                var a = DutIf(Rig.CardWithPldroLo(driver, unit), Channel.A);
 
                 a.GetFrequencyPlanInformation(9000, out IFrequencyPlan plan);
 
@@ -370,10 +349,10 @@ namespace CIU.Tests
         [Fact]
         public void F7_CalibrationFilesLiveInTheChannelsFolder()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var card = Card(driver, unit);
+                var card = Rig.CardWithPldroLo(driver, unit);
                 DutIf(card, Channel.A).GetCalibrationData(out ICIUChannelCalibration a);
                 DutIf(card, Channel.B).GetCalibrationData(out ICIUChannelCalibration b);
 
@@ -417,10 +396,10 @@ namespace CIU.Tests
         [Fact]
         public void F8_MetricsCountPowerUpsPathEnablesAndActiveBiasIssues()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var a = DutIf(Card(driver, unit), Channel.A);
+                var a = DutIf(Rig.CardWithPldroLo(driver, unit), Channel.A);
                 a.PowerUp();
                 a.SetRFPath(Connector.Front_IFIn, Connector.Rear_IFOut);
                 a.SetRFPath(Connector.Rear_IFIn, Connector.Front_IFOut);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using CIUStandIn;
@@ -38,6 +39,37 @@ namespace CIU.Tests
         {
             CIUDriver.LogDirectory = Path.Combine(Path.GetTempPath(), "ciu-tests-" + Guid.NewGuid().ToString("N"));
             return new CIUDriver("tests", options);
+        }
+
+        /// <summary>
+        /// A unit with channel card 1 and a legacy LO card in slot 1.
+        /// </summary>
+        public static Unit StartCardWithLegacyLo()
+        {
+            return StartUnit(u =>
+            {
+                u.LoSlots[0].Kind = LoSlotKind.Legacy;
+                u.FitChannelCard(1);
+            });
+        }
+
+        /// <summary>
+        /// Enumerates and gives the card; with an LO, slot 1 is configured for PLDRO and handed to
+        /// the card.
+        /// </summary>
+        public static ICIUChannelCard CardWithPldroLo(CIUDriver driver, Unit unit, bool withLo = true, uint pollMilliseconds = 0)
+        {
+            var ciu = driver.CreateInstance(unit.Address);
+            ciu.ChannelCardPollFrequencyMilliseconds = pollMilliseconds;
+            ciu.EnumerateHardware();
+            var card = ciu.ChannelCards.Single();
+            if (withLo)
+            {
+                var lo = ciu.LoCards.Single();
+                lo.Configure(LoOscillator.PLDRO, 13500);
+                card.SetLoOptions(ref lo);
+            }
+            return card;
         }
 
         /// <summary>

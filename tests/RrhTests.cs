@@ -15,34 +15,6 @@ namespace CIU.Tests
     /// </summary>
     public class RrhTests
     {
-        private static Unit StartUnit()
-        {
-            return Rig.StartUnit(u =>
-            {
-                u.LoSlots[0].Kind = LoSlotKind.Legacy;
-                u.FitChannelCard(1);
-            });
-        }
-
-        /// <summary>
-        /// Enumerates and gives the card; with an LO, slot 1 is configured for PLDRO and handed to
-        /// the card.
-        /// </summary>
-        private static ICIUChannelCard Card(CIUDriver driver, Unit unit, bool withLo = true, uint pollMilliseconds = 0)
-        {
-            var ciu = driver.CreateInstance(unit.Address);
-            ciu.ChannelCardPollFrequencyMilliseconds = pollMilliseconds;
-            ciu.EnumerateHardware();
-            var card = ciu.ChannelCards.Single();
-            if (withLo)
-            {
-                var lo = ciu.LoCards.Single();
-                lo.Configure(LoOscillator.PLDRO, 13500);
-                card.SetLoOptions(ref lo);
-            }
-            return card;
-        }
-
         private static ICIURRHChannel Rrh(ICIUChannelCard card, Domain.Channel id)
         {
             return card.Channels.OfType<ICIURRHChannel>().Single(c => c.Id == id);
@@ -60,7 +32,7 @@ namespace CIU.Tests
         [Fact]
         public void R1_PowerUpSetsTheHeadBitsAndPowerDownClearsThem()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
                 var ciu = driver.CreateInstance(unit.Address);
@@ -101,7 +73,7 @@ namespace CIU.Tests
         [Fact]
         public void R1_PowerUpNeedsAConfiguredLOAndRFPathsNeedPower()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
                 var ciu = driver.CreateInstance(unit.Address);
@@ -123,10 +95,10 @@ namespace CIU.Tests
         [Fact]
         public void R1_TwoHeadsPowerApartAndShareTheSupplies()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var card = Card(driver, unit);
+                var card = Rig.CardWithPldroLo(driver, unit);
                 var a = Rrh(card, Domain.Channel.A);
                 var b = Rrh(card, Domain.Channel.B);
 
@@ -149,10 +121,10 @@ namespace CIU.Tests
         [Fact]
         public void R2_ModemRegistersWaitAndGPIO()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var card = Card(driver, unit);
+                var card = Rig.CardWithPldroLo(driver, unit);
                 var rrh = Rrh(card, Domain.Channel.B);
                 var modem = unit.ChannelCards[0].Modems[1];
                 Assert.Throws<InvalidProgramException>(() => rrh.WriteModem(RRHModemRegisters.CC1201_FREQ2, new byte[] { 1 }, 0, 1));
@@ -185,10 +157,10 @@ namespace CIU.Tests
         [Fact]
         public void R3_AmplitudeTriggersSetTheirHeadBits()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var rrh = Rrh(Card(driver, unit, withLo: false), Domain.Channel.A);
+                var rrh = Rrh(Rig.CardWithPldroLo(driver, unit, withLo: false), Domain.Channel.A);
 
                 rrh.EnableAmplitudeTrigger(true, ChannelCardTrigger.B, true);
                 Assert.Throws<InvalidOperationException>(() => rrh.ConfigureAmplitudeControlTrigger(true, false));
@@ -213,10 +185,10 @@ namespace CIU.Tests
         [Fact]
         public void R4_HeadCalibrationCopyReachesTheUnitAndReportsItsStatus()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var rrh = Rrh(Card(driver, unit), Domain.Channel.B);
+                var rrh = Rrh(Rig.CardWithPldroLo(driver, unit), Domain.Channel.B);
                 var copy = unit.ChannelCards[0].CalibrationCopies[1];
                 Assert.Throws<InvalidProgramException>(() => rrh.HeadCalibrationFileReadStart(1, 0x1000, "http://host/head.cal"));
 
@@ -245,10 +217,10 @@ namespace CIU.Tests
         [Fact]
         public void C6_MonitorReportsHeadPowerAndRaisesHotSwap()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var rrh = Rrh(Card(driver, unit, pollMilliseconds: 100), Domain.Channel.A);
+                var rrh = Rrh(Rig.CardWithPldroLo(driver, unit, pollMilliseconds: 100), Domain.Channel.A);
                 var power = new List<CIUChannelCardRRHPowerConsumptionArgs>();
                 var swaps = new List<CIUHotSwapEventArgs>();
                 rrh.PowerInformation += (sender, args) => { lock (power) { power.Add(args); } };
@@ -285,10 +257,10 @@ namespace CIU.Tests
         [Fact]
         public void D10_RRHVoltagesGiveEachHeadsReadings()
         {
-            using (var unit = StartUnit())
+            using (var unit = Rig.StartCardWithLegacyLo())
             using (var driver = Rig.NewDriver())
             {
-                var card = Card(driver, unit);
+                var card = Rig.CardWithPldroLo(driver, unit);
                 Rrh(card, Domain.Channel.A).PowerUp();
                 lock (unit.Sync)
                 {
