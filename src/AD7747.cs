@@ -68,7 +68,7 @@ namespace Keysight.UXM.Platform.CIU
                     while (!isTemperatureValid && (DateTime.Now - before < maxTimeout))
                     {
                         ReadI2CRegister((byte)AD7747Register.Status, out readBuffer, 1, 1000);
-                        // Bit 0 of the status register clear means a conversion result is ready;
+                        // Bit 1 of the status register clear means a conversion result is ready;
                         // only then are the three data bytes read.
                         if (!Helpers.IsBitSet(readBuffer[0], (byte)0x01))
                         {

@@ -1099,7 +1099,14 @@ namespace Keysight.UXM.Platform.CIU
         
             // Check retries
 
-            QueryCommsRetries();
+            try
+            {
+                QueryCommsRetries();
+            }
+            catch (VisaException vex)
+            {
+                Log(LogStatus.Exception, "VISA Exception polling comms retries {0}", vex);
+            }
 
             // Check hot-swap status (logic is active low)
 

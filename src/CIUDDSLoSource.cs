@@ -703,19 +703,26 @@ namespace Keysight.UXM.Platform.CIU
                 catch { }
             }
 
-            // Update lock state
-            bool newLockState;
-
-            newLockState = QueryLockState();
-            // The lock-change event fires only on a transition, not on every poll.
-            if (newLockState != FrequencyReferenceDetected)
+            try
             {
-                FrequencyReferenceDetected = newLockState;
-                ReferenceLockStateChanged?.Invoke(this, FrequencyReferenceDetected);
-            }
+                // Update lock state
+                bool newLockState;
 
-            // Check some DDS registers
-            CheckDDSRegisters();
+                newLockState = QueryLockState();
+                // The lock-change event fires only on a transition, not on every poll.
+                if (newLockState != FrequencyReferenceDetected)
+                {
+                    FrequencyReferenceDetected = newLockState;
+                    ReferenceLockStateChanged?.Invoke(this, FrequencyReferenceDetected);
+                }
+
+                // Check some DDS registers
+                CheckDDSRegisters();
+            }
+            catch (VisaException eVisa)
+            {
+                Log(LogStatus.Exception, "VISA exception polling DDS status {0}", eVisa);
+            }
         }
 
         /// <summary>

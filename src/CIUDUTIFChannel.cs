@@ -476,6 +476,7 @@ namespace Keysight.UXM.Platform.CIU
                     if (tx == true)
                     {
                         this._txPath.configured = true;
+                        this._txPath.notUsed = false;
                         this._txPath.input = input;
                         this._txPath.output = output;
                         this._txPath.options = options;
@@ -493,6 +494,7 @@ namespace Keysight.UXM.Platform.CIU
                     else
                     {
                         this._rxPath.configured = true;
+                        this._rxPath.notUsed = false;
                         this._rxPath.input = input;
                         this._rxPath.output = output;
                         this._rxPath.options = options;

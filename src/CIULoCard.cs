@@ -452,6 +452,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 // Resets everything to NONE, whichever step failed, so a half-applied
                 // configuration is never reported as current.
+                Parent.ConfigureLOPowerAndSwitches((UInt32)Data.Id, LoOscillator.NONE);
                 Configured = false;
                 SelectedLO = LoOscillator.NONE;
                 FrequencyHz = UInt64.MaxValue;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using CIUStandIn;
 using Keysight.UXM.Platform.CIU;
 using Xunit;
@@ -203,6 +204,39 @@ namespace CIU.Tests
                 dds.SetReferenceMode(DDSReferenceConnectorMode.Reference100MHz);
                 Assert.Equal(2u, slot.ClockOutWrites.Last());
                 Assert.Equal(DDSReferenceConnectorMode.Reference100MHz, dds.ReferenceConnectorMode);
+            }
+        }
+
+        // L6 and C6 (D7, D8): DDS and channel-card monitor polls that meet the unit switched off go on
+        [Fact]
+        public void L6_MonitorPollsGoOnWhileTheUnitIsAway()
+        {
+            using (var unit = DdsUnit())
+            using (var driver = Rig.NewDriver())
+            {
+                lock (unit.Sync)
+                {
+                    unit.FitChannelCard(1);
+                }
+                ICIUManagement ciu = driver.CreateInstance(unit.Address);
+                ciu.DDSLOPollFrequencyMilliseconds = 100;
+                ciu.ChannelCardPollFrequencyMilliseconds = 100;
+                ciu.EnumerateHardware();
+                var dds = (ICIUDDSLOSource)ciu.LoCards[0];
+                int clockChanges = 0, lockChanges = 0;
+                ciu.ChannelCards.Single().ClockStatusChanged += (sender, args) => Interlocked.Increment(ref clockChanges);
+                dds.ReferenceLockStateChanged += (sender, locked) => Interlocked.Increment(ref lockChanges);
+
+                unit.Stop();
+                Thread.Sleep(1000);
+                unit.Start();
+                lock (unit.Sync)
+                {
+                    unit.ChannelCards[0].ClockLocked = false;
+                    unit.LoSlots[0].ReferenceLocked = false;
+                }
+                // both monitors still poll after the outage
+                Assert.True(Rig.WaitFor(() => clockChanges > 0 && lockChanges > 0, 3000));
             }
         }
 

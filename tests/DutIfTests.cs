@@ -137,6 +137,29 @@ namespace CIU.Tests
             }
         }
 
+        // F1: a transmit path after a receive-only one is used again
+        [Fact]
+        public void F1_LoopbackAfterReceiveOnlyPathIsPowered()
+        {
+            using (var unit = Rig.StartCardWithLegacyLo())
+            using (var driver = Rig.NewDriver())
+            {
+                var b = DutIf(Rig.CardWithPldroLo(driver, unit), Channel.B);
+                b.PowerUp();
+                b.SetRFPath(Connector.Front_DUTInOut, Connector.Front_IFOut);
+                b.ConfigureRFPaths(true);
+                b.ConfigureRFPaths(false);
+
+                b.SetRFPath(Connector.Front_IFIn, Connector.Front_IFOut, ConnectionOption.Loopback);
+                b.ConfigureRFPaths(true);
+                Assert.True(Bit(State(unit, c => c.Stored(ChannelCard.Power)), P5V6LoopBack));
+                Assert.False(Bit(State(unit, c => c.Stored(ChannelCard.Power)), LOEnable));
+                // channel B's loopback bit is active low
+                Assert.False(Bit(State(unit, c => c.Stored(ChannelCard.DutIfB)), Loopback));
+                b.ApplyLoopbackDetectorTempCompensation(5200);
+            }
+        }
+
         // F1: without the DUT-IF module only bypass paths are accepted and nothing on the module is powered
         [Fact]
         public void F1_WithoutTheModuleOnlyBypassPathsAreAccepted()

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using CIUStandIn;
 using Keysight.UXM.Platform.CIU;
 using Microsoft.Win32;
@@ -68,6 +69,27 @@ namespace CIU.Tests
                 Assert.False(lo.Configured);
                 Assert.Equal(LoOscillator.NONE, lo.SelectedLO);
                 Assert.Equal(uint.MaxValue, lo.FrequencyMHz);
+            }
+        }
+
+        // L1: a refused configure switches the card off, so the next monitor poll finds it unlocked
+        [Fact]
+        public void L1_RefusedConfigureSwitchesTheCardOff()
+        {
+            using (var unit = StartUnit(LoSlotKind.Legacy, LoSlotKind.Empty))
+            using (var driver = Rig.NewDriver())
+            {
+                var ciu = driver.CreateInstance(unit.Address);
+                ciu.EnumerateHardware();
+                var lo = ciu.LoCards.Single();
+                lo.Configure(LoOscillator.PLDRO, 13500);
+                Assert.Throws<ArgumentOutOfRangeException>(() => lo.Configure(LoOscillator.PLDRO, 12500));
+                Assert.Equal(0u, Register(unit, 1));
+
+                // one monitor poll (every 5 s)
+                Thread.Sleep(6000);
+                Assert.False(lo.Configured);
+                Assert.False(lo.ClockLocked);
             }
         }
 

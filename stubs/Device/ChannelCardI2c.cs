@@ -55,7 +55,7 @@ namespace CIUStandIn
     }
 
     /// <summary>
-    /// AD7747 (address 0x48): status at 0 (bit 0 clear when a conversion is ready), the 24-bit
+    /// AD7747 (address 0x48): status at 0 (bit 1 clear when a conversion is ready), the 24-bit
     /// temperature code at 0x04-0x06 (T = code / 2048 - 4096), a write of pointer 0xBF resets it.
     /// </summary>
     public class Ad7747 : I2cDevice
@@ -86,7 +86,7 @@ namespace CIUStandIn
             switch (Pointer)
             {
                 case 0x00:
-                    value = (byte)(ConversionReady ? 0 : 1);
+                    value = (byte)(ConversionReady ? 0 : 0x02);
                     break;
                 case 0x04:
                     value = (byte)(code >> 16);
