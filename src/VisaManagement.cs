@@ -11,12 +11,9 @@ namespace Keysight.UXM.Platform.CIU
         private static readonly object _instanceLock = new object();
         private static VisaManagement _instance;
 
-        private VisaManagement(Logger logInstance)
+        private VisaManagement()
         {
-            LogInstance = logInstance;
         }
-
-        private Logger LogInstance { get; set; }
 
         /// <summary>
         /// Gives the process's instance, creating it on first use.
@@ -27,7 +24,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 if (_instance == null)
                 {
-                    _instance = new VisaManagement(logInstance);
+                    _instance = new VisaManagement();
                     logInstance.Log(LogStatus.Info, "VISA resource management created");
                 }
                 instance = _instance;
