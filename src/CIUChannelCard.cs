@@ -1070,7 +1070,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <summary>
         /// This runs periodically on the service thread. Each section has its own exception
         /// handling, so a failure in one check does not stop the clock, hot-swap, LO and metrics
-        /// checks that follow, except that QueryCommsRetries is not wrapped.
+        /// checks that follow.
         /// </summary>
         private void ServiceRoutine(object arg)
         {

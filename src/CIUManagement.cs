@@ -298,9 +298,10 @@ namespace Keysight.UXM.Platform.CIU
                             else
                             {
                                 // When neither a DDS card nor a distribution card answers, the SPI
-                                // lines are handed back to legacy mode. Cards stays null, so the
-                                // caller logs that the slot is empty.
+                                // lines are handed back to legacy mode and the probe's client is
+                                // removed. Cards stays null, so the caller logs that the slot is empty.
                                 Parent.ConfigureDDSLOMux(SetupInfo.boardId + 1u, DDSSpiMode.Legacy);
+                                dds.Dispose();
                             }
                         }
                         catch

@@ -889,8 +889,12 @@ namespace Keysight.UXM.Platform.CIU
         {
             // This reuses the device name of the current Client, so it needs a live Client
             // reference. The old instrument's Disconnected subscription is not moved to the new
-            // one.
-            Client = Management.CreateSyncInstrument(Address, CIUVisaClientManagement.HiSlipPort, Client.Device);
+            // one. As in CreateClient, the new instrument gets its back reference and board so that
+            // its later reconnects open the interface.
+            var e = Management.CreateSyncInstrument(Address, CIUVisaClientManagement.HiSlipPort, Client.Device);
+            e.Client = this;
+            e.BoardId = Client.BoardId;
+            Client = e;
             return true;
         }
 

@@ -83,6 +83,28 @@ namespace CIU.Tests
             }
         }
 
+        // D7: an empty LO slot's probe does not stop the re-establish, and a re-created DDS
+        // session opens its interface again when it next reconnects
+        [Fact]
+        public void D7_InhibitSupplyWithEmptyLoSlotKeepsDdsSessionWorking()
+        {
+            using (var unit = StartUnit(u =>
+            {
+                u.LoSlots[0].Kind = LoSlotKind.Dds;
+                u.LoSlots[0].Temperatures[3] = 55.25;
+            }))
+            using (var driver = Rig.NewDriver())
+            using (var ciu = driver.CreateInstance(unit.Address))
+            {
+                ciu.EnumerateHardware();
+                var dds = (ICIUDDSLOSource)ciu.LoCards[0];
+
+                ciu.InhibitSupply(true, 60000);
+                unit.DropSessions();
+                Assert.Equal(55.25, dds.ReadTemperature(3));
+            }
+        }
+
         // D7: a unit that is not back within the timeout fails the call
         [Fact]
         public void D7_InhibitSupplyFailsWhenUnitStaysDown()
