@@ -265,9 +265,8 @@ namespace Keysight.UXM.Platform.CIU
                     _fileSystemClusters.Clusters = new ushort[NumberOfClusters];
                     for (ushort i = 0; i < NumberOfClusters; i++)
                     {
-                        // Byte offset of record i: 2 * i. The ushort type means the offset wraps
-                        // above 65535.
-                        ushort word = (ushort)(i * FileSystemClusters.ClusterRecordSizeBytes());
+                        // Byte offset of record i: 2 * i.
+                        int word = (int)(i * FileSystemClusters.ClusterRecordSizeBytes());
                         _fileSystemClusters.Clusters[i] = (ushort)(BitConverter.ToInt16(clusterStore, word));
                     }
 
