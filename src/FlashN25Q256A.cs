@@ -864,8 +864,19 @@ namespace Keysight.UXM.Platform.CIU
             // machines.
             Array.Copy(BitConverter.GetBytes(data), buf, buf.Length);
 
-            // Write the flash
-            WriteFlashChunk(address, buf, 0, (uint)buf.Length);
+            // A page program wraps inside its 256-byte page, so a byte past the page end goes in a
+            // second program. Each program is waited for and checked as in BlockWrite.
+            for (uint written = 0, count; written < buf.Length; written += count)
+            {
+                count = Math.Min((uint)buf.Length - written, PAGE_SIZE - (address + written) % PAGE_SIZE);
+                SendByteCommand(CMD_CLEAR_STATUS_FLAG_BYTE);
+                WriteFlashChunk(address + written, buf, written, count);
+                byte status = WaitForWriteDone();
+                if (0 != status)
+                {
+                    throw new FlashException((String.Format("Write failed at: 0x{0:X} status: 0x{1:X}", address + written, status)));
+                }
+            }
         }
 
         public UInt16 DataRead(UInt32 address)

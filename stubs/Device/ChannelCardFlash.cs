@@ -10,14 +10,15 @@ namespace CIUStandIn
     /// (bit 1 write enable latch), 0xB5 non-volatile configuration, 0x66/0x99 reset, 0x06/0x04
     /// write enable/disable, 0x50 clear flags, 0xC8/0xC5 extended address register (bit 0 = A24),
     /// 0x03 read, 0x02 page program (ANDs into the 256-byte page, wrapping in it), 0x20/0xD8
-    /// 4 KiB/64 KiB erase. Erased bytes are 0xFF.
+    /// 4 KiB/64 KiB erase. Erased bytes are 0xFF. A program or erase keeps the chip busy until the
+    /// next flag status read (bit 7 clear in that read); a busy chip ignores all but 0x05 and 0x70.
     /// </summary>
     public class FlashN25Q256A
     {
         public const int Size = 32 * 1024 * 1024;
         private const int SectorSize = 64 * 1024;
         private readonly Dictionary<int, byte[]> _sectors = new Dictionary<int, byte[]>();
-        private bool _writeEnabled, _resetEnabled;
+        private bool _writeEnabled, _resetEnabled, _busy;
 
         /// <summary>
         /// Extended address register (bit 0 selects the upper 16 MiB).
@@ -89,6 +90,10 @@ namespace CIUStandIn
             }
             byte command = sent[0];
             int address = sent.Length >= 4 ? ((ExtendedAddress & 1) << 24 | sent[1] << 16 | sent[2] << 8 | sent[3]) : 0;
+            if (_busy && command != 0x05 && command != 0x70)
+            {
+                return reply;
+            }
             if (command != 0x99)
             {
                 _resetEnabled = command == 0x66;
@@ -99,7 +104,8 @@ namespace CIUStandIn
                     Fill(reply, new byte[] { 0x20, 0xBA, 0x19, 0x10 });
                     break;
                 case 0x70:
-                    Fill(reply, new byte[] { 0x80 });
+                    Fill(reply, new byte[] { (byte)(_busy ? 0x00 : 0x80) });
+                    _busy = false;
                     break;
                 case 0x05:
                     Fill(reply, new byte[] { (byte)(_writeEnabled ? 0x02 : 0x00) });
@@ -147,6 +153,7 @@ namespace CIUStandIn
                             this[at] = (byte)(this[at] & sent[i]);
                         }
                         _writeEnabled = false;
+                        _busy = true;
                     }
                     break;
                 case 0x20:
@@ -156,6 +163,7 @@ namespace CIUStandIn
                         int size = command == 0x20 ? 4096 : SectorSize;
                         Erase(address & ~(size - 1), size);
                         _writeEnabled = false;
+                        _busy = true;
                     }
                     break;
             }
