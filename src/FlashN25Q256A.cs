@@ -598,12 +598,13 @@ namespace Keysight.UXM.Platform.CIU
         private byte ReadStatusRegister()
         {
             byte[] inBuffer = new byte[2]; // [0- Don't care..., result byte]
-            m_SendBuffer[0] = CMD_READ_STATUS_BYTE;
-            m_SendBuffer[1] = 0;
+            // Its own buffer, since EnableMemoryWrite calls this between the address and the
+            // command being sent from m_SendBuffer.
+            byte[] outBuffer = { CMD_READ_STATUS_BYTE, 0 };
 
             // The command byte and one dummy byte are sent; the status value comes back in the
             // second received byte.
-            AtomicWriteThenReadSpiFifo(m_SendBuffer, 2, inBuffer, 0);
+            AtomicWriteThenReadSpiFifo(outBuffer, 2, inBuffer, 0);
 
             byte bResult = inBuffer[1];
             return bResult;
