@@ -408,15 +408,16 @@ namespace Keysight.UXM.Platform.CIU
         /// <param name="size"></param>
         public void BlockErase(UInt32 address, UInt32 size)
         {
-            // Only alignment to 4 KB is checked; the size is split into whole 64 KB sectors first
-            // and then 4 KB subsectors starting from the given address.
+            // Only alignment to 4 KB is checked. From a 64 KB aligned address the size is split
+            // into whole 64 KB sectors first and then 4 KB subsectors; from any other address into
+            // subsectors only, since a sector erase clears the whole sector that holds its address.
             if (address % EraseBlockSize != 0)
             {
                 throw new ArgumentException("Block Erase address not aligned");
             }
 
             // Determine the number of complete 64K sectors in the requested erase
-            UInt32 nSectors = size / SECTOR_SIZE;
+            UInt32 nSectors = (address % SECTOR_SIZE == 0) ? size / SECTOR_SIZE : 0;
 
             // Remaining size not a complete 64K sector
             UInt32 sizeRemaining = size - (nSectors * SECTOR_SIZE);
