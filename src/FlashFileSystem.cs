@@ -444,14 +444,13 @@ namespace Keysight.UXM.Platform.CIU
                     sizeThreshold = (_flashDevice.EraseBlockSize / FileSystemClusters.ClusterRecordSizeBytes()) * OverwriteThresholdPercent;
                 }
 
-                // eraseableSectors is in ascending order, so the first group whose table record
-                // lies outside this segment ends the search.
+                // Only the groups whose table records lie in this segment are taken.
                 foreach (var sectorToMove in eraseableSectors)
                 {
                     uint address = _fileSystemClusters.GetClusterRecordAddress(sectorToMove);
                     if (address < startFirmwareMap || address >= endFirstSegment)
                     {
-                        break;
+                        continue;
                     }
                     segmentsToMove.Add(sectorToMove);
                 }

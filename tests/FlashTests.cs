@@ -209,7 +209,8 @@ namespace CIU.Tests
         }
 
         // C8: deleting a file reclaims whole erase groups of freed clusters once enough of them
-        // gather, and keeps a group whose last cluster holds a live file
+        // gather in one erase block of the table, in each such block, and keeps a group whose
+        // last cluster holds a live file
         [Fact]
         public void C8_ReclaimingFreedClustersKeepsAFileInTheLastClusterOfAGroup()
         {
@@ -227,8 +228,10 @@ namespace CIU.Tests
                     storage.DeleteFile("4");
                     storage.DeleteFile("5");
                 });
-                // 192 groups of freed clusters (8-775) reach the cleanup threshold
+                // 192 groups of freed clusters (8-775) reach the cleanup threshold of the table's
+                // first erase block, and 205 groups (1920-2739) that of its second
                 flash.Write(Table + 2 * 8, new byte[2 * 4 * 192]);
+                flash.Write(FileSystem + 4096, new byte[2 * 4 * 205]);
 
                 WithCard(unit, card =>
                 {
@@ -236,6 +239,7 @@ namespace CIU.Tests
                     storage.DeleteFile("6");
 
                     Assert.Equal(Enumerable.Repeat((byte)0xFF, 2 * 4 * 192), flash.Read(Table + 2 * 8, 2 * 4 * 192));
+                    Assert.Equal(Enumerable.Repeat((byte)0xFF, 2 * 4 * 205), flash.Read(FileSystem + 4096, 2 * 4 * 205));
                     storage.ReadFile("7", out byte[] content);
                     Assert.Equal("7", Encoding.ASCII.GetString(content));
                 });
