@@ -62,9 +62,11 @@ namespace Keysight.UXM.Platform.CIU
         {
             // Example with 0x40000 blocks: address 0x41000 and 0x1000 bytes set leadEdge, with
             // start and end sector both 1. The single block is then read, patched and rewritten.
+            // With leadEdge the end sector is that of the last byte, so 0x3F000 bytes from 0x41000
+            // also end in sector 1.
             bool leadEdge = address % flash.EraseBlockSize != 0;
             uint startSector = address / flash.EraseBlockSize;
-            uint endSector = (address + numberOfBytesToWrite) / flash.EraseBlockSize;
+            uint endSector = (address + numberOfBytesToWrite - (leadEdge ? 1u : 0u)) / flash.EraseBlockSize;
             bool hangoverEdge;
 
             if (leadEdge)
@@ -141,7 +143,7 @@ namespace Keysight.UXM.Platform.CIU
             if (hangoverEdge)
                 Read(flash, hangoverAddress, editData, hangoverWriteBytes, flash.EraseBlockSize, retries);
 
-            int dataIndex = 0;
+            uint dataIndex = startIndex;
             // New data overwrites the preserved copy starting at its offset within the first
             // block.
             for (uint i = editDataIndex; i < numberOfBytesToWrite + editDataIndex; i++)
