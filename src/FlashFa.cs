@@ -167,6 +167,7 @@ namespace Keysight.UXM.Platform.CIU
 
             uint numChunkRead = numberOfBytesToRead / m_RwChunkSize;
             uint remChunk = numberOfBytesToRead % m_RwChunkSize;
+            uint numBlocks = numChunkRead + (remChunk != 0 ? 1u : 0u);
         
             // need to prevent other sessions from switching out bitfile while we are
             // flashing.
@@ -183,12 +184,12 @@ namespace Keysight.UXM.Platform.CIU
                     ReadFlashChunk(startAddress, data, startData, m_RwChunkSize);
                     startAddress += (uint)m_RwChunkSize;
                     startData += (uint)m_RwChunkSize;
-                    Progress((double)i / (numChunkRead + remChunk) * 100, string.Format("Read block {0} of {1}", i + 1, numChunkRead + remChunk));
+                    Progress((double)i / numBlocks * 100, string.Format("Read block {0} of {1}", i + 1, numBlocks));
                 }
                 if (remChunk != 0)
                 {
                     ReadFlashChunk(startAddress, data, startData, remChunk);
-                    Progress(100, string.Format("Read block {0} of {1}", numChunkRead + remChunk, numChunkRead + remChunk));
+                    Progress(100, string.Format("Read block {0} of {1}", numBlocks, numBlocks));
                 }
             }
         }
@@ -215,6 +216,7 @@ namespace Keysight.UXM.Platform.CIU
 
             uint numChunkRead = numberOfBytesToRead / m_RwChunkSize;
             uint remChunk = numberOfBytesToRead % m_RwChunkSize;
+            uint numBlocks = numChunkRead + (remChunk != 0 ? 1u : 0u);
         
             // need to prevent other sessions from switching out bitfile while we are
             // flashing.
@@ -249,7 +251,7 @@ namespace Keysight.UXM.Platform.CIU
                             }
                         }
 
-                        Progress((double)i / (numChunkRead + remChunk) * 100, string.Format("Read and verified block {0} of {1}", i + 1, numChunkRead + remChunk));
+                        Progress((double)i / numBlocks * 100, string.Format("Read and verified block {0} of {1}", i + 1, numBlocks));
                     }
 
                     startAddress += (uint)m_RwChunkSize;
@@ -286,7 +288,7 @@ namespace Keysight.UXM.Platform.CIU
                             }
                         }
 
-                        Progress(100, string.Format("Read and verified block {0} of {1}", numChunkRead + remChunk, numChunkRead + remChunk));
+                        Progress(100, string.Format("Read and verified block {0} of {1}", numBlocks, numBlocks));
                     }
 
                     if (!isVerified)
@@ -309,6 +311,7 @@ namespace Keysight.UXM.Platform.CIU
 
             uint numChunkWrite = numberOfBytesToWrite / m_RwChunkSize;
             uint remChunk = numberOfBytesToWrite % m_RwChunkSize;
+            uint numBlocks = numChunkWrite + (remChunk != 0 ? 1u : 0u);
 
             // need to prevent other sessions from switching out bitfile while we are
             // flashing.
@@ -323,12 +326,12 @@ namespace Keysight.UXM.Platform.CIU
                     WriteFlashChunk(startAddress, data, startData, m_RwChunkSize);
                     startAddress += (uint)m_RwChunkSize;
                     startData += (uint)m_RwChunkSize;
-                    Progress((double)i / (numChunkWrite + remChunk) * 100, string.Format("Written block {0} of {1}", i + 1, numChunkWrite + remChunk));
+                    Progress((double)i / numBlocks * 100, string.Format("Written block {0} of {1}", i + 1, numBlocks));
                 }
                 if (remChunk != 0)
                 {
                     WriteFlashChunk(startAddress, data, startData, remChunk);
-                    Progress(100, string.Format("Written block {0} of {1}", numChunkWrite + remChunk, numChunkWrite + remChunk));
+                    Progress(100, string.Format("Written block {0} of {1}", numBlocks, numBlocks));
                 }
             }
         }
