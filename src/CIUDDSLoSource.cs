@@ -1982,9 +1982,8 @@ namespace Keysight.UXM.Platform.CIU
                     throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
                 }
 
-                // double.Parse uses the current culture, so the reply's decimal separator must
-                // match it.
-                result = double.Parse(temp);
+                // The reply always writes its decimals with a point, whatever the host's culture.
+                result = double.Parse(temp, System.Globalization.CultureInfo.InvariantCulture);
             }
             else
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -204,6 +205,27 @@ namespace CIU.Tests
                 dds.SetReferenceMode(DDSReferenceConnectorMode.Reference100MHz);
                 Assert.Equal(2u, slot.ClockOutWrites.Last());
                 Assert.Equal(DDSReferenceConnectorMode.Reference100MHz, dds.ReferenceConnectorMode);
+            }
+        }
+
+        // L6: a host whose culture writes decimals with a comma reads the same temperature
+        [Fact]
+        public void L6_TemperatureUnderACommaDecimalCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            using (var unit = DdsUnit(s => s.Temperatures[3] = 55.25))
+            using (var driver = Rig.NewDriver())
+            {
+                ICIUDDSLOSource dds = Source(driver, unit);
+                try
+                {
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    Assert.Equal(55.25, dds.ReadTemperature(3));
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
             }
         }
 
