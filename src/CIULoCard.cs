@@ -93,7 +93,8 @@ namespace Keysight.UXM.Platform.CIU
 
         /// <summary>
         /// Board and channel ids are zero based on entry and stored one based, so boardId 0 with
-        /// channelId 0 becomes LO1_CH1. Connect runs first and may throw, leaving no object.
+        /// channelId 0 becomes LO1_CH1. Connect runs first and may throw, leaving no object; the
+        /// client it created is then removed here, since no caller can dispose it.
         /// </summary>
         internal CIULoCard(CIUManagement parent, uint boardId, Logger logInstance, int timeout, ushort channelId, bool devOnlyK2700)
             : base(logInstance, $"LO{(boardId + 1)}_CH{channelId + 1}")
@@ -101,7 +102,15 @@ namespace Keysight.UXM.Platform.CIU
             Parent = parent;
             Data = new LoCard((int)boardId + 1, channelId + 1);
             DevOnlyK2700 = devOnlyK2700;
-            Connect(timeout);
+            try
+            {
+                Connect(timeout);
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
 
             Configured = false;
             // UInt64.MaxValue marks "no frequency"; FrequencyMHz maps it to UInt32.MaxValue
