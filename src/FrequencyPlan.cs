@@ -52,9 +52,8 @@ namespace Keysight.UXM.Platform.CIU
         {
             get
             {
-                // Stop minus stop is always zero, so this evaluates to 1 == 800 and is never true
-                // whatever the plan holds.
-                return (RFStopFrequencyMHz - RFStopFrequencyMHz + 1) == this.BandwidthMHz;
+                // True when the window holds fewer than BandwidthMHz integer MHz values.
+                return (RFStopFrequencyMHz - RFStartFrequencyMHz + 1) < this.BandwidthMHz;
             }
         }
 
