@@ -544,20 +544,25 @@ namespace Keysight.UXM.Platform.CIU
             // Create basic SCPI client
             CIUVisaClient.ScpiErrorCodes scpiStatus;
             CIUVisaClient temp = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
-            if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
+            try
             {
-                parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
-                UpdateEEPROM(temp, parent.LogInstance, offset, data);
-                ret = true;
+                if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
+                {
+                    parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
+                    UpdateEEPROM(temp, parent.LogInstance, offset, data);
+                    ret = true;
+                }
             }
+            finally
+            {
+                // The mux is returned to the legacy setting whether or not the interface opened or
+                // the EEPROM write threw.
+                parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.Legacy);
 
-            // The mux is returned to the legacy setting whether or not the interface opened. An
-            // exception from the EEPROM write skips this reset and the client removal.
-            parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.Legacy);
-
-            // The temporary client is always removed on the normal path, so a later call can
-            // create one under the same name.
-            parent.VisaClientManagement.RemoveClient(temp);
+                // The temporary client is always removed, so a later call can create one under the
+                // same name.
+                parent.VisaClientManagement.RemoveClient(temp);
+            }
 
             parent.LogInstance.Log(LogStatus.ApiExit, "ICIUDDSLOCard.WriteDeviceEEPROM() : {0}", ret);
             return ret;
@@ -590,18 +595,23 @@ namespace Keysight.UXM.Platform.CIU
             // Create basic SCPI client
             CIUVisaClient.ScpiErrorCodes scpiStatus;
             CIUVisaClient temp = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
-            if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
+            try
             {
-                parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
-                // With no pad stripping, the raw bytes including any 0xFF are returned. Null means
-                // the interface did not open.
-                data = QueryEEPROM(temp, parent.LogInstance, offset, length, false);
+                if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
+                {
+                    parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
+                    // With no pad stripping, the raw bytes including any 0xFF are returned. Null
+                    // means the interface did not open.
+                    data = QueryEEPROM(temp, parent.LogInstance, offset, length, false);
+                }
             }
+            finally
+            {
+                // wire back to default state, also when the read threw
+                parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.Legacy);
 
-            // wire back to default state
-            parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.Legacy);
-
-            parent.VisaClientManagement.RemoveClient(temp);
+                parent.VisaClientManagement.RemoveClient(temp);
+            }
 
             parent.LogInstance.Log(LogStatus.ApiExit, "ICIUDDSLOCard.ReadDeviceEEPROM() : {0}", Helpers.ByteArrayToHexString(data, 0, data.Length));
             return data;
@@ -1415,7 +1425,7 @@ namespace Keysight.UXM.Platform.CIU
                     // no temperature or lock-change events.
                     if (HWPollFrequency != 0)
                     {
-                        Log(LogStatus.Info, "Started DDS monitor thread (@ {_serviceThread.ServiceInterval} milliseconds)");
+                        Log(LogStatus.Info, $"Started DDS monitor thread (@ {_serviceThread.ServiceInterval} milliseconds)");
                         _serviceThread.Start();
                     }
                     else
@@ -1857,8 +1867,9 @@ namespace Keysight.UXM.Platform.CIU
                                 areSettingsStillApplied = true;
                             }
                             // Power is compared only when the module is uncalibrated, because on a
-                            // calibrated module the read-back power need not equal the request.
-                            if ((!double.NaN.Equals(power)) && (DDSCalibrationStatus.Calibrated != CalibrationStatus) && (confirmPower != power))
+                            // calibrated module the read-back power need not equal the request. It
+                            // is compared with the whole dBm that SetDDSPower sent.
+                            if ((!double.NaN.Equals(power)) && (DDSCalibrationStatus.Calibrated != CalibrationStatus) && (confirmPower != (int)power))
                             {
                                 areSettingsStillApplied = true;
                             }
