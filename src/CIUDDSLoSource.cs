@@ -613,7 +613,7 @@ namespace Keysight.UXM.Platform.CIU
                 parent.VisaClientManagement.RemoveClient(temp);
             }
 
-            parent.LogInstance.Log(LogStatus.ApiExit, "ICIUDDSLOCard.ReadDeviceEEPROM() : {0}", Helpers.ByteArrayToHexString(data, 0, data.Length));
+            parent.LogInstance.Log(LogStatus.ApiExit, "ICIUDDSLOCard.ReadDeviceEEPROM() : {0}", Helpers.ByteArrayToHexString(data, 0, data == null ? 0 : data.Length));
             return data;
         }
 

@@ -308,6 +308,7 @@ namespace CIU.Tests
                 Assert.Equal(true, Diagnostics(ciu, "DDSEEPROM_WIPE 1"));
                 Assert.All(eeprom, b => Assert.Equal(0xFF, b));
                 Assert.Equal(false, Diagnostics(ciu, "DDSEEPROM_WIPE 2"));
+                Assert.Null(Diagnostics(ciu, "DDSEEPROM_READ 2,00,10"));
 
                 ciu.EnumerateHardware();
                 Assert.Throws<CIUException>(() => Diagnostics(ciu, "DDSEEPROM_QUERY_SERIAL 1"));
