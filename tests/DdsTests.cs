@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -207,6 +208,27 @@ namespace CIU.Tests
             }
         }
 
+        // L6: a host whose culture writes decimals with a comma reads the same temperature
+        [Fact]
+        public void L6_TemperatureUnderACommaDecimalCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            using (var unit = DdsUnit(s => s.Temperatures[3] = 55.25))
+            using (var driver = Rig.NewDriver())
+            {
+                ICIUDDSLOSource dds = Source(driver, unit);
+                try
+                {
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    Assert.Equal(55.25, dds.ReadTemperature(3));
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
+            }
+        }
+
         // L6 and C6 (D7, D8): DDS and channel-card monitor polls that meet the unit switched off go on
         [Fact]
         public void L6_MonitorPollsGoOnWhileTheUnitIsAway()
@@ -286,6 +308,7 @@ namespace CIU.Tests
                 Assert.Equal(true, Diagnostics(ciu, "DDSEEPROM_WIPE 1"));
                 Assert.All(eeprom, b => Assert.Equal(0xFF, b));
                 Assert.Equal(false, Diagnostics(ciu, "DDSEEPROM_WIPE 2"));
+                Assert.Null(Diagnostics(ciu, "DDSEEPROM_READ 2,00,10"));
 
                 ciu.EnumerateHardware();
                 Assert.Throws<CIUException>(() => Diagnostics(ciu, "DDSEEPROM_QUERY_SERIAL 1"));
