@@ -1143,7 +1143,8 @@ namespace Keysight.UXM.Platform.CIU
 
                 // Test the states reports via the bus and raise unsolicited event?
 
-                if (hotSwapA != HotswapA)
+                // Until the constructor has made the channels, a change waits for a later poll.
+                if (Channels != null && hotSwapA != HotswapA)
                 {
                     var chRrhA = (CIURRHChannel)Channels.Single(x => x.Id == Domain.Channel.RRH_1 && x.Type == ChannelInterfaceType.RemoteRadioHead);
                     chRrhA.OnHotSwap(hotSwapA, rrh_a_bus, rrh_a_vsh, rrh_a_current);      // Trigger an event with power information if available
@@ -1174,7 +1175,7 @@ namespace Keysight.UXM.Platform.CIU
 
                 // Test the states reports via the bus and raise unsolicited event?
 
-                if (hotSwapB != HotswapB)
+                if (Channels != null && hotSwapB != HotswapB)
                 {
                     var chRrhB = (CIURRHChannel)Channels.Single(x => x.Id == Domain.Channel.RRH_2 && x.Type == ChannelInterfaceType.RemoteRadioHead);
                     chRrhB.OnHotSwap(hotSwapB, rrh_b_bus, rrh_b_vsh, rrh_b_current);      // Trigger an event with power information if available

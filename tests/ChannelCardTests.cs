@@ -212,6 +212,26 @@ namespace CIU.Tests
             }
         }
 
+        // C6: the monitor's first polls come while the card is still reading its flash; a hot-swap
+        // alert that differs from the state cached at start must not stop it
+        [Fact]
+        public void C6_MonitorPollingBeforeTheChannelsExistGoesOn()
+        {
+            using (var unit = Rig.StartUnit(u => u.FitChannelCard(1).HotSwapA.AlertHeld = true))
+            using (var driver = Rig.NewDriver())
+            {
+                var card = Enumerate(driver, unit, 1).ChannelCards.Single();
+                var clock = new List<bool>();
+                card.ClockStatusChanged += (sender, args) => clock.Add(((ICIUChannelCard)sender).ClockStatus);
+
+                lock (unit.Sync)
+                {
+                    unit.ChannelCards[0].ClockLocked = false;
+                }
+                Assert.True(Rig.WaitFor(() => clock.Count == 1, 5000));
+            }
+        }
+
         // C9
         [Fact]
         public void C9_RetriesAndLOOptions()

@@ -128,7 +128,7 @@ namespace CIUStandIn
     /// and current (shunt x calibration / 2048) follow BusVolts and ShuntVolts while its head is
     /// powered (ChannelCardRrhHeads.cs) and read 0 while it is not; the alert (active
     /// low in the card's hot-swap register) is on when mask/enable bit 14 is set and the shunt
-    /// falls below the alert limit.
+    /// falls below the alert limit, or while AlertHeld.
     /// </summary>
     public partial class Tps2483 : I2cDevice
     {
@@ -154,9 +154,14 @@ namespace CIUStandIn
         /// </summary>
         public double ShuntVolts { get; set; }
 
+        /// <summary>
+        /// Holds the alert on whatever the registers say (a head whose alert line is stuck).
+        /// </summary>
+        public bool AlertHeld { get; set; }
+
         public bool Alert
         {
-            get { return (Register(6) & 0x4000) != 0 && (short)Register(1) < (short)Register(7); }
+            get { return AlertHeld || (Register(6) & 0x4000) != 0 && (short)Register(1) < (short)Register(7); }
         }
 
         /// <summary>
