@@ -82,9 +82,9 @@ namespace Keysight.UXM.Platform.CIU
         }
 
 		/// <summary>
-		/// The teardown runs in this order: log the readings, remove head power, stop the clock,
-		/// put the RF path into reset, clear the fixed trigger bit, log again, and disable hot-swap
-		/// alerts. Each sensor log is written only if the sensor query succeeds.
+		/// The teardown runs in this order: log the readings, disable hot-swap alerts, remove head
+		/// power, stop the clock, put the RF path into reset, clear the fixed trigger bit, and log
+		/// again. Each sensor log is written only if the sensor query succeeds.
 		/// </summary>
 		protected override void ActuallyPowerDown()
 		{
@@ -95,6 +95,9 @@ namespace Keysight.UXM.Platform.CIU
                 Log(LogStatus.Info, "Bus voltage {0}V, shunt voltage: {1}V, current {2}A prior to switch off",
                                                                 busVolts, shuntVolts, shuntCurrent);
             }
+
+            // Disable alerts before the power goes, so its fall raises no hot-swap alert
+            Parent.EnableHotswapAlerts(Id, false);
 
             // Turn off power plane
             HeadControlRegister.ClearBit(CIUChannelCard.RegisterHeadControl.BitsEnableHeadPower);
@@ -108,14 +111,11 @@ namespace Keysight.UXM.Platform.CIU
             // Switch off any trigger lines
             HeadControlRegister.ClearBit(CIUChannelCard.RegisterHeadControl.BitTriggerAmplitudeControlFixed);
 
-            // Disable alerts
             if (Parent.QueryHotswapSensor(Id, out busVolts, out shuntVolts, out shuntCurrent))
             {
                 Log(LogStatus.Info, "Bus voltage {0}V, shunt voltage: {1}V, current {2}A",
                                                                 busVolts, shuntVolts, shuntCurrent);
             }
-            // Alerts are switched off last, after power has been removed.
-            Parent.EnableHotswapAlerts(Id, false);
 		}
 
         protected override void ActuallyPowerUp()

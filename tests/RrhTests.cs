@@ -61,6 +61,7 @@ namespace CIU.Tests
                 rrh.PowerDown();
 
                 Assert.Equal(0u, Stored(unit, ChannelCard.HeadB));
+                Assert.Equal(0, unit.ChannelCards[0].HotSwapB.AlertsRaised);  // alerts off before the power
                 Assert.False(rrh.PowerApplied);
                 Assert.False(rrh.CurrentSink());
                 Assert.False(rrh.RFPathsEnabled);

@@ -1,6 +1,6 @@
 // Stands in for the channel card's two remote radio heads as the card sees them: head power
-// (head register bit 0) feeding the head's TPS2483 readings, the head modem's register file and
-// the copy of a head calibration file.
+// (head register bit 0) feeding the head's TPS2483 readings and alert, the head modem's register
+// file and the copy of a head calibration file.
 namespace CIUStandIn
 {
     using System;
@@ -34,6 +34,12 @@ namespace CIUStandIn
         {
             return (Stored(headRegister) & 1) != 0;
         }
+
+        partial void Written(uint offset, uint value)
+        {
+            HotSwapA.WatchAlert();
+            HotSwapB.WatchAlert();
+        }
     }
 
     public partial class Tps2483
@@ -60,6 +66,23 @@ namespace CIUStandIn
         private double HeadShuntVolts
         {
             get { return _headPowered() ? ShuntVolts : 0; }
+        }
+
+        private bool _alerting;
+
+        /// <summary>
+        /// Times the alert came on, as seen after each write to the card (head power or the
+        /// chip's registers).
+        /// </summary>
+        public int AlertsRaised { get; private set; }
+
+        internal void WatchAlert()
+        {
+            if (Alert && !_alerting)
+            {
+                AlertsRaised++;
+            }
+            _alerting = Alert;
         }
     }
 
