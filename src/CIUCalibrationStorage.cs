@@ -89,16 +89,19 @@ namespace Keysight.UXM.Platform.CIU
         }
 
         /// <summary>
-        /// This uses CalRootPath, so it tests the PC folders only after SetLocation(PC) has pointed
-        /// the root there. While Location is Flash, it checks an "A:\\Calibration" path on the PC.
+        /// With Location PC this tests the folders under CalRootPath. While Location is Flash,
+        /// CalRootPath is the flash root, so the PC root is built from PCPath, as SetLocation(PC)
+        /// would.
         /// </summary>
         internal Boolean IsPCFSValid
         {
             get
             {
-                return Directory.Exists(CalRootPath) &&
-                       Directory.Exists(ChannelPath(Channel.A)) &&
-                       Directory.Exists(ChannelPath(Channel.B));
+                String root = (FileSystemLocation.PC == Location) ? CalRootPath : String.Format("{0}\\{1}", PCPath, CalRoot);
+
+                return Directory.Exists(root) &&
+                       Directory.Exists(String.Format("{0}\\{1}", root, ChannelRoot(Channel.A))) &&
+                       Directory.Exists(String.Format("{0}\\{1}", root, ChannelRoot(Channel.B)));
             }
         }
 
@@ -172,9 +175,8 @@ namespace Keysight.UXM.Platform.CIU
         }
 
         /// <summary>
-        /// On flash, only the entry names are returned and subdirectories are skipped. On the PC,
-        /// full paths from Directory.EnumerateFiles are returned. Callers must allow for both
-        /// forms.
+        /// Only the entry names are returned, as ReadFile and DeleteFile take them; on flash,
+        /// subdirectories are skipped.
         /// </summary>
         internal void GetFiles(String directory, out String[] calibrationFiles)
         {
@@ -211,7 +213,7 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     foreach (var fileName in Directory.EnumerateFiles(directory))
                     {
-                        fileNames.Add(fileName);
+                        fileNames.Add(Path.GetFileName(fileName));
                     }
                 }
                 else

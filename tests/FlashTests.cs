@@ -271,6 +271,12 @@ namespace CIU.Tests
                     Assert.True(Directory.Exists(Path.Combine(folder, "Calibration", "ChannelB")));
                     storage.ReadFile("pc.cal", out byte[] back);
                     Assert.Equal(content, back);
+
+                    // a listed entry names the file as ReadFile and DeleteFile take it
+                    storage.GetFiles(out string[] files);
+                    Assert.Equal(new[] { "pc.cal" }, files);
+                    storage.DeleteFile(files[0]);
+                    Assert.False(File.Exists(Path.Combine(folder, "Calibration", "pc.cal")));
                 });
             }
         }
