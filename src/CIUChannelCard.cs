@@ -845,9 +845,9 @@ namespace Keysight.UXM.Platform.CIU
                 // fields appear in the log automatically.
                 foreach (var field in stats.Value.GetType().GetFields())
                 {
-                    // The interpolated string is built first, so {0} becomes a literal 0 inside
-                    // it. The read or write argument then fills the already expanded placeholder.
-                    Log(LogStatus.Info, $"I2C register {0} metrics {stats.Key}: {field.Name} - {field.GetValue(stats.Value)}", readMetrics ? "read" : "write");
+                    // The placeholder is escaped in the interpolated string, so the read or write
+                    // argument fills it.
+                    Log(LogStatus.Info, $"I2C register {{0}} metrics {stats.Key}: {field.Name} - {field.GetValue(stats.Value)}", readMetrics ? "read" : "write");
                 }
             }
 
@@ -1103,6 +1103,10 @@ namespace Keysight.UXM.Platform.CIU
             {
                 QueryCommsRetries();
             }
+            catch (CIUException ceq)
+            {
+                Log(LogStatus.Exception, "Exception polling comms retries {0}", ceq);
+            }
             catch (VisaException vex)
             {
                 Log(LogStatus.Exception, "VISA Exception polling comms retries {0}", vex);
@@ -1251,8 +1255,9 @@ namespace Keysight.UXM.Platform.CIU
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Log(LogStatus.Exception, "Exception polling LO detector {0}", ex);
                 }
             }
 
@@ -1498,16 +1503,18 @@ namespace Keysight.UXM.Platform.CIU
 
                     // Model and id must match exactly (ordinal comparison). Anything else aborts
                     // construction with a CIUException after the registers and sensors have
-                    // already been created.
+                    // already been created; the VISA client is removed first, as no caller holds it.
                     if (!model.Equals("E7770", StringComparison.InvariantCulture))
                     {
                         Log(LogStatus.Exception, "Invalid model type - expected E7770 {0}!", model);
+                        Parent.VisaClientManagement.RemoveClient(ChannelCardInstance);
                         throw new CIUException($"Invalid model type - expected E7770 {model}!");
                     }
 
                     if (!id.Equals("hislipCHCARD", StringComparison.InvariantCulture))
                     {
                         Log(LogStatus.Exception, "Invalid channel card hardware {0}!", id);
+                        Parent.VisaClientManagement.RemoveClient(ChannelCardInstance);
                         throw new CIUException($"Invalid channel card hardware {id}!");
                     }
 
@@ -1774,12 +1781,14 @@ namespace Keysight.UXM.Platform.CIU
                 else
                 {
                     Log(LogStatus.Exception, "Failed to query IDN {0}", scpiError);
+                    Parent.VisaClientManagement.RemoveClient(ChannelCardInstance);
                     throw new CIUException($"SCPI query failed {scpiError}");
                 }
             }
             else
             {
                 Log(LogStatus.Exception, "Failed to create initial hardware connection {0}", scpiError);
+                Parent.VisaClientManagement.RemoveClient(ChannelCardInstance);
                 throw new CIUException($"SCPI query failed {scpiError}");
             }
         }
