@@ -457,6 +457,7 @@ namespace Keysight.UXM.Platform.CIU
         /// connections do not construct a valid path or the <paramref name="options" /> are not compatible.</exception>
         public void SetRFPath(Connector input, Connector output, params ConnectionOption[] options)
         {
+            options = options ?? new ConnectionOption[0];   // null: no options
             if (options != null && options.Length > 0)
             {
                 Log(LogStatus.ApiEnter, "ICIUDUTIFChannel.SetRFPath({0}, {1}, {2})", input, output, string.Join(",", options));
@@ -1746,6 +1747,7 @@ namespace Keysight.UXM.Platform.CIU
         /// the <paramref name="options" /> are not valid for the path.</exception>
         public void ChangeRFPathOptions(bool tx, params ConnectionOption[] options)
         {
+            options = options ?? new ConnectionOption[0];   // null: no options
             Log(LogStatus.ApiEnter, "ICIUDUTIFChannel.ChangeRFPathOptions({0}, {1})", tx, string.Join(",", options));
             if (this.RFPathsEnabled == true)
             {

@@ -390,13 +390,17 @@ namespace Keysight.UXM.Platform.CIU
                 }
                 else
                 {
-                    // With no data, the length is still placed in the command. Here the failure
-                    // branch neither logs nor throws.
+                    // With no data, the length is still placed in the command.
                     if (CIUVisaClient.ScpiErrorCodes.NoError == (scpiStatus = this.Visa.Query(string.Format(":MODEM:WR? {0},{1},{2}",
                                                                                                     this.ModemChannelId,
                                                                                                     register, length), null)))
                     {
                         this.Log(LogStatus.Info, "Null Data written to RRH modem");
+                    }
+                    else
+                    {
+                        this.Log(LogStatus.Exception, "Failed to send data to RRH modem{0}", scpiStatus);
+                        throw new CIUException(string.Format("SCPI query failed {0}", scpiStatus));
                     }
                 }
 
