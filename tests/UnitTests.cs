@@ -18,12 +18,14 @@ namespace CIU.Tests
         [Fact]
         public void D2_ConnectStartsFirmwareAndGivesIdentity()
         {
-            using (var unit = Rig.StartUnit(u => u.FirmwareRunning = false))
+            using (var unit = Rig.StartUnit(u => { u.FirmwareRunning = false; u.OffersEcho = true; }))
             using (var driver = Rig.NewDriver())
             using (var ciu = driver.CreateInstance(unit.Address))
             {
                 Assert.True(unit.FirmwareRunning);
                 Assert.Contains("/mnt/System.elf > /dev/null &", unit.Log);
+                // the echo it offered was refused: IAC DONT ECHO
+                Assert.Contains("IAC 254 1", unit.Log);
                 Assert.Equal(unit.Serial, ciu.Serial);
                 Assert.Equal(unit.Revision, ciu.FWRevision);
                 Assert.Same(ciu, driver.CreateInstance(unit.Address));

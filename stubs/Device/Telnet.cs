@@ -19,6 +19,11 @@ namespace CIUStandIn
         private int _nextPid = 700;
 
         /// <summary>
+        /// The shell announces that it will echo (IAC WILL ECHO) with its log-in prompt.
+        /// </summary>
+        public bool OffersEcho { get; set; }
+
+        /// <summary>
         /// `reboot -f` was received (the unit power-cycles).
         /// </summary>
         partial void RebootForced();
@@ -34,10 +39,10 @@ namespace CIUStandIn
             }
             Action<string> write = text =>
             {
-                byte[] data = Encoding.ASCII.GetBytes(text);
+                byte[] data = Encoding.GetEncoding("iso-8859-1").GetBytes(text);
                 stream.Write(data, 0, data.Length);
             };
-            write("\r\n" + HostName + " login: ");
+            write((OffersEcho ? "\u00FF\u00FB\u0001" : "") + "\r\n" + HostName + " login: ");
             string user = null;
             bool loggedIn = false;
             int job = 0;
@@ -51,11 +56,11 @@ namespace CIUStandIn
                 }
                 if (b == 0xFF)
                 {
-                    // IAC: skip the command and, for WILL/WONT/DO/DONT, its option
+                    // IAC: skip the command and record WILL/WONT/DO/DONT with its option, e.g. "IAC 254 1"
                     int command = stream.ReadByte();
                     if (command >= 251 && command <= 254)
                     {
-                        stream.ReadByte();
+                        Record(string.Format("IAC {0} {1}", command, stream.ReadByte()));
                     }
                     continue;
                 }

@@ -56,7 +56,7 @@ namespace CIUStandIn
         public int FirmwarePid { get; set; } = 612;
 
         /// <summary>
-        /// Every request the unit answered, in order (HiSLIP text and telnet command lines).
+        /// Every request the unit answered, in order (HiSLIP text, telnet command lines and options).
         /// </summary>
         public List<string> Log { get; } = new List<string>();
 
