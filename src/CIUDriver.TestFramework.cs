@@ -374,8 +374,15 @@ namespace Keysight.UXM.Platform.CIU
                 if (_stream != null)
                 {
                     // Sends 0x04 before closing, on the same stream, so it goes out before the
-                    // stream is shut.
-                    Send(new byte[] { 0x04 });
+                    // stream is shut; a peer that has already dropped the connection is closed all
+                    // the same.
+                    try
+                    {
+                        Send(new byte[] { 0x04 });
+                    }
+                    catch (System.IO.IOException)
+                    {
+                    }
 
                     if (timeout != 0)
                     {
@@ -413,9 +420,12 @@ namespace Keysight.UXM.Platform.CIU
 
         public void Dispose()
         {
-            // Close throws when no connection is open, so disposing an unopened or already closed
-            // instance throws.
-            Close();
+            // Close throws when no connection is open, so an unopened or already closed instance
+            // is left as it is.
+            if (_client != null)
+            {
+                Close();
+            }
         }
         #endregion
     }
