@@ -353,108 +353,113 @@ namespace Keysight.UXM.Platform.CIU
             // lock out all other threads and processes!
             if (_logMutex.WaitOne())
             {
-                // determine what logging options have been selected
-                if (options.Contains(LoggingOptions.LogToConsole))
+                try
                 {
-                    LogToConsole = true;
-                }
-
-                if (options.Contains(LoggingOptions.LogEvent))
-                {
-                    LogEvent = true;
-                }
-
-                if (options.Contains(LoggingOptions.LogToTextFile))
-                {
-                    try
+                    // determine what logging options have been selected
+                    if (options.Contains(LoggingOptions.LogToConsole))
                     {
-                        logFileInfo = new FileInfo(path);
-                    }
-                    catch (ArgumentException)
-                    {
-                    }
-                    catch (PathTooLongException)
-                    {
-                    }
-                    catch (NotSupportedException)
-                    {
+                        LogToConsole = true;
                     }
 
-                    if (logFileInfo != null)
+                    if (options.Contains(LoggingOptions.LogEvent))
                     {
-                        LogBasePath = path;
+                        LogEvent = true;
+                    }
 
-                        // does the directory exist?  If not we create it
-                        if (!Directory.Exists(Path.GetDirectoryName(path)))
+                    if (options.Contains(LoggingOptions.LogToTextFile))
+                    {
+                        try
                         {
-                            Directory.CreateDirectory(Path.GetDirectoryName(path));
+                            logFileInfo = new FileInfo(path);
+                        }
+                        catch (ArgumentException)
+                        {
+                        }
+                        catch (PathTooLongException)
+                        {
+                        }
+                        catch (NotSupportedException)
+                        {
                         }
 
-                        if (options.Contains(LoggingOptions.LogAppend))
+                        if (logFileInfo != null)
                         {
-                            // appending - limit to log file size no longer meaningful
-                            LimitLogFileSize = false;
-                            // The existing length is counted, but with the limit switched off it
-                            // is only tracked and never acts as a trigger.
-                            LogFileSize = logFileInfo.Exists ? (ulong)(logFileInfo.Length) : 0;
-                            _logFile = new StreamWriter(path, true); // append
-                            _logFile.WriteLine(@"----------------------------------- NEW INSTANCE ----------------------------------------");
+                            LogBasePath = path;
+
+                            // does the directory exist?  If not we create it
+                            if (!Directory.Exists(Path.GetDirectoryName(path)))
+                            {
+                                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                            }
+
+                            if (options.Contains(LoggingOptions.LogAppend))
+                            {
+                                // appending - limit to log file size no longer meaningful
+                                LimitLogFileSize = false;
+                                // The existing length is counted, but with the limit switched off it
+                                // is only tracked and never acts as a trigger.
+                                LogFileSize = logFileInfo.Exists ? (ulong)(logFileInfo.Length) : 0;
+                                _logFile = new StreamWriter(path, true); // append
+                                _logFile.WriteLine(@"----------------------------------- NEW INSTANCE ----------------------------------------");
+                            }
+                            else
+                            {
+                                if (LimitLogFileSize)
+                                {
+                                    PurgeOldLogFiles();
+                                    // With limiting on, the path passed in is used only as a naming
+                                    // base; the real file name carries a timestamp.
+                                    path = BuildLogFileName();
+                                }
+                                _logFile = new StreamWriter(path); // overwrite
+                                if (LimitLogFileSize)
+                                {
+                                    _logFile.WriteLine(@"---- Log started.  Limit log file size switch on. ----");
+                                }
+                                LogFileSize = 0;
+                            }
+
+                            ActiveLogPath = path;
+
+                            if (_logFile == null)
+                            {
+                                // StreamWriter throws rather than returning null, so an error opening
+                                // the file comes out of the constructor (the mutex is released below).
+                                Log(LogStatus.Error, @"Failed to create log file {0}", path);
+                            }
+                            else
+                            {
+                                LogToFile = true;
+                            }
                         }
                         else
                         {
-                            if (LimitLogFileSize)
-                            {
-                                PurgeOldLogFiles();
-                                // With limiting on, the path passed in is used only as a naming
-                                // base; the real file name carries a timestamp.
-                                path = BuildLogFileName();
-                            }
-                            _logFile = new StreamWriter(path); // overwrite
-                            if (LimitLogFileSize)
-                            {
-                                _logFile.WriteLine(@"---- Log started.  Limit log file size switch on. ----");
-                            }
-                            LogFileSize = 0;
-                        }
-
-                        ActiveLogPath = path;
-
-                        if (_logFile == null)
-                        {
-                            // StreamWriter throws rather than returning null, so an error opening
-                            // the file comes out of the constructor with the mutex still held.
-                            Log(LogStatus.Error, @"Failed to create log file {0}", path);
-                        }
-                        else
-                        {
-                            LogToFile = true;
+                            // LoggingOkay is not yet set, so this entry is dropped.
+                            Log(LogStatus.Error, String.Format(@"Log path '{0}' is invalid", path));
                         }
                     }
-                    else
-                    {
-                        // LoggingOkay is not yet set, so this entry is dropped.
-                        Log(LogStatus.Error, String.Format(@"Log path '{0}' is invalid", path));
-                    }
+
+                    Options = options;
+
+                    // Set before the queue and semaphore exist; a Log call from another thread in this
+                    // window would dereference null fields.
+                    LoggingOkay = true;
+
+                    // asynchronous dispatch thread
+                    _queueSemaphore = new SemaphoreSlim(0, int.MaxValue);
+                    _queueItems = new ConcurrentQueue<LogItem>();
+                    _runLogDispatchThread = true;
+                    _logDispatchThread = new Thread(LogDispatchThread) ;
+                    _logDispatchThread.Name = @"LogDispatchQueue";
+                    _logDispatchThread.Priority = ThreadPriority.BelowNormal;
+                    _logDispatchThread.Start();
                 }
-
-                Options = options;
-
-                // Set before the queue and semaphore exist; a Log call from another thread in this
-                // window would dereference null fields.
-                LoggingOkay = true;
-
-                // asynchronous dispatch thread
-                _queueSemaphore = new SemaphoreSlim(0, int.MaxValue);
-                _queueItems = new ConcurrentQueue<LogItem>();
-                _runLogDispatchThread = true;
-                _logDispatchThread = new Thread(LogDispatchThread) ;
-                _logDispatchThread.Name = @"LogDispatchQueue";
-                _logDispatchThread.Priority = ThreadPriority.BelowNormal;
-                _logDispatchThread.Start();
-
-                // Released only after the whole setup is done, so other processes see either no
-                // file or a file that is fully open.
-                _logMutex.ReleaseMutex();
+                finally
+                {
+                    // Released only after the whole setup is done, so other processes see either no
+                    // file or a file that is fully open; released too when the setup fails.
+                    _logMutex.ReleaseMutex();
+                }
             }
         }
 

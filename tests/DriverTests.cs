@@ -13,7 +13,12 @@ namespace CIU.Tests
         {
             var messages = new List<string>();
             string logFile;
-            // a driver that came and went on this thread leaves the next one free to start and log
+            // one that could not make its log folder, and one that came and went on this thread,
+            // leave the next one free to start and log
+            string notAFolder = Path.GetTempFileName();
+            CIUDriver.LogDirectory = Path.Combine(notAFolder, "logs");
+            Assert.ThrowsAny<IOException>(() => new CIUDriver("tests", LoggingOptions.LogToTextFile));
+            File.Delete(notAFolder);
             using (Rig.NewDriver())
             {
             }
