@@ -69,7 +69,7 @@ namespace Keysight.UXM.Platform.CIU
 
             try
             {
-                var files = Directory.GetFiles(logDir, String.Format(@"{0}{1}", logBaseName, logExtension));
+                var files = Directory.GetFiles(logDir == "" ? "." : logDir, String.Format(@"{0}{1}", logBaseName, logExtension));
                 if (files.Count() > MaximumNumberOfLogFilesToKeep)
                 {
                     // need to remove some log files
@@ -386,8 +386,8 @@ namespace Keysight.UXM.Platform.CIU
                         {
                             LogBasePath = path;
 
-                            // does the directory exist?  If not we create it
-                            if (!Directory.Exists(Path.GetDirectoryName(path)))
+                            // does the directory exist?  If not we create it (a bare file name is in the working directory)
+                            if (Path.GetDirectoryName(path) != "" && !Directory.Exists(Path.GetDirectoryName(path)))
                             {
                                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                             }

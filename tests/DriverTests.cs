@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Keysight.UXM.Platform.CIU;
@@ -31,6 +32,28 @@ namespace CIU.Tests
                 Assert.True(Rig.WaitFor(() => messages.Contains("entry 42"), 5000));
             }
             Assert.Contains("entry 42", File.ReadAllText(logFile));
+        }
+
+        // D1: a log folder of "" is the working folder
+        [Fact]
+        public void D1_LogsBesideTheProgramWithNoLogFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ciu-tests-" + Guid.NewGuid().ToString("N"));
+            string working = Directory.GetCurrentDirectory();
+            Directory.CreateDirectory(folder);
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                CIUDriver.LogDirectory = "";
+                using (new CIUDriver("tests", LoggingOptions.LogToTextFile))
+                {
+                }
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(working);
+            }
+            Assert.True(File.Exists(Path.Combine(folder, "CIU_tests.log")));
         }
     }
 }
