@@ -107,7 +107,7 @@ namespace Keysight.UXM.Platform.CIU
             string logBaseName = Path.GetFileNameWithoutExtension(LogBasePath);
             string logExtension = Path.GetExtension(LogBasePath);
             // Resolution is one second; two files built within the same second get the same name,
-            // and the second one overwrites the first.
+            // and the second one is appended to the first.
             logBaseName += DateTime.Now.ToString(@"_yyyy-MM-dd_HHmmss");
             return Path.Combine(logDir, String.Format(@"{0}{1}", logBaseName, logExtension));
         }
@@ -121,7 +121,7 @@ namespace Keysight.UXM.Platform.CIU
             int queueHighWaterMark = 0;
             int itemsProcessed = 0;
 
-            while (_runLogDispatchThread)
+            while (_runLogDispatchThread || !_queueItems.IsEmpty)
             {
                 // A false result means the timeout expired with nothing queued, not that the
                 // logger stopped.
@@ -193,7 +193,7 @@ namespace Keysight.UXM.Platform.CIU
                                                     _logFile.Close();
                                                     _logFile = null;
 
-                                                    _logFile = new StreamWriter(newLogFile);
+                                                    _logFile = new StreamWriter(newLogFile, true);
                                                     _logFile.WriteLine(@"**** Continue logging from truncated file {0} *****", ActiveLogPath);
                                                     // Purge happens after the new file exists, so the
                                                     // new file is counted and the "+1" leaves one more
@@ -280,8 +280,8 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     _runLogDispatchThread = false;
                     // Wakes the dispatch thread so it sees the stop flag at once instead of
-                    // waiting for its 4.5 second timeout. Items still queued at that point may
-                    // never be written.
+                    // waiting for its 4.5 second timeout. Items still queued at that point are
+                    // written before it ends.
                     _queueSemaphore.Release();
                     if (!_logDispatchThread.Join(5000))
                     {
@@ -308,8 +308,8 @@ namespace Keysight.UXM.Platform.CIU
                 }
                 if (_logMutex != null)
                 {
-                    // The file is closed only under the mutex, so it is not closed in the middle
-                    // of another process's rotation. On timeout it is left open.
+                    // The file is closed under the mutex, so it is not closed in the middle of
+                    // another process's rotation. On timeout it is closed all the same.
                     if (_logMutex.WaitOne(MutexTimeoutMilliSeconds))
                     {
                         if (_logFile != null)
@@ -323,6 +323,7 @@ namespace Keysight.UXM.Platform.CIU
                     {
                         // LoggingOkay is already false here, so this message is never queued.
                         Log(LogStatus.Error, @"Timeout disposing logger instance!");
+                        _logFile?.Close();
                     }
                     _logMutex.Dispose();
                     _logMutex = null;
@@ -411,7 +412,7 @@ namespace Keysight.UXM.Platform.CIU
                                     // base; the real file name carries a timestamp.
                                     path = BuildLogFileName();
                                 }
-                                _logFile = new StreamWriter(path); // overwrite
+                                _logFile = new StreamWriter(path, LimitLogFileSize); // overwrite (a timestamped name of the same second is appended to)
                                 if (LimitLogFileSize)
                                 {
                                     _logFile.WriteLine(@"---- Log started.  Limit log file size switch on. ----");
