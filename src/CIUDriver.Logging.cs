@@ -387,7 +387,8 @@ namespace Keysight.UXM.Platform.CIU
                         {
                             LogBasePath = path;
 
-                            // does the directory exist?  If not we create it (a bare file name is in the working directory)
+                            // does the directory exist?  If not we create it
+                            // (a bare file name is in the working directory)
                             if (Path.GetDirectoryName(path) != "" && !Directory.Exists(Path.GetDirectoryName(path)))
                             {
                                 Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -412,7 +413,8 @@ namespace Keysight.UXM.Platform.CIU
                                     // base; the real file name carries a timestamp.
                                     path = BuildLogFileName();
                                 }
-                                _logFile = new StreamWriter(path, LimitLogFileSize); // overwrite (a timestamped name of the same second is appended to)
+                                // overwrite; a timestamped name built in the same second is appended to
+                                _logFile = new StreamWriter(path, LimitLogFileSize);
                                 if (LimitLogFileSize)
                                 {
                                     _logFile.WriteLine(@"---- Log started.  Limit log file size switch on. ----");

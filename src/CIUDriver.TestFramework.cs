@@ -408,7 +408,8 @@ namespace Keysight.UXM.Platform.CIU
         {
             // determines if option suggests the remote service will echo all traffic
             bool does = false;
-            // The server announcing WILL ECHO, or asking DO ECHO, is treated as meaning traffic will be echoed.
+            // The server announcing WILL ECHO, or asking DO ECHO, is treated as meaning traffic will
+            // be echoed.
             if ((option.Key == Commands.DO || option.Key == Commands.WILL) && (option.Value == (int)TelnetOptions.Echo))
             {
                 does = true;
