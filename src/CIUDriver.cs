@@ -129,137 +129,137 @@ namespace Keysight.UXM.Platform.CIU
                 throw new CIUException("There should only be one active CIUDriver instance!");
             }
 
-            // A failure from here on releases what was taken, above all the single-instance mutex,
-            // so that a later driver can start.
-            try
+            if (logOptions == null || logOptions.Length == 0)
             {
-                if (logOptions == null || logOptions.Length == 0)
-                {
-                    // With no options given, the logger gets a one-element array holding a default
-                    // LoggingOptions value.
-                    logOptions = new LoggingOptions[1];
-                }
+                // With no options given, the logger gets a one-element array holding a default
+                // LoggingOptions value.
+                logOptions = new LoggingOptions[1];
+            }
 
-                // Start from the configured log file size limit option
-                bool limitLogFile = LimitLogFile;
+            // Start from the configured log file size limit option
+            bool limitLogFile = LimitLogFile;
+            {
+                // Override with registry value if present
+                int valRegistry;
+                // The registry can only flip the configured option: when limiting is off, a
+                // positive "LimitLogFileSize" turns it on; when limiting is on, a positive
+                // "DontLimitLogSize" turns it off. A missing value or one of zero or less leaves
+                // the configured choice unchanged.
+                if (!limitLogFile)
                 {
-                    // Override with registry value if present
-                    int valRegistry;
-                    // The registry can only flip the configured option: when limiting is off, a
-                    // positive "LimitLogFileSize" turns it on; when limiting is on, a positive
-                    // "DontLimitLogSize" turns it off. A missing value or one of zero or less leaves
-                    // the configured choice unchanged.
-                    if (!limitLogFile)
+                    if (Helpers.ReadE770RegValue("LimitLogFileSize", out valRegistry))
                     {
-                        if (Helpers.ReadE770RegValue("LimitLogFileSize", out valRegistry))
+                        if (valRegistry > 0)
                         {
-                            if (valRegistry > 0)
-                            {
-                                limitLogFile = true;
-                            }
+                            limitLogFile = true;
                         }
                     }
-                    else
-                    {
-                        if (Helpers.ReadE770RegValue("DontLimitLogSize", out valRegistry))
-                        {
-                            if (valRegistry > 0)
-                            {
-                                limitLogFile = false;
-                            }
-                        }
-                    }
-                }
-
-                // Create log file
-                client = client.Replace('-', '_');
-                // Dashes, spaces and colons in the client name become underscores, so "Tool A:1"
-                // yields the log file "CIU_Tool_A_1.log" and the same sanitised name is used as the
-                // client name.
-                client = client.Replace(' ', '_');
-                client = client.Replace(':', '_');
-                string logfile;
-                // A LogFileName set beforehand replaces the per-client name, but the file is still
-                // placed under LogDirectory.
-                if (LogFileName == null)
-                {
-                    logfile = Path.Combine(LogDirectory, string.Format("CIU_{0}.log", client));
                 }
                 else
                 {
-                    logfile = Path.Combine(LogDirectory, LogFileName);
+                    if (Helpers.ReadE770RegValue("DontLimitLogSize", out valRegistry))
+                    {
+                        if (valRegistry > 0)
+                        {
+                            limitLogFile = false;
+                        }
+                    }
                 }
+            }
+
+            // Create log file
+            client = client.Replace('-', '_');
+            // Dashes, spaces and colons in the client name become underscores, so "Tool A:1"
+            // yields the log file "CIU_Tool_A_1.log" and the same sanitised name is used as the
+            // client name.
+            client = client.Replace(' ', '_');
+            client = client.Replace(':', '_');
+            string logfile;
+            // A LogFileName set beforehand replaces the per-client name, but the file is still
+            // placed under LogDirectory.
+            if (LogFileName == null)
+            {
+                logfile = Path.Combine(LogDirectory, string.Format("CIU_{0}.log", client));
+            }
+            else
+            {
+                logfile = Path.Combine(LogDirectory, LogFileName);
+            }
+            try
+            {
                 _logger = new Logger(client, logfile, limitLogFile, MaximumLogFiles, MaximumLogFileSizeBytes, logOptions);
-                _logger.Logging += _logger_Logging;
-                _loggerClient = new LoggerClient(_logger, client);
-
-                _dictionaryCIUs = new Dictionary<IPAddress, CIUManagement>();
-
-                ClientName = client;
-
-                // Report the VISA connection time-outs configured in the registry
-                try
-                {
-                    // The key is opened in the view that matches the operating system's bitness, so a
-                    // 32-bit process on a 64-bit system still reads the 64-bit hive.
-                    string strKey = @"SOFTWARE\Agilent\IO Libraries\CurrentVersion\INTF0";
-                    RegistryKey _key;
-                    if (Environment.Is64BitOperatingSystem)
-                    {
-                        _key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                    }
-                    else
-                    {
-                        _key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                    }
-
-                    // Any failure here, such as a missing key or value, a non-numeric string or a
-                    // value too large for a uint, is swallowed, so the time-out report is simply left
-                    // out and construction carries on.
-                    if (_key != null)
-                    {
-                        RegistryKey _keyIVisa = _key.OpenSubKey(strKey);
-                        string strConnectTO = (string)_keyIVisa.GetValue("ConnectTimeoutMs");
-                        string strLanDeltaMs = (string)_keyIVisa.GetValue("LanDeltaMs");
-                        uint connectTO = UInt32.Parse(strConnectTO);
-                        uint lanDeltaTO = UInt32.Parse(strLanDeltaMs);
-                        // Either time-out reaching the 5000 ms default, for example a connection
-                        // time-out of 5000 with a LAN delta of 200, logs a warning instead of an info
-                        // line.
-                        if (connectTO >= DefaultVISAConnectionTOMilliseconds || lanDeltaTO >= DefaultVISAConnectionTOMilliseconds)
-                        {
-                            _logger.Log(LogStatus.Warning, "VISA long connection time-outs: Connection {0} ms, LAN Delta {1} ms", connectTO, lanDeltaTO);
-                        }
-                        else
-                        {
-                            _logger.Log(LogStatus.Info, "VISA connection time-outs: Connection {0} ms, LAN Delta {1} ms", connectTO, lanDeltaTO);
-                        }
-                    }
-                }
-                catch (Exception)
-                {
-                }
-
-                VisaManagement.GetInstance(_loggerClient.LogInstance, out _visaManagement);
-
-                FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(file);
-
-                _logger.Log(LogStatus.Info, "Created new instance of CIUDriver for client '{0}' (driver {1})", client, fvi.FileVersion);
-                _logger.Log(LogStatus.Info, "Driver using HiSLIP library for communications");
-                // Only the registry turning limiting on is written back to the static LimitLogFile, so
-                // later instances start limited; a registry override that turns limiting off is used
-                // for this logger but never stored.
-                if (limitLogFile && !LimitLogFile)
-                {
-                    // Overridden by registry!
-                    _logger.Log(LogStatus.Warning, "Registry override log file size limit option");
-                    LimitLogFile = limitLogFile;
-                }
             }
             catch
             {
+                // e.g. the log file cannot be made: the single-instance mutex is released, so that
+                // a later driver can start
                 Dispose();
                 throw;
+            }
+            _logger.Logging += _logger_Logging;
+            _loggerClient = new LoggerClient(_logger, client);
+
+            _dictionaryCIUs = new Dictionary<IPAddress, CIUManagement>();
+
+            ClientName = client;
+
+            // Report the VISA connection time-outs configured in the registry
+            try
+            {
+                // The key is opened in the view that matches the operating system's bitness, so a
+                // 32-bit process on a 64-bit system still reads the 64-bit hive.
+                string strKey = @"SOFTWARE\Agilent\IO Libraries\CurrentVersion\INTF0";
+                RegistryKey _key;
+                if (Environment.Is64BitOperatingSystem)
+                {
+                    _key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                }
+                else
+                {
+                    _key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                }
+
+                // Any failure here, such as a missing key or value, a non-numeric string or a
+                // value too large for a uint, is swallowed, so the time-out report is simply left
+                // out and construction carries on.
+                if (_key != null)
+                {
+                    RegistryKey _keyIVisa = _key.OpenSubKey(strKey);
+                    string strConnectTO = (string)_keyIVisa.GetValue("ConnectTimeoutMs");
+                    string strLanDeltaMs = (string)_keyIVisa.GetValue("LanDeltaMs");
+                    uint connectTO = UInt32.Parse(strConnectTO);
+                    uint lanDeltaTO = UInt32.Parse(strLanDeltaMs);
+                    // Either time-out reaching the 5000 ms default, for example a connection
+                    // time-out of 5000 with a LAN delta of 200, logs a warning instead of an info
+                    // line.
+                    if (connectTO >= DefaultVISAConnectionTOMilliseconds || lanDeltaTO >= DefaultVISAConnectionTOMilliseconds)
+                    {
+                        _logger.Log(LogStatus.Warning, "VISA long connection time-outs: Connection {0} ms, LAN Delta {1} ms", connectTO, lanDeltaTO);
+                    }
+                    else
+                    {
+                        _logger.Log(LogStatus.Info, "VISA connection time-outs: Connection {0} ms, LAN Delta {1} ms", connectTO, lanDeltaTO);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            VisaManagement.GetInstance(_loggerClient.LogInstance, out _visaManagement);
+
+            FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(file);
+
+            _logger.Log(LogStatus.Info, "Created new instance of CIUDriver for client '{0}' (driver {1})", client, fvi.FileVersion);
+            _logger.Log(LogStatus.Info, "Driver using HiSLIP library for communications");
+            // Only the registry turning limiting on is written back to the static LimitLogFile, so
+            // later instances start limited; a registry override that turns limiting off is used
+            // for this logger but never stored.
+            if (limitLogFile && !LimitLogFile)
+            {
+                // Overridden by registry!
+                _logger.Log(LogStatus.Warning, "Registry override log file size limit option");
+                LimitLogFile = limitLogFile;
             }
         }
 
