@@ -69,7 +69,7 @@ namespace Keysight.UXM.Platform.CIU
 
             try
             {
-                var files = Directory.GetFiles(logDir, String.Format(@"{0}{1}", logBaseName, logExtension));
+                var files = Directory.GetFiles(logDir == "" ? "." : logDir, String.Format(@"{0}{1}", logBaseName, logExtension));
                 if (files.Count() > MaximumNumberOfLogFilesToKeep)
                 {
                     // need to remove some log files
@@ -107,7 +107,7 @@ namespace Keysight.UXM.Platform.CIU
             string logBaseName = Path.GetFileNameWithoutExtension(LogBasePath);
             string logExtension = Path.GetExtension(LogBasePath);
             // Resolution is one second; two files built within the same second get the same name,
-            // and the second one overwrites the first.
+            // and the second one is appended to the first.
             logBaseName += DateTime.Now.ToString(@"_yyyy-MM-dd_HHmmss");
             return Path.Combine(logDir, String.Format(@"{0}{1}", logBaseName, logExtension));
         }
@@ -121,7 +121,7 @@ namespace Keysight.UXM.Platform.CIU
             int queueHighWaterMark = 0;
             int itemsProcessed = 0;
 
-            while (_runLogDispatchThread)
+            while (_runLogDispatchThread || !_queueItems.IsEmpty)
             {
                 // A false result means the timeout expired with nothing queued, not that the
                 // logger stopped.
@@ -193,7 +193,7 @@ namespace Keysight.UXM.Platform.CIU
                                                     _logFile.Close();
                                                     _logFile = null;
 
-                                                    _logFile = new StreamWriter(newLogFile);
+                                                    _logFile = new StreamWriter(newLogFile, true);
                                                     _logFile.WriteLine(@"**** Continue logging from truncated file {0} *****", ActiveLogPath);
                                                     // Purge happens after the new file exists, so the
                                                     // new file is counted and the "+1" leaves one more
@@ -280,8 +280,8 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     _runLogDispatchThread = false;
                     // Wakes the dispatch thread so it sees the stop flag at once instead of
-                    // waiting for its 4.5 second timeout. Items still queued at that point may
-                    // never be written.
+                    // waiting for its 4.5 second timeout. Items still queued at that point are
+                    // written before it ends.
                     _queueSemaphore.Release();
                     if (!_logDispatchThread.Join(5000))
                     {
@@ -308,8 +308,8 @@ namespace Keysight.UXM.Platform.CIU
                 }
                 if (_logMutex != null)
                 {
-                    // The file is closed only under the mutex, so it is not closed in the middle
-                    // of another process's rotation. On timeout it is left open.
+                    // The file is closed under the mutex, so it is not closed in the middle of
+                    // another process's rotation. On timeout it is closed all the same.
                     if (_logMutex.WaitOne(MutexTimeoutMilliSeconds))
                     {
                         if (_logFile != null)
@@ -323,6 +323,7 @@ namespace Keysight.UXM.Platform.CIU
                     {
                         // LoggingOkay is already false here, so this message is never queued.
                         Log(LogStatus.Error, @"Timeout disposing logger instance!");
+                        _logFile?.Close();
                     }
                     _logMutex.Dispose();
                     _logMutex = null;
@@ -353,108 +354,115 @@ namespace Keysight.UXM.Platform.CIU
             // lock out all other threads and processes!
             if (_logMutex.WaitOne())
             {
-                // determine what logging options have been selected
-                if (options.Contains(LoggingOptions.LogToConsole))
+                try
                 {
-                    LogToConsole = true;
-                }
-
-                if (options.Contains(LoggingOptions.LogEvent))
-                {
-                    LogEvent = true;
-                }
-
-                if (options.Contains(LoggingOptions.LogToTextFile))
-                {
-                    try
+                    // determine what logging options have been selected
+                    if (options.Contains(LoggingOptions.LogToConsole))
                     {
-                        logFileInfo = new FileInfo(path);
-                    }
-                    catch (ArgumentException)
-                    {
-                    }
-                    catch (PathTooLongException)
-                    {
-                    }
-                    catch (NotSupportedException)
-                    {
+                        LogToConsole = true;
                     }
 
-                    if (logFileInfo != null)
+                    if (options.Contains(LoggingOptions.LogEvent))
                     {
-                        LogBasePath = path;
+                        LogEvent = true;
+                    }
 
-                        // does the directory exist?  If not we create it
-                        if (!Directory.Exists(Path.GetDirectoryName(path)))
+                    if (options.Contains(LoggingOptions.LogToTextFile))
+                    {
+                        try
                         {
-                            Directory.CreateDirectory(Path.GetDirectoryName(path));
+                            logFileInfo = new FileInfo(path);
+                        }
+                        catch (ArgumentException)
+                        {
+                        }
+                        catch (PathTooLongException)
+                        {
+                        }
+                        catch (NotSupportedException)
+                        {
                         }
 
-                        if (options.Contains(LoggingOptions.LogAppend))
+                        if (logFileInfo != null)
                         {
-                            // appending - limit to log file size no longer meaningful
-                            LimitLogFileSize = false;
-                            // The existing length is counted, but with the limit switched off it
-                            // is only tracked and never acts as a trigger.
-                            LogFileSize = logFileInfo.Exists ? (ulong)(logFileInfo.Length) : 0;
-                            _logFile = new StreamWriter(path, true); // append
-                            _logFile.WriteLine(@"----------------------------------- NEW INSTANCE ----------------------------------------");
+                            LogBasePath = path;
+
+                            // does the directory exist?  If not we create it
+                            // (a bare file name is in the working directory)
+                            if (Path.GetDirectoryName(path) != "" && !Directory.Exists(Path.GetDirectoryName(path)))
+                            {
+                                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                            }
+
+                            if (options.Contains(LoggingOptions.LogAppend))
+                            {
+                                // appending - limit to log file size no longer meaningful
+                                LimitLogFileSize = false;
+                                // The existing length is counted, but with the limit switched off it
+                                // is only tracked and never acts as a trigger.
+                                LogFileSize = logFileInfo.Exists ? (ulong)(logFileInfo.Length) : 0;
+                                _logFile = new StreamWriter(path, true); // append
+                                _logFile.WriteLine(@"----------------------------------- NEW INSTANCE ----------------------------------------");
+                            }
+                            else
+                            {
+                                if (LimitLogFileSize)
+                                {
+                                    PurgeOldLogFiles();
+                                    // With limiting on, the path passed in is used only as a naming
+                                    // base; the real file name carries a timestamp.
+                                    path = BuildLogFileName();
+                                }
+                                // overwrite; a timestamped name built in the same second is appended to
+                                _logFile = new StreamWriter(path, LimitLogFileSize);
+                                if (LimitLogFileSize)
+                                {
+                                    _logFile.WriteLine(@"---- Log started.  Limit log file size switch on. ----");
+                                }
+                                LogFileSize = 0;
+                            }
+
+                            ActiveLogPath = path;
+
+                            if (_logFile == null)
+                            {
+                                // StreamWriter throws rather than returning null, so an error opening
+                                // the file comes out of the constructor (the mutex is released below).
+                                Log(LogStatus.Error, @"Failed to create log file {0}", path);
+                            }
+                            else
+                            {
+                                LogToFile = true;
+                            }
                         }
                         else
                         {
-                            if (LimitLogFileSize)
-                            {
-                                PurgeOldLogFiles();
-                                // With limiting on, the path passed in is used only as a naming
-                                // base; the real file name carries a timestamp.
-                                path = BuildLogFileName();
-                            }
-                            _logFile = new StreamWriter(path); // overwrite
-                            if (LimitLogFileSize)
-                            {
-                                _logFile.WriteLine(@"---- Log started.  Limit log file size switch on. ----");
-                            }
-                            LogFileSize = 0;
-                        }
-
-                        ActiveLogPath = path;
-
-                        if (_logFile == null)
-                        {
-                            // StreamWriter throws rather than returning null, so an error opening
-                            // the file comes out of the constructor with the mutex still held.
-                            Log(LogStatus.Error, @"Failed to create log file {0}", path);
-                        }
-                        else
-                        {
-                            LogToFile = true;
+                            // LoggingOkay is not yet set, so this entry is dropped.
+                            Log(LogStatus.Error, String.Format(@"Log path '{0}' is invalid", path));
                         }
                     }
-                    else
-                    {
-                        // LoggingOkay is not yet set, so this entry is dropped.
-                        Log(LogStatus.Error, String.Format(@"Log path '{0}' is invalid", path));
-                    }
+
+                    Options = options;
+
+                    // Set before the queue and semaphore exist; a Log call from another thread in this
+                    // window would dereference null fields.
+                    LoggingOkay = true;
+
+                    // asynchronous dispatch thread
+                    _queueSemaphore = new SemaphoreSlim(0, int.MaxValue);
+                    _queueItems = new ConcurrentQueue<LogItem>();
+                    _runLogDispatchThread = true;
+                    _logDispatchThread = new Thread(LogDispatchThread) ;
+                    _logDispatchThread.Name = @"LogDispatchQueue";
+                    _logDispatchThread.Priority = ThreadPriority.BelowNormal;
+                    _logDispatchThread.Start();
                 }
-
-                Options = options;
-
-                // Set before the queue and semaphore exist; a Log call from another thread in this
-                // window would dereference null fields.
-                LoggingOkay = true;
-
-                // asynchronous dispatch thread
-                _queueSemaphore = new SemaphoreSlim(0, int.MaxValue);
-                _queueItems = new ConcurrentQueue<LogItem>();
-                _runLogDispatchThread = true;
-                _logDispatchThread = new Thread(LogDispatchThread) ;
-                _logDispatchThread.Name = @"LogDispatchQueue";
-                _logDispatchThread.Priority = ThreadPriority.BelowNormal;
-                _logDispatchThread.Start();
-
-                // Released only after the whole setup is done, so other processes see either no
-                // file or a file that is fully open.
-                _logMutex.ReleaseMutex();
+                finally
+                {
+                    // Released only after the whole setup is done, so other processes see either no
+                    // file or a file that is fully open; released too when the setup fails.
+                    _logMutex.ReleaseMutex();
+                }
             }
         }
 

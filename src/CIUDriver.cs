@@ -185,7 +185,17 @@ namespace Keysight.UXM.Platform.CIU
             {
                 logfile = Path.Combine(LogDirectory, LogFileName);
             }
-            _logger = new Logger(client, logfile, limitLogFile, MaximumLogFiles, MaximumLogFileSizeBytes, logOptions);
+            try
+            {
+                _logger = new Logger(client, logfile, limitLogFile, MaximumLogFiles, MaximumLogFileSizeBytes, logOptions);
+            }
+            catch
+            {
+                // e.g. the log file cannot be made: the single-instance mutex is released, so that
+                // a later driver can start
+                Dispose();
+                throw;
+            }
             _logger.Logging += _logger_Logging;
             _loggerClient = new LoggerClient(_logger, client);
 

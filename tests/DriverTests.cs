@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Keysight.UXM.Platform.CIU;
@@ -13,7 +14,12 @@ namespace CIU.Tests
         {
             var messages = new List<string>();
             string logFile;
-            // a driver that came and went on this thread leaves the next one free to start and log
+            // one that could not make its log folder, and one that came and went on this thread,
+            // leave the next one free to start and log
+            string notAFolder = Path.GetTempFileName();
+            CIUDriver.LogDirectory = Path.Combine(notAFolder, "logs");
+            Assert.ThrowsAny<IOException>(() => new CIUDriver("tests", LoggingOptions.LogToTextFile));
+            File.Delete(notAFolder);
             using (Rig.NewDriver())
             {
             }
@@ -26,6 +32,28 @@ namespace CIU.Tests
                 Assert.True(Rig.WaitFor(() => messages.Contains("entry 42"), 5000));
             }
             Assert.Contains("entry 42", File.ReadAllText(logFile));
+        }
+
+        // D1: a log folder of "" is the working folder
+        [Fact]
+        public void D1_LogsBesideTheProgramWithNoLogFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ciu-tests-" + Guid.NewGuid().ToString("N"));
+            string working = Directory.GetCurrentDirectory();
+            Directory.CreateDirectory(folder);
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                CIUDriver.LogDirectory = "";
+                using (new CIUDriver("tests", LoggingOptions.LogToTextFile))
+                {
+                }
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(working);
+            }
+            Assert.True(File.Exists(Path.Combine(folder, "CIU_tests.log")));
         }
     }
 }
