@@ -572,6 +572,9 @@ namespace Keysight.UXM.Platform.CIU
         }
         catch (Exception)
         {
+          // A failed transfer leaves the core in master mode holding the bus; clearing control
+          // releases it, so that the next attempt does not time out waiting for an idle bus.
+          _registerControl.Clear();
           if (retries > 0) // Outer loop control
           {
             Log(LogStatus.Debug, "ReadI2CRegister() - exception occurred after {0} ({1} accumulative errors)", System.DateTime.Now - start, ++_readMetrics.NumberOfTransferIssues);

@@ -141,6 +141,25 @@ namespace CIU.Tests
             }
         }
 
+        // C4: a sensor that leaves its address unacknowledged once is read at the retry
+        [Fact]
+        public void C4_TemperatureIsReadAfterTheSensorRefusesItsAddressOnce()
+        {
+            using (var unit = Rig.StartUnit(u => u.FitChannelCard(1).Temperature.Celsius = 30.0))
+            using (var driver = Rig.NewDriver())
+            {
+                var card = Enumerate(driver, unit).ChannelCards.Single();
+                lock (unit.Sync)
+                {
+                    unit.ChannelCards[0].Temperature.Refusals = 1;
+                }
+
+                card.QueryTemperature(out double celsius);
+
+                Assert.Equal(30.0, celsius);
+            }
+        }
+
         // C5
         [Fact]
         public void C5_TriggerRoutingLandsInTheCardsTriggerRegister()

@@ -19,6 +19,11 @@ namespace CIUStandIn
         /// </summary>
         public byte Pointer { get; protected set; }
 
+        /// <summary>
+        /// Address phases the chip leaves unacknowledged (busy) before it answers again.
+        /// </summary>
+        public int Refusals { get; set; }
+
         internal void Start(bool read)
         {
             _pointerSet = read;
@@ -394,6 +399,11 @@ namespace CIUStandIn
             _rx.Clear();
             _reading = (address & 1) != 0;
             _addressed = (address >> 1) == Device.Address;
+            if (_addressed && Device.Refusals > 0)
+            {
+                Device.Refusals--;
+                _addressed = false;
+            }
             if (!_addressed)
             {
                 _latched |= 1u << 1;
