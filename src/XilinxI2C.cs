@@ -297,9 +297,9 @@ namespace Keysight.UXM.Platform.CIU
 
       // Handle prior stop condition?
       getVal = _registerControl.Query();
-      // The repeat-start bit is left set only by a preceding write that ended with RepeatedStart;
-      // in that case the core still owns the bus, so the read re-addresses the slave without
-      // waiting for busy or clearing bus-not-busy.
+      // The repeat-start bit is left set only by a preceding transfer that ended with
+      // RepeatedStart; in that case the core still owns the bus, so the read re-addresses the
+      // slave without waiting for busy or clearing bus-not-busy.
       if(Helpers.IsBitSet(getVal, RegisterControl.BitRepeatStart))
       {
         // Switch into RX master mode
@@ -441,10 +441,11 @@ namespace Keysight.UXM.Platform.CIU
       if(!_registerControl.QueryBit(RegisterControl.BitRepeatStart))
       {
         _registerControl.Clear();
-      }
 
-      // Wait for I2C to return to idle (or we raise a error for timeout)
-      _registerStatus.WaitForBitState(RegisterStatus.BitBusBusy, false, timeout, 1, "Timeout waiting for I2C bus to go idle at end of read");
+        // Wait for I2C to return to idle (or we raise a error for timeout); under a repeated
+        // start the core keeps the bus for the next transfer
+        _registerStatus.WaitForBitState(RegisterStatus.BitBusBusy, false, timeout, 1, "Timeout waiting for I2C bus to go idle at end of read");
+      }
     }
 
     /// <summary>
