@@ -1158,7 +1158,10 @@ namespace Keysight.UXM.Platform.CIU
       // Enable all interrupts
       _registerGIER.Update(RegisterGlobalIER.EnableAllInterrupts);
 
-      _registerReset.Update(RegisterReset.ResetMask); // Reset the core itself
+      if (reset)
+      {
+        _registerReset.Update(RegisterReset.ResetMask); // Reset the core itself
+      }
       DeviceSpecificInit();
 
       Initialised = true;
