@@ -181,8 +181,6 @@ namespace Keysight.UXM.Platform.CIU
             {
                 throw new ArgumentOutOfRangeException("position", string.Format("Extraction from bit {0} is not allowed - out of Int32 range", position));
             }
-            // Width 32 passes this check, but 1 << 32 wraps to 1 in C#, so the mask becomes 0 and
-            // the result is always 0.
             if (width < 1 || width > 32)
             {
                 throw new ArgumentOutOfRangeException("width", string.Format("Width of {0} is not allowed - needs to be non-zero and in Int32 range", width));
@@ -195,7 +193,7 @@ namespace Keysight.UXM.Platform.CIU
             // Casting to int before the shift makes it arithmetic, so when bit 31 is set, sign
             // bits fill the top. The mask below only removes them when width is less than 32.
             shift = (int)containerCopy >> position;
-            mask = (1 << width) - 1;
+            mask = (int)((1L << width) - 1);
 
             return (uint)(shift & mask);
         }
@@ -227,7 +225,7 @@ namespace Keysight.UXM.Platform.CIU
                 throw new ArgumentOutOfRangeException("width", string.Format("Width of {0} is not allowed when position is {1} - exceeds range of Int32", width, position));
             }
 
-            mask = (1 << width) - 1;
+            mask = (int)((1L << width) - 1);
 
             // Clears the target field before the OR, so old bits in the field cannot survive into
             // the new value.
@@ -305,7 +303,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 for (int n = 0; n < width; n++)
                 {
-                    int srcPtr = 1 << n;
+                    uint srcPtr = 1u << n;
                     int dstPtr = 1 << (width - (1 + n));
 
                     if ((source & srcPtr) == srcPtr)
