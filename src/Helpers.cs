@@ -43,12 +43,15 @@ namespace Keysight.UXM.Platform.CIU
 
                 if (root != null)
                 {
-                    RegistryKey e770Root = root.OpenSubKey(CIUSettingsRegistryKey);
-                    // A missing subkey leaves e770Root null, and a missing value makes the
-                    // unboxing cast throw. Both end in the catch below, so only a real DWORD read
-                    // gives true.
-                    value = (int)e770Root.GetValue(key);
-                    rv = true;
+                    using (root)
+                    using (RegistryKey e770Root = root.OpenSubKey(CIUSettingsRegistryKey))
+                    {
+                        // A missing subkey leaves e770Root null, and a missing value makes the
+                        // unboxing cast throw. Both end in the catch below, so only a real DWORD
+                        // read gives true.
+                        value = (int)e770Root.GetValue(key);
+                        rv = true;
+                    }
                 }
             }
             catch (Exception)
