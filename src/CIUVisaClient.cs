@@ -825,7 +825,7 @@ namespace Keysight.UXM.Platform.CIU
                 }
 
                 // Drop up into base class if needed
-                if (objInfo.BaseType != typeof(Register))
+                if (objInfo != typeof(Register) && objInfo.BaseType != typeof(Register))
                 {
                     result += Dump(extraIndent, current, objInfo.BaseType, justSetBits);
                 }
