@@ -839,9 +839,7 @@ namespace Keysight.UXM.Platform.CIU
                 string result = "";
                 if (extraIndent) result += "\t";
                 result += string.Format("Register {0} ({1:X4}) - {2:X4}:\n", Description, AbsoluteAddress, current);
-                // With justSetBits false, control always goes to the "No bits set" branch, even
-                // when bits are set.
-                if (justSetBits && current != 0)
+                if (current != 0)
                 {
                     result += Dump(extraIndent, current, GetType(), justSetBits);
                 }
@@ -860,7 +858,7 @@ namespace Keysight.UXM.Platform.CIU
                 string result = "";
                 if (extraIndent) result += "\t";
                 result += string.Format("Register {0} ({1:X4}) - {2:X4}:\n", Description, AbsoluteAddress, value);
-                if (justSetBits && value != 0)
+                if (value != 0)
                 {
                     result += Dump(extraIndent, value, GetType(), justSetBits);
                 }
