@@ -347,13 +347,13 @@ namespace Keysight.UXM.Platform.CIU
                 ScpiErrorCodes status;
                 // Output registers are not readable from the host. The bit change is applied on
                 // top of the cached copy, and without the cache the write would wipe every other
-                // bit.
+                // bit. A cached copy never primed is refused, as for a cached read.
                 if (Access == RegisterAccessType.Output)
                 {
                     // Output registers must be cached or host write back is destructive
                     if (Cached)
                     {
-                        current = LastValue;
+                        current = _client.ReadCachedRegValue(AbsoluteAddress);
                     }
                     else
                     {
@@ -365,7 +365,7 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     if (Cached)
                     {
-                        current = LastValue;
+                        current = _client.ReadCachedRegValue(AbsoluteAddress);
                     }
                     else
                     {
