@@ -886,12 +886,16 @@ namespace Keysight.UXM.Platform.CIU
         internal bool ReEstablishConnection()
         {
             // This reuses the device name of the current Client, so it needs a live Client
-            // reference. The old instrument's Disconnected subscription is not moved to the new
-            // one. As in CreateClient, the new instrument gets its back reference and board so that
-            // its later reconnects open the interface.
+            // reference. The old instrument is disconnected and disposed, and its Disconnected
+            // subscription moves to the new one. As in CreateClient, the new instrument gets its
+            // back reference and board so that its later reconnects open the interface.
             var e = Management.CreateSyncInstrument(Address, CIUVisaClientManagement.HiSlipPort, Client.Device);
             e.Client = this;
             e.BoardId = Client.BoardId;
+            Client.Disconnected -= Client_Disconnected;
+            Client.Disconnect();
+            Client.Dispose();
+            e.Disconnected += Client_Disconnected;
             Client = e;
             return true;
         }
@@ -1093,7 +1097,8 @@ namespace Keysight.UXM.Platform.CIU
         public CIUVisaClient(CIUVisaClientManagement parent, string commandBase, ref CIUVisaClientManagement.CIUHiSlipSyncInstrument instrument, Logger logger, string debugName, int timeout)
             : base(logger, commandBase + "VISA")
         {
-            // The Disconnected handler is attached here and detached only in Dispose.
+            // The Disconnected handler is attached here, moved to the new instrument by
+            // ReEstablishConnection and detached in Dispose.
             Client = instrument;
             Client.Disconnected += Client_Disconnected;
             CommandBase = commandBase;
