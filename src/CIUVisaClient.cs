@@ -1534,11 +1534,10 @@ namespace Keysight.UXM.Platform.CIU
         {
             ScpiErrorCodes result = ScpiErrorCodes.AddressOutOfRange;
 
-            // The upper bound is inclusive. Example: BaseAddress 0x1000, Range 0x100. Absolute
-            // 0x1010 passes with offset 0x10, absolute 0x1100 passes with offset 0x100, and 0x1101
-            // gives AddressOutOfRange. BaseAddress and Range are only meaningful after
-            // OpenInterface has succeeded.
-            if (absoluteRegister >= BaseAddress && absoluteRegister <= (BaseAddress + Range))
+            // The upper bound is exclusive. Example: BaseAddress 0x1000, Range 0x100. Absolute
+            // 0x1010 passes with offset 0x10, and absolute 0x1100 gives AddressOutOfRange.
+            // BaseAddress and Range are only meaningful after OpenInterface has succeeded.
+            if (absoluteRegister >= BaseAddress && absoluteRegister < (BaseAddress + Range))
             {
                 result = ScpiErrorCodes.NoError;
                 offsetRegister = absoluteRegister - BaseAddress;
