@@ -2135,12 +2135,14 @@ namespace Keysight.UXM.Platform.CIU
                 result = ScpiErrorCodes.BadResponse;
             }
 
-            // We had some success with a bad/no status (CIU is powered off?), so verify the version
-            // here - should have a received IDN hopefully
+            // A rejected IDN reply has no revision to check, so its status goes back as it is
+            if (result != ScpiErrorCodes.NoError)
+            {
+                return result;
+            }
+
+            // The IDN reply was accepted, so verify the version it gives here
             Version test;
-            // The version check runs even when the IDN reply was rejected. revision is then null,
-            // and the Version constructor throws, which surfaces as CIUException rather than as
-            // the BadResponse status.
             try
             {
                 test = new Version(revision);
