@@ -347,13 +347,13 @@ namespace Keysight.UXM.Platform.CIU
                 ScpiErrorCodes status;
                 // Output registers are not readable from the host. The bit change is applied on
                 // top of the cached copy, and without the cache the write would wipe every other
-                // bit.
+                // bit. A cached copy never primed is refused, as for a cached read.
                 if (Access == RegisterAccessType.Output)
                 {
                     // Output registers must be cached or host write back is destructive
                     if (Cached)
                     {
-                        current = LastValue;
+                        current = _client.ReadCachedRegValue(AbsoluteAddress);
                     }
                     else
                     {
@@ -365,7 +365,7 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     if (Cached)
                     {
-                        current = LastValue;
+                        current = _client.ReadCachedRegValue(AbsoluteAddress);
                     }
                     else
                     {
@@ -825,7 +825,7 @@ namespace Keysight.UXM.Platform.CIU
                 }
 
                 // Drop up into base class if needed
-                if (objInfo.BaseType != typeof(Register))
+                if (objInfo != typeof(Register) && objInfo.BaseType != typeof(Register))
                 {
                     result += Dump(extraIndent, current, objInfo.BaseType, justSetBits);
                 }
@@ -839,9 +839,7 @@ namespace Keysight.UXM.Platform.CIU
                 string result = "";
                 if (extraIndent) result += "\t";
                 result += string.Format("Register {0} ({1:X4}) - {2:X4}:\n", Description, AbsoluteAddress, current);
-                // With justSetBits false, control always goes to the "No bits set" branch, even
-                // when bits are set.
-                if (justSetBits && current != 0)
+                if (current != 0)
                 {
                     result += Dump(extraIndent, current, GetType(), justSetBits);
                 }
@@ -860,7 +858,7 @@ namespace Keysight.UXM.Platform.CIU
                 string result = "";
                 if (extraIndent) result += "\t";
                 result += string.Format("Register {0} ({1:X4}) - {2:X4}:\n", Description, AbsoluteAddress, value);
-                if (justSetBits && value != 0)
+                if (value != 0)
                 {
                     result += Dump(extraIndent, value, GetType(), justSetBits);
                 }
@@ -888,12 +886,16 @@ namespace Keysight.UXM.Platform.CIU
         internal bool ReEstablishConnection()
         {
             // This reuses the device name of the current Client, so it needs a live Client
-            // reference. The old instrument's Disconnected subscription is not moved to the new
-            // one. As in CreateClient, the new instrument gets its back reference and board so that
-            // its later reconnects open the interface.
+            // reference. The old instrument is disconnected and disposed, and its Disconnected
+            // subscription moves to the new one. As in CreateClient, the new instrument gets its
+            // back reference and board so that its later reconnects open the interface.
             var e = Management.CreateSyncInstrument(Address, CIUVisaClientManagement.HiSlipPort, Client.Device);
             e.Client = this;
             e.BoardId = Client.BoardId;
+            Client.Disconnected -= Client_Disconnected;
+            Client.Disconnect();
+            Client.Dispose();
+            e.Disconnected += Client_Disconnected;
             Client = e;
             return true;
         }
@@ -1095,7 +1097,8 @@ namespace Keysight.UXM.Platform.CIU
         public CIUVisaClient(CIUVisaClientManagement parent, string commandBase, ref CIUVisaClientManagement.CIUHiSlipSyncInstrument instrument, Logger logger, string debugName, int timeout)
             : base(logger, commandBase + "VISA")
         {
-            // The Disconnected handler is attached here and detached only in Dispose.
+            // The Disconnected handler is attached here, moved to the new instrument by
+            // ReEstablishConnection and detached in Dispose.
             Client = instrument;
             Client.Disconnected += Client_Disconnected;
             CommandBase = commandBase;
@@ -1531,11 +1534,10 @@ namespace Keysight.UXM.Platform.CIU
         {
             ScpiErrorCodes result = ScpiErrorCodes.AddressOutOfRange;
 
-            // The upper bound is inclusive. Example: BaseAddress 0x1000, Range 0x100. Absolute
-            // 0x1010 passes with offset 0x10, absolute 0x1100 passes with offset 0x100, and 0x1101
-            // gives AddressOutOfRange. BaseAddress and Range are only meaningful after
-            // OpenInterface has succeeded.
-            if (absoluteRegister >= BaseAddress && absoluteRegister <= (BaseAddress + Range))
+            // The upper bound is exclusive. Example: BaseAddress 0x1000, Range 0x100. Absolute
+            // 0x1010 passes with offset 0x10, and absolute 0x1100 gives AddressOutOfRange.
+            // BaseAddress and Range are only meaningful after OpenInterface has succeeded.
+            if (absoluteRegister >= BaseAddress && absoluteRegister < (BaseAddress + Range))
             {
                 result = ScpiErrorCodes.NoError;
                 offsetRegister = absoluteRegister - BaseAddress;
@@ -2133,12 +2135,14 @@ namespace Keysight.UXM.Platform.CIU
                 result = ScpiErrorCodes.BadResponse;
             }
 
-            // We had some success with a bad/no status (CIU is powered off?), so verify the version
-            // here - should have a received IDN hopefully
+            // A rejected IDN reply has no revision to check, so its status goes back as it is
+            if (result != ScpiErrorCodes.NoError)
+            {
+                return result;
+            }
+
+            // The IDN reply was accepted, so verify the version it gives here
             Version test;
-            // The version check runs even when the IDN reply was rejected. revision is then null,
-            // and the Version constructor throws, which surfaces as CIUException rather than as
-            // the BadResponse status.
             try
             {
                 test = new Version(revision);

@@ -43,12 +43,15 @@ namespace Keysight.UXM.Platform.CIU
 
                 if (root != null)
                 {
-                    RegistryKey e770Root = root.OpenSubKey(CIUSettingsRegistryKey);
-                    // A missing subkey leaves e770Root null, and a missing value makes the
-                    // unboxing cast throw. Both end in the catch below, so only a real DWORD read
-                    // gives true.
-                    value = (int)e770Root.GetValue(key);
-                    rv = true;
+                    using (root)
+                    using (RegistryKey e770Root = root.OpenSubKey(CIUSettingsRegistryKey))
+                    {
+                        // A missing subkey leaves e770Root null, and a missing value makes the
+                        // unboxing cast throw. Both end in the catch below, so only a real DWORD
+                        // read gives true.
+                        value = (int)e770Root.GetValue(key);
+                        rv = true;
+                    }
                 }
             }
             catch (Exception)
@@ -181,8 +184,6 @@ namespace Keysight.UXM.Platform.CIU
             {
                 throw new ArgumentOutOfRangeException("position", string.Format("Extraction from bit {0} is not allowed - out of Int32 range", position));
             }
-            // Width 32 passes this check, but 1 << 32 wraps to 1 in C#, so the mask becomes 0 and
-            // the result is always 0.
             if (width < 1 || width > 32)
             {
                 throw new ArgumentOutOfRangeException("width", string.Format("Width of {0} is not allowed - needs to be non-zero and in Int32 range", width));
@@ -195,7 +196,7 @@ namespace Keysight.UXM.Platform.CIU
             // Casting to int before the shift makes it arithmetic, so when bit 31 is set, sign
             // bits fill the top. The mask below only removes them when width is less than 32.
             shift = (int)containerCopy >> position;
-            mask = (1 << width) - 1;
+            mask = (int)((1L << width) - 1);
 
             return (uint)(shift & mask);
         }
@@ -227,7 +228,7 @@ namespace Keysight.UXM.Platform.CIU
                 throw new ArgumentOutOfRangeException("width", string.Format("Width of {0} is not allowed when position is {1} - exceeds range of Int32", width, position));
             }
 
-            mask = (1 << width) - 1;
+            mask = (int)((1L << width) - 1);
 
             // Clears the target field before the OR, so old bits in the field cannot survive into
             // the new value.
@@ -305,7 +306,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 for (int n = 0; n < width; n++)
                 {
-                    int srcPtr = 1 << n;
+                    uint srcPtr = 1u << n;
                     int dstPtr = 1 << (width - (1 + n));
 
                     if ((source & srcPtr) == srcPtr)

@@ -297,9 +297,9 @@ namespace Keysight.UXM.Platform.CIU
 
       // Handle prior stop condition?
       getVal = _registerControl.Query();
-      // The repeat-start bit is left set only by a preceding write that ended with RepeatedStart;
-      // in that case the core still owns the bus, so the read re-addresses the slave without
-      // waiting for busy or clearing bus-not-busy.
+      // The repeat-start bit is left set only by a preceding transfer that ended with
+      // RepeatedStart; in that case the core still owns the bus, so the read re-addresses the
+      // slave without waiting for busy or clearing bus-not-busy.
       if(Helpers.IsBitSet(getVal, RegisterControl.BitRepeatStart))
       {
         // Switch into RX master mode
@@ -441,10 +441,11 @@ namespace Keysight.UXM.Platform.CIU
       if(!_registerControl.QueryBit(RegisterControl.BitRepeatStart))
       {
         _registerControl.Clear();
-      }
 
-      // Wait for I2C to return to idle (or we raise a error for timeout)
-      _registerStatus.WaitForBitState(RegisterStatus.BitBusBusy, false, timeout, 1, "Timeout waiting for I2C bus to go idle at end of read");
+        // Wait for I2C to return to idle (or we raise a error for timeout); under a repeated
+        // start the core keeps the bus for the next transfer
+        _registerStatus.WaitForBitState(RegisterStatus.BitBusBusy, false, timeout, 1, "Timeout waiting for I2C bus to go idle at end of read");
+      }
     }
 
     /// <summary>
@@ -572,6 +573,9 @@ namespace Keysight.UXM.Platform.CIU
         }
         catch (Exception)
         {
+          // A failed transfer leaves the core in master mode holding the bus; clearing control
+          // releases it, so that the next attempt does not time out waiting for an idle bus.
+          _registerControl.Clear();
           if (retries > 0) // Outer loop control
           {
             Log(LogStatus.Debug, "ReadI2CRegister() - exception occurred after {0} ({1} accumulative errors)", System.DateTime.Now - start, ++_readMetrics.NumberOfTransferIssues);
@@ -1154,7 +1158,10 @@ namespace Keysight.UXM.Platform.CIU
       // Enable all interrupts
       _registerGIER.Update(RegisterGlobalIER.EnableAllInterrupts);
 
-      _registerReset.Update(RegisterReset.ResetMask); // Reset the core itself
+      if (reset)
+      {
+        _registerReset.Update(RegisterReset.ResetMask); // Reset the core itself
+      }
       DeviceSpecificInit();
 
       Initialised = true;
