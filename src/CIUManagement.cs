@@ -2805,14 +2805,14 @@ namespace Keysight.UXM.Platform.CIU
                     //output to calling program.
                     string dump = DumpRegisters();
 
-                    // Dump, I2CMetrics and RRHVoltages walk ChannelCards and LoCards directly, so
-                    // they need a completed enumeration that found cards.
-                    foreach (CIUChannelCard ci in ChannelCards)
+                    // Dump, I2CMetrics and RRHVoltages walk ChannelCards and LoCards, which are
+                    // null until an enumeration finds cards; a null array is taken as no cards.
+                    foreach (CIUChannelCard ci in ChannelCards ?? new ICIUChannelCard[0])
                     {
                         dump += ci.DumpRegisters();
                     }
 
-                    foreach (ICIULoCard ia in LoCards)
+                    foreach (ICIULoCard ia in LoCards ?? new ICIULoCard[0])
                     {
                         if (ia.SupportedLO.Contains(LoOscillator.DDS))    //DDS card detected - has been programmed to operate in DDS mode successfully
                         {
@@ -2828,7 +2828,7 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     Dictionary<UInt32, Dictionary<string, UInt64[]>> allBoardMetrics = new Dictionary<UInt32, Dictionary<string, UInt64[]>>();
 
-                    foreach (CIUChannelCard ci in ChannelCards)
+                    foreach (CIUChannelCard ci in ChannelCards ?? new ICIUChannelCard[0])
                     {
                         Dictionary<string, XilinxI2C.I2CTransferMetrics> readMetrics = ci.QueryI2CMetrics(true);
                         Dictionary<string, XilinxI2C.I2CTransferMetrics> writeMetrics = ci.QueryI2CMetrics(false);
@@ -2877,7 +2877,7 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     Dictionary<UInt32, Dictionary<Channel, double[]>> allBoardMetrics = new Dictionary<UInt32, Dictionary<Channel, double[]>>();
 
-                    foreach (CIUChannelCard ci in ChannelCards)
+                    foreach (CIUChannelCard ci in ChannelCards ?? new ICIUChannelCard[0])
                     {
                         allBoardMetrics[ci.BoardId] = new Dictionary<Channel, double[]>();
 

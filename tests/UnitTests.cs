@@ -155,6 +155,21 @@ namespace CIU.Tests
             }
         }
 
+        // D10: a unit with no cards still gives the control card's registers and empty metrics
+        [Fact]
+        public void D10_DiagnosticsOfAUnitWithoutCards()
+        {
+            using (var unit = Rig.StartUnit())
+            using (var driver = Rig.NewDriver())
+            using (var ciu = driver.CreateInstance(unit.Address))
+            {
+                ciu.EnumerateHardware();
+                Assert.Contains("HCS HDMI_1_T_IN", (string)Diagnose(ciu, "Dump"));
+                Assert.Empty((System.Collections.IDictionary)Diagnose(ciu, "I2CMetrics"));
+                Assert.Empty((System.Collections.IDictionary)Diagnose(ciu, "RRHVoltages"));
+            }
+        }
+
         // D12
         [Fact]
         public void D12_AlertsFollowTheStatusBits()
