@@ -664,9 +664,9 @@ namespace Keysight.UXM.Platform.CIU
                         }
                         else
                         {
-                            // Substring throws on a short line, and the empty catch below then
-                            // drops that line without logging it.
-                            lineData[cn] = responseLines[rn].Substring(columnOffsets[columns[cn]].Key, columnOffsets[columns[cn]].Value - columnOffsets[columns[cn]].Key);
+                            // A line too short for the column gives null, and the line is then
+                            // rejected and logged below.
+                            lineData[cn] = this.ExtractSubString(ref responseLines[rn], columnOffsets[columns[cn]].Key, columnOffsets[columns[cn]].Value - columnOffsets[columns[cn]].Key);
                         }
 
                         if (lineData[cn] == null)
@@ -935,6 +935,8 @@ namespace Keysight.UXM.Platform.CIU
                         }
                     }
                     while ((reply.Status == IPStatus.Success) && ((DateTime.Now - start) < waitForThePost));
+
+                    ping.Dispose();
 
                     if (reply.Status != IPStatus.Success)
                     {
