@@ -3169,20 +3169,25 @@ namespace Keysight.UXM.Platform.CIU
             // Each call opens and closes its own terminal session.
             LinuxTerminal lt = new LinuxTerminal(Address, FWTelnetUser, FWTelnetPassword);
 
-            // The handler is detached only on the success path. An exception from Connect or
-            // Uptime goes to the caller.
+            // An exception from Connect or Uptime goes to the caller, after the session is closed
+            // and the handler detached.
             lt.LogEvent += Linux_LogEvent;
 
-            //underlying function throws exceptions for problems connecting to Linux, or querying data
-            lt.Connect();
+            try
+            {
+                //underlying function throws exceptions for problems connecting to Linux, or querying data
+                lt.Connect();
 
-            lt.Uptime(out uptime);
+                lt.Uptime(out uptime);
 
-            Log(LogStatus.Info, "Unit up-time {0}", uptime);
+                Log(LogStatus.Info, "Unit up-time {0}", uptime);
+            }
+            finally
+            {
+                lt.Disconnect();
 
-            lt.Disconnect();
-
-            lt.LogEvent -= Linux_LogEvent;
+                lt.LogEvent -= Linux_LogEvent;
+            }
 
             Log(LogStatus.ApiExit, "ICIUManagement.GetUpTime()");
         }
@@ -3257,10 +3262,11 @@ namespace Keysight.UXM.Platform.CIU
         /// </summary>
         private void CheckFirmwareActive()
         {
+            //log on.
+            LinuxTerminal lt = new LinuxTerminal(Address, FWTelnetUser, FWTelnetPassword);
+
             try
             {
-                //log on.
-                LinuxTerminal lt = new LinuxTerminal(Address, FWTelnetUser, FWTelnetPassword);
                 bool logStateProgecss = false;
 
                 lt.LogEvent += Linux_LogEvent;
@@ -3366,16 +3372,18 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     Log(LogStatus.Warning, "Unable to query system process status {0}", Address, pid);
                 }
-
-                lt.Disconnect();
-
-                lt.LogEvent -= Linux_LogEvent;
             }
             catch (Exception ex)
             {
                 // Every failure in the firmware check is only logged, so construction goes on to
                 // the VISA connection.
                 Log(LogStatus.Error, "Exception checking firmware status {0}", ex);
+            }
+            finally
+            {
+                lt.Disconnect();
+
+                lt.LogEvent -= Linux_LogEvent;
             }
         }
 
