@@ -304,8 +304,12 @@ namespace Keysight.UXM.Platform.CIU
                                 dds.Dispose();
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            // A failed probe leaves the slot empty, with its SPI lines back in
+                            // legacy mode.
+                            Parent.Log(LogStatus.Error, "Failed probing LO slot {0} for a DDS card {1}", SetupInfo.boardId + 1, ex);
+                            Parent.ConfigureDDSLOMux(SetupInfo.boardId + 1u, DDSSpiMode.Legacy);
                         }
                     }
                     else
