@@ -1395,6 +1395,9 @@ namespace Keysight.UXM.Platform.CIU
                                 lotypes[i] = LoOscillator.NONE;
                             }
                         }
+
+                        rk?.Dispose();
+                        localKey.Dispose();
                     }
                 }
                 catch (Exception)
