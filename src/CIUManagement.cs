@@ -1657,7 +1657,7 @@ namespace Keysight.UXM.Platform.CIU
             if (inhibit)
             {
                 // The monitor thread is paused so that status polling does not fail while the unit
-                // is losing power. It is resumed only on the paths that do not throw.
+                // is losing power. It is resumed when the unit is back or the wait for it fails.
                 _serviceThread.Suspend(2000, "PSU inhibit");
             }
 
@@ -1709,6 +1709,7 @@ namespace Keysight.UXM.Platform.CIU
 
                 if (!responded)
                 {
+                    _serviceThread.Resume();
                     Log(LogStatus.Exception, "Failed to detect CIU after PSU inhibit");
                     throw new CIUException("Failed to detect CIU after PSU inhibit!");
                 }
