@@ -2860,7 +2860,7 @@ namespace Keysight.UXM.Platform.CIU
                             {
                                 int order = 0;
 
-                                allBoardMetrics[ci.BoardId][im.Key] = new UInt64[readMetrics[im.Key].GetType().GetFields().Length * (readMetrics.Count + writeMetrics.Count)];
+                                allBoardMetrics[ci.BoardId][im.Key] = new UInt64[readMetrics[im.Key].GetType().GetFields().Length * 2];
 
                                 allBoardMetrics[ci.BoardId][im.Key][order++] = readMetrics[im.Key].NumberOfFailedTransfers;
                                 allBoardMetrics[ci.BoardId][im.Key][order++] = readMetrics[im.Key].NumberOfSuccessfulTransfers;
