@@ -304,8 +304,12 @@ namespace Keysight.UXM.Platform.CIU
                                 dds.Dispose();
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            // A failed probe leaves the slot empty, with its SPI lines back in
+                            // legacy mode.
+                            Parent.Log(LogStatus.Error, "Failed probing LO slot {0} for a DDS card {1}", SetupInfo.boardId + 1, ex);
+                            Parent.ConfigureDDSLOMux(SetupInfo.boardId + 1u, DDSSpiMode.Legacy);
                         }
                     }
                     else
@@ -1391,6 +1395,9 @@ namespace Keysight.UXM.Platform.CIU
                                 lotypes[i] = LoOscillator.NONE;
                             }
                         }
+
+                        rk?.Dispose();
+                        localKey.Dispose();
                     }
                 }
                 catch (Exception)
@@ -1650,7 +1657,7 @@ namespace Keysight.UXM.Platform.CIU
             if (inhibit)
             {
                 // The monitor thread is paused so that status polling does not fail while the unit
-                // is losing power. It is resumed only on the paths that do not throw.
+                // is losing power. It is resumed when the unit is back or the wait for it fails.
                 _serviceThread.Suspend(2000, "PSU inhibit");
             }
 
@@ -1702,6 +1709,7 @@ namespace Keysight.UXM.Platform.CIU
 
                 if (!responded)
                 {
+                    _serviceThread.Resume();
                     Log(LogStatus.Exception, "Failed to detect CIU after PSU inhibit");
                     throw new CIUException("Failed to detect CIU after PSU inhibit!");
                 }
@@ -2805,14 +2813,14 @@ namespace Keysight.UXM.Platform.CIU
                     //output to calling program.
                     string dump = DumpRegisters();
 
-                    // Dump, I2CMetrics and RRHVoltages walk ChannelCards and LoCards directly, so
-                    // they need a completed enumeration that found cards.
-                    foreach (CIUChannelCard ci in ChannelCards)
+                    // Dump, I2CMetrics and RRHVoltages walk ChannelCards and LoCards, which are
+                    // null until an enumeration finds cards; a null array is taken as no cards.
+                    foreach (CIUChannelCard ci in ChannelCards ?? new ICIUChannelCard[0])
                     {
                         dump += ci.DumpRegisters();
                     }
 
-                    foreach (ICIULoCard ia in LoCards)
+                    foreach (ICIULoCard ia in LoCards ?? new ICIULoCard[0])
                     {
                         if (ia.SupportedLO.Contains(LoOscillator.DDS))    //DDS card detected - has been programmed to operate in DDS mode successfully
                         {
@@ -2828,7 +2836,7 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     Dictionary<UInt32, Dictionary<string, UInt64[]>> allBoardMetrics = new Dictionary<UInt32, Dictionary<string, UInt64[]>>();
 
-                    foreach (CIUChannelCard ci in ChannelCards)
+                    foreach (CIUChannelCard ci in ChannelCards ?? new ICIUChannelCard[0])
                     {
                         Dictionary<string, XilinxI2C.I2CTransferMetrics> readMetrics = ci.QueryI2CMetrics(true);
                         Dictionary<string, XilinxI2C.I2CTransferMetrics> writeMetrics = ci.QueryI2CMetrics(false);
@@ -2852,7 +2860,7 @@ namespace Keysight.UXM.Platform.CIU
                             {
                                 int order = 0;
 
-                                allBoardMetrics[ci.BoardId][im.Key] = new UInt64[readMetrics[im.Key].GetType().GetFields().Length * (readMetrics.Count + writeMetrics.Count)];
+                                allBoardMetrics[ci.BoardId][im.Key] = new UInt64[readMetrics[im.Key].GetType().GetFields().Length * 2];
 
                                 allBoardMetrics[ci.BoardId][im.Key][order++] = readMetrics[im.Key].NumberOfFailedTransfers;
                                 allBoardMetrics[ci.BoardId][im.Key][order++] = readMetrics[im.Key].NumberOfSuccessfulTransfers;
@@ -2877,7 +2885,7 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     Dictionary<UInt32, Dictionary<Channel, double[]>> allBoardMetrics = new Dictionary<UInt32, Dictionary<Channel, double[]>>();
 
-                    foreach (CIUChannelCard ci in ChannelCards)
+                    foreach (CIUChannelCard ci in ChannelCards ?? new ICIUChannelCard[0])
                     {
                         allBoardMetrics[ci.BoardId] = new Dictionary<Channel, double[]>();
 
@@ -3169,20 +3177,25 @@ namespace Keysight.UXM.Platform.CIU
             // Each call opens and closes its own terminal session.
             LinuxTerminal lt = new LinuxTerminal(Address, FWTelnetUser, FWTelnetPassword);
 
-            // The handler is detached only on the success path. An exception from Connect or
-            // Uptime goes to the caller.
+            // An exception from Connect or Uptime goes to the caller, after the session is closed
+            // and the handler detached.
             lt.LogEvent += Linux_LogEvent;
 
-            //underlying function throws exceptions for problems connecting to Linux, or querying data
-            lt.Connect();
+            try
+            {
+                //underlying function throws exceptions for problems connecting to Linux, or querying data
+                lt.Connect();
 
-            lt.Uptime(out uptime);
+                lt.Uptime(out uptime);
 
-            Log(LogStatus.Info, "Unit up-time {0}", uptime);
+                Log(LogStatus.Info, "Unit up-time {0}", uptime);
+            }
+            finally
+            {
+                lt.Disconnect();
 
-            lt.Disconnect();
-
-            lt.LogEvent -= Linux_LogEvent;
+                lt.LogEvent -= Linux_LogEvent;
+            }
 
             Log(LogStatus.ApiExit, "ICIUManagement.GetUpTime()");
         }
@@ -3257,10 +3270,11 @@ namespace Keysight.UXM.Platform.CIU
         /// </summary>
         private void CheckFirmwareActive()
         {
+            //log on.
+            LinuxTerminal lt = new LinuxTerminal(Address, FWTelnetUser, FWTelnetPassword);
+
             try
             {
-                //log on.
-                LinuxTerminal lt = new LinuxTerminal(Address, FWTelnetUser, FWTelnetPassword);
                 bool logStateProgecss = false;
 
                 lt.LogEvent += Linux_LogEvent;
@@ -3366,16 +3380,18 @@ namespace Keysight.UXM.Platform.CIU
                 {
                     Log(LogStatus.Warning, "Unable to query system process status {0}", Address, pid);
                 }
-
-                lt.Disconnect();
-
-                lt.LogEvent -= Linux_LogEvent;
             }
             catch (Exception ex)
             {
                 // Every failure in the firmware check is only logged, so construction goes on to
                 // the VISA connection.
                 Log(LogStatus.Error, "Exception checking firmware status {0}", ex);
+            }
+            finally
+            {
+                lt.Disconnect();
+
+                lt.LogEvent -= Linux_LogEvent;
             }
         }
 
