@@ -2758,7 +2758,9 @@ namespace Keysight.UXM.Platform.CIU
             //strip off 0xff bytes from the byte array back/to front
             string nativeString = null;
             bool nullRunFinished = false;
-            for (int loop = (readParam.Length - 1);
+            // null when the slot's interface does not open: the loop and the test below take it
+            // as no bytes
+            for (int loop = (readParam?.Length ?? 0) - 1;
                      loop >= 0 && !nullRunFinished;
                     loop--)
             {
@@ -2782,7 +2784,7 @@ namespace Keysight.UXM.Platform.CIU
             }
 
             //check to see if  all params is null
-            if (readParam.Length != 0)
+            if (readParam != null && readParam.Length != 0)
             {
                 nativeString = System.Text.Encoding.ASCII.GetString(readParam);
                 nativeString = nativeString.TrimEnd(new char[] { '\0' });

@@ -309,6 +309,7 @@ namespace CIU.Tests
                 Assert.All(eeprom, b => Assert.Equal(0xFF, b));
                 Assert.Equal(false, Diagnostics(ciu, "DDSEEPROM_WIPE 2"));
                 Assert.Null(Diagnostics(ciu, "DDSEEPROM_READ 2,00,10"));
+                Assert.Null(Diagnostics(ciu, "DDSEEPROM_QUERY_SERIAL 2"));
 
                 ciu.EnumerateHardware();
                 Assert.Throws<CIUException>(() => Diagnostics(ciu, "DDSEEPROM_QUERY_SERIAL 1"));
