@@ -1440,7 +1440,7 @@ namespace Keysight.UXM.Platform.CIU
             ChannelCardInstance = Parent.VisaClientManagement.CreateClient(
                 Parent.Address, "hislipCHCARD", "CHCARD", $"CIU{parent.Address}CHCARD{boardId}", logInstance, timeout, BoardId);
 
-            ChannelCardInstance.VisaConnectivity += ControlCardInstance_VisaConnectivity;
+            ChannelCardInstance.VisaConnectivity += ChannelCardInstance_VisaConnectivity;
 
             // Polling service thread to monitor clock status and temp sensor
             
@@ -1793,7 +1793,7 @@ namespace Keysight.UXM.Platform.CIU
             }
         }
 
-        private void ControlCardInstance_VisaConnectivity(object sender, CIUVisaClient.VISAStatus status)
+        private void ChannelCardInstance_VisaConnectivity(object sender, CIUVisaClient.VISAStatus status)
         {
             try
             {
