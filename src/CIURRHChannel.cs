@@ -123,7 +123,7 @@ namespace Keysight.UXM.Platform.CIU
             // Taken before the common power-up and the first sensor query, so their time counts
             // against the 30 s budget.
             DateTime powerOnStarted = DateTime.Now;
-            bool c1PowerGood, c2PowerGood, c1ModemReady, c2ModemReady;
+            bool c1HotSwap, c2HotSwap, c1PowerGood, c2PowerGood;
 
             bool powerIsGood = false;
 
@@ -144,15 +144,15 @@ namespace Keysight.UXM.Platform.CIU
             HeadControlRegister.SetBit(CIUChannelCard.RegisterHeadControl.BitsEnableHeadPower, 
                                        CIUChannelCard.RegisterHeadControl.BitTrxResetLow);
 
-            // The loop ends when the channel's modem reports ready or 30 s after powerOnStarted,
+            // The loop ends when the channel's power-good flag is set or 30 s after powerOnStarted,
             // whichever comes first. Every pass that is not ready sleeps for 1 s, so at most about
             // 30 status queries are made. DateTime.Now is wall-clock time, so changing the system
             // clock can shorten or lengthen the wait.
             while ((DateTime.Now - powerOnStarted) < powerOnWaitTimeout && !powerIsGood)
             {
                 // Query power up status
-                Parent.QueryHotSwapAndModemStatus(out c1PowerGood, out c2PowerGood, 
-                                                  out c1ModemReady, out c2ModemReady);
+                Parent.QueryHotSwapAndModemStatus(out c1HotSwap, out c2HotSwap, 
+                                                  out c1PowerGood, out c2PowerGood);
 
                 // Log the voltages
                 if (Parent.QueryHotswapSensor(Id, out busVolts, out shuntVolts, out shuntCurrent))
@@ -161,16 +161,15 @@ namespace Keysight.UXM.Platform.CIU
                                                                     busVolts, shuntVolts, shuntCurrent);
                 }
 
-                // Channel A follows the first pair of status flags and any other Id follows the
-                // second. Only the modem-ready flag decides readiness; the power-good flags are
-                // read but not used.
+                // Channel A follows its own flags and any other Id follows channel B's. Only the
+                // power-good flag decides readiness; the hot-swap flags are read but not used.
                 if (Id == Channel.A)
                 {
-                    powerIsGood = c1ModemReady;
+                    powerIsGood = c1PowerGood;
                 }
                 else
                 {
-                    powerIsGood = c2ModemReady;
+                    powerIsGood = c2PowerGood;
                 }
 
                 if (!powerIsGood)
