@@ -873,13 +873,13 @@ namespace Keysight.UXM.Platform.CIU
 
         private void ResetVATTToMaximumAttenuation(byte dev, byte slave, AD5734Channel ch)
         {
-            ushort volts;
-            if (!LookupAD5734Value(VATTAD5734MaximumSafeValue, out volts))
+            ushort dacValue;
+            if (!LookupAD5734Value(VATTAD5734MaximumSafeValue, out dacValue))
             {
                 throw new InvalidProgramException("Failed to lookup maximum attenuation value in volts!");
             }
             this.Log(LogStatus.Debug, "ResetVATTToMaximumAttenuation(Dev: {0}, slave: {1}, channel: {2})", dev, slave, ch);
-            uint controlData = BuildAD5734ControlData(false, AD5734Register.DAC, ch, (ushort)(volts << 2));
+            uint controlData = BuildAD5734ControlData(false, AD5734Register.DAC, ch, (ushort)(dacValue << 2));
             WriteSpiData(this.Id, false, dev, slave, controlData);
         }
 
@@ -919,11 +919,11 @@ namespace Keysight.UXM.Platform.CIU
                     if (value <= VATTAD5734MaximumSafeValue)
                     {
                         uint controlData;
-                        ushort volts;
+                        ushort dacValue;
 
-                        if (LookupAD5734Value(value, out volts))
+                        if (LookupAD5734Value(value, out dacValue))
                         {
-                            controlData = BuildAD5734ControlData(false, AD5734Register.DAC, ch, (ushort)(volts << 2));
+                            controlData = BuildAD5734ControlData(false, AD5734Register.DAC, ch, (ushort)(dacValue << 2));
                             WriteSpiData(this.Id, false, dev, slave, controlData);
                         }
                         else
