@@ -992,15 +992,15 @@ namespace Keysight.UXM.Platform.CIU
         {
             uint controlData;
             controlData = this.BuildAD5734ControlData(true, AD5734Register.DAC, ch, 0);
-            uint junk;
-            this.ReadSpiData(this.Id, true, dev, slave, controlData, out junk);
+            uint response;
+            this.ReadSpiData(this.Id, true, dev, slave, controlData, out response);
             controlData = this.BuildAD5734ControlData(false, AD5734Register.Control, AD5734Channel.DAC0, 0);
-            this.ReadSpiData(this.Id, true, dev, slave, controlData, out junk);
+            this.ReadSpiData(this.Id, true, dev, slave, controlData, out response);
 
             // dac is 14 bits but have been passed on a 16 bit
             if (AttenuationQuantity.Default == quantity || AttenuationQuantity.Decibels == quantity)
             {
-                if (!LookupAD5734Value((ushort)(junk >> 2 & (AD5734Range - 1)), out value))
+                if (!LookupAD5734Value((ushort)(response >> 2 & (AD5734Range - 1)), out value))
                 {
                     Log(LogStatus.Exception, "Unexpected lookup to voltage from DAC value failed");
                     throw new InvalidProgramException("Unexpected lookup to voltage from DAC value failed");
@@ -1008,7 +1008,7 @@ namespace Keysight.UXM.Platform.CIU
             }
             else if (AttenuationQuantity.Raw == quantity)
             {
-                value = junk >> 2 & (AD5734Range - 1);
+                value = response >> 2 & (AD5734Range - 1);
             }
             else
             {
