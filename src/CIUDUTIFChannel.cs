@@ -617,19 +617,19 @@ namespace Keysight.UXM.Platform.CIU
                             {
                                 this._ad8400Value = adj;
 
-                                uint adc;
+                                uint wiperCode;
                                 if (MaximumAD8400Resistance == adj)
                                 {
-                                    adc = 255;
+                                    wiperCode = 255;
                                 }
                                 else
                                 {
-                                    adc = (uint)((adj - (double)ActualMinAD8400Resistance) / ((double)MaximumAD8400Resistance - (double)ActualMinAD8400Resistance) * 256);
+                                    wiperCode = (uint)((adj - (double)ActualMinAD8400Resistance) / ((double)MaximumAD8400Resistance - (double)ActualMinAD8400Resistance) * 256);
                                 }
 
-                                if (adc >= 0 && adc <= 255)
+                                if (wiperCode >= 0 && wiperCode <= 255)
                                 {
-                                    WriteSpiData(this.Id, false, SPIDeviceIndexAD8400, SPISlaveIndexAD8400, adc);
+                                    WriteSpiData(this.Id, false, SPIDeviceIndexAD8400, SPISlaveIndexAD8400, wiperCode);
                                 }
                                 else
                                 {
