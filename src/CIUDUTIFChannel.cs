@@ -21,7 +21,7 @@ namespace Keysight.UXM.Platform.CIU
         private class RegisterChannelCardDUTSPI : CIUVisaClient.Register
         {
             public RegisterChannelCardDUTSPI(uint baseAddr, uint offset, string name, CIUVisaClient client)
-                : base((uint)baseAddr, (uint)CIUChannelCard.ChannelCardOffset + offset, CIUVisaClient.RegisterAccessType.InOut, name, false, client) { }
+                : base(baseAddr, CIUChannelCard.ChannelCardOffset + offset, CIUVisaClient.RegisterAccessType.InOut, name, false, client) { }
 
             public static byte BitsDataB7B0 { get { return 0; } } // (0x000000ff)
             public static byte BitsDataB15B8 { get { return 8; } } // (0x0000ff00)
@@ -33,12 +33,12 @@ namespace Keysight.UXM.Platform.CIU
 
         private class RegisterChannelCardDUTSPIA : RegisterChannelCardDUTSPI
         {
-            public RegisterChannelCardDUTSPIA(uint baseAddr, CIUVisaClient client) : base((uint)baseAddr, 0x00020000, "SPI access to DUT-A SPI", client) { }
+            public RegisterChannelCardDUTSPIA(uint baseAddr, CIUVisaClient client) : base(baseAddr, 0x00020000, "SPI access to DUT-A SPI", client) { }
         }
 
         private class RegisterChannelCardDUTSPIB : RegisterChannelCardDUTSPI
         {
-            public RegisterChannelCardDUTSPIB(uint baseAddr, CIUVisaClient client) : base((uint)baseAddr, 0x00030000, "SPI access to DUT-B SPI", client) { }
+            public RegisterChannelCardDUTSPIB(uint baseAddr, CIUVisaClient client) : base(baseAddr, 0x00030000, "SPI access to DUT-B SPI", client) { }
         }
         #endregion
         #endregion
@@ -624,7 +624,7 @@ namespace Keysight.UXM.Platform.CIU
                                 }
                                 else
                                 {
-                                    wiperCode = (uint)((adj - (double)ActualMinAD8400Resistance) / ((double)MaximumAD8400Resistance - (double)ActualMinAD8400Resistance) * 256);
+                                    wiperCode = (uint)((adj - ActualMinAD8400Resistance) / (MaximumAD8400Resistance - ActualMinAD8400Resistance) * 256);
                                 }
 
                                 if (wiperCode >= 0 && wiperCode <= 255)
@@ -967,8 +967,8 @@ namespace Keysight.UXM.Platform.CIU
                     else
                     {
                         ResetVATTToMaximumAttenuation(dev, slave, ch);
-                        Log(LogStatus.Exception, string.Format("Raw value for AD5734 {0},{1},{2} needs to be in range of 0 and {3:X4} - {4:X4}", dev, slave, ch, (ushort)AD5734Range, (int)value));
-                        throw new ArgumentOutOfRangeException("value", string.Format("Raw value for AD5734 {0},{1},{2} needs to be in range of 0 and {3:X4} - {4:X4}", dev, slave, ch, (ushort)AD5734Range, (int)value));
+                        Log(LogStatus.Exception, string.Format("Raw value for AD5734 {0},{1},{2} needs to be in range of 0 and {3:X4} - {4:X4}", dev, slave, ch, AD5734Range, (int)value));
+                        throw new ArgumentOutOfRangeException("value", string.Format("Raw value for AD5734 {0},{1},{2} needs to be in range of 0 and {3:X4} - {4:X4}", dev, slave, ch, AD5734Range, (int)value));
                     }
                 }
                 else
