@@ -122,14 +122,14 @@ namespace Keysight.UXM.Platform.CIU
 
             this.EnableMonitoring(false);
 
-            double v;
+            double busVoltage;
             // These reads are only for logging the starting values.
-            ReadBusVoltage(out v);
+            ReadBusVoltage(out busVoltage);
 
-            double s;
-            ReadShuntVoltage(out s);
+            double shuntVoltage;
+            ReadShuntVoltage(out shuntVoltage);
 
-            Log(LogStatus.Info, "Initial values bus: {0} volts, shunt {1} volts", v, s);
+            Log(LogStatus.Info, "Initial values bus: {0} volts, shunt {1} volts", busVoltage, shuntVoltage);
         }
 
         /// <summary>
