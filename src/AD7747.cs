@@ -70,7 +70,7 @@ namespace Keysight.UXM.Platform.CIU
                         ReadI2CRegister((byte)AD7747Register.Status, out readBuffer, 1, 1000);
                         // Bit 1 of the status register clear means a conversion result is ready;
                         // only then are the three data bytes read.
-                        if (!Helpers.IsBitSet(readBuffer[0], (byte)0x01))
+                        if (!Helpers.IsBitSet(readBuffer[0], 0x01))
                         {
                             isTemperatureValid = true;
 
@@ -88,8 +88,8 @@ namespace Keysight.UXM.Platform.CIU
                         // The 24-bit big-endian reading is divided by 2048 and offset by 4096. For
                         // example, bytes 0x80, 0x0C, 0x80 give 8391808 / 2048 = 4097.5625, minus
                         // 4096, which is 1.5625 C.
-                        temp = (double)(tempData[0] << 16);
-                        temp += (double)(tempData[1] << 8);
+                        temp = tempData[0] << 16;
+                        temp += tempData[1] << 8;
                         temp += tempData[2];
                         temp /= 2048.00;
                         temp -= 4096;

@@ -286,7 +286,7 @@ namespace Keysight.UXM.Platform.CIU
             this.ReadI2CRegister((byte)register, out data, 2, 1000);
 
             // The first byte received is the high byte, for example {0x12, 0x34} gives 0x1234.
-            return (ushort)((((ushort)(data[0] << 8)) + data[1]));
+            return (ushort)((data[0] << 8) + data[1]);
         }
 
         /// <summary>
@@ -338,7 +338,7 @@ namespace Keysight.UXM.Platform.CIU
             bool stabilised = false;
 
             DateTime startTime = DateTime.Now;
-            TimeSpan timeout = new TimeSpan((long)(timeoutMilliseconds * 10000));
+            TimeSpan timeout = new TimeSpan(timeoutMilliseconds * 10000);
 
 
             double maximumCurrent = 0.0;
@@ -388,13 +388,13 @@ namespace Keysight.UXM.Platform.CIU
                 try
                 {
                     DateTime startTime = DateTime.Now;
-                    TimeSpan timeout = new TimeSpan((long)(timeoutMs * 10000));
+                    TimeSpan timeout = new TimeSpan(timeoutMs * 10000);
 
                     do
                     {
                         // Bit 3 of the mask/enable register is read as the conversion-ready flag;
                         // the loop spins with no delay while holding the lock.
-                        if (Helpers.IsBitSet((uint)this.ReadRegister(TPS2483Registers.MaskEnableConfiguration), 3))
+                        if (Helpers.IsBitSet(this.ReadRegister(TPS2483Registers.MaskEnableConfiguration), 3))
                         {
                             completed = true;
                         }
