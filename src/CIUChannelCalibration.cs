@@ -117,10 +117,10 @@ namespace Keysight.UXM.Platform.CIU
         /// <summary>
         /// The ctor gives the containing channel and cal storage for this instance of ChannelCalibration
         /// </summary>
-        public CIUChannelCalibration(CIUChannelCard parent, ref CIUCalibrationStorage flash, Channel channel, Logger logger)
+        public CIUChannelCalibration(CIUChannelCard parent, ref CIUCalibrationStorage calStorage, Channel channel, Logger logger)
             : base(logger, String.Format("{0} Card {1}, storage",parent.Parent.Address,parent.BoardId))
         {
-            CalibrationStore = flash;
+            CalibrationStore = calStorage;
             AssociateChannelId = channel;
 
             lock (_sync)
