@@ -69,7 +69,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <summary>
         /// The default of 65535 is the largest value a ushort can hold.
         /// </summary>
-        void ForceUnitReboot(IPAddress ip, ushort durationMilliseconds = 65535);
+        void ForceUnitReboot(IPAddress ip, ushort durationMilliseconds = ushort.MaxValue);
     }
     #endregion
 
