@@ -209,24 +209,24 @@ namespace Keysight.UXM.Platform.CIU
                 // The key is opened in the view that matches the operating system's bitness, so a
                 // 32-bit process on a 64-bit system still reads the 64-bit hive.
                 string strKey = @"SOFTWARE\Agilent\IO Libraries\CurrentVersion\INTF0";
-                RegistryKey _key;
+                RegistryKey baseKey;
                 if (Environment.Is64BitOperatingSystem)
                 {
-                    _key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                    baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                 }
                 else
                 {
-                    _key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                    baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                 }
 
                 // Any failure here, such as a missing key or value, a non-numeric string or a
                 // value too large for a uint, is swallowed, so the time-out report is simply left
                 // out and construction carries on.
-                if (_key != null)
+                if (baseKey != null)
                 {
-                    RegistryKey _keyIVisa = _key.OpenSubKey(strKey);
-                    string strConnectTO = (string)_keyIVisa.GetValue("ConnectTimeoutMs");
-                    string strLanDeltaMs = (string)_keyIVisa.GetValue("LanDeltaMs");
+                    RegistryKey visaKey = baseKey.OpenSubKey(strKey);
+                    string strConnectTO = (string)visaKey.GetValue("ConnectTimeoutMs");
+                    string strLanDeltaMs = (string)visaKey.GetValue("LanDeltaMs");
                     uint connectTO = UInt32.Parse(strConnectTO);
                     uint lanDeltaTO = UInt32.Parse(strLanDeltaMs);
                     // Either time-out reaching the 5000 ms default, for example a connection
