@@ -404,25 +404,25 @@ namespace Keysight.UXM.Platform.CIU
         private void Linux_LogEvent(LogGeneration.LogStatus status, string info)
         {
             // converting to driver log status type!
-            LogStatus cli;
+            LogStatus driverStatus;
             // Only Info, Error and Warning are mapped to the driver's status type; any other value
             // from the terminal throws.
             switch (status)
             {
                 case LogGeneration.LogStatus.Info:
-                    cli = LogStatus.Info;
+                    driverStatus = LogStatus.Info;
                     break;
                 case LogGeneration.LogStatus.Error:
-                    cli = LogStatus.Error;
+                    driverStatus = LogStatus.Error;
                     break;
                 case LogGeneration.LogStatus.Warning:
-                    cli = LogStatus.Warning;
+                    driverStatus = LogStatus.Warning;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("Unexpected value for LogGeneration.LogStatus!");
             }
 
-            _loggerClient.Log(cli, info);
+            _loggerClient.Log(driverStatus, info);
         }
 
         private void _logger_Logging(object sender, CIULogEventArgs args)
