@@ -330,13 +330,13 @@ namespace Keysight.UXM.Platform.CIU
         {
             if (_client != null)
             {
-                Byte[] c_command = new Byte[command.Length + 1];
+                Byte[] framedCommand = new Byte[command.Length + 1];
                 // Callers pass only the command and option bytes, e.g. {DO, 1}; no IAC doubling is
                 // done on the payload.
-                c_command[0] = (byte)Commands.IAC;
-                Array.Copy(command, 0, c_command, 1, command.Length);
+                framedCommand[0] = (byte)Commands.IAC;
+                Array.Copy(command, 0, framedCommand, 1, command.Length);
 
-                Send(c_command);
+                Send(framedCommand);
             }
             else
             {
