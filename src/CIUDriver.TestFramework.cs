@@ -310,8 +310,7 @@ namespace Keysight.UXM.Platform.CIU
                 command += this.Terminator;
             }
 
-            Byte[] data = System.Text.Encoding.ASCII.GetBytes(command);
-            Send(data);
+            Send(System.Text.Encoding.ASCII.GetBytes(command));
         }
 
         public void Send(Byte[] command)
