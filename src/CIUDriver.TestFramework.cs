@@ -310,8 +310,7 @@ namespace Keysight.UXM.Platform.CIU
                 command += this.Terminator;
             }
 
-            Byte[] data = System.Text.Encoding.ASCII.GetBytes(command);
-            Send(data);
+            Send(System.Text.Encoding.ASCII.GetBytes(command));
         }
 
         public void Send(Byte[] command)
@@ -330,13 +329,13 @@ namespace Keysight.UXM.Platform.CIU
         {
             if (_client != null)
             {
-                Byte[] c_command = new Byte[command.Length + 1];
+                Byte[] framedCommand = new Byte[command.Length + 1];
                 // Callers pass only the command and option bytes, e.g. {DO, 1}; no IAC doubling is
                 // done on the payload.
-                c_command[0] = (byte)Commands.IAC;
-                Array.Copy(command, 0, c_command, 1, command.Length);
+                framedCommand[0] = (byte)Commands.IAC;
+                Array.Copy(command, 0, framedCommand, 1, command.Length);
 
-                Send(c_command);
+                Send(framedCommand);
             }
             else
             {
