@@ -256,24 +256,24 @@ namespace Keysight.UXM.Platform.CIU
                         this.HWRevision = hardwareValue;
 
                         // Read part number, serial number and board revision from the EEPROM
-                        string E7770_66807_Text = QueryEEPROMString(LOCardInstance, LogInstance, 0, 16);
+                        string partNumberText = QueryEEPROMString(LOCardInstance, LogInstance, 0, 16);
                         string serialNumberText = QueryEEPROMString(LOCardInstance, LogInstance, 16, 16);
                         string boardRevisionText = QueryEEPROMString(LOCardInstance, LogInstance, 32, 16);
 
                         // if FW rev = 128 ("ffffffff"), then we have the DDS_DIST module
                         if (uint.MaxValue == this.HWRevision || this.HWRevision == 0)
                         {
-                            if ("E7770-66807".Equals(E7770_66807_Text, StringComparison.InvariantCulture))
+                            if ("E7770-66807".Equals(partNumberText, StringComparison.InvariantCulture))
                             {
                                 this.DetectedLODistribution = true;
                                 this.Serial = serialNumberText;
                                 this.BoardRevision = boardRevisionText;
-                                this.PartNumber = E7770_66807_Text;
+                                this.PartNumber = partNumberText;
                                 Log(LogStatus.Info, "Detected DDS Distribution Module {0}, {1}, revision {2}", this.PartNumber, this.Serial, this.BoardRevision);
                             }
                             else
                             {
-                                Log(LogStatus.Warning, "Hardware version {0:X}, part number \"{1}\" -  no match, assuming not DDS part", this.HWRevision, E7770_66807_Text);
+                                Log(LogStatus.Warning, "Hardware version {0:X}, part number \"{1}\" -  no match, assuming not DDS part", this.HWRevision, partNumberText);
                             }
                         }
                         else
@@ -282,16 +282,16 @@ namespace Keysight.UXM.Platform.CIU
                             // The source module is marked detected even when the EEPROM part
                             // number does not match. Identity fields then keep the values from the
                             // IDN query.
-                            if ("E7770-66806".Equals(E7770_66807_Text, StringComparison.InvariantCulture))
+                            if ("E7770-66806".Equals(partNumberText, StringComparison.InvariantCulture))
                             {
                                 this.Serial = serialNumberText;
                                 this.BoardRevision = boardRevisionText;
-                                this.PartNumber = E7770_66807_Text;
+                                this.PartNumber = partNumberText;
                                 Log(LogStatus.Info, "Detected DDS Source Module {0}, {1}, revision {2}", this.PartNumber, this.Serial, this.BoardRevision);
                             }
                             else
                             {
-                                Log(LogStatus.Warning, "Hardware version {0:X}, part number \"{1}\" -  no match, assuming DDS part, but not programmed yet", this.HWRevision, E7770_66807_Text);
+                                Log(LogStatus.Warning, "Hardware version {0:X}, part number \"{1}\" -  no match, assuming DDS part, but not programmed yet", this.HWRevision, partNumberText);
                             }
                         }
 
