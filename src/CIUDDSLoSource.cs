@@ -1011,12 +1011,12 @@ namespace Keysight.UXM.Platform.CIU
                 // The command takes the upper 32 bits of the frequency first, then the lower 32
                 // bits. For 20,000 MHz = 20,000,000,000 Hz = 0x4A817C800, the first value sent is
                 // 4 and the second is 0xA817C800.
-                var bottom = (uint)(((ulong)loFrequencyHz >> 32) & 0xFFFFFFFF);
+                var upper = (uint)(((ulong)loFrequencyHz >> 32) & 0xFFFFFFFF);
                 // The lower 32 bits of the frequency go in the second frequency argument of the
                 // command.
-                var top = (uint)((ulong)loFrequencyHz & 0xFFFFFFFF);
+                var lower = (uint)((ulong)loFrequencyHz & 0xFFFFFFFF);
 
-                if ((err = LOCardInstance.Query(string.Format(":FREQuency:WR? {0}, {1}, {2}, {3}", channelId, bottom, top, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.NoError)
+                if ((err = LOCardInstance.Query(string.Format(":FREQuency:WR? {0}, {1}, {2}, {3}", channelId, upper, lower, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                     throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
