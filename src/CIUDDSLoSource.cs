@@ -783,21 +783,21 @@ namespace Keysight.UXM.Platform.CIU
         /// <param name="att2">Current attenuation #2</param>
         private void CheckAppliedSettings(bool requested, out ulong frequencyHz, out double power, out double att1, out double att2)
         {
-            uint base2;
+            uint bramBase;
             // True reads the requested settings at offset 0x2000; false reads those currently
             // applied at 0x1020.
             if (requested)
             {
-                base2 = MicroblazeBRAMBaseAddress + DDSBRAMOffset;
+                bramBase = MicroblazeBRAMBaseAddress + DDSBRAMOffset;
             }
             else
             {
-                base2 = MicroblazeBRAMBaseAddress + DDSBRAMOffsetCurrent;
+                bramBase = MicroblazeBRAMBaseAddress + DDSBRAMOffsetCurrent;
             }
 
             // Frequency
-            uint lower = QueryDDSMemory(base2 + WyvernLowerFreqOffset);
-            uint upper = QueryDDSMemory(base2 + WyvernUpperFreqOffset);
+            uint lower = QueryDDSMemory(bramBase + WyvernLowerFreqOffset);
+            uint upper = QueryDDSMemory(bramBase + WyvernUpperFreqOffset);
 
             // Rebuilds the 64-bit frequency from the two BRAM words. Upper 4 and lower 0xA817C800
             // give 0x4A817C800 = 20,000,000,000 Hz.
@@ -807,7 +807,7 @@ namespace Keysight.UXM.Platform.CIU
             frequencyHz = frequencyHz | lower;
 
             // Power
-            uint powerVal = QueryDDSMemory(base2 + WyvernPowerOffset);
+            uint powerVal = QueryDDSMemory(bramBase + WyvernPowerOffset);
 
             // Power is stored as a 32-bit two's complement integer in dBm. 0xFFFFFFF6 has bit 31
             // set; inverting gives 9, adding 1 gives 10, so the power is -10.
@@ -827,7 +827,7 @@ namespace Keysight.UXM.Platform.CIU
                 power = powerVal;
             }
 
-            uint att = QueryDDSMemory(base2 + WyvernAttOffset);
+            uint att = QueryDDSMemory(bramBase + WyvernAttOffset);
 
             // Attenuation word layout, matching SetDDSAttenuation: bits 17 and up hold whole dB of
             // attenuator 1, bit 16 is its 0.5 dB step, bits 1 and up hold whole dB of attenuator
