@@ -1849,7 +1849,7 @@ namespace Keysight.UXM.Platform.CIU
                             Log(LogStatus.Info, "Requested settings according to BRAM: {0} Hz, {1} dBm, Att1: {2}, Att2: {3}", confirmFreq, confirmPower, confirmAttenuator1, confirmAttenuator2);
                         }
 
-                        bool areSettingsStillApplied = true;
+                        bool areSettingsStillPending = true;
                         do
                         {
                             ulong confirmFreq;
@@ -1860,39 +1860,39 @@ namespace Keysight.UXM.Platform.CIU
                             // Cleared each pass and set again by any field that still differs from
                             // the request. Polls every 10 ms for up to one second. A timeout only
                             // logs a warning and does not throw.
-                            areSettingsStillApplied = false;
+                            areSettingsStillPending = false;
                             // Check applied state against request
                             if ((ulong.MaxValue != loFrequencyHz) && (confirmFreq != loFrequencyHz))
                             {
-                                areSettingsStillApplied = true;
+                                areSettingsStillPending = true;
                             }
                             // Power is compared only when the module is uncalibrated, because on a
                             // calibrated module the read-back power need not equal the request. It
                             // is compared with the whole dBm that SetDDSPower sent.
                             if ((!double.NaN.Equals(power)) && (DDSCalibrationStatus.Calibrated != CalibrationStatus) && (confirmPower != (int)power))
                             {
-                                areSettingsStillApplied = true;
+                                areSettingsStillPending = true;
                             }
                             if ((!double.NaN.Equals(attenuator1)) && (!double.NaN.Equals(attenuator2)))
                             {
                                 if (confirmAttenuator1 != attenuator1)
                                 {
-                                    areSettingsStillApplied = true;
+                                    areSettingsStillPending = true;
                                 }
                                 if (confirmAttenuator2 != attenuator2)
                                 {
-                                    areSettingsStillApplied = true;
+                                    areSettingsStillPending = true;
                                 }
                             }
 
-                            if (areSettingsStillApplied)
+                            if (areSettingsStillPending)
                             {
                                 Log(LogStatus.Info, "Waiting for settings not applied after {0}.", DateTime.Now - applyTimeStamp);
                                 Thread.Sleep(10);
                             }
                         }
-                        while (areSettingsStillApplied && (DateTime.Now - applyTimeStamp) < MaximumActuationTime);
-                        if (areSettingsStillApplied)
+                        while (areSettingsStillPending && (DateTime.Now - applyTimeStamp) < MaximumActuationTime);
+                        if (areSettingsStillPending)
                         {
                             Log(LogStatus.Warning, "Timed out waiting for settings to be applied after {0}.", DateTime.Now - applyTimeStamp);
                         }
