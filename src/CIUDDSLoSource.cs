@@ -1160,7 +1160,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <summary>
         /// Get the time allowed for a channel set-up to complete
         /// </summary>
-        private TimeSpan DDSCalibrationReadTimeout
+        private TimeSpan DDSChannelSetupTimeout
         {
             get
             {
@@ -1352,7 +1352,7 @@ namespace Keysight.UXM.Platform.CIU
         {
             this.SetupDDSChannel(ch);
             Log(LogStatus.Info, string.Format("Waiting for set-up to complete on CH{0}....", ch));
-            this.WaitForOperationComplete(ch, this.DDSCalibrationReadTimeout);
+            this.WaitForOperationComplete(ch, this.DDSChannelSetupTimeout);
             // The park frequency lies above the 20,000 MHz user limit. It is accepted only because
             // isInternal is true here.
             SetDDSFrequency(ch, DDSOffMinFreqHz, true);
