@@ -131,9 +131,9 @@ namespace Keysight.UXM.Platform.CIU
             {
                 // int.Parse throws FormatException on a non-numeric reply. That is not a
                 // CIUException.
-                int temp = int.Parse(result);
+                int statusCode = int.Parse(result);
 
-                switch (temp)
+                switch (statusCode)
                 {
                     case 0:
                         status = DDSCalibrationStatus.NotCalibrated;
@@ -471,7 +471,7 @@ namespace Keysight.UXM.Platform.CIU
                     throw new CIUException(string.Format("Failed to query EEPROM {0}, {1}", addr, err));
                 }
 
-                var ret = Helpers.DecodeHEXString(ref result);
+                var chunk = Helpers.DecodeHEXString(ref result);
 
                 // strip 'pad bytes' of undesired results
                 if (stripPadChars)
@@ -482,9 +482,9 @@ namespace Keysight.UXM.Platform.CIU
                     // requestedLength shrinks to match, so bytesRead counts only kept bytes.
                     for (int bb = (int)requestedLength - 1; bb >= 0 && !stop; bb--)
                     {
-                        if (EEPROMParameters.EEPROMPadByte == ret[bb])
+                        if (EEPROMParameters.EEPROMPadByte == chunk[bb])
                         {
-                            Array.Resize(ref ret, bb);
+                            Array.Resize(ref chunk, bb);
                             requestedLength--;
                         }
                         else
@@ -501,14 +501,14 @@ namespace Keysight.UXM.Platform.CIU
                 if (null == data)
                 {
                     data = new byte[requestedLength];
-                    Array.Copy(ret, data, requestedLength);
+                    Array.Copy(chunk, data, requestedLength);
                 }
                 else
                 {
                     // The result grows chunk by chunk; each chunk is appended after the bytes
                     // already kept.
                     Array.Resize(ref data, (int)bytesRead);
-                    Array.Copy(ret, 0, data, bytesRead - requestedLength, requestedLength);
+                    Array.Copy(chunk, 0, data, bytesRead - requestedLength, requestedLength);
                 }
             }
 
@@ -543,13 +543,13 @@ namespace Keysight.UXM.Platform.CIU
 
             // Create basic SCPI client
             CIUVisaClient.ScpiErrorCodes scpiStatus;
-            CIUVisaClient temp = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
+            CIUVisaClient eepromClient = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
             try
             {
-                if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
+                if ((scpiStatus = eepromClient.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
-                    UpdateEEPROM(temp, parent.LogInstance, offset, data);
+                    UpdateEEPROM(eepromClient, parent.LogInstance, offset, data);
                     ret = true;
                 }
             }
@@ -561,7 +561,7 @@ namespace Keysight.UXM.Platform.CIU
 
                 // The temporary client is always removed, so a later call can create one under the
                 // same name.
-                parent.VisaClientManagement.RemoveClient(temp);
+                parent.VisaClientManagement.RemoveClient(eepromClient);
             }
 
             parent.LogInstance.Log(LogStatus.ApiExit, "ICIUDDSLOCard.WriteDeviceEEPROM() : {0}", ret);
@@ -594,15 +594,15 @@ namespace Keysight.UXM.Platform.CIU
 
             // Create basic SCPI client
             CIUVisaClient.ScpiErrorCodes scpiStatus;
-            CIUVisaClient temp = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
+            CIUVisaClient eepromClient = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
             try
             {
-                if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
+                if ((scpiStatus = eepromClient.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
                     // With no pad stripping, the raw bytes including any 0xFF are returned. Null
                     // means the interface did not open.
-                    data = QueryEEPROM(temp, parent.LogInstance, offset, length, false);
+                    data = QueryEEPROM(eepromClient, parent.LogInstance, offset, length, false);
                 }
             }
             finally
@@ -610,7 +610,7 @@ namespace Keysight.UXM.Platform.CIU
                 // wire back to default state, also when the read threw
                 parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.Legacy);
 
-                parent.VisaClientManagement.RemoveClient(temp);
+                parent.VisaClientManagement.RemoveClient(eepromClient);
             }
 
             parent.LogInstance.Log(LogStatus.ApiExit, "ICIUDDSLOCard.ReadDeviceEEPROM() : {0}", Helpers.ByteArrayToHexString(data, 0, data == null ? 0 : data.Length));
@@ -2156,24 +2156,24 @@ namespace Keysight.UXM.Platform.CIU
             CIUVisaClient.ScpiErrorCodes err;
             // Reference connector bits: 100 MHz sets bit 1 (value 2), 4800 MHz sets bits 0 and 1
             // (value 3), 19200 MHz sets bit 0 (value 1).
-            uint or = 0;
+            uint clockOutBits = 0;
             switch (mode)
             {
                 case DDSReferenceConnectorMode.Reference100MHz:
-                    or.ApplyBitValue(1, true);
+                    clockOutBits.ApplyBitValue(1, true);
                     break;
                 case DDSReferenceConnectorMode.Reference4800MHz:
-                    or.ApplyBitValue(0, true);
-                    or.ApplyBitValue(1, true);
+                    clockOutBits.ApplyBitValue(0, true);
+                    clockOutBits.ApplyBitValue(1, true);
                     break;
                 case DDSReferenceConnectorMode.Reference19200MHz:
-                    or.ApplyBitValue(0, true);
+                    clockOutBits.ApplyBitValue(0, true);
                     break;
                 default:
                     throw new ArgumentException("Unknown reference mode");
             }
 
-            if ((err = LOCardInstance.Query(string.Format(":CLOCKOUT:WR? {0}", or))) != CIUVisaClient.ScpiErrorCodes.NoError)
+            if ((err = LOCardInstance.Query(string.Format(":CLOCKOUT:WR? {0}", clockOutBits))) != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 this.Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                 throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
