@@ -542,11 +542,10 @@ namespace Keysight.UXM.Platform.CIU
             parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS);
 
             // Create basic SCPI client
-            CIUVisaClient.ScpiErrorCodes scpiStatus;
             CIUVisaClient eepromClient = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
             try
             {
-                if ((scpiStatus = eepromClient.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
+                if (eepromClient.OpenInterface(slot) == CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
                     UpdateEEPROM(eepromClient, parent.LogInstance, offset, data);
@@ -593,11 +592,10 @@ namespace Keysight.UXM.Platform.CIU
             parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS);
 
             // Create basic SCPI client
-            CIUVisaClient.ScpiErrorCodes scpiStatus;
             CIUVisaClient eepromClient = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
             try
             {
-                if ((scpiStatus = eepromClient.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
+                if (eepromClient.OpenInterface(slot) == CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
                     // With no pad stripping, the raw bytes including any 0xFF are returned. Null
