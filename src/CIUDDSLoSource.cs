@@ -462,7 +462,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 // The final chunk asks only for the remainder, so the device never reads past the
                 // requested length.
-                uint requestedLength = (length - bytesRead) >= 16 ? (uint)16 : length - bytesRead;
+                uint requestedLength = (length - bytesRead) >= 16 ? 16 : length - bytesRead;
                 if (
                     (err = client.Query(string.Format(":EEPROM:RD? {0}, {1}", addr + bytesRead, requestedLength), out result)) !=
                     CIUVisaClient.ScpiErrorCodes.NoError)
@@ -704,7 +704,7 @@ namespace Keysight.UXM.Platform.CIU
                     else
                     {
                         Log(LogStatus.Error, "DDS sensor {0} reports temperature as {1} - this exceeds the maximum operating temperature of {2}", ii + 1, temp, MaximumOperatingTemperature);
-                        TemperatureOverLimit?.Invoke(this, (ushort)ii, temp);
+                        TemperatureOverLimit?.Invoke(this, ii, temp);
                     }
                 }
                     // If we catch any exception, we should just 'ignore'...
@@ -1009,10 +1009,10 @@ namespace Keysight.UXM.Platform.CIU
                 // The command takes the upper 32 bits of the frequency first, then the lower 32
                 // bits. For 20,000 MHz = 20,000,000,000 Hz = 0x4A817C800, the first value sent is
                 // 4 and the second is 0xA817C800.
-                var upper = (uint)(((ulong)loFrequencyHz >> 32) & 0xFFFFFFFF);
+                var upper = (uint)((loFrequencyHz >> 32) & 0xFFFFFFFF);
                 // The lower 32 bits of the frequency go in the second frequency argument of the
                 // command.
-                var lower = (uint)((ulong)loFrequencyHz & 0xFFFFFFFF);
+                var lower = (uint)(loFrequencyHz & 0xFFFFFFFF);
 
                 if ((err = LOCardInstance.Query(string.Format(":FREQuency:WR? {0}, {1}, {2}, {3}", channelId, upper, lower, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.NoError)
                 {
@@ -2581,7 +2581,7 @@ namespace Keysight.UXM.Platform.CIU
         public void Dispose()
         {
             // Only 'control' from channel 1 - which is in effect the master, which controls the actual instrument resource
-            if ((ushort)Data.Channel == 1)
+            if (Data.Channel == 1)
             {
                 if (this._serviceThread != null)
                 {
