@@ -195,7 +195,7 @@ namespace Keysight.UXM.Platform.CIU
             }
 
             // Now wait for operation to complete if it has...
-            WaitForOperationComplete(1, new TimeSpan(0, 0, 10));
+            WaitForOperationComplete(DDSChannelA, new TimeSpan(0, 0, 10));
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace Keysight.UXM.Platform.CIU
         protected override void Connect(int timeout)
         {
             // This gets called on both channels, but we only connect once for the 2 card slots
-            if (Data.Channel == 1)
+            if (Data.Channel == DDSChannelA)
             {
                 Log(LogStatus.Info, "Attempting connection to DDS LO card....");
 
@@ -1036,9 +1036,9 @@ namespace Keysight.UXM.Platform.CIU
         {
             switch (ch)
             {
-                case 1:
+                case DDSChannelA:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelA + WyvernLastCommandStatusRegister);
-                case 2:
+                case DDSChannelB:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelB + WyvernLastCommandStatusRegister);
                 default:
                     throw new InvalidProgramException("Invalid channel ID!");
@@ -1061,9 +1061,9 @@ namespace Keysight.UXM.Platform.CIU
         {
             switch (ch)
             {
-                case 1:
+                case DDSChannelA:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelA + WyvernLastCommandSpecificErrorRegister);
-                case 2:
+                case DDSChannelB:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelB + WyvernLastCommandSpecificErrorRegister);
                 default:
                     throw new InvalidProgramException("Invalid channel ID!");
@@ -2304,11 +2304,11 @@ namespace Keysight.UXM.Platform.CIU
             {
                 // Each channel has its own BRAM window: 0x200000 for channel 1 and 0x400000 for
                 // channel 2. Any other channel id throws.
-                if (this.Data.Channel == 1)
+                if (this.Data.Channel == DDSChannelA)
                 {
                     return MicroblazeBRAMBaseAddressChannelA;
                 }
-                else if (this.Data.Channel == 2)
+                else if (this.Data.Channel == DDSChannelB)
                 {
                     return MicroblazeBRAMBaseAddressChannelB;
                 }
@@ -2452,9 +2452,9 @@ namespace Keysight.UXM.Platform.CIU
         {
             switch (ch)
             {
-                case 1:
+                case DDSChannelA:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelA + this.WyvernOffsetAddress + DigitalGeneralStatus0);
-                case 2:
+                case DDSChannelB:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelB + this.WyvernOffsetAddress + DigitalGeneralStatus0);
                 default:
                     throw new InvalidProgramException("Invalid channel ID!");
@@ -2476,13 +2476,13 @@ namespace Keysight.UXM.Platform.CIU
         {
             switch (ch)
             {
-                case 1:
+                case DDSChannelA:
 
                     // Writing all ones clears the status register, presumably write-one-to-clear;
                     // the read-back in WaitForOperationComplete then starts fresh.
                     UpdateDDSMemory(MicroblazeBRAMBaseAddressChannelA + WyvernOffsetAddress + DigitalGeneralStatus0, uint.MaxValue);
                     break;
-                case 2:
+                case DDSChannelB:
                     UpdateDDSMemory(MicroblazeBRAMBaseAddressChannelB + WyvernOffsetAddress + DigitalGeneralStatus0, uint.MaxValue);
                     break;
                 default:
@@ -2581,7 +2581,7 @@ namespace Keysight.UXM.Platform.CIU
         public void Dispose()
         {
             // Only 'control' from channel 1 - which is in effect the master, which controls the actual instrument resource
-            if (Data.Channel == 1)
+            if (Data.Channel == DDSChannelA)
             {
                 if (this._serviceThread != null)
                 {
@@ -2720,7 +2720,7 @@ namespace Keysight.UXM.Platform.CIU
 
             // Flash operations run only from channel 1, which owns the monitor thread and the
             // shared connection.
-            if (Data.Channel != 1)
+            if (Data.Channel != DDSChannelA)
             {
                 Log(LogStatus.Exception, "Firmware update only supported on CHA!");
                 throw new CIUException("Firmware update only supported on CHA!");
@@ -2808,7 +2808,7 @@ namespace Keysight.UXM.Platform.CIU
         {
             Log(LogStatus.ApiEnter, "ICIUDDSLOCard.ValidateFirmware({0}, {1})", imageFile, board);
 
-            if (Data.Channel != 1)
+            if (Data.Channel != DDSChannelA)
             {
                 Log(LogStatus.Exception, "Firmware validate only supported on CHA!");
                 throw new CIUException("Firmware validate only supported on CHA!");
@@ -2897,7 +2897,7 @@ namespace Keysight.UXM.Platform.CIU
         {
             Log(LogStatus.ApiEnter, "ICIUDDSLOCard.UpdateCalibrationData({0})", file);
 
-            if (Data.Channel != 1)
+            if (Data.Channel != DDSChannelA)
             {
                 Log(LogStatus.Exception, "Calibration update only supported on CHA!");
                 throw new CIUException("Calibration update only supported on CHA!");
@@ -2968,7 +2968,7 @@ namespace Keysight.UXM.Platform.CIU
         {
             Log(LogStatus.ApiEnter, "ICIUDDSLOCard.ValidateCalibrationData({0})", file);
 
-            if (Data.Channel != 1)
+            if (Data.Channel != DDSChannelA)
             {
                 Log(LogStatus.Exception, "Calibration validate only supported on CHA!");
                 throw new CIUException("Calibration validate only supported on CHA!");
