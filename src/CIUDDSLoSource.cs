@@ -256,9 +256,9 @@ namespace Keysight.UXM.Platform.CIU
                         this.HWRevision = hardwareValue;
 
                         // Read part number, serial number and board revision from the EEPROM
-                        string partNumberText = QueryEEPROMString(LOCardInstance, LogInstance, 0, 16);
-                        string serialNumberText = QueryEEPROMString(LOCardInstance, LogInstance, 16, 16);
-                        string boardRevisionText = QueryEEPROMString(LOCardInstance, LogInstance, 32, 16);
+                        string partNumberText = QueryEEPROMString(LOCardInstance, LogInstance, EEPROMParameters.DDSEEPROMPartNumberOffset, EEPROMParameters.DDSEEPROMPartNumberFieldLength);
+                        string serialNumberText = QueryEEPROMString(LOCardInstance, LogInstance, EEPROMParameters.DDSEEPROMSerialNumberOffset, EEPROMParameters.DDSEEPROMSerialNumberFieldLength);
+                        string boardRevisionText = QueryEEPROMString(LOCardInstance, LogInstance, EEPROMParameters.DDSEEPROMRevisionOffset, EEPROMParameters.DDSEEPROMRevisionFieldLength);
 
                         // if FW rev = 128 ("ffffffff"), then we have the DDS_DIST module
                         if (uint.MaxValue == this.HWRevision || this.HWRevision == 0)
