@@ -441,7 +441,7 @@ namespace Keysight.UXM.Platform.CIU
                 throw new CIUException(string.Format("Query EEPROM - address out of range {0}", addr));
             }
 
-            if (addr % 16 != 0)
+            if (addr % EEPROMParameters.DDSPageSizeBytes != 0)
             {
                 logger.Log(LogStatus.Exception, "EEPROM write address must be page aligned! - passed {0}", addr);
                 throw new InvalidProgramException();
@@ -451,9 +451,9 @@ namespace Keysight.UXM.Platform.CIU
             string result;
 
             // Read full pages from the EEPROM
-            uint loopCount = length / 16;
+            uint loopCount = length / EEPROMParameters.DDSPageSizeBytes;
             uint bytesRead = 0;
-            if (length % 16 != 0)
+            if (length % EEPROMParameters.DDSPageSizeBytes != 0)
             {
                 loopCount++;
             }
@@ -462,7 +462,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 // The final chunk asks only for the remainder, so the device never reads past the
                 // requested length.
-                uint requestedLength = (length - bytesRead) >= 16 ? 16 : length - bytesRead;
+                uint requestedLength = (length - bytesRead) >= EEPROMParameters.DDSPageSizeBytes ? EEPROMParameters.DDSPageSizeBytes : length - bytesRead;
                 if (
                     (err = client.Query(string.Format(":EEPROM:RD? {0}, {1}", addr + bytesRead, requestedLength), out result)) !=
                     CIUVisaClient.ScpiErrorCodes.NoError)
@@ -631,7 +631,7 @@ namespace Keysight.UXM.Platform.CIU
                 throw new InvalidProgramException();
             }
 
-            if (addr % 16 != 0)
+            if (addr % EEPROMParameters.DDSPageSizeBytes != 0)
             {
                 logger.Log(LogStatus.Exception, "EEPROM write address must be page aligned! - passed {0}", addr);
                 throw new InvalidProgramException();
@@ -644,9 +644,9 @@ namespace Keysight.UXM.Platform.CIU
             }
 
             // Write full pages to the EEPROM
-            int loopCount = data.Length / 16;
+            int loopCount = data.Length / EEPROMParameters.DDSPageSizeBytes;
             int writeIndx = 0;
-            if (data.Length % 16 != 0)
+            if (data.Length % EEPROMParameters.DDSPageSizeBytes != 0)
             {
                 loopCount++;
             }
@@ -657,7 +657,7 @@ namespace Keysight.UXM.Platform.CIU
 
                 if (
                     (err = client.Query(string.Format(":EEPROM:WR? {0}, ", addr),
-                        Helpers.EncodeAsIEEE4882(ref data, (uint)(data.Length - writeIndx >= 16 ? 16 : data.Length - writeIndx), (uint)writeIndx))) !=
+                        Helpers.EncodeAsIEEE4882(ref data, (uint)(data.Length - writeIndx >= EEPROMParameters.DDSPageSizeBytes ? EEPROMParameters.DDSPageSizeBytes : data.Length - writeIndx), (uint)writeIndx))) !=
                             CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     logger.Log(LogStatus.Exception, "Failed to update EEPROM {0}, {1}", addr, err);
@@ -666,8 +666,8 @@ namespace Keysight.UXM.Platform.CIU
 
                 // Device address and source index advance together, so each page lands at the
                 // matching offset.
-                addr += 16;
-                writeIndx += 16;
+                addr += EEPROMParameters.DDSPageSizeBytes;
+                writeIndx += EEPROMParameters.DDSPageSizeBytes;
             }
         }
 
