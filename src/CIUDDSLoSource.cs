@@ -221,11 +221,11 @@ namespace Keysight.UXM.Platform.CIU
                 if ((scpiStatus = LOCardInstance.OpenInterface((uint)Data.Id)) == CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     // Create a local to allow connection for the purpose of EEPROM reading/writing
-                    string partNumber, serialNumber, hardwareVersion, moduleId;
+                    string partNumber, serialNumber, firmwareVersion, moduleId;
 
-                    if ((scpiStatus = LOCardInstance.QueryIDN(this.MinimumLOVersion, out partNumber, out moduleId, out serialNumber, out hardwareVersion)) == CIUVisaClient.ScpiErrorCodes.NoError)
+                    if ((scpiStatus = LOCardInstance.QueryIDN(this.MinimumLOVersion, out partNumber, out moduleId, out serialNumber, out firmwareVersion)) == CIUVisaClient.ScpiErrorCodes.NoError)
                     {
-                        Log(LogStatus.Info, "Created initial connection to LO card {0}, {1}, {2}", partNumber, serialNumber, hardwareVersion);
+                        Log(LogStatus.Info, "Created initial connection to LO card {0}, {1}, {2}", partNumber, serialNumber, firmwareVersion);
 
                         // Both the model and the module id must match exactly (ordinal
                         // comparison), or connection fails before any hardware state is changed.
@@ -242,7 +242,7 @@ namespace Keysight.UXM.Platform.CIU
                         }
 
                         Serial = serialNumber;
-                        this.FWRevision = hardwareVersion;
+                        this.FWRevision = firmwareVersion;
 
                         // Note: For backwards compatability, if not programmed, leave as 0's
                         // Get Hardware revision from flash on the PLL module
