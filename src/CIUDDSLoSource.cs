@@ -131,9 +131,9 @@ namespace Keysight.UXM.Platform.CIU
             {
                 // int.Parse throws FormatException on a non-numeric reply. That is not a
                 // CIUException.
-                int temp = int.Parse(result);
+                int statusCode = int.Parse(result);
 
-                switch (temp)
+                switch (statusCode)
                 {
                     case 0:
                         status = DDSCalibrationStatus.NotCalibrated;
@@ -195,7 +195,7 @@ namespace Keysight.UXM.Platform.CIU
             }
 
             // Now wait for operation to complete if it has...
-            WaitForOperationComplete(1, new TimeSpan(0, 0, 10));
+            WaitForOperationComplete(DDSChannelA, new TimeSpan(0, 0, 10));
         }
 
         /// <summary>
@@ -205,7 +205,7 @@ namespace Keysight.UXM.Platform.CIU
         protected override void Connect(int timeout)
         {
             // This gets called on both channels, but we only connect once for the 2 card slots
-            if (Data.Channel == 1)
+            if (Data.Channel == DDSChannelA)
             {
                 Log(LogStatus.Info, "Attempting connection to DDS LO card....");
 
@@ -221,11 +221,11 @@ namespace Keysight.UXM.Platform.CIU
                 if ((scpiStatus = LOCardInstance.OpenInterface((uint)Data.Id)) == CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     // Create a local to allow connection for the purpose of EEPROM reading/writing
-                    string partNumber, serialNumber, hardwareVersion, moduleId;
+                    string partNumber, serialNumber, firmwareVersion, moduleId;
 
-                    if ((scpiStatus = LOCardInstance.QueryIDN(this.MinimumLOVersion, out partNumber, out moduleId, out serialNumber, out hardwareVersion)) == CIUVisaClient.ScpiErrorCodes.NoError)
+                    if ((scpiStatus = LOCardInstance.QueryIDN(this.MinimumLOVersion, out partNumber, out moduleId, out serialNumber, out firmwareVersion)) == CIUVisaClient.ScpiErrorCodes.NoError)
                     {
-                        Log(LogStatus.Info, "Created initial connection to LO card {0}, {1}, {2}", partNumber, serialNumber, hardwareVersion);
+                        Log(LogStatus.Info, "Created initial connection to LO card {0}, {1}, {2}", partNumber, serialNumber, firmwareVersion);
 
                         // Both the model and the module id must match exactly (ordinal
                         // comparison), or connection fails before any hardware state is changed.
@@ -242,7 +242,7 @@ namespace Keysight.UXM.Platform.CIU
                         }
 
                         Serial = serialNumber;
-                        this.FWRevision = hardwareVersion;
+                        this.FWRevision = firmwareVersion;
 
                         // Note: For backwards compatability, if not programmed, leave as 0's
                         // Get Hardware revision from flash on the PLL module
@@ -256,24 +256,24 @@ namespace Keysight.UXM.Platform.CIU
                         this.HWRevision = hardwareValue;
 
                         // Read part number, serial number and board revision from the EEPROM
-                        string E7770_66807_Text = QueryEEPROMString(LOCardInstance, LogInstance, 0, 16);
-                        string serialNumberText = QueryEEPROMString(LOCardInstance, LogInstance, 16, 16);
-                        string boardRevisionText = QueryEEPROMString(LOCardInstance, LogInstance, 32, 16);
+                        string partNumberText = QueryEEPROMString(LOCardInstance, LogInstance, EEPROMParameters.DDSEEPROMPartNumberOffset, EEPROMParameters.DDSEEPROMPartNumberFieldLength);
+                        string serialNumberText = QueryEEPROMString(LOCardInstance, LogInstance, EEPROMParameters.DDSEEPROMSerialNumberOffset, EEPROMParameters.DDSEEPROMSerialNumberFieldLength);
+                        string boardRevisionText = QueryEEPROMString(LOCardInstance, LogInstance, EEPROMParameters.DDSEEPROMRevisionOffset, EEPROMParameters.DDSEEPROMRevisionFieldLength);
 
                         // if FW rev = 128 ("ffffffff"), then we have the DDS_DIST module
                         if (uint.MaxValue == this.HWRevision || this.HWRevision == 0)
                         {
-                            if ("E7770-66807".Equals(E7770_66807_Text, StringComparison.InvariantCulture))
+                            if ("E7770-66807".Equals(partNumberText, StringComparison.InvariantCulture))
                             {
                                 this.DetectedLODistribution = true;
                                 this.Serial = serialNumberText;
                                 this.BoardRevision = boardRevisionText;
-                                this.PartNumber = E7770_66807_Text;
+                                this.PartNumber = partNumberText;
                                 Log(LogStatus.Info, "Detected DDS Distribution Module {0}, {1}, revision {2}", this.PartNumber, this.Serial, this.BoardRevision);
                             }
                             else
                             {
-                                Log(LogStatus.Warning, "Hardware version {0:X}, part number \"{1}\" -  no match, assuming not DDS part", this.HWRevision, E7770_66807_Text);
+                                Log(LogStatus.Warning, "Hardware version {0:X}, part number \"{1}\" -  no match, assuming not DDS part", this.HWRevision, partNumberText);
                             }
                         }
                         else
@@ -282,16 +282,16 @@ namespace Keysight.UXM.Platform.CIU
                             // The source module is marked detected even when the EEPROM part
                             // number does not match. Identity fields then keep the values from the
                             // IDN query.
-                            if ("E7770-66806".Equals(E7770_66807_Text, StringComparison.InvariantCulture))
+                            if ("E7770-66806".Equals(partNumberText, StringComparison.InvariantCulture))
                             {
                                 this.Serial = serialNumberText;
                                 this.BoardRevision = boardRevisionText;
-                                this.PartNumber = E7770_66807_Text;
+                                this.PartNumber = partNumberText;
                                 Log(LogStatus.Info, "Detected DDS Source Module {0}, {1}, revision {2}", this.PartNumber, this.Serial, this.BoardRevision);
                             }
                             else
                             {
-                                Log(LogStatus.Warning, "Hardware version {0:X}, part number \"{1}\" -  no match, assuming DDS part, but not programmed yet", this.HWRevision, E7770_66807_Text);
+                                Log(LogStatus.Warning, "Hardware version {0:X}, part number \"{1}\" -  no match, assuming DDS part, but not programmed yet", this.HWRevision, partNumberText);
                             }
                         }
 
@@ -441,7 +441,7 @@ namespace Keysight.UXM.Platform.CIU
                 throw new CIUException(string.Format("Query EEPROM - address out of range {0}", addr));
             }
 
-            if (addr % 16 != 0)
+            if (addr % EEPROMParameters.DDSPageSizeBytes != 0)
             {
                 logger.Log(LogStatus.Exception, "EEPROM write address must be page aligned! - passed {0}", addr);
                 throw new InvalidProgramException();
@@ -451,9 +451,9 @@ namespace Keysight.UXM.Platform.CIU
             string result;
 
             // Read full pages from the EEPROM
-            uint loopCount = length / 16;
+            uint loopCount = length / EEPROMParameters.DDSPageSizeBytes;
             uint bytesRead = 0;
-            if (length % 16 != 0)
+            if (length % EEPROMParameters.DDSPageSizeBytes != 0)
             {
                 loopCount++;
             }
@@ -462,7 +462,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 // The final chunk asks only for the remainder, so the device never reads past the
                 // requested length.
-                uint requestedLength = (length - bytesRead) >= 16 ? (uint)16 : length - bytesRead;
+                uint requestedLength = (length - bytesRead) >= EEPROMParameters.DDSPageSizeBytes ? EEPROMParameters.DDSPageSizeBytes : length - bytesRead;
                 if (
                     (err = client.Query(string.Format(":EEPROM:RD? {0}, {1}", addr + bytesRead, requestedLength), out result)) !=
                     CIUVisaClient.ScpiErrorCodes.NoError)
@@ -471,7 +471,7 @@ namespace Keysight.UXM.Platform.CIU
                     throw new CIUException(string.Format("Failed to query EEPROM {0}, {1}", addr, err));
                 }
 
-                var ret = Helpers.DecodeHEXString(ref result);
+                var chunk = Helpers.DecodeHEXString(ref result);
 
                 // strip 'pad bytes' of undesired results
                 if (stripPadChars)
@@ -482,9 +482,9 @@ namespace Keysight.UXM.Platform.CIU
                     // requestedLength shrinks to match, so bytesRead counts only kept bytes.
                     for (int bb = (int)requestedLength - 1; bb >= 0 && !stop; bb--)
                     {
-                        if (EEPROMParameters.EEPROMPadByte == ret[bb])
+                        if (EEPROMParameters.EEPROMPadByte == chunk[bb])
                         {
-                            Array.Resize(ref ret, bb);
+                            Array.Resize(ref chunk, bb);
                             requestedLength--;
                         }
                         else
@@ -501,14 +501,14 @@ namespace Keysight.UXM.Platform.CIU
                 if (null == data)
                 {
                     data = new byte[requestedLength];
-                    Array.Copy(ret, data, requestedLength);
+                    Array.Copy(chunk, data, requestedLength);
                 }
                 else
                 {
                     // The result grows chunk by chunk; each chunk is appended after the bytes
                     // already kept.
                     Array.Resize(ref data, (int)bytesRead);
-                    Array.Copy(ret, 0, data, bytesRead - requestedLength, requestedLength);
+                    Array.Copy(chunk, 0, data, bytesRead - requestedLength, requestedLength);
                 }
             }
 
@@ -542,14 +542,13 @@ namespace Keysight.UXM.Platform.CIU
             parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS);
 
             // Create basic SCPI client
-            CIUVisaClient.ScpiErrorCodes scpiStatus;
-            CIUVisaClient temp = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
+            CIUVisaClient eepromClient = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
             try
             {
-                if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
+                if (eepromClient.OpenInterface(slot) == CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
-                    UpdateEEPROM(temp, parent.LogInstance, offset, data);
+                    UpdateEEPROM(eepromClient, parent.LogInstance, offset, data);
                     ret = true;
                 }
             }
@@ -561,7 +560,7 @@ namespace Keysight.UXM.Platform.CIU
 
                 // The temporary client is always removed, so a later call can create one under the
                 // same name.
-                parent.VisaClientManagement.RemoveClient(temp);
+                parent.VisaClientManagement.RemoveClient(eepromClient);
             }
 
             parent.LogInstance.Log(LogStatus.ApiExit, "ICIUDDSLOCard.WriteDeviceEEPROM() : {0}", ret);
@@ -593,16 +592,15 @@ namespace Keysight.UXM.Platform.CIU
             parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS);
 
             // Create basic SCPI client
-            CIUVisaClient.ScpiErrorCodes scpiStatus;
-            CIUVisaClient temp = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
+            CIUVisaClient eepromClient = parent.VisaClientManagement.CreateClient(parent.Address, "hislipDDSLO", "DDSLO", string.Format("CIU{0}LOCARD{1}_EEPROM", parent.Address, slot), parent.LogInstance, 10000 /* 10 second timeout here */, slot);
             try
             {
-                if ((scpiStatus = temp.OpenInterface(slot)) == CIUVisaClient.ScpiErrorCodes.NoError)
+                if (eepromClient.OpenInterface(slot) == CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.DDS_EEPROM);
                     // With no pad stripping, the raw bytes including any 0xFF are returned. Null
                     // means the interface did not open.
-                    data = QueryEEPROM(temp, parent.LogInstance, offset, length, false);
+                    data = QueryEEPROM(eepromClient, parent.LogInstance, offset, length, false);
                 }
             }
             finally
@@ -610,7 +608,7 @@ namespace Keysight.UXM.Platform.CIU
                 // wire back to default state, also when the read threw
                 parent.ConfigureDDSLOMux(slot, CIUManagement.DDSSpiMode.Legacy);
 
-                parent.VisaClientManagement.RemoveClient(temp);
+                parent.VisaClientManagement.RemoveClient(eepromClient);
             }
 
             parent.LogInstance.Log(LogStatus.ApiExit, "ICIUDDSLOCard.ReadDeviceEEPROM() : {0}", Helpers.ByteArrayToHexString(data, 0, data == null ? 0 : data.Length));
@@ -633,7 +631,7 @@ namespace Keysight.UXM.Platform.CIU
                 throw new InvalidProgramException();
             }
 
-            if (addr % 16 != 0)
+            if (addr % EEPROMParameters.DDSPageSizeBytes != 0)
             {
                 logger.Log(LogStatus.Exception, "EEPROM write address must be page aligned! - passed {0}", addr);
                 throw new InvalidProgramException();
@@ -646,9 +644,9 @@ namespace Keysight.UXM.Platform.CIU
             }
 
             // Write full pages to the EEPROM
-            int loopCount = data.Length / 16;
+            int loopCount = data.Length / EEPROMParameters.DDSPageSizeBytes;
             int writeIndx = 0;
-            if (data.Length % 16 != 0)
+            if (data.Length % EEPROMParameters.DDSPageSizeBytes != 0)
             {
                 loopCount++;
             }
@@ -659,7 +657,7 @@ namespace Keysight.UXM.Platform.CIU
 
                 if (
                     (err = client.Query(string.Format(":EEPROM:WR? {0}, ", addr),
-                        Helpers.EncodeAsIEEE4882(ref data, (uint)(data.Length - writeIndx >= 16 ? 16 : data.Length - writeIndx), (uint)writeIndx))) !=
+                        Helpers.EncodeAsIEEE4882(ref data, (uint)(data.Length - writeIndx >= EEPROMParameters.DDSPageSizeBytes ? EEPROMParameters.DDSPageSizeBytes : data.Length - writeIndx), (uint)writeIndx))) !=
                             CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     logger.Log(LogStatus.Exception, "Failed to update EEPROM {0}, {1}", addr, err);
@@ -668,8 +666,8 @@ namespace Keysight.UXM.Platform.CIU
 
                 // Device address and source index advance together, so each page lands at the
                 // matching offset.
-                addr += 16;
-                writeIndx += 16;
+                addr += EEPROMParameters.DDSPageSizeBytes;
+                writeIndx += EEPROMParameters.DDSPageSizeBytes;
             }
         }
 
@@ -706,7 +704,7 @@ namespace Keysight.UXM.Platform.CIU
                     else
                     {
                         Log(LogStatus.Error, "DDS sensor {0} reports temperature as {1} - this exceeds the maximum operating temperature of {2}", ii + 1, temp, MaximumOperatingTemperature);
-                        TemperatureOverLimit?.Invoke(this, (ushort)ii, temp);
+                        TemperatureOverLimit?.Invoke(this, ii, temp);
                     }
                 }
                     // If we catch any exception, we should just 'ignore'...
@@ -783,21 +781,21 @@ namespace Keysight.UXM.Platform.CIU
         /// <param name="att2">Current attenuation #2</param>
         private void CheckAppliedSettings(bool requested, out ulong frequencyHz, out double power, out double att1, out double att2)
         {
-            uint base2;
+            uint bramBase;
             // True reads the requested settings at offset 0x2000; false reads those currently
             // applied at 0x1020.
             if (requested)
             {
-                base2 = MicroblazeBRAMBaseAddress + DDSBRAMOffset;
+                bramBase = MicroblazeBRAMBaseAddress + DDSBRAMOffset;
             }
             else
             {
-                base2 = MicroblazeBRAMBaseAddress + DDSBRAMOffsetCurrent;
+                bramBase = MicroblazeBRAMBaseAddress + DDSBRAMOffsetCurrent;
             }
 
             // Frequency
-            uint lower = QueryDDSMemory(base2 + WyvernLowerFreqOffset);
-            uint upper = QueryDDSMemory(base2 + WyvernUpperFreqOffset);
+            uint lower = QueryDDSMemory(bramBase + WyvernLowerFreqOffset);
+            uint upper = QueryDDSMemory(bramBase + WyvernUpperFreqOffset);
 
             // Rebuilds the 64-bit frequency from the two BRAM words. Upper 4 and lower 0xA817C800
             // give 0x4A817C800 = 20,000,000,000 Hz.
@@ -807,7 +805,7 @@ namespace Keysight.UXM.Platform.CIU
             frequencyHz = frequencyHz | lower;
 
             // Power
-            uint powerVal = QueryDDSMemory(base2 + WyvernPowerOffset);
+            uint powerVal = QueryDDSMemory(bramBase + WyvernPowerOffset);
 
             // Power is stored as a 32-bit two's complement integer in dBm. 0xFFFFFFF6 has bit 31
             // set; inverting gives 9, adding 1 gives 10, so the power is -10.
@@ -827,7 +825,7 @@ namespace Keysight.UXM.Platform.CIU
                 power = powerVal;
             }
 
-            uint att = QueryDDSMemory(base2 + WyvernAttOffset);
+            uint att = QueryDDSMemory(bramBase + WyvernAttOffset);
 
             // Attenuation word layout, matching SetDDSAttenuation: bits 17 and up hold whole dB of
             // attenuator 1, bit 16 is its 0.5 dB step, bits 1 and up hold whole dB of attenuator
@@ -1011,12 +1009,12 @@ namespace Keysight.UXM.Platform.CIU
                 // The command takes the upper 32 bits of the frequency first, then the lower 32
                 // bits. For 20,000 MHz = 20,000,000,000 Hz = 0x4A817C800, the first value sent is
                 // 4 and the second is 0xA817C800.
-                var bottom = (uint)(((ulong)loFrequencyHz >> 32) & 0xFFFFFFFF);
+                var upper = (uint)((loFrequencyHz >> 32) & 0xFFFFFFFF);
                 // The lower 32 bits of the frequency go in the second frequency argument of the
                 // command.
-                var top = (uint)((ulong)loFrequencyHz & 0xFFFFFFFF);
+                var lower = (uint)(loFrequencyHz & 0xFFFFFFFF);
 
-                if ((err = LOCardInstance.Query(string.Format(":FREQuency:WR? {0}, {1}, {2}, {3}", channelId, bottom, top, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.NoError)
+                if ((err = LOCardInstance.Query(string.Format(":FREQuency:WR? {0}, {1}, {2}, {3}", channelId, upper, lower, DDSBRAMOffset))) != CIUVisaClient.ScpiErrorCodes.NoError)
                 {
                     Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                     throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
@@ -1038,9 +1036,9 @@ namespace Keysight.UXM.Platform.CIU
         {
             switch (ch)
             {
-                case 1:
+                case DDSChannelA:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelA + WyvernLastCommandStatusRegister);
-                case 2:
+                case DDSChannelB:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelB + WyvernLastCommandStatusRegister);
                 default:
                     throw new InvalidProgramException("Invalid channel ID!");
@@ -1063,9 +1061,9 @@ namespace Keysight.UXM.Platform.CIU
         {
             switch (ch)
             {
-                case 1:
+                case DDSChannelA:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelA + WyvernLastCommandSpecificErrorRegister);
-                case 2:
+                case DDSChannelB:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelB + WyvernLastCommandSpecificErrorRegister);
                 default:
                     throw new InvalidProgramException("Invalid channel ID!");
@@ -1160,7 +1158,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <summary>
         /// Get the time allowed for a channel set-up to complete
         /// </summary>
-        private TimeSpan DDSCalibrationReadTimeout
+        private TimeSpan DDSChannelSetupTimeout
         {
             get
             {
@@ -1352,7 +1350,7 @@ namespace Keysight.UXM.Platform.CIU
         {
             this.SetupDDSChannel(ch);
             Log(LogStatus.Info, string.Format("Waiting for set-up to complete on CH{0}....", ch));
-            this.WaitForOperationComplete(ch, this.DDSCalibrationReadTimeout);
+            this.WaitForOperationComplete(ch, this.DDSChannelSetupTimeout);
             // The park frequency lies above the 20,000 MHz user limit. It is accepted only because
             // isInternal is true here.
             SetDDSFrequency(ch, DDSOffMinFreqHz, true);
@@ -1849,7 +1847,7 @@ namespace Keysight.UXM.Platform.CIU
                             Log(LogStatus.Info, "Requested settings according to BRAM: {0} Hz, {1} dBm, Att1: {2}, Att2: {3}", confirmFreq, confirmPower, confirmAttenuator1, confirmAttenuator2);
                         }
 
-                        bool areSettingsStillApplied = true;
+                        bool areSettingsStillPending = true;
                         do
                         {
                             ulong confirmFreq;
@@ -1860,39 +1858,39 @@ namespace Keysight.UXM.Platform.CIU
                             // Cleared each pass and set again by any field that still differs from
                             // the request. Polls every 10 ms for up to one second. A timeout only
                             // logs a warning and does not throw.
-                            areSettingsStillApplied = false;
+                            areSettingsStillPending = false;
                             // Check applied state against request
                             if ((ulong.MaxValue != loFrequencyHz) && (confirmFreq != loFrequencyHz))
                             {
-                                areSettingsStillApplied = true;
+                                areSettingsStillPending = true;
                             }
                             // Power is compared only when the module is uncalibrated, because on a
                             // calibrated module the read-back power need not equal the request. It
                             // is compared with the whole dBm that SetDDSPower sent.
                             if ((!double.NaN.Equals(power)) && (DDSCalibrationStatus.Calibrated != CalibrationStatus) && (confirmPower != (int)power))
                             {
-                                areSettingsStillApplied = true;
+                                areSettingsStillPending = true;
                             }
                             if ((!double.NaN.Equals(attenuator1)) && (!double.NaN.Equals(attenuator2)))
                             {
                                 if (confirmAttenuator1 != attenuator1)
                                 {
-                                    areSettingsStillApplied = true;
+                                    areSettingsStillPending = true;
                                 }
                                 if (confirmAttenuator2 != attenuator2)
                                 {
-                                    areSettingsStillApplied = true;
+                                    areSettingsStillPending = true;
                                 }
                             }
 
-                            if (areSettingsStillApplied)
+                            if (areSettingsStillPending)
                             {
                                 Log(LogStatus.Info, "Waiting for settings not applied after {0}.", DateTime.Now - applyTimeStamp);
                                 Thread.Sleep(10);
                             }
                         }
-                        while (areSettingsStillApplied && (DateTime.Now - applyTimeStamp) < MaximumActuationTime);
-                        if (areSettingsStillApplied)
+                        while (areSettingsStillPending && (DateTime.Now - applyTimeStamp) < MaximumActuationTime);
+                        if (areSettingsStillPending)
                         {
                             Log(LogStatus.Warning, "Timed out waiting for settings to be applied after {0}.", DateTime.Now - applyTimeStamp);
                         }
@@ -2156,24 +2154,24 @@ namespace Keysight.UXM.Platform.CIU
             CIUVisaClient.ScpiErrorCodes err;
             // Reference connector bits: 100 MHz sets bit 1 (value 2), 4800 MHz sets bits 0 and 1
             // (value 3), 19200 MHz sets bit 0 (value 1).
-            uint or = 0;
+            uint clockOutBits = 0;
             switch (mode)
             {
                 case DDSReferenceConnectorMode.Reference100MHz:
-                    or.ApplyBitValue(1, true);
+                    clockOutBits.ApplyBitValue(1, true);
                     break;
                 case DDSReferenceConnectorMode.Reference4800MHz:
-                    or.ApplyBitValue(0, true);
-                    or.ApplyBitValue(1, true);
+                    clockOutBits.ApplyBitValue(0, true);
+                    clockOutBits.ApplyBitValue(1, true);
                     break;
                 case DDSReferenceConnectorMode.Reference19200MHz:
-                    or.ApplyBitValue(0, true);
+                    clockOutBits.ApplyBitValue(0, true);
                     break;
                 default:
                     throw new ArgumentException("Unknown reference mode");
             }
 
-            if ((err = LOCardInstance.Query(string.Format(":CLOCKOUT:WR? {0}", or))) != CIUVisaClient.ScpiErrorCodes.NoError)
+            if ((err = LOCardInstance.Query(string.Format(":CLOCKOUT:WR? {0}", clockOutBits))) != CIUVisaClient.ScpiErrorCodes.NoError)
             {
                 this.Log(LogStatus.Exception, "Failed to set the LO source frequency! {0}", err);
                 throw new CIUException(string.Format("Failed to set the LO source frequency! {0}", err));
@@ -2306,11 +2304,11 @@ namespace Keysight.UXM.Platform.CIU
             {
                 // Each channel has its own BRAM window: 0x200000 for channel 1 and 0x400000 for
                 // channel 2. Any other channel id throws.
-                if (this.Data.Channel == 1)
+                if (this.Data.Channel == DDSChannelA)
                 {
                     return MicroblazeBRAMBaseAddressChannelA;
                 }
-                else if (this.Data.Channel == 2)
+                else if (this.Data.Channel == DDSChannelB)
                 {
                     return MicroblazeBRAMBaseAddressChannelB;
                 }
@@ -2454,9 +2452,9 @@ namespace Keysight.UXM.Platform.CIU
         {
             switch (ch)
             {
-                case 1:
+                case DDSChannelA:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelA + this.WyvernOffsetAddress + DigitalGeneralStatus0);
-                case 2:
+                case DDSChannelB:
                     return QueryDDSMemory(MicroblazeBRAMBaseAddressChannelB + this.WyvernOffsetAddress + DigitalGeneralStatus0);
                 default:
                     throw new InvalidProgramException("Invalid channel ID!");
@@ -2478,13 +2476,13 @@ namespace Keysight.UXM.Platform.CIU
         {
             switch (ch)
             {
-                case 1:
+                case DDSChannelA:
 
                     // Writing all ones clears the status register, presumably write-one-to-clear;
                     // the read-back in WaitForOperationComplete then starts fresh.
                     UpdateDDSMemory(MicroblazeBRAMBaseAddressChannelA + WyvernOffsetAddress + DigitalGeneralStatus0, uint.MaxValue);
                     break;
-                case 2:
+                case DDSChannelB:
                     UpdateDDSMemory(MicroblazeBRAMBaseAddressChannelB + WyvernOffsetAddress + DigitalGeneralStatus0, uint.MaxValue);
                     break;
                 default:
@@ -2583,7 +2581,7 @@ namespace Keysight.UXM.Platform.CIU
         public void Dispose()
         {
             // Only 'control' from channel 1 - which is in effect the master, which controls the actual instrument resource
-            if ((ushort)Data.Channel == 1)
+            if (Data.Channel == DDSChannelA)
             {
                 if (this._serviceThread != null)
                 {
@@ -2722,7 +2720,7 @@ namespace Keysight.UXM.Platform.CIU
 
             // Flash operations run only from channel 1, which owns the monitor thread and the
             // shared connection.
-            if (Data.Channel != 1)
+            if (Data.Channel != DDSChannelA)
             {
                 Log(LogStatus.Exception, "Firmware update only supported on CHA!");
                 throw new CIUException("Firmware update only supported on CHA!");
@@ -2810,7 +2808,7 @@ namespace Keysight.UXM.Platform.CIU
         {
             Log(LogStatus.ApiEnter, "ICIUDDSLOCard.ValidateFirmware({0}, {1})", imageFile, board);
 
-            if (Data.Channel != 1)
+            if (Data.Channel != DDSChannelA)
             {
                 Log(LogStatus.Exception, "Firmware validate only supported on CHA!");
                 throw new CIUException("Firmware validate only supported on CHA!");
@@ -2899,7 +2897,7 @@ namespace Keysight.UXM.Platform.CIU
         {
             Log(LogStatus.ApiEnter, "ICIUDDSLOCard.UpdateCalibrationData({0})", file);
 
-            if (Data.Channel != 1)
+            if (Data.Channel != DDSChannelA)
             {
                 Log(LogStatus.Exception, "Calibration update only supported on CHA!");
                 throw new CIUException("Calibration update only supported on CHA!");
@@ -2970,7 +2968,7 @@ namespace Keysight.UXM.Platform.CIU
         {
             Log(LogStatus.ApiEnter, "ICIUDDSLOCard.ValidateCalibrationData({0})", file);
 
-            if (Data.Channel != 1)
+            if (Data.Channel != DDSChannelA)
             {
                 Log(LogStatus.Exception, "Calibration validate only supported on CHA!");
                 throw new CIUException("Calibration validate only supported on CHA!");
