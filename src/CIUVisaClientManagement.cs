@@ -65,11 +65,10 @@ namespace Keysight.UXM.Platform.CIU
                 timing.SocketKeepAliveTimeout = 0;
                 timing.ConnectTimeout = (int) TimeoutMs;
             }
-            HiSlipTimeParameters t = timing;
            
             // The port argument is not used here; every driver is built on HiSlipPort, so callers
             // can only vary address, device and timing.
-            return new CIUHiSlipSyncInstrument(new HiSlipDriverSlim(address, HiSlipPort, device, t), 8, 0);
+            return new CIUHiSlipSyncInstrument(new HiSlipDriverSlim(address, HiSlipPort, device, timing), 8, 0);
         }
 
         // the HiSlip port we use must be 4880 according to the standard. Additionally, we also need 
