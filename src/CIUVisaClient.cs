@@ -889,14 +889,14 @@ namespace Keysight.UXM.Platform.CIU
             // reference. The old instrument is disconnected and disposed, and its Disconnected
             // subscription moves to the new one. As in CreateClient, the new instrument gets its
             // back reference and board so that its later reconnects open the interface.
-            var e = Management.CreateSyncInstrument(Address, CIUVisaClientManagement.HiSlipPort, Client.Device);
-            e.Client = this;
-            e.BoardId = Client.BoardId;
+            var instrument = Management.CreateSyncInstrument(Address, CIUVisaClientManagement.HiSlipPort, Client.Device);
+            instrument.Client = this;
+            instrument.BoardId = Client.BoardId;
             Client.Disconnected -= Client_Disconnected;
             Client.Disconnect();
             Client.Dispose();
-            e.Disconnected += Client_Disconnected;
-            Client = e;
+            instrument.Disconnected += Client_Disconnected;
+            Client = instrument;
             return true;
         }
 

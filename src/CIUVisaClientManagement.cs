@@ -94,18 +94,18 @@ namespace Keysight.UXM.Platform.CIU
         {
             lock (_clients)
             {
-                var e = CreateSyncInstrument(ipAddress.ToString(), HiSlipPort, endpoint);
+                var instrument = CreateSyncInstrument(ipAddress.ToString(), HiSlipPort, endpoint);
                 // The client is created before the instrument is given its back reference, and
                 // OnConnect does nothing while Client is null.
-                var c = new CIUVisaClient(this, commandBase, ref e, logger, debugName, timeout);
+                var client = new CIUVisaClient(this, commandBase, ref instrument, logger, debugName, timeout);
                 // Client and BoardId must be set before the instrument connects so that OnConnect
                 // opens the interface on the right board.
-                e.Client = c;
-                e.BoardId = boardId;
-                _clients.Add(c);
+                instrument.Client = client;
+                instrument.BoardId = boardId;
+                _clients.Add(client);
 
                 // and return the new client
-                return c;
+                return client;
             }
         }
 
