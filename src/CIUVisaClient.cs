@@ -2036,8 +2036,8 @@ namespace Keysight.UXM.Platform.CIU
                 // The reply must be "status,value" on one line. Example: "0,4096" gives NoError
                 // with response "4096". A reply of "0," with nothing after the comma fails the
                 // match and yields BadResponse.
-                var reN = new Regex(@"(?<status>[\d]+),(?<response>[^\n\r]+)");
-                Match m = reN.Match(response);
+                var replyPattern = new Regex(@"(?<status>[\d]+),(?<response>[^\n\r]+)");
+                Match m = replyPattern.Match(response);
                 if (m.Success)
                 {
                     status = (int.Parse(m.Groups["status"].Value)) switch
