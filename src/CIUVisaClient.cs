@@ -2142,10 +2142,10 @@ namespace Keysight.UXM.Platform.CIU
             }
 
             // The IDN reply was accepted, so verify the version it gives here
-            Version test;
+            Version firmwareVersion;
             try
             {
-                test = new Version(revision);
+                firmwareVersion = new Version(revision);
             }
             catch (Exception ex)
             {
@@ -2153,14 +2153,14 @@ namespace Keysight.UXM.Platform.CIU
             }
             // Version ordering compares the fields in turn. Example: a minimum of 2.10 rejects
             // 2.9, because 9 < 10 numerically.
-            if (test.CompareTo(minimumVersion) < 0)
+            if (firmwareVersion.CompareTo(minimumVersion) < 0)
             {
-                Log(LogStatus.Exception, $"CIU must be running a minimum firmware revision of {minimumVersion} - detected {test}!");
-                throw new CIUFWMismatchException($"CIU must be running a minimum firmware revision of {minimumVersion} - detected {test}!", minimumVersion, test);
+                Log(LogStatus.Exception, $"CIU must be running a minimum firmware revision of {minimumVersion} - detected {firmwareVersion}!");
+                throw new CIUFWMismatchException($"CIU must be running a minimum firmware revision of {minimumVersion} - detected {firmwareVersion}!", minimumVersion, firmwareVersion);
             }
             else
             {
-                Log(LogStatus.Info, $"Firmware revision {test} meets minimum revision requirement of {minimumVersion}");
+                Log(LogStatus.Info, $"Firmware revision {firmwareVersion} meets minimum revision requirement of {minimumVersion}");
             }
 
             return result;
