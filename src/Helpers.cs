@@ -116,7 +116,7 @@ namespace Keysight.UXM.Platform.CIU
            // Going through decimal keeps the fraction of values like 2.3 at 0.3 instead of the
            // binary remainder. Values outside the decimal range make the cast throw
            // OverflowException.
-           return (double)(decimal)GetFractional((decimal) v);
+           return (double)GetFractional((decimal) v);
         }
 
         /// <summary>
