@@ -306,12 +306,12 @@ namespace Keysight.UXM.Platform.CIU
             {
                 for (int n = 0; n < width; n++)
                 {
-                    uint srcPtr = 1u << n;
-                    int dstPtr = 1 << (width - (1 + n));
+                    uint srcMask = 1u << n;
+                    int dstMask = 1 << (width - (1 + n));
 
-                    if ((source & srcPtr) == srcPtr)
+                    if ((source & srcMask) == srcMask)
                     {
-                        result |= (uint)dstPtr;
+                        result |= (uint)dstMask;
                     }
                 }
             }
