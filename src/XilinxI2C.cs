@@ -1397,7 +1397,7 @@ namespace Keysight.UXM.Platform.CIU
       {}
 
       // AXI bus on 100MHz
-      protected double AXIBusSpeedMHz { get { return 100e6; } }
+      protected double AXIBusSpeedHz { get { return 100e6; } }
 
       /// <summary>
       /// Returns the register count divided by the clock rate, so the result is a time in seconds.
@@ -1405,7 +1405,7 @@ namespace Keysight.UXM.Platform.CIU
       /// </summary>
       public double QueryClockCycles()
       {
-        return Query() / AXIBusSpeedMHz;
+        return Query() / AXIBusSpeedHz;
       }
     }
 
