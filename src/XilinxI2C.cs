@@ -173,14 +173,14 @@ namespace Keysight.UXM.Platform.CIU
     /// </summary>
     protected void QueryTimingParameters()
     {
-      Log(LogStatus.Info, "{0}: {1}", _registerTimingSetupStart.Description, _registerTimingSetupStart.QueryClockCycles());
-      Log(LogStatus.Info, "{0}: {1}", _registerTimingSetupStop.Description, _registerTimingSetupStop.QueryClockCycles());
-      Log(LogStatus.Info, "{0}: {1}", _registerTimingRepeatStart.Description, _registerTimingRepeatStart.QueryClockCycles());
-      Log(LogStatus.Info, "{0}: {1}", _registerTimingDataSetup.Description, _registerTimingDataSetup.QueryClockCycles());
-      Log(LogStatus.Info, "{0}: {1}", _registerTimingBusFree.Description, _registerTimingBusFree.QueryClockCycles());
-      Log(LogStatus.Info, "{0}: {1}", _registerTimingClockHigh.Description, _registerTimingClockHigh.QueryClockCycles());
-      Log(LogStatus.Info, "{0}: {1}", _registerTimingClockLow.Description, _registerTimingClockLow.QueryClockCycles());
-      Log(LogStatus.Info, "{0}: {1}", _registerTimingDataHold.Description, _registerTimingDataHold.QueryClockCycles());
+      Log(LogStatus.Info, "{0}: {1}", _registerTimingSetupStart.Description, _registerTimingSetupStart.QueryTimeSeconds());
+      Log(LogStatus.Info, "{0}: {1}", _registerTimingSetupStop.Description, _registerTimingSetupStop.QueryTimeSeconds());
+      Log(LogStatus.Info, "{0}: {1}", _registerTimingRepeatStart.Description, _registerTimingRepeatStart.QueryTimeSeconds());
+      Log(LogStatus.Info, "{0}: {1}", _registerTimingDataSetup.Description, _registerTimingDataSetup.QueryTimeSeconds());
+      Log(LogStatus.Info, "{0}: {1}", _registerTimingBusFree.Description, _registerTimingBusFree.QueryTimeSeconds());
+      Log(LogStatus.Info, "{0}: {1}", _registerTimingClockHigh.Description, _registerTimingClockHigh.QueryTimeSeconds());
+      Log(LogStatus.Info, "{0}: {1}", _registerTimingClockLow.Description, _registerTimingClockLow.QueryTimeSeconds());
+      Log(LogStatus.Info, "{0}: {1}", _registerTimingDataHold.Description, _registerTimingDataHold.QueryTimeSeconds());
     }
 
     /// <summary>
@@ -1403,7 +1403,7 @@ namespace Keysight.UXM.Platform.CIU
       /// Returns the register count divided by the clock rate, so the result is a time in seconds.
       /// Example: a count of 500 gives 500 / 100e6 = 5e-6 s, that is 5 µs.
       /// </summary>
-      public double QueryClockCycles()
+      public double QueryTimeSeconds()
       {
         return Query() / AXIBusSpeedHz;
       }
