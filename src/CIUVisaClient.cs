@@ -889,14 +889,14 @@ namespace Keysight.UXM.Platform.CIU
             // reference. The old instrument is disconnected and disposed, and its Disconnected
             // subscription moves to the new one. As in CreateClient, the new instrument gets its
             // back reference and board so that its later reconnects open the interface.
-            var e = Management.CreateSyncInstrument(Address, CIUVisaClientManagement.HiSlipPort, Client.Device);
-            e.Client = this;
-            e.BoardId = Client.BoardId;
+            var instrument = Management.CreateSyncInstrument(Address, CIUVisaClientManagement.HiSlipPort, Client.Device);
+            instrument.Client = this;
+            instrument.BoardId = Client.BoardId;
             Client.Disconnected -= Client_Disconnected;
             Client.Disconnect();
             Client.Dispose();
-            e.Disconnected += Client_Disconnected;
-            Client = e;
+            instrument.Disconnected += Client_Disconnected;
+            Client = instrument;
             return true;
         }
 
@@ -2036,8 +2036,8 @@ namespace Keysight.UXM.Platform.CIU
                 // The reply must be "status,value" on one line. Example: "0,4096" gives NoError
                 // with response "4096". A reply of "0," with nothing after the comma fails the
                 // match and yields BadResponse.
-                var reN = new Regex(@"(?<status>[\d]+),(?<response>[^\n\r]+)");
-                Match m = reN.Match(response);
+                var replyPattern = new Regex(@"(?<status>[\d]+),(?<response>[^\n\r]+)");
+                Match m = replyPattern.Match(response);
                 if (m.Success)
                 {
                     status = (int.Parse(m.Groups["status"].Value)) switch
@@ -2142,10 +2142,10 @@ namespace Keysight.UXM.Platform.CIU
             }
 
             // The IDN reply was accepted, so verify the version it gives here
-            Version test;
+            Version firmwareVersion;
             try
             {
-                test = new Version(revision);
+                firmwareVersion = new Version(revision);
             }
             catch (Exception ex)
             {
@@ -2153,14 +2153,14 @@ namespace Keysight.UXM.Platform.CIU
             }
             // Version ordering compares the fields in turn. Example: a minimum of 2.10 rejects
             // 2.9, because 9 < 10 numerically.
-            if (test.CompareTo(minimumVersion) < 0)
+            if (firmwareVersion.CompareTo(minimumVersion) < 0)
             {
-                Log(LogStatus.Exception, $"CIU must be running a minimum firmware revision of {minimumVersion} - detected {test}!");
-                throw new CIUFWMismatchException($"CIU must be running a minimum firmware revision of {minimumVersion} - detected {test}!", minimumVersion, test);
+                Log(LogStatus.Exception, $"CIU must be running a minimum firmware revision of {minimumVersion} - detected {firmwareVersion}!");
+                throw new CIUFWMismatchException($"CIU must be running a minimum firmware revision of {minimumVersion} - detected {firmwareVersion}!", minimumVersion, firmwareVersion);
             }
             else
             {
-                Log(LogStatus.Info, $"Firmware revision {test} meets minimum revision requirement of {minimumVersion}");
+                Log(LogStatus.Info, $"Firmware revision {firmwareVersion} meets minimum revision requirement of {minimumVersion}");
             }
 
             return result;

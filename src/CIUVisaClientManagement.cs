@@ -65,11 +65,10 @@ namespace Keysight.UXM.Platform.CIU
                 timing.SocketKeepAliveTimeout = 0;
                 timing.ConnectTimeout = (int) TimeoutMs;
             }
-            HiSlipTimeParameters t = timing;
            
             // The port argument is not used here; every driver is built on HiSlipPort, so callers
             // can only vary address, device and timing.
-            return new CIUHiSlipSyncInstrument(new HiSlipDriverSlim(address, HiSlipPort, device, t), 8, 0);
+            return new CIUHiSlipSyncInstrument(new HiSlipDriverSlim(address, HiSlipPort, device, timing), 8, 0);
         }
 
         // the HiSlip port we use must be 4880 according to the standard. Additionally, we also need 
@@ -95,18 +94,18 @@ namespace Keysight.UXM.Platform.CIU
         {
             lock (_clients)
             {
-                var e = CreateSyncInstrument(ipAddress.ToString(), HiSlipPort, endpoint);
+                var instrument = CreateSyncInstrument(ipAddress.ToString(), HiSlipPort, endpoint);
                 // The client is created before the instrument is given its back reference, and
                 // OnConnect does nothing while Client is null.
-                var c = new CIUVisaClient(this, commandBase, ref e, logger, debugName, timeout);
+                var client = new CIUVisaClient(this, commandBase, ref instrument, logger, debugName, timeout);
                 // Client and BoardId must be set before the instrument connects so that OnConnect
                 // opens the interface on the right board.
-                e.Client = c;
-                e.BoardId = boardId;
-                _clients.Add(c);
+                instrument.Client = client;
+                instrument.BoardId = boardId;
+                _clients.Add(client);
 
                 // and return the new client
-                return c;
+                return client;
             }
         }
 

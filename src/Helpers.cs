@@ -116,7 +116,7 @@ namespace Keysight.UXM.Platform.CIU
            // Going through decimal keeps the fraction of values like 2.3 at 0.3 instead of the
            // binary remainder. Values outside the decimal range make the cast throw
            // OverflowException.
-           return (double)(decimal)GetFractional((decimal) v);
+           return (double)GetFractional((decimal) v);
         }
 
         /// <summary>
@@ -306,12 +306,12 @@ namespace Keysight.UXM.Platform.CIU
             {
                 for (int n = 0; n < width; n++)
                 {
-                    uint srcPtr = 1u << n;
-                    int dstPtr = 1 << (width - (1 + n));
+                    uint srcMask = 1u << n;
+                    int dstMask = 1 << (width - (1 + n));
 
-                    if ((source & srcPtr) == srcPtr)
+                    if ((source & srcMask) == srcMask)
                     {
-                        result |= (uint)dstPtr;
+                        result |= (uint)dstMask;
                     }
                 }
             }
