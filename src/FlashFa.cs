@@ -102,7 +102,7 @@ namespace Keysight.UXM.Platform.CIU
         {
             get
             {
-                return (uint)m_RwChunkSize;
+                return m_RwChunkSize;
             }
         }
         /// <summary>
@@ -137,7 +137,7 @@ namespace Keysight.UXM.Platform.CIU
             if (byteAddress % EraseBlockSize != 0)
                 throw new ArgumentException("Block Erase address not aligned");
 
-            uint retSectors = (uint)(size / EraseBlockSize);
+            uint retSectors = size / EraseBlockSize;
             if (size % EraseBlockSize != 0) retSectors++;
 
             // need to prevent other sessions from switching out bitfile while we are
@@ -182,8 +182,8 @@ namespace Keysight.UXM.Platform.CIU
                 for (int i = 0; i < numChunkRead; i++)
                 {
                     ReadFlashChunk(startAddress, data, startData, m_RwChunkSize);
-                    startAddress += (uint)m_RwChunkSize;
-                    startData += (uint)m_RwChunkSize;
+                    startAddress += m_RwChunkSize;
+                    startData += m_RwChunkSize;
                     Progress((double)i / numBlocks * 100, string.Format("Read block {0} of {1}", i + 1, numBlocks));
                 }
                 if (remChunk != 0)
@@ -254,8 +254,8 @@ namespace Keysight.UXM.Platform.CIU
                         Progress((double)i / numBlocks * 100, string.Format("Read and verified block {0} of {1}", i + 1, numBlocks));
                     }
 
-                    startAddress += (uint)m_RwChunkSize;
-                    startData += (uint)m_RwChunkSize;
+                    startAddress += m_RwChunkSize;
+                    startData += m_RwChunkSize;
 
                     if (!isVerified)
                     {
@@ -324,8 +324,8 @@ namespace Keysight.UXM.Platform.CIU
                 for (int i = 0; i < numChunkWrite; i++)
                 {
                     WriteFlashChunk(startAddress, data, startData, m_RwChunkSize);
-                    startAddress += (uint)m_RwChunkSize;
-                    startData += (uint)m_RwChunkSize;
+                    startAddress += m_RwChunkSize;
+                    startData += m_RwChunkSize;
                     Progress((double)i / numBlocks * 100, string.Format("Written block {0} of {1}", i + 1, numBlocks));
                 }
                 if (remChunk != 0)
@@ -365,16 +365,16 @@ namespace Keysight.UXM.Platform.CIU
         /// </summary>
         public int BramReadWriteTest()
         {
-            uint numDataBytes = (uint)m_RwChunkSize;
+            uint numDataBytes = m_RwChunkSize;
             byte[] dataToTest = new byte[numDataBytes];
 
             for (int i = 0; i < numDataBytes; i++)
                 dataToTest[i] = (byte)(i & 0xff);
 
             // Write test data to BRAM
-            uint itemsToTest = (uint)(numDataBytes / 4);
+            uint itemsToTest = numDataBytes / 4;
             uint DataByteToTest = 0;
-            int bramAddress = (int)(m_BRAMOffset + BRAM_PAYLOAD_OFFSET);
+            int bramAddress = m_BRAMOffset + BRAM_PAYLOAD_OFFSET;
             for (int i = 0; i < itemsToTest; i++)
             {
                 byte byteToSend1 = dataToTest[DataByteToTest++];
@@ -387,9 +387,9 @@ namespace Keysight.UXM.Platform.CIU
                 bramAddress += 4;
             }
 
-            itemsToTest = (uint)(numDataBytes / 4);
+            itemsToTest = numDataBytes / 4;
             DataByteToTest = 0;
-            bramAddress = (int)(m_BRAMOffset + BRAM_PAYLOAD_OFFSET);
+            bramAddress = m_BRAMOffset + BRAM_PAYLOAD_OFFSET;
             byte[] rcvBuffer = new byte[(int)numDataBytes];
 
             // Read test data back from BRAM
@@ -472,9 +472,9 @@ namespace Keysight.UXM.Platform.CIU
             if (waitStatus != 2)
                 throw new FlashException("Flash read page failed: " + waitStatus.ToString());
 
-            uint iDataCount = (uint)(numberOfBytesToRead / 4);
+            uint iDataCount = numberOfBytesToRead / 4;
             uint iDataIndex = startIndex;
-            int bramAddress = (int)(m_BRAMOffset + BRAM_PAYLOAD_OFFSET);
+            int bramAddress = m_BRAMOffset + BRAM_PAYLOAD_OFFSET;
             for (int i = 0; i < iDataCount; i++)
             {
                 int retVal = (int)m_Session.ReadCarrierBRAM((uint)bramAddress);
@@ -486,14 +486,14 @@ namespace Keysight.UXM.Platform.CIU
                 // Reverses the four bytes just stored: a b c d becomes d c b a.
                 if (swapBytes)
                 {
-                    iDataIndex = (uint)(iDataIndex - (uint)1);
+                    iDataIndex = iDataIndex - 1;
                     byte temp = data[iDataIndex - 3];
                     data[iDataIndex - 3] = data[iDataIndex];
                     data[iDataIndex] = temp;
                     temp = data[iDataIndex - 2];
                     data[iDataIndex - 2] = data[iDataIndex - 1];
                     data[iDataIndex - 1] = temp;
-                    iDataIndex = iDataIndex + (uint)1;
+                    iDataIndex = iDataIndex + 1;
                 }
                 bramAddress += 4;
             }
@@ -507,10 +507,10 @@ namespace Keysight.UXM.Platform.CIU
         {
             // Create receive buffer
             byte[] rcvBuffer = new byte[(int)numberOfBytesToRead];
-            uint numOfDataToReceive = (uint)(numberOfBytesToRead >> 2);
+            uint numOfDataToReceive = numberOfBytesToRead >> 2;
 
             // Read BRAM data
-            int BramAddress = (int)(m_BRAMOffset + BRAM_PAYLOAD_OFFSET);
+            int BramAddress = m_BRAMOffset + BRAM_PAYLOAD_OFFSET;
             for (int i = 0; i < numOfDataToReceive; i++)
                 (BitConverter.GetBytes((int)m_Session.ReadCarrierBRAM((uint)(BramAddress + (i * 4))))).CopyTo(rcvBuffer, (i * 4));
 
@@ -524,9 +524,9 @@ namespace Keysight.UXM.Platform.CIU
         private void WriteFlashChunk(uint byteAddress, byte[] data, uint startIndex, uint numberOfBytesToWrite)
         {
             // Write BRAM to send flash patch
-            uint iDataCount = (uint)(numberOfBytesToWrite >> 2);
+            uint iDataCount = numberOfBytesToWrite >> 2;
             uint iDataIndex = startIndex;
-            int BramAddress = (int)(m_BRAMOffset + BRAM_PAYLOAD_OFFSET);
+            int BramAddress = m_BRAMOffset + BRAM_PAYLOAD_OFFSET;
             for (int i = 0; i < iDataCount; i++)
             {
                 uint byteToSend1 = data[iDataIndex++];
@@ -536,9 +536,9 @@ namespace Keysight.UXM.Platform.CIU
                 uint DataToSend;
                 //Check if byte swapping is to be done on byte swapped IPs.
                 if (!swapBytes)
-                    DataToSend = (uint)(byteToSend1 | (byteToSend2 << 8) | (byteToSend3 << 16) | (byteToSend4 << 24));
+                    DataToSend = byteToSend1 | (byteToSend2 << 8) | (byteToSend3 << 16) | (byteToSend4 << 24);
                 else
-                    DataToSend = (uint)((byteToSend1 << 24) | (byteToSend2 << 16) | (byteToSend3 << 8) | (byteToSend4));
+                    DataToSend = (byteToSend1 << 24) | (byteToSend2 << 16) | (byteToSend3 << 8) | (byteToSend4);
                 m_Session.WriteCarrierBRAM((uint)BramAddress, DataToSend);
                 BramAddress += 4;
             }
@@ -584,15 +584,15 @@ namespace Keysight.UXM.Platform.CIU
         #region Debug Functions
         private void BramSpeedTest(uint numberOfBytesToWrite)
         {
-            uint iDataCount = (uint)(numberOfBytesToWrite >> 2);
-            int BramAddress = (int)(m_BRAMOffset + BRAM_PAYLOAD_OFFSET);
+            uint iDataCount = numberOfBytesToWrite >> 2;
+            int BramAddress = m_BRAMOffset + BRAM_PAYLOAD_OFFSET;
             for (int i = 0; i < iDataCount; i++)
             {
                 m_Session.WriteCarrierBRAM((uint)BramAddress, 0x3eA55bef);
                 BramAddress += 4;
             }
             //**Read Bram
-            BramAddress = (int)(m_BRAMOffset + BRAM_PAYLOAD_OFFSET);
+            BramAddress = m_BRAMOffset + BRAM_PAYLOAD_OFFSET;
             for (int i = 0; i < iDataCount; i++)
             {
                 m_Session.ReadCarrierBRAM((uint)BramAddress);
@@ -602,8 +602,8 @@ namespace Keysight.UXM.Platform.CIU
 
         private void ClearFlashXferBram(uint numberOfBytesToWrite)
         {
-            uint iDataCount = (uint)(numberOfBytesToWrite >> 2);
-            int BramAddress = (int)(m_BRAMOffset + BRAM_PAYLOAD_OFFSET);
+            uint iDataCount = numberOfBytesToWrite >> 2;
+            int BramAddress = m_BRAMOffset + BRAM_PAYLOAD_OFFSET;
             for (int i = 0; i < iDataCount; i++)
             {
                 uint byteToSend1 = 0;
