@@ -137,15 +137,15 @@ namespace Keysight.UXM.Platform.CIU
             if (byteAddress % EraseBlockSize != 0)
                 throw new ArgumentException("Block Erase address not aligned");
 
-            uint retSectors = size / EraseBlockSize;
-            if (size % EraseBlockSize != 0) retSectors++;
+            uint numSectors = size / EraseBlockSize;
+            if (size % EraseBlockSize != 0) numSectors++;
 
             // need to prevent other sessions from switching out bitfile while we are
             // flashing.
             lock (m_Session.ExternalSessionLock)
             {
                 m_Session.WriteCarrierBRAM((uint)m_BRAMOffset, byteAddress);
-                m_Session.WriteCarrierBRAM((uint)(m_BRAMOffset + 4), retSectors);
+                m_Session.WriteCarrierBRAM((uint)(m_BRAMOffset + 4), numSectors);
 
                 m_Session.UpdateCarrierMailbox(CMD_ERASE_SECTOR);
                 // Erase is given up to 30000 polls, compared with 10000 for reads and writes.
