@@ -120,14 +120,14 @@ namespace Keysight.UXM.Platform.CIU
                     // The first received byte is clocked in while the command goes out, so the
                     // register value arrives in the second byte.
                     compareBuffer[0] = CMD_READ_EXTENDED_ADDRESS_REGISTER;
-                    compareBuffer[1] = (byte)(0x00);
+                    compareBuffer[1] = 0x00;
                     AtomicWriteThenReadSpiFifo(compareBuffer, 2, outBuffer, 0); // Don't bother reading the first byte
 
                     // On the first call the cached flag is set from what the chip reports, and a
                     // mismatch with the needed bank forces a register write below.
                     if (usingAddressBitA24)
                     {
-                        if (outBuffer[1] != (byte)REG_EXTENDED_ADDRESS_A24)
+                        if (outBuffer[1] != REG_EXTENDED_ADDRESS_A24)
                         {
                             forceStatusCheck = true;
                             UsingExtendedRegister = false;
@@ -139,7 +139,7 @@ namespace Keysight.UXM.Platform.CIU
                     }
                     else // Not using bit A24
                     {
-                        if (outBuffer[1] != (byte)(0x00))
+                        if (outBuffer[1] != 0x00)
                         {
                             forceStatusCheck = true;
                             UsingExtendedRegister = true;
@@ -175,24 +175,24 @@ namespace Keysight.UXM.Platform.CIU
                     compareBuffer[0] = CMD_WRITE_EXTENDED_ADDRESS_REGISTER;
                     if (usingAddressBitA24)
                     {
-                        compareBuffer[1] = (byte)REG_EXTENDED_ADDRESS_A24;
+                        compareBuffer[1] = REG_EXTENDED_ADDRESS_A24;
                     }
                     else
                     {
-                        compareBuffer[1] = (byte)(0x00);
+                        compareBuffer[1] = 0x00;
                     }
 
                     WriteSpiFifo(compareBuffer, 2);
 
                     compareBuffer[0] = CMD_READ_EXTENDED_ADDRESS_REGISTER;
-                    compareBuffer[1] = (byte)(0x00);
+                    compareBuffer[1] = 0x00;
                     // The register is read back after writing so a failed bank switch throws
                     // instead of sending the next command to the wrong half of the chip.
                     AtomicWriteThenReadSpiFifo(compareBuffer, 2, outBuffer2, 0); // Don't bother reading the first byte
 
                     if (usingAddressBitA24)
                     {
-                        if (outBuffer2[1] != (byte)REG_EXTENDED_ADDRESS_A24)
+                        if (outBuffer2[1] != REG_EXTENDED_ADDRESS_A24)
                         {
                             throw new FlashException("SetExtendedAddressMode() failed to set extended address mode!");
                         }
@@ -201,7 +201,7 @@ namespace Keysight.UXM.Platform.CIU
                     }
                     else
                     {
-                        if (outBuffer2[1] != (byte)(0x00))
+                        if (outBuffer2[1] != 0x00)
                         {
                             throw new FlashException("SetExtendedAddressMode() failed to clear extended address mode!");
                         }
