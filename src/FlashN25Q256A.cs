@@ -607,8 +607,7 @@ namespace Keysight.UXM.Platform.CIU
             // second received byte.
             AtomicWriteThenReadSpiFifo(outBuffer, 2, inBuffer, 0);
 
-            byte bResult = inBuffer[1];
-            return bResult;
+            return inBuffer[1];
         }
 
         /// <summary>
@@ -624,8 +623,7 @@ namespace Keysight.UXM.Platform.CIU
 
             AtomicWriteThenReadSpiFifo(m_SendBuffer, 2, inBuffer, 0);
 
-            byte bResult = inBuffer[1];
-            return bResult;
+            return inBuffer[1];
         }
 
         /// <summary>
@@ -642,8 +640,7 @@ namespace Keysight.UXM.Platform.CIU
 
             // The first received byte is the one clocked in during the command and is placed in
             // the low half of the result.
-            UInt16 uiResult = (UInt16)((inBuffer[1] << 8) | inBuffer[0]);
-            return uiResult;
+            return (UInt16)((inBuffer[1] << 8) | inBuffer[0]);
         }
 
         /// <summary>
