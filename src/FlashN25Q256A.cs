@@ -92,7 +92,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 bool usingAddressBitA24 = false; // A24 bit is used to extend past 0x00FF_FFFF addressing
                 bool forceStatusCheck = false; // Force a re-loading of the extended address register status
-                byte[] compareBuffer = new byte[2];    // [0:0xFF]
+                byte[] commandBuffer = new byte[2];    // [0:0xFF]
 
                 // The extended address register only applies in 3-byte mode; in 4-byte mode the
                 // top address byte is sent directly in the command.
@@ -119,9 +119,9 @@ namespace Keysight.UXM.Platform.CIU
                     byte[] outBuffer = new byte[2];   // [0xFF, 0]
                     // The first received byte is clocked in while the command goes out, so the
                     // register value arrives in the second byte.
-                    compareBuffer[0] = CMD_READ_EXTENDED_ADDRESS_REGISTER;
-                    compareBuffer[1] = 0x00;
-                    AtomicWriteThenReadSpiFifo(compareBuffer, 2, outBuffer, 0); // Don't bother reading the first byte
+                    commandBuffer[0] = CMD_READ_EXTENDED_ADDRESS_REGISTER;
+                    commandBuffer[1] = 0x00;
+                    AtomicWriteThenReadSpiFifo(commandBuffer, 2, outBuffer, 0); // Don't bother reading the first byte
 
                     // On the first call the cached flag is set from what the chip reports, and a
                     // mismatch with the needed bank forces a register write below.
@@ -172,23 +172,23 @@ namespace Keysight.UXM.Platform.CIU
                     // Writing the extended address register needs the write enable latch set
                     // first, like any other write command.
                     EnableMemoryWrite();
-                    compareBuffer[0] = CMD_WRITE_EXTENDED_ADDRESS_REGISTER;
+                    commandBuffer[0] = CMD_WRITE_EXTENDED_ADDRESS_REGISTER;
                     if (usingAddressBitA24)
                     {
-                        compareBuffer[1] = REG_EXTENDED_ADDRESS_A24;
+                        commandBuffer[1] = REG_EXTENDED_ADDRESS_A24;
                     }
                     else
                     {
-                        compareBuffer[1] = 0x00;
+                        commandBuffer[1] = 0x00;
                     }
 
-                    WriteSpiFifo(compareBuffer, 2);
+                    WriteSpiFifo(commandBuffer, 2);
 
-                    compareBuffer[0] = CMD_READ_EXTENDED_ADDRESS_REGISTER;
-                    compareBuffer[1] = 0x00;
+                    commandBuffer[0] = CMD_READ_EXTENDED_ADDRESS_REGISTER;
+                    commandBuffer[1] = 0x00;
                     // The register is read back after writing so a failed bank switch throws
                     // instead of sending the next command to the wrong half of the chip.
-                    AtomicWriteThenReadSpiFifo(compareBuffer, 2, outBuffer2, 0); // Don't bother reading the first byte
+                    AtomicWriteThenReadSpiFifo(commandBuffer, 2, outBuffer2, 0); // Don't bother reading the first byte
 
                     if (usingAddressBitA24)
                     {
