@@ -41,10 +41,10 @@ namespace Keysight.UXM.Platform.CIU
         private const byte REG_EXTENDED_ADDRESS_A24 =  (1 << 0);
 
         // N25Q256A numeric definitions
-        private const uint SUBSECTOR_SIZE = 4096 * 1;
+        private const uint SUBSECTOR_SIZE = 4096;
         private const uint PAGE_SIZE = 256;
-        private const uint SECTOR_SIZE = 65536 * 1;
-        private const uint RW_CHUNK_SIZE = 128 * 1;
+        private const uint SECTOR_SIZE = 65536;
+        private const uint RW_CHUNK_SIZE = 128;
 
         // Kind of overly verbose without the ability to have expandable selection, just log IO functions at verbose level
         private const TraceEventType TRACE_IO_LEVEL = TraceEventType.Verbose;
