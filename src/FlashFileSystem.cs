@@ -424,8 +424,8 @@ namespace Keysight.UXM.Platform.CIU
 
                 List<uint> segmentsToMove = new List<uint>();
 
-                uint startFirmwareMap = (uint)(BaseAddress + (segmentIdx * _flashDevice.EraseBlockSize));
-                uint endFirstSegment = (uint)(BaseAddress + ((segmentIdx + 1) * _flashDevice.EraseBlockSize));
+                uint startFirmwareMap = BaseAddress + (segmentIdx * _flashDevice.EraseBlockSize);
+                uint endFirstSegment = BaseAddress + ((segmentIdx + 1) * _flashDevice.EraseBlockSize);
 
                 if ((endFirstSegment - startFirmwareMap) != _flashDevice.EraseBlockSize)
                 {
