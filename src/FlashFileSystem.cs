@@ -472,7 +472,7 @@ namespace Keysight.UXM.Platform.CIU
                         {
                             // Erased flash reads back as 0xFFFF, so the records go back to
                             // available.
-                            _fileSystemClusters.Clusters[erasableItem + sectors] = 0xFFFF;
+                            _fileSystemClusters.Clusters[erasableItem + sectors] = FileSystemClusters.AvailableSector;
                         }
                     }
 
@@ -503,7 +503,7 @@ namespace Keysight.UXM.Platform.CIU
                     // reads 0xFFFF.
                     for (uint i = firstFirmwareMap; i <= lastFirmwareMap; i++)
                     {
-                        if (_fileSystemClusters.Clusters[i] != 0xFFFF)
+                        if (_fileSystemClusters.Clusters[i] != FileSystemClusters.AvailableSector)
                         {
                             uint address = _fileSystemClusters.GetClusterRecordAddress(i);
                             try
@@ -1746,7 +1746,7 @@ namespace Keysight.UXM.Platform.CIU
 
                     for (ushort idx = 0; ((idx < Clusters.Length) && (foundSectors < requiredClusters)); idx++)
                     {
-                        if (Clusters[idx] == 0xFFFF)
+                        if (Clusters[idx] == AvailableSector)
                         {
                             allocatedClusters[foundSectors++] = idx;
                         }
