@@ -1369,7 +1369,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <summary>
         /// Number of bytes currently unused in the file system.
         /// </summary>
-        public uint FreeSpaceKBytes { get { return _fileSystemClusters.FreeClusters() * _flashHeader.ClusterSize; ; } }
+        public uint FreeSpaceBytes { get { return _fileSystemClusters.FreeClusters() * _flashHeader.ClusterSize; ; } }
 
         /// <summary>
         /// Name of the volume/file system
@@ -1384,7 +1384,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <summary>
         /// Number of bytes currently in use in the file system.
         /// </summary>
-        public uint UsedSpaceKBytes { get { return _fileSystemClusters.UsedClusters() * _flashHeader.ClusterSize; } }
+        public uint UsedSpaceBytes { get { return _fileSystemClusters.UsedClusters() * _flashHeader.ClusterSize; } }
 
         /// <summary>
         /// On-flash volume header, padded to 256 bytes. Field offsets are fixed, since existing
