@@ -1369,7 +1369,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <summary>
         /// Number of bytes currently unused in the file system.
         /// </summary>
-        public uint FreeSpaceBytes { get { return _fileSystemClusters.FreeClusters() * _flashHeader.ClusterSize; ; } }
+        public uint FreeSpaceBytes { get { return _fileSystemClusters.FreeClusters() * _flashHeader.ClusterSize; } }
 
         /// <summary>
         /// Name of the volume/file system
