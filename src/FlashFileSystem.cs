@@ -354,7 +354,7 @@ namespace Keysight.UXM.Platform.CIU
             return ReferenceDate + TimeSpan.FromTicks(value * TimeSpan.TicksPerSecond);
         }
 
-        private double OverwriteThresholdPercent
+        private double OverwriteThresholdFraction
         {
             get
             {
@@ -437,11 +437,11 @@ namespace Keysight.UXM.Platform.CIU
                     // The threshold counts records that fit in the block: in segment 0 the header
                     // takes the first bytes, so fewer records fit. With a 4096-byte block this is
                     // (4096-256)/2*0.1 = 192.
-                    sizeThreshold = ((_flashDevice.EraseBlockSize - Marshal.SizeOf(typeof(FileSystemHeader))) / FileSystemClusters.ClusterRecordSizeBytes()) * OverwriteThresholdPercent;
+                    sizeThreshold = ((_flashDevice.EraseBlockSize - Marshal.SizeOf(typeof(FileSystemHeader))) / FileSystemClusters.ClusterRecordSizeBytes()) * OverwriteThresholdFraction;
                 }
                 else
                 {
-                    sizeThreshold = (_flashDevice.EraseBlockSize / FileSystemClusters.ClusterRecordSizeBytes()) * OverwriteThresholdPercent;
+                    sizeThreshold = (_flashDevice.EraseBlockSize / FileSystemClusters.ClusterRecordSizeBytes()) * OverwriteThresholdFraction;
                 }
 
                 // Only the groups whose table records lie in this segment are taken.
