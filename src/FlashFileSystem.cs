@@ -1592,11 +1592,11 @@ namespace Keysight.UXM.Platform.CIU
 
             public uint OffsetAddress
             {
-                readonly get { return offsetAddresss; }
-                private set { offsetAddresss = value; }
+                readonly get { return offsetAddress; }
+                private set { offsetAddress = value; }
             }
 
-            private uint offsetAddresss;
+            private uint offsetAddress;
             [NonSerialized]
             private const ushort MaxUserSectors = 0xFFFD;
 
