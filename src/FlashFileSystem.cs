@@ -1315,7 +1315,7 @@ namespace Keysight.UXM.Platform.CIU
 
         private T RawSerialise<T>(byte[] arrBytes)
         {
-            T stuff;
+            T structure;
             // Allocate a pinned buffer.
             GCHandle h = GCHandle.Alloc(arrBytes, GCHandleType.Pinned);
             try
@@ -1324,7 +1324,7 @@ namespace Keysight.UXM.Platform.CIU
                 IntPtr p = h.AddrOfPinnedObject();
 
                 // Transform the data into our structure.
-                stuff = (T)Marshal.PtrToStructure(p, typeof(T));
+                structure = (T)Marshal.PtrToStructure(p, typeof(T));
             }
             finally
             {
@@ -1332,7 +1332,7 @@ namespace Keysight.UXM.Platform.CIU
                 h.Free();
             }
 
-            return stuff;
+            return structure;
         }
 
         /// <summary>
