@@ -424,10 +424,10 @@ namespace Keysight.UXM.Platform.CIU
 
                 List<uint> segmentsToMove = new List<uint>();
 
-                uint startFirmwareMap = BaseAddress + (segmentIdx * _flashDevice.EraseBlockSize);
-                uint endFirstSegment = BaseAddress + ((segmentIdx + 1) * _flashDevice.EraseBlockSize);
+                uint segmentStart = BaseAddress + (segmentIdx * _flashDevice.EraseBlockSize);
+                uint segmentEnd = BaseAddress + ((segmentIdx + 1) * _flashDevice.EraseBlockSize);
 
-                if ((endFirstSegment - startFirmwareMap) != _flashDevice.EraseBlockSize)
+                if ((segmentEnd - segmentStart) != _flashDevice.EraseBlockSize)
                 {
                     throw new FlashFileSystemException("Invalid block size!");
                 }
@@ -448,7 +448,7 @@ namespace Keysight.UXM.Platform.CIU
                 foreach (var sectorToMove in eraseableSectors)
                 {
                     uint address = _fileSystemClusters.GetClusterRecordAddress(sectorToMove);
-                    if (address < startFirmwareMap || address >= endFirstSegment)
+                    if (address < segmentStart || address >= segmentEnd)
                     {
                         continue;
                     }
@@ -479,7 +479,7 @@ namespace Keysight.UXM.Platform.CIU
                     byte[] headerBytes;
 
                     //We should always erase as we're moving the file system metadata
-                    _flashDevice.BlockErase(startFirmwareMap, _flashDevice.EraseBlockSize);
+                    _flashDevice.BlockErase(segmentStart, _flashDevice.EraseBlockSize);
 
                     //Re-establish header
                     if (segmentIdx == 0)
@@ -496,12 +496,12 @@ namespace Keysight.UXM.Platform.CIU
                     }
 
                     //Update sector table
-                    var firstFirmwareMap = _fileSystemClusters.GetFirstClusterRecordIdxForAddress(startFirmwareMap);
-                    var lastFirmwareMap = _fileSystemClusters.GetLastClusterRecordIdxForAddress(endFirstSegment);
+                    var firstRecordIdx = _fileSystemClusters.GetFirstClusterRecordIdxForAddress(segmentStart);
+                    var lastRecordIdx = _fileSystemClusters.GetLastClusterRecordIdxForAddress(segmentEnd);
 
                     // Only records that are not 0xFFFF are written, since an erased word already
                     // reads 0xFFFF.
-                    for (uint i = firstFirmwareMap; i <= lastFirmwareMap; i++)
+                    for (uint i = firstRecordIdx; i <= lastRecordIdx; i++)
                     {
                         if (_fileSystemClusters.Clusters[i] != FileSystemClusters.AvailableSector)
                         {
