@@ -620,20 +620,20 @@ namespace Keysight.UXM.Platform.CIU
                             totalSize -= (uint)itemHeader.Length;
                             if (totalSize > 0)
                             {
-                                uint number;
+                                uint numBytes;
 
                                 if (totalSize <= (ClusterSize - itemHeader.Length))
                                 {
-                                    number = totalSize;
+                                    numBytes = totalSize;
                                 }
                                 else
                                 {
-                                    number = ClusterSize - (uint)itemHeader.Length;
+                                    numBytes = ClusterSize - (uint)itemHeader.Length;
                                 }
                                 flashOffset = _flashHeader.GetClusterAddress(allocatedSectors[i]) + (uint)Marshal.SizeOf(typeof(FileSystemItemHeader));
-                                _flashDevice.BlockWrite(flashOffset, content, contentOffset, number);
-                                totalSize -= number;
-                                contentOffset += number;
+                                _flashDevice.BlockWrite(flashOffset, content, contentOffset, numBytes);
+                                totalSize -= numBytes;
+                                contentOffset += numBytes;
                             }
                         }
                         catch (Exception ex)
