@@ -1867,8 +1867,7 @@ namespace Keysight.UXM.Platform.CIU
                     if (Clusters[nextIdx] != FileSystemClusters.AvailableSector &&
                         Clusters[nextIdx] != FileSystemClusters.ErasedSector)
                     {
-                        ClusterBlock block = GetCluster(nextIdx, out nextIdx);
-                        retVal.Add(block);
+                        retVal.Add(GetCluster(nextIdx, out nextIdx));
                     }
                     else
                     {
