@@ -101,7 +101,7 @@ namespace Keysight.UXM.Platform.CIU
             // Revisions above 90 take the payload offset as is. Older ones get 0x09000000 added to
             // the full payload address.
             if (Session.FPGARevision > 90)
-                Session.WriteCarrierBRAM((uint)BRAMOffset, (uint)BRAM_PAYLOAD_OFFSET);
+                Session.WriteCarrierBRAM((uint)BRAMOffset, BRAM_PAYLOAD_OFFSET);
             else
                 Session.WriteCarrierBRAM((uint)BRAMOffset, (uint)0x09000000 + (uint)(BRAMOffset + BRAM_PAYLOAD_OFFSET));
 
@@ -200,7 +200,7 @@ namespace Keysight.UXM.Platform.CIU
             PartNumber = System.Text.Encoding.ASCII.GetString(HeaderData, 2, 12).TrimEnd('\0');
             SerialNumber = System.Text.Encoding.ASCII.GetString(HeaderData, 14, 12).TrimEnd('\0');
             MaterialRevision = int.Parse(System.Text.Encoding.ASCII.GetString(HeaderData, 26, 4).TrimEnd('\0'));
-            OFRev = (byte)HeaderData[31];
+            OFRev = HeaderData[31];
             Name = System.Text.Encoding.ASCII.GetString(HeaderData, 32, 25).TrimEnd('\0');
             Trace(TraceEventType.Information, string.Format("Header data: {0}", Helpers.ByteArrayToHexString(HeaderData, 0, HeaderData.Length)));
             Trace(TraceEventType.Information, "Header info: Part " + PartNumber + ", Serial " + SerialNumber);
