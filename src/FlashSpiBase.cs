@@ -37,7 +37,7 @@ namespace Keysight.UXM.Platform.CIU
             Array.Copy(dataToSend, m_SendBuffer, numBytesToSend);
             if (userData != null && userDatabytesToWrite > 0)
             {
-                Array.Copy(userData, (long)userDataStartIndex, m_SendBuffer, (long)numBytesToSend, (long)userDatabytesToWrite);
+                Array.Copy(userData, userDataStartIndex, m_SendBuffer, numBytesToSend, userDatabytesToWrite);
             }
 
             m_spiDevice.SendData(ref m_SendBuffer, totalBytes);
