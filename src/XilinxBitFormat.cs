@@ -151,14 +151,14 @@ namespace Keysight.UXM.Platform.CIU
             {
                 // The first field to read is a counted binary <LEN><RAWDATA> section with no header field code.
 
-                short hdrSig = ReadInt16(ref br);
-                byte[] hdrData = br.ReadBytes(hdrSig); // skip data
+                short hdrLen = ReadInt16(ref br);
+                byte[] hdrData = br.ReadBytes(hdrLen); // skip data
 
-                hdrSig = ReadInt16(ref br);
+                hdrLen = ReadInt16(ref br);
                 // This counted section is read one byte short of its stated length, so the next
                 // ReadChar lands on that last byte, which must be the 'a' field code for
                 // ParseField to succeed.
-                hdrData = br.ReadBytes(hdrSig - 1);    // discard the second counted section
+                hdrData = br.ReadBytes(hdrLen - 1);    // discard the second counted section
 
                 // The next header field code is 'a': file details as a null terminated ASCII c-str
 
