@@ -354,7 +354,7 @@ namespace Keysight.UXM.Platform.CIU
             return ReferenceDate + TimeSpan.FromTicks(value * TimeSpan.TicksPerSecond);
         }
 
-        private double OverwriteThresholdPercent
+        private double OverwriteThresholdFraction
         {
             get
             {
@@ -424,10 +424,10 @@ namespace Keysight.UXM.Platform.CIU
 
                 List<uint> segmentsToMove = new List<uint>();
 
-                uint startFirmwareMap = (uint)(BaseAddress + (segmentIdx * _flashDevice.EraseBlockSize));
-                uint endFirstSegment = (uint)(BaseAddress + ((segmentIdx + 1) * _flashDevice.EraseBlockSize));
+                uint segmentStart = BaseAddress + (segmentIdx * _flashDevice.EraseBlockSize);
+                uint segmentEnd = BaseAddress + ((segmentIdx + 1) * _flashDevice.EraseBlockSize);
 
-                if ((endFirstSegment - startFirmwareMap) != _flashDevice.EraseBlockSize)
+                if ((segmentEnd - segmentStart) != _flashDevice.EraseBlockSize)
                 {
                     throw new FlashFileSystemException("Invalid block size!");
                 }
@@ -437,18 +437,18 @@ namespace Keysight.UXM.Platform.CIU
                     // The threshold counts records that fit in the block: in segment 0 the header
                     // takes the first bytes, so fewer records fit. With a 4096-byte block this is
                     // (4096-256)/2*0.1 = 192.
-                    sizeThreshold = ((_flashDevice.EraseBlockSize - Marshal.SizeOf(typeof(FileSystemHeader))) / FileSystemClusters.ClusterRecordSizeBytes()) * OverwriteThresholdPercent;
+                    sizeThreshold = ((_flashDevice.EraseBlockSize - Marshal.SizeOf(typeof(FileSystemHeader))) / FileSystemClusters.ClusterRecordSizeBytes()) * OverwriteThresholdFraction;
                 }
                 else
                 {
-                    sizeThreshold = (_flashDevice.EraseBlockSize / FileSystemClusters.ClusterRecordSizeBytes()) * OverwriteThresholdPercent;
+                    sizeThreshold = (_flashDevice.EraseBlockSize / FileSystemClusters.ClusterRecordSizeBytes()) * OverwriteThresholdFraction;
                 }
 
                 // Only the groups whose table records lie in this segment are taken.
                 foreach (var sectorToMove in eraseableSectors)
                 {
                     uint address = _fileSystemClusters.GetClusterRecordAddress(sectorToMove);
-                    if (address < startFirmwareMap || address >= endFirstSegment)
+                    if (address < segmentStart || address >= segmentEnd)
                     {
                         continue;
                     }
@@ -472,14 +472,14 @@ namespace Keysight.UXM.Platform.CIU
                         {
                             // Erased flash reads back as 0xFFFF, so the records go back to
                             // available.
-                            _fileSystemClusters.Clusters[erasableItem + sectors] = 0xFFFF;
+                            _fileSystemClusters.Clusters[erasableItem + sectors] = FileSystemClusters.AvailableSector;
                         }
                     }
 
                     byte[] headerBytes;
 
                     //We should always erase as we're moving the file system metadata
-                    _flashDevice.BlockErase(startFirmwareMap, _flashDevice.EraseBlockSize);
+                    _flashDevice.BlockErase(segmentStart, _flashDevice.EraseBlockSize);
 
                     //Re-establish header
                     if (segmentIdx == 0)
@@ -496,14 +496,14 @@ namespace Keysight.UXM.Platform.CIU
                     }
 
                     //Update sector table
-                    var firstFirmwareMap = _fileSystemClusters.GetFirstClusterRecordIdxForAddress(startFirmwareMap);
-                    var lastFirmwareMap = _fileSystemClusters.GetLastClusterRecordIdxForAddress(endFirstSegment);
+                    var firstRecordIdx = _fileSystemClusters.GetFirstClusterRecordIdxForAddress(segmentStart);
+                    var lastRecordIdx = _fileSystemClusters.GetLastClusterRecordIdxForAddress(segmentEnd);
 
                     // Only records that are not 0xFFFF are written, since an erased word already
                     // reads 0xFFFF.
-                    for (uint i = firstFirmwareMap; i <= lastFirmwareMap; i++)
+                    for (uint i = firstRecordIdx; i <= lastRecordIdx; i++)
                     {
-                        if (_fileSystemClusters.Clusters[i] != 0xFFFF)
+                        if (_fileSystemClusters.Clusters[i] != FileSystemClusters.AvailableSector)
                         {
                             uint address = _fileSystemClusters.GetClusterRecordAddress(i);
                             try
@@ -620,20 +620,20 @@ namespace Keysight.UXM.Platform.CIU
                             totalSize -= (uint)itemHeader.Length;
                             if (totalSize > 0)
                             {
-                                uint number;
+                                uint numBytes;
 
                                 if (totalSize <= (ClusterSize - itemHeader.Length))
                                 {
-                                    number = totalSize;
+                                    numBytes = totalSize;
                                 }
                                 else
                                 {
-                                    number = ClusterSize - (uint)itemHeader.Length;
+                                    numBytes = ClusterSize - (uint)itemHeader.Length;
                                 }
                                 flashOffset = _flashHeader.GetClusterAddress(allocatedSectors[i]) + (uint)Marshal.SizeOf(typeof(FileSystemItemHeader));
-                                _flashDevice.BlockWrite(flashOffset, content, contentOffset, number);
-                                totalSize -= number;
-                                contentOffset += number;
+                                _flashDevice.BlockWrite(flashOffset, content, contentOffset, numBytes);
+                                totalSize -= numBytes;
+                                contentOffset += numBytes;
                             }
                         }
                         catch (Exception ex)
@@ -1315,7 +1315,7 @@ namespace Keysight.UXM.Platform.CIU
 
         private T RawSerialise<T>(byte[] arrBytes)
         {
-            T stuff;
+            T structure;
             // Allocate a pinned buffer.
             GCHandle h = GCHandle.Alloc(arrBytes, GCHandleType.Pinned);
             try
@@ -1324,7 +1324,7 @@ namespace Keysight.UXM.Platform.CIU
                 IntPtr p = h.AddrOfPinnedObject();
 
                 // Transform the data into our structure.
-                stuff = (T)Marshal.PtrToStructure(p, typeof(T));
+                structure = (T)Marshal.PtrToStructure(p, typeof(T));
             }
             finally
             {
@@ -1332,7 +1332,7 @@ namespace Keysight.UXM.Platform.CIU
                 h.Free();
             }
 
-            return stuff;
+            return structure;
         }
 
         /// <summary>
@@ -1369,7 +1369,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <summary>
         /// Number of bytes currently unused in the file system.
         /// </summary>
-        public uint FreeSpaceKBytes { get { return _fileSystemClusters.FreeClusters() * _flashHeader.ClusterSize; ; } }
+        public uint FreeSpaceBytes { get { return _fileSystemClusters.FreeClusters() * _flashHeader.ClusterSize; } }
 
         /// <summary>
         /// Name of the volume/file system
@@ -1384,7 +1384,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <summary>
         /// Number of bytes currently in use in the file system.
         /// </summary>
-        public uint UsedSpaceKBytes { get { return _fileSystemClusters.UsedClusters() * _flashHeader.ClusterSize; } }
+        public uint UsedSpaceBytes { get { return _fileSystemClusters.UsedClusters() * _flashHeader.ClusterSize; } }
 
         /// <summary>
         /// On-flash volume header, padded to 256 bytes. Field offsets are fixed, since existing
@@ -1592,11 +1592,11 @@ namespace Keysight.UXM.Platform.CIU
 
             public uint OffsetAddress
             {
-                readonly get { return offsetAddresss; }
-                private set { offsetAddresss = value; }
+                readonly get { return offsetAddress; }
+                private set { offsetAddress = value; }
             }
 
-            private uint offsetAddresss;
+            private uint offsetAddress;
             [NonSerialized]
             private const ushort MaxUserSectors = 0xFFFD;
 
@@ -1746,7 +1746,7 @@ namespace Keysight.UXM.Platform.CIU
 
                     for (ushort idx = 0; ((idx < Clusters.Length) && (foundSectors < requiredClusters)); idx++)
                     {
-                        if (Clusters[idx] == 0xFFFF)
+                        if (Clusters[idx] == AvailableSector)
                         {
                             allocatedClusters[foundSectors++] = idx;
                         }
@@ -1867,8 +1867,7 @@ namespace Keysight.UXM.Platform.CIU
                     if (Clusters[nextIdx] != FileSystemClusters.AvailableSector &&
                         Clusters[nextIdx] != FileSystemClusters.ErasedSector)
                     {
-                        ClusterBlock block = GetCluster(nextIdx, out nextIdx);
-                        retVal.Add(block);
+                        retVal.Add(GetCluster(nextIdx, out nextIdx));
                     }
                     else
                     {

@@ -41,10 +41,10 @@ namespace Keysight.UXM.Platform.CIU
         private const byte REG_EXTENDED_ADDRESS_A24 =  (1 << 0);
 
         // N25Q256A numeric definitions
-        private const uint SUBSECTOR_SIZE = 4096 * 1;
+        private const uint SUBSECTOR_SIZE = 4096;
         private const uint PAGE_SIZE = 256;
-        private const uint SECTOR_SIZE = 65536 * 1;
-        private const uint RW_CHUNK_SIZE = 128 * 1;
+        private const uint SECTOR_SIZE = 65536;
+        private const uint RW_CHUNK_SIZE = 128;
 
         // Kind of overly verbose without the ability to have expandable selection, just log IO functions at verbose level
         private const TraceEventType TRACE_IO_LEVEL = TraceEventType.Verbose;
@@ -92,7 +92,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 bool usingAddressBitA24 = false; // A24 bit is used to extend past 0x00FF_FFFF addressing
                 bool forceStatusCheck = false; // Force a re-loading of the extended address register status
-                byte[] compareBuffer = new byte[2];    // [0:0xFF]
+                byte[] commandBuffer = new byte[2];    // [0:0xFF]
 
                 // The extended address register only applies in 3-byte mode; in 4-byte mode the
                 // top address byte is sent directly in the command.
@@ -119,15 +119,15 @@ namespace Keysight.UXM.Platform.CIU
                     byte[] outBuffer = new byte[2];   // [0xFF, 0]
                     // The first received byte is clocked in while the command goes out, so the
                     // register value arrives in the second byte.
-                    compareBuffer[0] = CMD_READ_EXTENDED_ADDRESS_REGISTER;
-                    compareBuffer[1] = (byte)(0x00);
-                    AtomicWriteThenReadSpiFifo(compareBuffer, 2, outBuffer, 0); // Don't bother reading the first byte
+                    commandBuffer[0] = CMD_READ_EXTENDED_ADDRESS_REGISTER;
+                    commandBuffer[1] = 0x00;
+                    AtomicWriteThenReadSpiFifo(commandBuffer, 2, outBuffer, 0); // Don't bother reading the first byte
 
                     // On the first call the cached flag is set from what the chip reports, and a
                     // mismatch with the needed bank forces a register write below.
                     if (usingAddressBitA24)
                     {
-                        if (outBuffer[1] != (byte)REG_EXTENDED_ADDRESS_A24)
+                        if (outBuffer[1] != REG_EXTENDED_ADDRESS_A24)
                         {
                             forceStatusCheck = true;
                             UsingExtendedRegister = false;
@@ -139,7 +139,7 @@ namespace Keysight.UXM.Platform.CIU
                     }
                     else // Not using bit A24
                     {
-                        if (outBuffer[1] != (byte)(0x00))
+                        if (outBuffer[1] != 0x00)
                         {
                             forceStatusCheck = true;
                             UsingExtendedRegister = true;
@@ -172,27 +172,27 @@ namespace Keysight.UXM.Platform.CIU
                     // Writing the extended address register needs the write enable latch set
                     // first, like any other write command.
                     EnableMemoryWrite();
-                    compareBuffer[0] = CMD_WRITE_EXTENDED_ADDRESS_REGISTER;
+                    commandBuffer[0] = CMD_WRITE_EXTENDED_ADDRESS_REGISTER;
                     if (usingAddressBitA24)
                     {
-                        compareBuffer[1] = (byte)REG_EXTENDED_ADDRESS_A24;
+                        commandBuffer[1] = REG_EXTENDED_ADDRESS_A24;
                     }
                     else
                     {
-                        compareBuffer[1] = (byte)(0x00);
+                        commandBuffer[1] = 0x00;
                     }
 
-                    WriteSpiFifo(compareBuffer, 2);
+                    WriteSpiFifo(commandBuffer, 2);
 
-                    compareBuffer[0] = CMD_READ_EXTENDED_ADDRESS_REGISTER;
-                    compareBuffer[1] = (byte)(0x00);
+                    commandBuffer[0] = CMD_READ_EXTENDED_ADDRESS_REGISTER;
+                    commandBuffer[1] = 0x00;
                     // The register is read back after writing so a failed bank switch throws
                     // instead of sending the next command to the wrong half of the chip.
-                    AtomicWriteThenReadSpiFifo(compareBuffer, 2, outBuffer2, 0); // Don't bother reading the first byte
+                    AtomicWriteThenReadSpiFifo(commandBuffer, 2, outBuffer2, 0); // Don't bother reading the first byte
 
                     if (usingAddressBitA24)
                     {
-                        if (outBuffer2[1] != (byte)REG_EXTENDED_ADDRESS_A24)
+                        if (outBuffer2[1] != REG_EXTENDED_ADDRESS_A24)
                         {
                             throw new FlashException("SetExtendedAddressMode() failed to set extended address mode!");
                         }
@@ -201,7 +201,7 @@ namespace Keysight.UXM.Platform.CIU
                     }
                     else
                     {
-                        if (outBuffer2[1] != (byte)(0x00))
+                        if (outBuffer2[1] != 0x00)
                         {
                             throw new FlashException("SetExtendedAddressMode() failed to clear extended address mode!");
                         }
@@ -607,8 +607,7 @@ namespace Keysight.UXM.Platform.CIU
             // second received byte.
             AtomicWriteThenReadSpiFifo(outBuffer, 2, inBuffer, 0);
 
-            byte bResult = inBuffer[1];
-            return bResult;
+            return inBuffer[1];
         }
 
         /// <summary>
@@ -624,8 +623,7 @@ namespace Keysight.UXM.Platform.CIU
 
             AtomicWriteThenReadSpiFifo(m_SendBuffer, 2, inBuffer, 0);
 
-            byte bResult = inBuffer[1];
-            return bResult;
+            return inBuffer[1];
         }
 
         /// <summary>
@@ -642,8 +640,7 @@ namespace Keysight.UXM.Platform.CIU
 
             // The first received byte is the one clocked in during the command and is placed in
             // the low half of the result.
-            UInt16 uiResult = (UInt16)((inBuffer[1] << 8) | inBuffer[0]);
-            return uiResult;
+            return (UInt16)((inBuffer[1] << 8) | inBuffer[0]);
         }
 
         /// <summary>
