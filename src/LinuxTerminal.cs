@@ -243,9 +243,9 @@ namespace Keysight.UXM.Platform.CIU
 
                     // Expects a single line of the form "<domain> login:", for example "debian
                     // login: ", and the domain is captured from it.
-                    var loginAttempts = Regex.Match(preamble, @"^(?<domain>[\S]+)([\s]+)(login:)([\s]*)$");
+                    var loginPromptMatch = Regex.Match(preamble, @"^(?<domain>[\S]+)([\s]+)(login:)([\s]*)$");
 
-                    if (!loginAttempts.Success)
+                    if (!loginPromptMatch.Success)
                     {
                         Log(LogStatus.Info, "No expected login prompt {0} - waiting", Address);
 
@@ -253,17 +253,17 @@ namespace Keysight.UXM.Platform.CIU
                         // still be matched; the rest after the match becomes the new preamble.
                         preamble = _telnetSession.WaitForTerminalResponse("login:", out payload, out preamble, Timeout, preamble);
 
-                        loginAttempts = Regex.Match(preamble, @"^(?<domain>[\S]+)([\s]+)(login:)([\s]*)$");
+                        loginPromptMatch = Regex.Match(preamble, @"^(?<domain>[\S]+)([\s]+)(login:)([\s]*)$");
                     }
 
-                    if (loginAttempts.Success)
+                    if (loginPromptMatch.Success)
                     {
                         Log(LogStatus.Info, "Authenticating {0}", Address);
 
                         if (UserName != null && Password != null)
                         {
                             //// Determine the new domain and get ready to change prompt
-                            Domain = loginAttempts.Groups["domain"].Value;
+                            Domain = loginPromptMatch.Groups["domain"].Value;
                             // The prompt has to match the shell exactly, for example
                             // "root@debian:~# ", because every later command waits for it to know
                             // the output is finished.
