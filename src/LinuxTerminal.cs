@@ -704,7 +704,7 @@ namespace Keysight.UXM.Platform.CIU
         /// </exception>
         public void QueryNetworkInfo(out NetworkInfo[] networkInfo)
         {
-            var processes = new List<NetworkInfo>();
+            var retNetworkInfo = new List<NetworkInfo>();
 
             if (Connected)
             {
@@ -750,7 +750,7 @@ namespace Keysight.UXM.Platform.CIU
                             info.RxQueue = int.Parse(recvq);
                             info.TxQueue = int.Parse(sendq);
 
-                            processes.Add(info);
+                            retNetworkInfo.Add(info);
                         }
                         else
                         {
@@ -764,7 +764,7 @@ namespace Keysight.UXM.Platform.CIU
                     }
                 }
 
-                networkInfo = processes.ToArray();
+                networkInfo = retNetworkInfo.ToArray();
             }
             else
             {
