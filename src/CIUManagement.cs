@@ -3277,7 +3277,7 @@ namespace Keysight.UXM.Platform.CIU
 
             try
             {
-                bool logStateProgecss = false;
+                bool processQueried = false;
 
                 lt.LogEvent += Linux_LogEvent;
 
@@ -3285,13 +3285,13 @@ namespace Keysight.UXM.Platform.CIU
 
                 ushort pid;
                 // The process lookup is tried twice before it is reported as unqueryable.
-                if (!(logStateProgecss = lt.QueryProcessID(FWProcess, out pid)))
+                if (!(processQueried = lt.QueryProcessID(FWProcess, out pid)))
                 {
                     //read it again if not true.
-                    logStateProgecss = lt.QueryProcessID(FWProcess, out pid);
+                    processQueried = lt.QueryProcessID(FWProcess, out pid);
                 }
 
-                if (logStateProgecss)
+                if (processQueried)
                 {
                     // A PID of ushort.MaxValue is the value used here for "process not running".
                     if (ushort.MaxValue == pid)
