@@ -856,14 +856,14 @@ namespace Keysight.UXM.Platform.CIU
                 throw new ArgumentException("Mask and address need to be same length!");
             }
 
-            byte[] broadcastAddress = new byte[ipAdressBytes.Length];
+            byte[] subnetAddress = new byte[ipAdressBytes.Length];
 
-            for (int i = 0; i < broadcastAddress.Length; i++)
+            for (int i = 0; i < subnetAddress.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
+                subnetAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
             }
 
-            return new IPAddress(broadcastAddress);
+            return new IPAddress(subnetAddress);
         }
 
         /// <summary>
