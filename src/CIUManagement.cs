@@ -1805,7 +1805,7 @@ namespace Keysight.UXM.Platform.CIU
                         {
                             //set the value required
                             Helpers.ApplyBitValue(ref val, 
-                                                        (byte)((byte) RegisterBNCTriggerConfig.BitsOutputState + (byte)bncPort), 
+                                                        (byte)(RegisterBNCTriggerConfig.BitsOutputState + (byte)bncPort), 
                                                                 state);
                         }
                         else
@@ -1857,7 +1857,7 @@ namespace Keysight.UXM.Platform.CIU
                     if (Helpers.IsBitSet(val, RegisterBNCTriggerConfig.BitBNCTrigEnable))
                     {
                         //check that the direction has not been set to output
-                        if (Helpers.IsBitSet(val, (byte) ((byte) RegisterBNCTriggerConfig.BitsDirection + (int)bncPort)))
+                        if (Helpers.IsBitSet(val, (byte) (RegisterBNCTriggerConfig.BitsDirection + (int)bncPort)))
                         {
                             Log(LogStatus.Exception, "Unable to query value of trigger {0} - not configured as input", bncPort);
                             throw new InvalidOperationException(string.Format("Unable to query value of trigger {0} - not configured as input", bncPort));
@@ -2005,7 +2005,7 @@ namespace Keysight.UXM.Platform.CIU
                         {
                             //set the value required
                             Helpers.ApplyBitValue(ref val,
-                                                        (byte)((byte)RegisterChannelHdmiTriggerConfig.BitsOutputState + (byte)line),
+                                                        (byte)(RegisterChannelHdmiTriggerConfig.BitsOutputState + (byte)line),
                                                                 state);
                         }
                         else
@@ -2077,7 +2077,7 @@ namespace Keysight.UXM.Platform.CIU
                     if (Helpers.IsBitSet(val, RegisterChannelHdmiTriggerConfig.BitTriggerEnable))
                     {
                         //check that the direction has been set to input
-                        if (Helpers.IsBitSet(val, (byte)((byte)RegisterChannelHdmiTriggerConfig.BitsTriggerDirection + (byte)line)))
+                        if (Helpers.IsBitSet(val, (byte)(RegisterChannelHdmiTriggerConfig.BitsTriggerDirection + (byte)line)))
                         {
                             Log(LogStatus.Exception, "Unable to query value of trigger {0} - not configured as input", line);
                             throw new InvalidOperationException(string.Format("Unable to query value of trigger {0} - not configured as input", line));
@@ -2631,15 +2631,15 @@ namespace Keysight.UXM.Platform.CIU
                                 throw new InvalidProgramException("Shouldn't get this far for LO off!");
 
                             case LoOscillator.SYNTH_PLDRO_SUBSTITUTE:
-                                r.SetBit((byte)RegisterLOCard.BitSYNTH12VEnable);
+                                r.SetBit(RegisterLOCard.BitSYNTH12VEnable);
                                 break;
 
                             case LoOscillator.PLDRO:
-                                r.SetBit((byte)RegisterLOCard.BitPLDRO12VEnable);
+                                r.SetBit(RegisterLOCard.BitPLDRO12VEnable);
                                 break;
 
                             case LoOscillator.SYNTH:
-                                r.SetBit((byte)RegisterLOCard.BitSYNTH12VEnable);
+                                r.SetBit(RegisterLOCard.BitSYNTH12VEnable);
                                 break;
                             default:
                                 Log(LogStatus.Exception, "Unknown oscillator type");
