@@ -1236,10 +1236,10 @@ namespace Keysight.UXM.Platform.CIU
             }
 
             //BNC trigger status
-            bncTrigState = new BitArray((int)(RegisterControllerStatus.BitsBNCTrigInput + 4));
+            bncTrigState = new BitArray(RegisterControllerStatus.BitsBNCTrigInput + (int)BncTrigger.NumTriggers);
 
             for (byte loop = RegisterControllerStatus.BitsBNCTrigInput; 
-                loop < RegisterControllerStatus.BitsBNCTrigInput + 4; loop++)
+                loop < RegisterControllerStatus.BitsBNCTrigInput + (int)BncTrigger.NumTriggers; loop++)
             {
                 if (Helpers.IsBitSet(hardwareState, loop))
                 {
