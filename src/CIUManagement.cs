@@ -3001,7 +3001,7 @@ namespace Keysight.UXM.Platform.CIU
 
                         // Serial is written at offset 16 with a length limit of 16. A longer
                         // string throws InvalidProgramException.
-                        data = WriteDDSParameter(slot, 16, 16, data_string);
+                        data = WriteDDSParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMSerialNumberOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMSerialNumberFieldLength, data_string);
                     }
                     else
                     {
@@ -3017,7 +3017,7 @@ namespace Keysight.UXM.Platform.CIU
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
                         string data_string = match.Groups["data"].Value;
 
-                        data = WriteDDSParameter(slot, 0, 16, data_string);
+                        data = WriteDDSParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMPartNumberOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMPartNumberFieldLength, data_string);
                     }
                     else
                     {
@@ -3033,7 +3033,7 @@ namespace Keysight.UXM.Platform.CIU
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
                         string data_string = match.Groups["data"].Value;
 
-                        data = WriteDDSParameter(slot, 32, 16, data_string);
+                        data = WriteDDSParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMRevisionOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMRevisionFieldLength, data_string);
                     }
                     else
                     {
@@ -3048,7 +3048,7 @@ namespace Keysight.UXM.Platform.CIU
                     {
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
 
-                        data = ReadDDSStringParameter(slot, 16, 16);
+                        data = ReadDDSStringParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMSerialNumberOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMSerialNumberFieldLength);
                     }
                     else
                     {
@@ -3063,7 +3063,7 @@ namespace Keysight.UXM.Platform.CIU
                     {
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
 
-                        data = ReadDDSStringParameter(slot, 0, 16);
+                        data = ReadDDSStringParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMPartNumberOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMPartNumberFieldLength);
                     }
                     else
                     {
@@ -3078,7 +3078,7 @@ namespace Keysight.UXM.Platform.CIU
                     {
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
 
-                        data = ReadDDSStringParameter(slot, 32, 16);
+                        data = ReadDDSStringParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMRevisionOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMRevisionFieldLength);
                     }
                     else
                     {
