@@ -2731,7 +2731,7 @@ namespace Keysight.UXM.Platform.CIU
                 }
                 else
                 {
-                    writeParam[loop] = 0xff;
+                    writeParam[loop] = CIUDDSLoSource.EEPROMParameters.EEPROMPadByte;
                 }
             }
 
@@ -2766,7 +2766,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 try
                 {
-                    if (0xff == readParam[loop])
+                    if (CIUDDSLoSource.EEPROMParameters.EEPROMPadByte == readParam[loop])
                     {
                         // Trailing 0xff bytes are the padding written by WriteDDSParameter, so
                         // they are cut off from the end.
@@ -3093,18 +3093,18 @@ namespace Keysight.UXM.Platform.CIU
                     {
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
                         bool chunkWriteResult = true;
-                        byte[] writeData = new byte[16];
+                        byte[] writeData = new byte[CIUDDSLoSource.EEPROMParameters.DDSPageSizeBytes];
 
                         for (int i = 0; i < writeData.Length; i++)
                         {
-                            writeData[i] = 0xff;
+                            writeData[i] = CIUDDSLoSource.EEPROMParameters.EEPROMPadByte;
                         }
 
                         // The wipe writes 8 chunks of 16 bytes of 0xff at offsets 0, 16 and so on
                         // up to 112, which covers 128 bytes.
                         for (UInt32 loop = 0; loop < 8 && chunkWriteResult; loop++)
                         {
-                            chunkWriteResult = CIUDDSLoSource.WriteDeviceEEPROM(this, slot, (UInt16)(loop * 16), writeData);
+                            chunkWriteResult = CIUDDSLoSource.WriteDeviceEEPROM(this, slot, (UInt16)(loop * CIUDDSLoSource.EEPROMParameters.DDSPageSizeBytes), writeData);
                         }
 
                         data = chunkWriteResult;
