@@ -1844,7 +1844,7 @@ namespace Keysight.UXM.Platform.CIU
             Log(LogStatus.ApiEnter, "ICIUManagement.QueryBncTrigger({0})", bncPort);
 
             UInt32 val = _registerBNCTriggerConfig.Query();
-            bool ev;
+            bool triggerState;
 
             switch (bncPort)
             {
@@ -1875,11 +1875,11 @@ namespace Keysight.UXM.Platform.CIU
                     throw new ArgumentException("Invalid/unknown BNC trigger", "bncPort");
             }
 
-            ev = _registerControllerStatus.QueryBit((byte)(RegisterControllerStatus.BitsBNCTrigInput + (int)bncPort));
+            triggerState = _registerControllerStatus.QueryBit((byte)(RegisterControllerStatus.BitsBNCTrigInput + (int)bncPort));
 
-            Log(LogStatus.ApiExit, "ICIUManagement.QueryBncTrigger() : {0}", ev);
+            Log(LogStatus.ApiExit, "ICIUManagement.QueryBncTrigger() : {0}", triggerState);
 
-            return ev;
+            return triggerState;
         }
 
         /// <summary>
