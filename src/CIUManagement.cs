@@ -2378,17 +2378,17 @@ namespace Keysight.UXM.Platform.CIU
                     //since on a slow old MZ7A/8A K2700 mode card, the board will take > 600ms
                     DateTime actionTime = DateTime.Now;
                     bool knownState = false;
-                    bool al;
+                    bool switchState;
 
                     do
                     {
-                        al = ReadDistributionSwitchState(boardId);
+                        switchState = ReadDistributionSwitchState(boardId);
 
                         // The read-back switch position is expected to be the inverse of the
                         // requested control state. For example, state true should read back false.
-                        if (!state != al)
+                        if (!state != switchState)
                         {
-                            Log(LogStatus.Info, "Intermediate distribution state varies from expected on board {2} - expected {0}, detected {1} after {3}.", !state, al, boardId, DateTime.Now - actionTime);
+                            Log(LogStatus.Info, "Intermediate distribution state varies from expected on board {2} - expected {0}, detected {1} after {3}.", !state, switchState, boardId, DateTime.Now - actionTime);
                             // Each retry re-queries the status register over VISA, so the 1 ms
                             // sleep only adds a short pause between reads.
                             Thread.Sleep(1);
@@ -2402,7 +2402,7 @@ namespace Keysight.UXM.Platform.CIU
 
                     if (!knownState)
                     {
-                        Log(LogStatus.Error, "Distribution state varies from expected on board {2} - expected {0}, detected {1} after {3}", !state, al, boardId, DateTime.Now - actionTime);
+                        Log(LogStatus.Error, "Distribution state varies from expected on board {2} - expected {0}, detected {1} after {3}", !state, switchState, boardId, DateTime.Now - actionTime);
                     }
                     else
                     {
