@@ -1492,18 +1492,18 @@ namespace Keysight.UXM.Platform.CIU
                         }
                         else if (visaCreator.GetType() == typeof(CIULOCreation))
                         {
-                            CIULOCreation l = (CIULOCreation)visaCreator;
+                            CIULOCreation loCreator = (CIULOCreation)visaCreator;
 
-                            if (l.Cards != null)
+                            if (loCreator.Cards != null)
                             {
-                                foreach (ICIULoCard card in l.Cards)
+                                foreach (ICIULoCard card in loCreator.Cards)
                                 {
                                     cardList.Add(card);
 
                                     //we know this was something that was checked where we hadn't confirmed it
                                     //earlier on a 'possible' oscillator - when the hardware checks out as DDS card
                                     //add to our 'detected' tally
-                                    if (l.ConfirmedDDS)
+                                    if (loCreator.ConfirmedDDS)
                                     {
                                         // The tally rises once per card object. A DDS slot adds 2
                                         // (DDS plus PLDRO) and a distribution slot adds 1, which
@@ -1514,7 +1514,7 @@ namespace Keysight.UXM.Platform.CIU
                             }
                             else
                             {
-                                Log(LogStatus.Warning, "Didn't detect any LO in slot {0}", l.SetupInfo.boardId + 1);
+                                Log(LogStatus.Warning, "Didn't detect any LO in slot {0}", loCreator.SetupInfo.boardId + 1);
                             }
                         }
                         else
