@@ -856,14 +856,14 @@ namespace Keysight.UXM.Platform.CIU
                 throw new ArgumentException("Mask and address need to be same length!");
             }
 
-            byte[] broadcastAddress = new byte[ipAdressBytes.Length];
+            byte[] subnetAddress = new byte[ipAdressBytes.Length];
 
-            for (int i = 0; i < broadcastAddress.Length; i++)
+            for (int i = 0; i < subnetAddress.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
+                subnetAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
             }
 
-            return new IPAddress(broadcastAddress);
+            return new IPAddress(subnetAddress);
         }
 
         /// <summary>
@@ -1236,10 +1236,10 @@ namespace Keysight.UXM.Platform.CIU
             }
 
             //BNC trigger status
-            bncTrigState = new BitArray((int)(RegisterControllerStatus.BitsBNCTrigInput + 4));
+            bncTrigState = new BitArray(RegisterControllerStatus.BitsBNCTrigInput + (int)BncTrigger.NumTriggers);
 
             for (byte loop = RegisterControllerStatus.BitsBNCTrigInput; 
-                loop < RegisterControllerStatus.BitsBNCTrigInput + 4; loop++)
+                loop < RegisterControllerStatus.BitsBNCTrigInput + (int)BncTrigger.NumTriggers; loop++)
             {
                 if (Helpers.IsBitSet(hardwareState, loop))
                 {
@@ -1492,18 +1492,18 @@ namespace Keysight.UXM.Platform.CIU
                         }
                         else if (visaCreator.GetType() == typeof(CIULOCreation))
                         {
-                            CIULOCreation l = (CIULOCreation)visaCreator;
+                            CIULOCreation loCreator = (CIULOCreation)visaCreator;
 
-                            if (l.Cards != null)
+                            if (loCreator.Cards != null)
                             {
-                                foreach (ICIULoCard card in l.Cards)
+                                foreach (ICIULoCard card in loCreator.Cards)
                                 {
                                     cardList.Add(card);
 
                                     //we know this was something that was checked where we hadn't confirmed it
                                     //earlier on a 'possible' oscillator - when the hardware checks out as DDS card
                                     //add to our 'detected' tally
-                                    if (l.ConfirmedDDS)
+                                    if (loCreator.ConfirmedDDS)
                                     {
                                         // The tally rises once per card object. A DDS slot adds 2
                                         // (DDS plus PLDRO) and a distribution slot adds 1, which
@@ -1514,7 +1514,7 @@ namespace Keysight.UXM.Platform.CIU
                             }
                             else
                             {
-                                Log(LogStatus.Warning, "Didn't detect any LO in slot {0}", l.SetupInfo.boardId + 1);
+                                Log(LogStatus.Warning, "Didn't detect any LO in slot {0}", loCreator.SetupInfo.boardId + 1);
                             }
                         }
                         else
@@ -1805,7 +1805,7 @@ namespace Keysight.UXM.Platform.CIU
                         {
                             //set the value required
                             Helpers.ApplyBitValue(ref val, 
-                                                        (byte)((byte) RegisterBNCTriggerConfig.BitsOutputState + (byte)bncPort), 
+                                                        (byte)(RegisterBNCTriggerConfig.BitsOutputState + (byte)bncPort), 
                                                                 state);
                         }
                         else
@@ -1844,7 +1844,7 @@ namespace Keysight.UXM.Platform.CIU
             Log(LogStatus.ApiEnter, "ICIUManagement.QueryBncTrigger({0})", bncPort);
 
             UInt32 val = _registerBNCTriggerConfig.Query();
-            bool ev;
+            bool triggerState;
 
             switch (bncPort)
             {
@@ -1857,7 +1857,7 @@ namespace Keysight.UXM.Platform.CIU
                     if (Helpers.IsBitSet(val, RegisterBNCTriggerConfig.BitBNCTrigEnable))
                     {
                         //check that the direction has not been set to output
-                        if (Helpers.IsBitSet(val, (byte) ((byte) RegisterBNCTriggerConfig.BitsDirection + (int)bncPort)))
+                        if (Helpers.IsBitSet(val, (byte) (RegisterBNCTriggerConfig.BitsDirection + (int)bncPort)))
                         {
                             Log(LogStatus.Exception, "Unable to query value of trigger {0} - not configured as input", bncPort);
                             throw new InvalidOperationException(string.Format("Unable to query value of trigger {0} - not configured as input", bncPort));
@@ -1875,11 +1875,11 @@ namespace Keysight.UXM.Platform.CIU
                     throw new ArgumentException("Invalid/unknown BNC trigger", "bncPort");
             }
 
-            ev = _registerControllerStatus.QueryBit((byte)(RegisterControllerStatus.BitsBNCTrigInput + (int)bncPort));
+            triggerState = _registerControllerStatus.QueryBit((byte)(RegisterControllerStatus.BitsBNCTrigInput + (int)bncPort));
 
-            Log(LogStatus.ApiExit, "ICIUManagement.QueryBncTrigger() : {0}", ev);
+            Log(LogStatus.ApiExit, "ICIUManagement.QueryBncTrigger() : {0}", triggerState);
 
-            return ev;
+            return triggerState;
         }
 
         /// <summary>
@@ -2005,7 +2005,7 @@ namespace Keysight.UXM.Platform.CIU
                         {
                             //set the value required
                             Helpers.ApplyBitValue(ref val,
-                                                        (byte)((byte)RegisterChannelHdmiTriggerConfig.BitsOutputState + (byte)line),
+                                                        (byte)(RegisterChannelHdmiTriggerConfig.BitsOutputState + (byte)line),
                                                                 state);
                         }
                         else
@@ -2077,7 +2077,7 @@ namespace Keysight.UXM.Platform.CIU
                     if (Helpers.IsBitSet(val, RegisterChannelHdmiTriggerConfig.BitTriggerEnable))
                     {
                         //check that the direction has been set to input
-                        if (Helpers.IsBitSet(val, (byte)((byte)RegisterChannelHdmiTriggerConfig.BitsTriggerDirection + (byte)line)))
+                        if (Helpers.IsBitSet(val, (byte)(RegisterChannelHdmiTriggerConfig.BitsTriggerDirection + (byte)line)))
                         {
                             Log(LogStatus.Exception, "Unable to query value of trigger {0} - not configured as input", line);
                             throw new InvalidOperationException(string.Format("Unable to query value of trigger {0} - not configured as input", line));
@@ -2378,17 +2378,17 @@ namespace Keysight.UXM.Platform.CIU
                     //since on a slow old MZ7A/8A K2700 mode card, the board will take > 600ms
                     DateTime actionTime = DateTime.Now;
                     bool knownState = false;
-                    bool al;
+                    bool switchState;
 
                     do
                     {
-                        al = ReadDistributionSwitchState(boardId);
+                        switchState = ReadDistributionSwitchState(boardId);
 
                         // The read-back switch position is expected to be the inverse of the
                         // requested control state. For example, state true should read back false.
-                        if (!state != al)
+                        if (!state != switchState)
                         {
-                            Log(LogStatus.Info, "Intermediate distribution state varies from expected on board {2} - expected {0}, detected {1} after {3}.", !state, al, boardId, DateTime.Now - actionTime);
+                            Log(LogStatus.Info, "Intermediate distribution state varies from expected on board {2} - expected {0}, detected {1} after {3}.", !state, switchState, boardId, DateTime.Now - actionTime);
                             // Each retry re-queries the status register over VISA, so the 1 ms
                             // sleep only adds a short pause between reads.
                             Thread.Sleep(1);
@@ -2402,7 +2402,7 @@ namespace Keysight.UXM.Platform.CIU
 
                     if (!knownState)
                     {
-                        Log(LogStatus.Error, "Distribution state varies from expected on board {2} - expected {0}, detected {1} after {3}", !state, al, boardId, DateTime.Now - actionTime);
+                        Log(LogStatus.Error, "Distribution state varies from expected on board {2} - expected {0}, detected {1} after {3}", !state, switchState, boardId, DateTime.Now - actionTime);
                     }
                     else
                     {
@@ -2631,15 +2631,15 @@ namespace Keysight.UXM.Platform.CIU
                                 throw new InvalidProgramException("Shouldn't get this far for LO off!");
 
                             case LoOscillator.SYNTH_PLDRO_SUBSTITUTE:
-                                r.SetBit((byte)RegisterLOCard.BitSYNTH12VEnable);
+                                r.SetBit(RegisterLOCard.BitSYNTH12VEnable);
                                 break;
 
                             case LoOscillator.PLDRO:
-                                r.SetBit((byte)RegisterLOCard.BitPLDRO12VEnable);
+                                r.SetBit(RegisterLOCard.BitPLDRO12VEnable);
                                 break;
 
                             case LoOscillator.SYNTH:
-                                r.SetBit((byte)RegisterLOCard.BitSYNTH12VEnable);
+                                r.SetBit(RegisterLOCard.BitSYNTH12VEnable);
                                 break;
                             default:
                                 Log(LogStatus.Exception, "Unknown oscillator type");
@@ -2731,7 +2731,7 @@ namespace Keysight.UXM.Platform.CIU
                 }
                 else
                 {
-                    writeParam[loop] = 0xff;
+                    writeParam[loop] = CIUDDSLoSource.EEPROMParameters.EEPROMPadByte;
                 }
             }
 
@@ -2766,7 +2766,7 @@ namespace Keysight.UXM.Platform.CIU
             {
                 try
                 {
-                    if (0xff == readParam[loop])
+                    if (CIUDDSLoSource.EEPROMParameters.EEPROMPadByte == readParam[loop])
                     {
                         // Trailing 0xff bytes are the padding written by WriteDDSParameter, so
                         // they are cut off from the end.
@@ -3001,7 +3001,7 @@ namespace Keysight.UXM.Platform.CIU
 
                         // Serial is written at offset 16 with a length limit of 16. A longer
                         // string throws InvalidProgramException.
-                        data = WriteDDSParameter(slot, 16, 16, data_string);
+                        data = WriteDDSParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMSerialNumberOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMSerialNumberFieldLength, data_string);
                     }
                     else
                     {
@@ -3017,7 +3017,7 @@ namespace Keysight.UXM.Platform.CIU
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
                         string data_string = match.Groups["data"].Value;
 
-                        data = WriteDDSParameter(slot, 0, 16, data_string);
+                        data = WriteDDSParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMPartNumberOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMPartNumberFieldLength, data_string);
                     }
                     else
                     {
@@ -3033,7 +3033,7 @@ namespace Keysight.UXM.Platform.CIU
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
                         string data_string = match.Groups["data"].Value;
 
-                        data = WriteDDSParameter(slot, 32, 16, data_string);
+                        data = WriteDDSParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMRevisionOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMRevisionFieldLength, data_string);
                     }
                     else
                     {
@@ -3048,7 +3048,7 @@ namespace Keysight.UXM.Platform.CIU
                     {
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
 
-                        data = ReadDDSStringParameter(slot, 16, 16);
+                        data = ReadDDSStringParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMSerialNumberOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMSerialNumberFieldLength);
                     }
                     else
                     {
@@ -3063,7 +3063,7 @@ namespace Keysight.UXM.Platform.CIU
                     {
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
 
-                        data = ReadDDSStringParameter(slot, 0, 16);
+                        data = ReadDDSStringParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMPartNumberOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMPartNumberFieldLength);
                     }
                     else
                     {
@@ -3078,7 +3078,7 @@ namespace Keysight.UXM.Platform.CIU
                     {
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
 
-                        data = ReadDDSStringParameter(slot, 32, 16);
+                        data = ReadDDSStringParameter(slot, CIUDDSLoSource.EEPROMParameters.DDSEEPROMRevisionOffset, CIUDDSLoSource.EEPROMParameters.DDSEEPROMRevisionFieldLength);
                     }
                     else
                     {
@@ -3093,18 +3093,18 @@ namespace Keysight.UXM.Platform.CIU
                     {
                         UInt16 slot = UInt16.Parse(match.Groups["slot"].Value);
                         bool chunkWriteResult = true;
-                        byte[] writeData = new byte[16];
+                        byte[] writeData = new byte[CIUDDSLoSource.EEPROMParameters.DDSPageSizeBytes];
 
                         for (int i = 0; i < writeData.Length; i++)
                         {
-                            writeData[i] = 0xff;
+                            writeData[i] = CIUDDSLoSource.EEPROMParameters.EEPROMPadByte;
                         }
 
                         // The wipe writes 8 chunks of 16 bytes of 0xff at offsets 0, 16 and so on
                         // up to 112, which covers 128 bytes.
                         for (UInt32 loop = 0; loop < 8 && chunkWriteResult; loop++)
                         {
-                            chunkWriteResult = CIUDDSLoSource.WriteDeviceEEPROM(this, slot, (UInt16)(loop * 16), writeData);
+                            chunkWriteResult = CIUDDSLoSource.WriteDeviceEEPROM(this, slot, (UInt16)(loop * CIUDDSLoSource.EEPROMParameters.DDSPageSizeBytes), writeData);
                         }
 
                         data = chunkWriteResult;
@@ -3277,7 +3277,7 @@ namespace Keysight.UXM.Platform.CIU
 
             try
             {
-                bool logStateProgecss = false;
+                bool processQueried = false;
 
                 lt.LogEvent += Linux_LogEvent;
 
@@ -3285,13 +3285,13 @@ namespace Keysight.UXM.Platform.CIU
 
                 ushort pid;
                 // The process lookup is tried twice before it is reported as unqueryable.
-                if (!(logStateProgecss = lt.QueryProcessID(FWProcess, out pid)))
+                if (!(processQueried = lt.QueryProcessID(FWProcess, out pid)))
                 {
                     //read it again if not true.
-                    logStateProgecss = lt.QueryProcessID(FWProcess, out pid);
+                    processQueried = lt.QueryProcessID(FWProcess, out pid);
                 }
 
-                if (logStateProgecss)
+                if (processQueried)
                 {
                     // A PID of ushort.MaxValue is the value used here for "process not running".
                     if (ushort.MaxValue == pid)
