@@ -1900,7 +1900,7 @@ namespace Keysight.UXM.Platform.CIU
             // channels throw. For example, a raw reading of 2048 gives roughly 1.65 V.
             if ((uint)channel <= 7)  // Excluding temperature sensor!
             {
-                adc = Helpers.ConvertADCReading(rawAdc, 12, 3.3);
+                adc = Helpers.ConvertADCReading(rawAdc, 12, Helpers.Voltage3_3);
             }
             else
             {
