@@ -63,9 +63,6 @@ namespace Keysight.UXM.Platform.CIU
         /// 5.0V Digital
         /// </summary>
         ABUS_VCC_5V_DIG,
-        /// <summary>
-        /// Has no summary, so its unit is not stated here.
-        /// </summary>
         ABUS_P9V0_A,
     }
 
