@@ -14,7 +14,7 @@ namespace Keysight.UXM.Platform.CIU
         /// <param name="msg"></param>
         public ProtocolException(string msg) : base(msg) { }
         /// <summary>
-        /// Copy constructor
+        /// Constructor with an inner exception
         /// </summary>
         /// <param name="msg"></param>
         /// <param name="inner"></param>
