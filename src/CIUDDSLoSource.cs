@@ -115,7 +115,7 @@ namespace Keysight.UXM.Platform.CIU
         /// Query the current calibration status of the LO
         /// </summary>
         /// <exception cref="CIUException">Query failed</exception>
-        /// <returns>0 if iusser's responsibility, else ok</returns>
+        /// <returns>The calibration status the module reports</returns>
         private DDSCalibrationStatus ReadCalibrationStatus()
         {
             DDSCalibrationStatus status = DDSCalibrationStatus.Unknown;
