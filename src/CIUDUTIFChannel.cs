@@ -458,7 +458,7 @@ namespace Keysight.UXM.Platform.CIU
         public void SetRFPath(Connector input, Connector output, params ConnectionOption[] options)
         {
             options = options ?? new ConnectionOption[0];   // null: no options
-            if (options != null && options.Length > 0)
+            if (options.Length > 0)
             {
                 Log(LogStatus.ApiEnter, "ICIUDUTIFChannel.SetRFPath({0}, {1}, {2})", input, output, string.Join(",", options));
             }
